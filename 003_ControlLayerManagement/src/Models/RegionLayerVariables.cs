@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Topology;
-using GeoImageLib.PointSymbols;
 using GeoImageLib.Vec2Image;
 using GeoImageLib.Vec2Image.DataSources;
 using GongSolutions.Wpf.DragDrop.Utilities;

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-using GeoAPI.CoordinateSystems.Transformations;
 
 using static NGettext.Wpf.Translation;
 

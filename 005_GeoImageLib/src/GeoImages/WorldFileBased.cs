@@ -8,7 +8,7 @@ using System.Windows.Media.Imaging;
 
 using CommonLib.HelperCode;
 
-using ProjNet.Converters.WellKnownText;
+using ProjNet.IO.CoordinateSystems;
 
 using static NGettext.Wpf.Translation;
 

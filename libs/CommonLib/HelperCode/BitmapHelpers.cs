@@ -1,0 +1,227 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace CommonLib.HelperCode
+{
+    /// <summary>
+    /// Loading, saving, converting and reprojecting bitmaps. Bitmaps returned here are frozen, so
+    /// they can be handed between threads.
+    /// </summary>
+    public static class BitmapHelpers
+    {
+        private static readonly HttpClient _httpClient = new HttpClient();
+
+        // Output pixels between two exactly reprojected grid points are interpolated; over a few
+        // pixels the projection is as good as linear.
+        private const int REPROJECTIONSTEP = 16;
+        // Points taken along each edge to find the UTM rectangle holding a lat/lon rectangle.
+        private const int EDGESAMPLES = 32;
+
+        /// <summary>
+        /// Downloads and decodes an image. A failed request throws HttpRequestException, whose
+        /// message holds the status code (e.g. 401).
+        /// </summary>
+        public static async Task<BitmapSource> GetBitmapSourceFromURLAsync(string url, CancellationToken token = default(CancellationToken))
+        {
+            using (var response = await _httpClient.GetAsync(url, token).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                var bytes = await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
+                using (var stream = new MemoryStream(bytes))
+                    return decode(stream);
+            }
+        }
+
+        /// <summary>
+        /// Reads an image file without keeping it open.
+        /// </summary>
+        public static BitmapSource LoadImage(string filename)
+        {
+            using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                return decode(stream);
+        }
+
+        private static BitmapSource decode(Stream stream)
+        {
+            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+            frame.Freeze();
+            return frame;
+        }
+
+        /// <summary>
+        /// Writes the bitmap in the format its extension names (.jpg/.jpeg, .bmp, .gif, .tif/.tiff,
+        /// otherwise PNG).
+        /// </summary>
+        public static void Save(this BitmapSource bitmap, string filename)
+        {
+            BitmapEncoder encoder;
+            switch (Path.GetExtension(filename).ToLowerInvariant())
+            {
+                case ".jpg":
+                case ".jpeg":
+                    encoder = new JpegBitmapEncoder();
+                    break;
+                case ".bmp":
+                    encoder = new BmpBitmapEncoder();
+                    break;
+                case ".gif":
+                    encoder = new GifBitmapEncoder();
+                    break;
+                case ".tif":
+                case ".tiff":
+                    encoder = new TiffBitmapEncoder();
+                    break;
+                default:
+                    encoder = new PngBitmapEncoder();
+                    break;
+            }
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                encoder.Save(stream);
+        }
+
+        /// <summary>
+        /// A GDI+ copy of the bitmap in 32-bit ARGB.
+        /// </summary>
+        public static System.Drawing.Bitmap ToBitmap(this BitmapSource source)
+        {
+            var (pixels, width, height) = toBgra32(source);
+            var bitmap = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
+            try
+            {
+                // GDI+ ARGB is stored as B, G, R, A bytes, the same as WPF's Bgra32.
+                for (int row = 0; row < height; row++)
+                    System.Runtime.InteropServices.Marshal.Copy(pixels, row * width * 4, data.Scan0 + row * data.Stride, width * 4);
+            }
+            finally
+            {
+                bitmap.UnlockBits(data);
+            }
+            return bitmap;
+        }
+
+        /// <summary>
+        /// A frozen WPF copy of a GDI+ bitmap in Bgra32.
+        /// </summary>
+        public static BitmapSource ToBitmapSource(this System.Drawing.Bitmap bitmap)
+        {
+            var width = bitmap.Width;
+            var height = bitmap.Height;
+            var pixels = new byte[width * height * 4];
+            var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            try
+            {
+                for (int row = 0; row < height; row++)
+                    System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + row * data.Stride, pixels, row * width * 4, width * 4);
+            }
+            finally
+            {
+                bitmap.UnlockBits(data);
+            }
+            var source = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
+            source.Freeze();
+            return source;
+        }
+
+        /// <summary>
+        /// Reprojects a north-up image covering a longitude (X) / latitude (Y) rectangle into the
+        /// given UTM zone. The result is north-up in UTM with square pixels of about the source's
+        /// ground size; areas outside the source are transparent. Returns the image and its UTM
+        /// rectangle.
+        /// </summary>
+        public static (BitmapSource, Rect) TransformLlBitmapToUtm(System.Drawing.Bitmap image, Rect extentLl, int utmZone, string utmNs)
+        {
+            return TransformLlBitmapToUtm(image.ToBitmapSource(), extentLl, utmZone, utmNs);
+        }
+
+        /// <inheritdoc cref="TransformLlBitmapToUtm(System.Drawing.Bitmap, Rect, int, string)"/>
+        public static (BitmapSource, Rect) TransformLlBitmapToUtm(BitmapSource image, Rect extentLl, int utmZone, string utmNs)
+        {
+            if (image == null)
+                throw new ArgumentNullException(nameof(image));
+            if (extentLl.IsEmpty || extentLl.Width <= 0 || extentLl.Height <= 0)
+                throw new ArgumentException("The lat/lon extent has no area", nameof(extentLl));
+
+            var (source, sourceWidth, sourceHeight) = toBgra32(image);
+            var ns = string.IsNullOrWhiteSpace(utmNs) ? (extentLl.Y + extentLl.Height / 2 < 0 ? "S" : "N") : utmNs;
+            var zoneNs = utmZone + ns;
+
+            // The UTM rectangle holding the source's outline.
+            double minE = double.MaxValue, minN = double.MaxValue, maxE = double.MinValue, maxN = double.MinValue;
+            for (int i = 0; i <= EDGESAMPLES; i++)
+            {
+                var fraction = (double)i / EDGESAMPLES;
+                var lon = extentLl.X + fraction * extentLl.Width;
+                var lat = extentLl.Y + fraction * extentLl.Height;
+                foreach (var lonLat in new[] { new Point(lon, extentLl.Top), new Point(lon, extentLl.Bottom), new Point(extentLl.Left, lat), new Point(extentLl.Right, lat) })
+                {
+                    var utm = CoordsConvert.ConvertLlToUtm(lonLat, utmZone, ns);
+                    minE = Math.Min(minE, utm.X);
+                    maxE = Math.Max(maxE, utm.X);
+                    minN = Math.Min(minN, utm.Y);
+                    maxN = Math.Max(maxN, utm.Y);
+                }
+            }
+
+            var pixelSize = ((maxE - minE) / sourceWidth + (maxN - minN) / sourceHeight) / 2;
+            var width = Math.Max(1, (int)Math.Ceiling((maxE - minE) / pixelSize));
+            var height = Math.Max(1, (int)Math.Ceiling((maxN - minN) / pixelSize));
+            var extentUtm = new Rect(minE, maxN - height * pixelSize, width * pixelSize, height * pixelSize);
+
+            // Longitude and latitude at every REPROJECTIONSTEP-th output pixel centre.
+            var nodesX = (width - 1) / REPROJECTIONSTEP + 2;
+            var nodesY = (height - 1) / REPROJECTIONSTEP + 2;
+            var nodeLon = new double[nodesY, nodesX];
+            var nodeLat = new double[nodesY, nodesX];
+            for (int j = 0; j < nodesY; j++)
+                for (int i = 0; i < nodesX; i++)
+                {
+                    double lat = 0, lon = 0;
+                    CoordsConvert.IUTM2LatLon(maxN - (j * REPROJECTIONSTEP + 0.5) * pixelSize, minE + (i * REPROJECTIONSTEP + 0.5) * pixelSize, zoneNs, ref lat, ref lon);
+                    nodeLon[j, i] = lon;
+                    nodeLat[j, i] = lat;
+                }
+
+            var top = extentLl.Y + extentLl.Height;
+            var pixels = new byte[width * height * 4];
+            System.Threading.Tasks.Parallel.For(0, height, row =>
+            {
+                var j = row / REPROJECTIONSTEP;
+                var v = (double)(row % REPROJECTIONSTEP) / REPROJECTIONSTEP;
+                for (int col = 0; col < width; col++)
+                {
+                    var i = col / REPROJECTIONSTEP;
+                    var u = (double)(col % REPROJECTIONSTEP) / REPROJECTIONSTEP;
+                    var lon = (1 - v) * ((1 - u) * nodeLon[j, i] + u * nodeLon[j, i + 1]) + v * ((1 - u) * nodeLon[j + 1, i] + u * nodeLon[j + 1, i + 1]);
+                    var lat = (1 - v) * ((1 - u) * nodeLat[j, i] + u * nodeLat[j, i + 1]) + v * ((1 - u) * nodeLat[j + 1, i] + u * nodeLat[j + 1, i + 1]);
+                    var sourceCol = (int)Math.Floor((lon - extentLl.X) / extentLl.Width * sourceWidth);
+                    var sourceRow = (int)Math.Floor((top - lat) / extentLl.Height * sourceHeight);
+                    if (sourceCol < 0 || sourceRow < 0 || sourceCol >= sourceWidth || sourceRow >= sourceHeight)
+                        continue;
+                    Buffer.BlockCopy(source, (sourceRow * sourceWidth + sourceCol) * 4, pixels, (row * width + col) * 4, 4);
+                }
+            });
+
+            var result = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
+            result.Freeze();
+            return (result, extentUtm);
+        }
+
+        private static (byte[], int, int) toBgra32(BitmapSource source)
+        {
+            var converted = source.Format == PixelFormats.Bgra32 ? source : new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
+            var width = converted.PixelWidth;
+            var height = converted.PixelHeight;
+            var pixels = new byte[width * height * 4];
+            converted.CopyPixels(pixels, width * 4, 0);
+            return (pixels, width, height);
+        }
+    }
+}

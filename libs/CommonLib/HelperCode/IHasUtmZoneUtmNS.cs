@@ -1,0 +1,16 @@
+namespace CommonLib.HelperCode
+{
+    /// <summary>
+    /// An object located in a UTM zone and hemisphere (the spelling with a capital "NS"; the
+    /// other spellings are separate interfaces).
+    /// </summary>
+    public interface IHasUtmZoneUtmNS
+    {
+        int UtmZone { get; set; }
+
+        /// <summary>
+        /// "N" or "S"
+        /// </summary>
+        string UtmNS { get; set; }
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace CommonLib.HelperCode
+{
+    /// <summary>
+    /// Base for objects that tell bindings when a property changes.
+    /// </summary>
+    [Serializable]
+    public abstract class NotifyPropertyChanged : INotifyPropertyChanged
+    {
+        [field: NonSerialized]
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Stores value in field and raises PropertyChanged for propertyName and every name in
+        /// alsoChanged. Returns false, raising nothing, when the field already holds an equal value.
+        /// </summary>
+        protected bool setValue<T>(ref T field, T value, [CallerMemberName] string propertyName = null, params string[] alsoChanged)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+
+            field = value;
+            onPropertyChanged(propertyName, alsoChanged);
+            return true;
+        }
+
+        /// <summary>
+        /// Raises PropertyChanged for propertyName and then for each of the other names.
+        /// </summary>
+        protected void onPropertyChanged([CallerMemberName] string propertyName = null, params string[] otherPropertyNames)
+        {
+            var handler = PropertyChanged;
+            if (handler == null)
+                return;
+
+            handler(this, new PropertyChangedEventArgs(propertyName));
+            if (otherPropertyNames != null)
+            {
+                foreach (var name in otherPropertyNames)
+                {
+                    handler(this, new PropertyChangedEventArgs(name));
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Threading.Tasks;
+
+namespace CommonLib
+{
+    /// <summary>
+    /// Runs work again when it fails with a given exception type.
+    /// </summary>
+    public static class RunWith
+    {
+        /// <summary>
+        /// Runs the action up to the given number of tries, waiting delayMilliseconds between
+        /// them. The exception of the last try is thrown; other exception types are thrown at once.
+        /// </summary>
+        public static async Task RetryOnAsync<TException>(Func<Task> action, int delayMilliseconds, int tries) where TException : Exception
+        {
+            if (action == null)
+                throw new ArgumentNullException(nameof(action));
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    await action();
+                    return;
+                }
+                catch (TException) when (attempt < tries)
+                {
+                }
+                await Task.Delay(delayMilliseconds);
+            }
+        }
+    }
+}

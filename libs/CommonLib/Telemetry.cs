@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace CommonLib
+{
+    /// <summary>
+    /// Records exceptions and timed functions with their details. The telemetry service can't be
+    /// reached, so every record is written locally: to Trace and to a log file in the user's local
+    /// application data folder.
+    /// </summary>
+    public static class Telemetry
+    {
+        private static readonly object _logLock = new object();
+        private static readonly string _logFile = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorvoRix", "Telemetry.log");
+
+        /// <summary>
+        /// The program the records come from; some windows adapt to it.
+        /// </summary>
+        public static SolroraSoftwareNames ApplicationName { get; set; } = SolroraSoftwareNames.TorvoRixPlus;
+
+        /// <summary>
+        /// The key the telemetry service knows the program by. No service can be reached, so it is
+        /// only kept.
+        /// </summary>
+        public static string TelemetryKey { get; set; }
+
+        /// <summary>
+        /// When the running program was built (UTC), as set by SetCodeBuildTime at start.
+        /// </summary>
+        public static DateTime CodeBuildTime { get; private set; }
+
+        public static void SetApplication(SolroraSoftwareNames application)
+        {
+            ApplicationName = application;
+            write("Application: " + application);
+        }
+
+        public static void SetCodeBuildTime(DateTime buildTimeUtc)
+        {
+            CodeBuildTime = buildTimeUtc;
+            write("Build time (UTC): " + buildTimeUtc.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+
+        /// <summary>
+        /// Records an event with its details.
+        /// </summary>
+        public static void Info(string message, params (string, object)[] details)
+        {
+            write("Info: " + message + formatDetails(details));
+        }
+
+        /// <summary>
+        /// Records an exception with its details. isCommon marks failures that are known to happen.
+        /// It is not an extension method, so files importing this class with "using static" can
+        /// call it unqualified.
+        /// </summary>
+        public static void TrackException(Exception ex, bool isCommon = false, params (string, object)[] additionalDetails)
+        {
+            if (ex == null)
+                return;
+            write("Exception" + (isCommon ? " (common)" : "") + ": " + ex.GetType().FullName + ": " + ex.Message
+                + formatDetails(additionalDetails) + Environment.NewLine + ex.StackTrace);
+        }
+
+        /// <summary>
+        /// Starts timing a function. The record is written when the returned tracker is disposed.
+        /// </summary>
+        public static FunctionTracker TrackFunction(string name, params (string, object)[] details)
+        {
+            return new FunctionTracker(name, details);
+        }
+
+        private static string formatDetails(IEnumerable<(string, object)> details)
+        {
+            if (details == null || !details.Any())
+                return string.Empty;
+            return " {" + string.Join(", ", details.Select(d => d.Item1 + "=" + (d.Item2 ?? "null"))) + "}";
+        }
+
+        private static void write(string text)
+        {
+            var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text;
+            Trace.WriteLine(line);
+            try
+            {
+                lock (_logLock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_logFile));
+                    File.AppendAllText(_logFile, line + Environment.NewLine);
+                }
+            }
+            catch (Exception)
+            {
+                // Telemetry must never break the function it watches.
+            }
+        }
+
+        /// <summary>
+        /// The timing of one function: parameters can be added while it runs, TrackTime records
+        /// intermediate times, and Dispose records the total with Success.
+        /// </summary>
+        public class FunctionTracker : IDisposable
+        {
+            private readonly string _name;
+            private readonly List<(string, object)> _parameters;
+            private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
+            private bool _disposed;
+
+            internal FunctionTracker(string name, (string, object)[] details)
+            {
+                _name = name;
+                _parameters = details?.ToList() ?? new List<(string, object)>();
+            }
+
+            /// <summary>
+            /// True unless the function sets it to false.
+            /// </summary>
+            public bool Success { get; set; } = true;
+
+            public void AddParameter(string name, object value)
+            {
+                lock (_parameters)
+                    _parameters.Add((name, value));
+            }
+
+            /// <summary>
+            /// Records the time since the function started, under the given label.
+            /// </summary>
+            public void TrackTime(string label)
+            {
+                write("Function " + _name + ": " + label + " after " + _stopwatch.ElapsedMilliseconds + " ms");
+            }
+
+            public void Dispose()
+            {
+                if (_disposed)
+                    return;
+                _disposed = true;
+                _stopwatch.Stop();
+                (string, object)[] parameters;
+                lock (_parameters)
+                    parameters = _parameters.ToArray();
+                write("Function " + _name + (Success ? " succeeded" : " failed") + " in " + _stopwatch.ElapsedMilliseconds + " ms"
+                    + formatDetails(parameters));
+            }
+        }
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for DotSpatial.Data.FeatureSet (DotSpatial package, not served): a list of features of one kind with an attribute table; SaveAs writes an ESRI shapefile (.shp, .shx, .dbf and, with a projection, .prj).
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using DotSpatial.Topology;
+
+namespace DotSpatial.Data
+{
+    public class FeatureSet : DataSet
+    {
+        private readonly List<IFeature> _features = new List<IFeature>();
+
+        public FeatureSet()
+        {
+        }
+
+        public FeatureSet(FeatureType featureType)
+        {
+            FeatureType = featureType;
+        }
+
+        public FeatureType FeatureType { get; set; }
+
+        public CoordinateType CoordinateType { get; set; } = CoordinateType.Regular;
+
+        /// <summary>
+        /// The attributes: one row per feature, in the order the features were added.
+        /// </summary>
+        public virtual DataTable DataTable { get; set; } = new DataTable();
+
+        public IList<IFeature> Features => _features;
+
+        /// <summary>
+        /// Adds the geometry as a new feature with a new, empty row in the DataTable.
+        /// </summary>
+        public IFeature AddFeature(IBasicGeometry geometry)
+        {
+            if (geometry == null)
+                throw new ArgumentNullException(nameof(geometry));
+            var feature = new Feature(geometry);
+            var row = DataTable.NewRow();
+            DataTable.Rows.Add(row);
+            feature.DataRow = row;
+            _features.Add(feature);
+            return feature;
+        }
+
+        /// <summary>
+        /// Saves the features as a shapefile. The extension of fileName is replaced by .shp, .shx,
+        /// .dbf and .prj for the four files.
+        /// </summary>
+        public virtual void SaveAs(string fileName, bool overwrite)
+        {
+            string shpFile = Path.ChangeExtension(fileName, ".shp");
+            if (!overwrite && File.Exists(shpFile))
+                throw new IOException("The file " + shpFile + " already exists.");
+
+            ShapefileWriter.Write(this, shpFile);
+            Filename = shpFile;
+        }
+    }
+}

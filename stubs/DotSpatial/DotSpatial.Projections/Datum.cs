@@ -1,0 +1,16 @@
+// Stand-in for DotSpatial.Projections.Datum (DotSpatial is not served): a named datum on a spheroid.
+namespace DotSpatial.Projections
+{
+    public class Datum
+    {
+        public Datum(string name, Spheroid spheroid)
+        {
+            Name = name;
+            Spheroid = spheroid;
+        }
+
+        public string Name { get; set; }
+
+        public Spheroid Spheroid { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for DotSpatial.Projections.Proj4Ellipsoid (DotSpatial is not served): the known ellipsoids.
+namespace DotSpatial.Projections
+{
+    public enum Proj4Ellipsoid
+    {
+        Custom = 0,
+        GRS_1980 = 22,
+        WGS_1984 = 43
+    }
+}

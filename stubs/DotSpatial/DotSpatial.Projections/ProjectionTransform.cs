@@ -1,0 +1,14 @@
+// Stand-in for DotSpatial's transform classes (DotSpatial is not served): only the method name is kept,
+// the maths is done by ProjNET.
+namespace DotSpatial.Projections
+{
+    internal class ProjectionTransform : ITransform
+    {
+        public ProjectionTransform(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+    }
+}

@@ -1,0 +1,32 @@
+// Stand-in for DotSpatial.Projections.Spheroid (DotSpatial is not served): the ellipsoid of a datum.
+namespace DotSpatial.Projections
+{
+    public class Spheroid
+    {
+        public Spheroid(Proj4Ellipsoid knownEllipsoid, string name, double equatorialRadius, double inverseFlattening)
+        {
+            KnownEllipsoid = knownEllipsoid;
+            Name = name;
+            EquatorialRadius = equatorialRadius;
+            InverseFlattening = inverseFlattening;
+        }
+
+        public Proj4Ellipsoid KnownEllipsoid { get; }
+
+        public string Name { get; set; }
+
+        public double EquatorialRadius { get; }
+
+        public double InverseFlattening { get; }
+
+        internal static Spheroid Wgs84()
+        {
+            return new Spheroid(Proj4Ellipsoid.WGS_1984, "WGS_1984", 6378137, 298.257223563);
+        }
+
+        internal static Spheroid Grs80()
+        {
+            return new Spheroid(Proj4Ellipsoid.GRS_1980, "GRS_1980", 6378137, 298.257222101);
+        }
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for DotSpatial.Topology.Polygon (DotSpatial package, not served): a polygon given by its outer ring (shell) and optional holes.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DotSpatial.Topology
+{
+    public class Polygon : Geometry
+    {
+        public Polygon(IEnumerable<Coordinate> shell) : this(new LinearRing(shell))
+        {
+        }
+
+        public Polygon(LinearRing shell, params LinearRing[] holes)
+        {
+            Shell = shell;
+            Holes = holes ?? new LinearRing[0];
+        }
+
+        public LinearRing Shell { get; }
+
+        public LinearRing[] Holes { get; }
+
+        public override IList<Coordinate> Coordinates => Shell.Coordinates.Concat(Holes.SelectMany(h => h.Coordinates)).ToList();
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using GeoImageLib.GeoImages;
+using Xunit;
+
+namespace GeoImageLib.Tests
+{
+    public class WorldFileTests
+    {
+        [Fact]
+        public void Load_ReadsPixelSizeRotationAndOriginFromTheSixLines()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tfw");
+            File.WriteAllLines(path, new[] { "0.5", "0.1", "0.2", "-0.5", "500000.25", "6000000.75" });
+            try
+            {
+                var wf = WorldFile.Load(path);
+
+                Assert.Equal(0.5, wf.XScale);
+                Assert.Equal(0.1, wf.YRotation);
+                Assert.Equal(0.2, wf.XRotation);
+                Assert.Equal(-0.5, wf.YScale);
+                Assert.Equal(500000.25, wf.XOrigin);
+                Assert.Equal(6000000.75, wf.YOrigin);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Theory]
+        [InlineData(typeof(FormatException), "0.5", "0", "0", "-0.5", "east", "6000000")]
+        [InlineData(typeof(IndexOutOfRangeException), "0.5", "0", "0", "-0.5", "500000")]
+        public void ParseWorldFile_RefusesMalformedLines(Type expected, params string[] lines)
+        {
+            Assert.Throws(expected, () => WorldFile.ParseWorldFile(lines));
+        }
+
+        [Fact]
+        public void WorldFileCandidates_FollowTheImageExtensionInOrder_AndUnknownTypesHaveNone()
+        {
+            var candidates = WorldFile.GetWorldFilePathFromImagePath(Path.Combine("maps", "farm.JPG")).Select(Path.GetFileName);
+
+            Assert.Equal(new[] { "farm.jgw", "farm.jpw", "farm.wld", "farm.world" }, candidates);
+            Assert.True(WorldFile.CanProcess("farm.Tiff"));
+            Assert.False(WorldFile.CanProcess("farm.txt"));
+            Assert.Null(WorldFile.GetWorldFilePathFromImagePath("farm.txt"));
+        }
+    }
+}
