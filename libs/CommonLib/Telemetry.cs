@@ -74,6 +74,24 @@ namespace CommonLib
             return new FunctionTracker(name, details);
         }
 
+        /// <summary>
+        /// Starts timing a function that can be cancelled; when it is, the record says so.
+        /// </summary>
+        public static FunctionTracker TrackFunction(string name, System.Threading.CancellationToken cancellationToken, params (string, object)[] details)
+        {
+            var tracker = new FunctionTracker(name, details);
+            cancellationToken.Register(() => tracker.AddParameter("Cancelled", true));
+            return tracker;
+        }
+
+        /// <summary>
+        /// Records an error that was handled, with its details.
+        /// </summary>
+        public static void Error(string message, params (string, object)[] details)
+        {
+            write("Error: " + message + formatDetails(details));
+        }
+
         private static string formatDetails(IEnumerable<(string, object)> details)
         {
             if (details == null || !details.Any())

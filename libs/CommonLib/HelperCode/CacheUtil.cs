@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Linq.Expressions;
 
 namespace CommonLib.HelperCode
 {
@@ -143,6 +144,34 @@ namespace CommonLib.HelperCode
             }
 
             return new Dictionary<string, Dictionary<string, StoredValue>>();
+        }
+
+        /// <summary>
+        /// Sets the [Cache] properties from what is remembered for the object's type (no key),
+        /// the attribute defaults where nothing is.
+        /// </summary>
+        public static void RestoreFromCache(object target)
+        {
+            PopulateFromCache(target);
+        }
+
+        /// <summary>
+        /// True when the [Cache] property named by the expression (e.g. () => MinDrainArea) holds
+        /// its attribute's default value.
+        /// </summary>
+        public static bool IsDefault<T>(object target, Expression<Func<T>> property)
+        {
+            if (target == null)
+                throw new ArgumentNullException(nameof(target));
+            if (!(property?.Body is MemberExpression member) || !(member.Member is PropertyInfo info))
+                throw new ArgumentException("The expression must name a property.", nameof(property));
+
+            var attribute = target.GetType().GetProperty(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?
+                                  .GetCustomAttribute<CacheAttribute>(true);
+            if (attribute == null || !attribute.HasDefaultValue)
+                return false;
+            var value = property.Compile()();
+            return Equals(value, convert(attribute.DefaultValue, typeof(T)));
         }
     }
 }

@@ -47,5 +47,95 @@ namespace CommonLib.HelperCode
                 await Task.WhenAll(tasks).ConfigureAwait(false);
             }
         }
+
+        /// <summary>
+        /// True when the sequence holds at least count items; stops reading once it knows.
+        /// </summary>
+        public static bool CountIsGreaterOrEqualTo<T>(this IEnumerable<T> source, int count)
+        {
+            if (count <= 0)
+                return true;
+            int seen = 0;
+            foreach (var _ in source)
+            {
+                if (++seen >= count)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The item with the smallest value, the first one on a tie, and that value.
+        /// </summary>
+        public static (T item, double value) MinItem<T>(this IEnumerable<T> source, Func<T, double> valueOf)
+        {
+            bool any = false;
+            T best = default;
+            double bestValue = double.PositiveInfinity;
+            foreach (var item in source)
+            {
+                double value = valueOf(item);
+                if (!any || value < bestValue)
+                {
+                    any = true;
+                    best = item;
+                    bestValue = value;
+                }
+            }
+            if (!any)
+                throw new InvalidOperationException("The sequence holds no item.");
+            return (best, bestValue);
+        }
+
+        public static void AddAll<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+                collection.Add(item);
+        }
+
+        /// <summary>
+        /// Puts the items in random order in place (Fisher-Yates); a seed gives the same order on
+        /// every run.
+        /// </summary>
+        public static void Shuffle<T>(this IList<T> list, int? seed = null)
+        {
+            var random = seed.HasValue ? new Random(seed.Value) : new Random();
+            for (int i = list.Count - 1; i > 0; i--)
+            {
+                int j = random.Next(i + 1);
+                (list[i], list[j]) = (list[j], list[i]);
+            }
+        }
+
+        /// <summary>
+        /// Position of the first item equal to the given one, or -1.
+        /// </summary>
+        public static int IndexOf<T>(this IEnumerable<T> source, T item)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            int index = 0;
+            foreach (var element in source)
+            {
+                if (comparer.Equals(element, item))
+                    return index;
+                index++;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// Position of the first item matching the predicate, or -1.
+        /// </summary>
+        public static int IndexOf<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+        {
+            int index = 0;
+            foreach (var element in source)
+            {
+                if (predicate(element))
+                    return index;
+                index++;
+            }
+            return -1;
+        }
     }
 }

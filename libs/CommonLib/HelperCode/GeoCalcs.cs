@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 
 namespace CommonLib.HelperCode
 {
@@ -10,6 +11,16 @@ namespace CommonLib.HelperCode
         public static double Rad2Deg(double radians)
         {
             return radians * 180.0 / Math.PI;
+        }
+
+        /// <summary>
+        /// A vector of the given length pointing along a compass heading in degrees: 0 is north (+Y),
+        /// 90 east (+X).
+        /// </summary>
+        public static Vector HeadingVector(double headingDegrees, double length)
+        {
+            double radians = headingDegrees * Math.PI / 180.0;
+            return new Vector(Math.Sin(radians) * length, Math.Cos(radians) * length);
         }
     }
 }

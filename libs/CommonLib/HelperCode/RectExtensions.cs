@@ -52,5 +52,20 @@ namespace CommonLib.HelperCode
             }
             return new Rect(minLon, minLat, maxLon - minLon, maxLat - minLat);
         }
+
+        public static Point GetCenter(this Rect rect)
+        {
+            return new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
+        }
+
+        /// <summary>
+        /// The rectangle grown to hold the point; the rectangle itself when there is no point.
+        /// </summary>
+        public static Rect Union(this Rect rect, Point? point)
+        {
+            if (point.HasValue)
+                rect.Union(point.Value);
+            return rect;
+        }
     }
 }

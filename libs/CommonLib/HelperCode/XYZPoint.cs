@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 
 namespace CommonLib.HelperCode
 {
@@ -33,6 +34,15 @@ namespace CommonLib.HelperCode
         public override int GetHashCode()
         {
             return HashCode.Combine(X, Y, Z);
+        }
+
+        public XYZPoint(Point point, double z = 0) : this(point.X, point.Y, z)
+        {
+        }
+
+        public Point ToPoint()
+        {
+            return new Point(X, Y);
         }
     }
 }

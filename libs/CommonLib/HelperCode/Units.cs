@@ -1,0 +1,111 @@
+using System;
+using System.Globalization;
+
+namespace CommonLib.HelperCode
+{
+    /// <summary>
+    /// Converts values held in metric units to the units the user chose for display, and back.
+    /// Small areas are shown in the square of the length unit's family (m² or ft²).
+    /// </summary>
+    public static class Units
+    {
+        private const double METERS_PER_FOOT = 0.3048;
+        private const double METERS_PER_INCH = 0.0254;
+        private const double CUBIC_METERS_PER_CUBIC_YARD = 0.764554857984;
+
+        public static LengthTypes LengthType { get; set; } = LengthTypes.Meters;
+
+        public static SolidVolumeTypes VolumeType { get; set; } = SolidVolumeTypes.CubicMeters;
+
+        private static double metersPerLengthUnit(LengthTypes type)
+        {
+            switch (type)
+            {
+                case LengthTypes.Feet:
+                    return METERS_PER_FOOT;
+                case LengthTypes.Inches:
+                    return METERS_PER_INCH;
+                case LengthTypes.Millimeters:
+                    return 0.001;
+                default:
+                    return 1;
+            }
+        }
+
+        private static bool isImperial => LengthType == LengthTypes.Feet || LengthType == LengthTypes.Inches;
+
+        private static double squareMetersPerSmallAreaUnit => isImperial ? METERS_PER_FOOT * METERS_PER_FOOT : 1;
+
+        private static double cubicMetersPerVolumeUnit => VolumeType == SolidVolumeTypes.CubicYards ? CUBIC_METERS_PER_CUBIC_YARD : 1;
+
+        public static double Meters2ChosenLengthUnits(this double meters)
+        {
+            return meters / metersPerLengthUnit(LengthType);
+        }
+
+        public static double ChosenLengthUnits2Meters(this double value)
+        {
+            return value * metersPerLengthUnit(LengthType);
+        }
+
+        public static string CurrentLengthUnitAbbreviation()
+        {
+            switch (LengthType)
+            {
+                case LengthTypes.Feet:
+                    return "ft";
+                case LengthTypes.Inches:
+                    return "in";
+                case LengthTypes.Millimeters:
+                    return "mm";
+                default:
+                    return "m";
+            }
+        }
+
+        /// <summary>
+        /// The length in the chosen unit with its abbreviation, e.g. "12.5 m".
+        /// </summary>
+        public static string FormatAsChosenLengthUnits(this double meters, string format = "0.##")
+        {
+            return meters.Meters2ChosenLengthUnits().ToString(format, CultureInfo.CurrentCulture) + " " + CurrentLengthUnitAbbreviation();
+        }
+
+        /// <summary>
+        /// The length, in metres, that is a round number (one significant figure) in the chosen
+        /// unit, e.g. 10 m shown in feet (32.8 ft) becomes 30 ft = 9.144 m.
+        /// </summary>
+        public static double GetNicelyRoundedLengthUnits(double meters)
+        {
+            double unit = metersPerLengthUnit(LengthType);
+            return roundToOneSignificantFigure(meters / unit) * unit;
+        }
+
+        /// <summary>
+        /// The area, in square metres, that is a round number in m² or ft², as the chosen length
+        /// unit goes.
+        /// </summary>
+        public static double GetNicelyRoundedSmallAreaUnits(double squareMeters)
+        {
+            double unit = squareMetersPerSmallAreaUnit;
+            return roundToOneSignificantFigure(squareMeters / unit) * unit;
+        }
+
+        /// <summary>
+        /// The volume, in cubic metres, that is a round number in the chosen volume unit.
+        /// </summary>
+        public static double GetNicelyRoundedVolumeUnits(double cubicMeters)
+        {
+            double unit = cubicMetersPerVolumeUnit;
+            return roundToOneSignificantFigure(cubicMeters / unit) * unit;
+        }
+
+        private static double roundToOneSignificantFigure(double value)
+        {
+            if (value == 0 || double.IsNaN(value) || double.IsInfinity(value))
+                return value;
+            double magnitude = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(value))));
+            return Math.Round(value / magnitude, MidpointRounding.AwayFromZero) * magnitude;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace CommonLib
+{
+    /// <summary>
+    /// A licence could not be released from this machine (as on uninstalling); the message says
+    /// why and is shown to the user.
+    /// </summary>
+    public class LicenseReleaseException : Exception
+    {
+        public LicenseReleaseException(string message, Exception innerException = null) : base(message, innerException)
+        {
+        }
+    }
+}
