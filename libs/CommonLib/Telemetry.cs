@@ -29,6 +29,11 @@ namespace CommonLib
         public static string TelemetryKey { get; set; }
 
         /// <summary>
+        /// The version of the running program, e.g. "1.4.2.0".
+        /// </summary>
+        public static string SoftwareVersion => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? string.Empty;
+
+        /// <summary>
         /// When the running program was built (UTC), as set by SetCodeBuildTime at start.
         /// </summary>
         public static DateTime CodeBuildTime { get; private set; }
@@ -72,6 +77,14 @@ namespace CommonLib
         public static FunctionTracker TrackFunction(string name, params (string, object)[] details)
         {
             return new FunctionTracker(name, details);
+        }
+
+        /// <summary>
+        /// Starts timing a function, with the variant of it that runs (e.g. the kind of export).
+        /// </summary>
+        public static FunctionTracker TrackFunction(string name, string variant, params (string, object)[] details)
+        {
+            return new FunctionTracker(name + " (" + variant + ")", details);
         }
 
         /// <summary>

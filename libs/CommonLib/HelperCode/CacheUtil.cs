@@ -64,6 +64,14 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// PopulateFromCache for a target of a known type.
+        /// </summary>
+        public static void PopulateFromCache<T>(T target, string key = null) where T : class
+        {
+            PopulateFromCache((object)target, key);
+        }
+
+        /// <summary>
         /// Remembers the current value of each [Cache] property.
         /// </summary>
         public static void SaveCachableValues(object target, string key = null)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Xml.Serialization;
 
 namespace CommonLib.HelperCode
 {
@@ -9,10 +10,29 @@ namespace CommonLib.HelperCode
     /// Base for objects that tell bindings when a property changes.
     /// </summary>
     [Serializable]
-    public abstract class NotifyPropertyChanged : INotifyPropertyChanged
+    public abstract class NotifyPropertyChanged : INotifyPropertyChanged, IDisposable
     {
         [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Set by a subclass once its own cleanup in Dispose(bool) has run; the base never sets it.
+        /// </summary>
+        [XmlIgnore]
+        public bool Disposed { get; protected set; }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Subclasses free what they hold here and then set Disposed; the base holds nothing.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+        }
 
         /// <summary>
         /// Stores value in field and raises PropertyChanged for propertyName and every name in

@@ -17,6 +17,10 @@ namespace CommonLib.HelperCode
 
         public static SolidVolumeTypes VolumeType { get; set; } = SolidVolumeTypes.CubicMeters;
 
+        public static AreaTypes AreaType { get; set; } = AreaTypes.Hectares;
+
+        private const double SQUARE_METERS_PER_ACRE = 4046.8564224;
+
         private static double metersPerLengthUnit(LengthTypes type)
         {
             switch (type)
@@ -46,6 +50,26 @@ namespace CommonLib.HelperCode
         public static double ChosenLengthUnits2Meters(this double value)
         {
             return value * metersPerLengthUnit(LengthType);
+        }
+
+        public static double SquareMeters2ChosenAreaUnits(this double squareMeters)
+        {
+            return AreaType == AreaTypes.Acres ? squareMeters / SQUARE_METERS_PER_ACRE : squareMeters / 10000;
+        }
+
+        public static double CubicMeters2ChosenVolumeUnits(this double cubicMeters)
+        {
+            return cubicMeters / cubicMetersPerVolumeUnit;
+        }
+
+        public static string CurrentAreaUnitAbbreviation()
+        {
+            return AreaType == AreaTypes.Acres ? "ac" : "ha";
+        }
+
+        public static string CurrentSolidVolumeUnitAbbreviation()
+        {
+            return VolumeType == SolidVolumeTypes.CubicYards ? "yd³" : "m³";
         }
 
         public static string CurrentLengthUnitAbbreviation()

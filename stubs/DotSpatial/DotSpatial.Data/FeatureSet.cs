@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using CommonLib.HelperCode;
 using DotSpatial.Topology;
 
 namespace DotSpatial.Data
@@ -22,6 +23,10 @@ namespace DotSpatial.Data
 
         public FeatureType FeatureType { get; set; }
 
+        /// <summary>
+        /// Regular (or Planar) for X/Y coordinates, Z when they carry elevations. (The package's own
+        /// CoordinateType enum is left out: its name clashes with CommonLib's, which takes its values.)
+        /// </summary>
         public CoordinateType CoordinateType { get; set; } = CoordinateType.Regular;
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using CommonLib.HelperCode;
 using DotSpatial.Topology;
 
 namespace DotSpatial.Data
@@ -315,6 +316,13 @@ namespace DotSpatial.Data
                 fields.Add(field);
             }
 
+            // A table must have a field; without columns the features are numbered in an FID field.
+            bool fidOnly = fields.Count == 0;
+            if (fidOnly)
+            {
+                fields.Add(new DbfField { Name = "FID", Type = 'N', Length = 18 });
+            }
+
             int recordLength = 1 + fields.Sum(f => f.Length);
             int headerLength = 32 + 32 * fields.Count + 1;
             var today = DateTime.Today;
@@ -343,11 +351,11 @@ namespace DotSpatial.Data
                 }
                 writer.Write((byte)0x0D);
 
-                foreach (DataRow row in table.Rows)
+                for (int r = 0; r < table.Rows.Count; r++)
                 {
                     writer.Write((byte)' ');
                     for (int i = 0; i < fields.Count; i++)
-                        writer.Write(fieldBytes(fields[i], row[i], encoding));
+                        writer.Write(fieldBytes(fields[i], fidOnly ? r : table.Rows[r][i], encoding));
                 }
                 writer.Write((byte)0x1A);
             }

@@ -1,4 +1,5 @@
 // Stand-in for DotSpatial.Topology.IBasicGeometry (DotSpatial package, not served): a geometry made of coordinates.
+// (The package's Geometry base class is left out: its name clashes with WPF's Geometry, which the code imports beside it.)
 using System.Collections.Generic;
 
 namespace DotSpatial.Topology

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DotSpatial.Topology
 {
-    public class LineString : Geometry
+    public class LineString : IBasicGeometry
     {
         private readonly List<Coordinate> _coordinates;
 
@@ -12,8 +12,15 @@ namespace DotSpatial.Topology
             _coordinates = new List<Coordinate>(coordinates);
         }
 
-        public override IList<Coordinate> Coordinates => _coordinates;
+        public virtual IList<Coordinate> Coordinates => _coordinates;
 
         public int NumPoints => _coordinates.Count;
+
+        public int NumGeometries => 1;
+
+        public IBasicGeometry GetBasicGeometryN(int index)
+        {
+            return this;
+        }
     }
 }

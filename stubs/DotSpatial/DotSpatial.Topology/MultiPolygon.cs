@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace DotSpatial.Topology
 {
-    public class MultiPolygon : Geometry
+    public class MultiPolygon : IBasicGeometry
     {
         private readonly Polygon[] _polygons;
 
@@ -13,11 +13,11 @@ namespace DotSpatial.Topology
             _polygons = polygons ?? new Polygon[0];
         }
 
-        public override IList<Coordinate> Coordinates => _polygons.SelectMany(p => p.Coordinates).ToList();
+        public IList<Coordinate> Coordinates => _polygons.SelectMany(p => p.Coordinates).ToList();
 
-        public override int NumGeometries => _polygons.Length;
+        public int NumGeometries => _polygons.Length;
 
-        public override IBasicGeometry GetBasicGeometryN(int index)
+        public IBasicGeometry GetBasicGeometryN(int index)
         {
             return _polygons[index];
         }

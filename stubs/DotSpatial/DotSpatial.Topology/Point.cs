@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DotSpatial.Topology
 {
-    public class Point : Geometry
+    public class Point : IBasicGeometry
     {
         private readonly Coordinate _coordinate;
 
@@ -28,6 +28,13 @@ namespace DotSpatial.Topology
         public double Y => _coordinate.Y;
         public double Z => _coordinate.Z;
 
-        public override IList<Coordinate> Coordinates => new List<Coordinate> { _coordinate };
+        public IList<Coordinate> Coordinates => new List<Coordinate> { _coordinate };
+
+        public int NumGeometries => 1;
+
+        public IBasicGeometry GetBasicGeometryN(int index)
+        {
+            return this;
+        }
     }
 }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace DotSpatial.Topology
 {
-    public class Polygon : Geometry
+    public class Polygon : IBasicGeometry
     {
         public Polygon(IEnumerable<Coordinate> shell) : this(new LinearRing(shell))
         {
@@ -20,6 +20,13 @@ namespace DotSpatial.Topology
 
         public LinearRing[] Holes { get; }
 
-        public override IList<Coordinate> Coordinates => Shell.Coordinates.Concat(Holes.SelectMany(h => h.Coordinates)).ToList();
+        public IList<Coordinate> Coordinates => Shell.Coordinates.Concat(Holes.SelectMany(h => h.Coordinates)).ToList();
+
+        public int NumGeometries => 1;
+
+        public IBasicGeometry GetBasicGeometryN(int index)
+        {
+            return this;
+        }
     }
 }

@@ -1,0 +1,422 @@
+using CommonLib.HelperCode;
+using System;
+using System.Windows;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace MapLib
+{
+    /// <summary>
+    /// Conversions between UTM and grid cells, sampling, and changes of a raster's extent.
+    /// </summary>
+    public static class RasterMorphs
+    {
+        /// <summary>
+        /// The cell holding a UTM point, without bounds checks: a point outside the envelope gives
+        /// a cell outside the grid.
+        /// </summary>
+        public static Point<int> UTM2GridPoint_Obsolete(this RasterStore raster, Point utm)
+        {
+            var envelope = raster.Envelope;
+            int x = (int)Math.Floor((utm.X - envelope.X) / raster.CellWidth);
+            int y = (int)Math.Floor((envelope.Y + envelope.Height - utm.Y) / raster.CellHeight);
+            return new Point<int>(x, y);
+        }
+
+        /// <summary>
+        /// The UTM centre of a cell.
+        /// </summary>
+        public static Point GridPoint2UTM(this RasterStore raster, int x, int y)
+        {
+            var envelope = raster.Envelope;
+            return new Point(envelope.X + (x + 0.5) * raster.CellWidth, envelope.Y + envelope.Height - (y + 0.5) * raster.CellHeight);
+        }
+
+        public static Point GridPoint2UTM(this RasterStore raster, Point<int> gridPoint)
+        {
+            return GridPoint2UTM(raster, gridPoint.X, gridPoint.Y);
+        }
+
+        /// <summary>
+        /// Bilinear value between the four cell centres around a UTM point, weighting only the
+        /// non-null ones. NullValue when the point is outside the grid or its own cell is null.
+        /// </summary>
+        public static double GetRasterValueClosestQuad(this RasterStore raster, Point utm)
+        {
+            var grid = raster.GetGrid();
+            double nullValue = raster.NullValue;
+            if (grid == null)
+                return nullValue;
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            var envelope = raster.Envelope;
+            double fx = (utm.X - envelope.X) / raster.CellWidth;
+            double fy = (envelope.Y + envelope.Height - utm.Y) / raster.CellHeight;
+            int cellX = (int)Math.Floor(fx);
+            int cellY = (int)Math.Floor(fy);
+            if (double.IsNaN(fx) || double.IsNaN(fy) || cellX < 0 || cellY < 0 || cellX >= columns || cellY >= rows || grid[cellX, cellY] == nullValue)
+                return nullValue;
+
+            // Position relative to the cell centres.
+            fx -= 0.5;
+            fy -= 0.5;
+            int x0 = (int)Math.Floor(fx);
+            int y0 = (int)Math.Floor(fy);
+            double tx = fx - x0;
+            double ty = fy - y0;
+            double sum = 0, weights = 0;
+            for (int i = 0; i <= 1; i++)
+            {
+                for (int j = 0; j <= 1; j++)
+                {
+                    int x = Math.Max(0, Math.Min(columns - 1, x0 + i));
+                    int y = Math.Max(0, Math.Min(rows - 1, y0 + j));
+                    double value = grid[x, y];
+                    if (value == nullValue)
+                        continue;
+                    double weight = (i == 0 ? 1 - tx : tx) * (j == 0 ? 1 - ty : ty);
+                    sum += weight * value;
+                    weights += weight;
+                }
+            }
+            // The own cell is not null, so when all weight sits on null cells its value is used.
+            return weights > 0 ? sum / weights : grid[cellX, cellY];
+        }
+
+        /// <summary>
+        /// A raster of type T over newEnvelope with the cell size of the source: the source's cells
+        /// are copied to where they lie, every other cell is null.
+        /// </summary>
+        public static T GetPaddedSurface<T>(RasterStore raster, Rect newEnvelope) where T : RasterStore, new()
+        {
+            var source = raster.GetGrid();
+            double cellWidth = raster.CellWidth;
+            double cellHeight = raster.CellHeight;
+            int columns = Math.Max(1, (int)Math.Round(newEnvelope.Width / cellWidth));
+            int rows = Math.Max(1, (int)Math.Round(newEnvelope.Height / cellHeight));
+            int columnOffset = (int)Math.Round((raster.Envelope.X - newEnvelope.X) / cellWidth);
+            int rowOffset = (int)Math.Round((newEnvelope.Y + newEnvelope.Height - (raster.Envelope.Y + raster.Envelope.Height)) / cellHeight);
+
+            var grid = GridHelpers.InitializeGridWithValue(columns, rows, raster.NullValue);
+            for (int x = 0; x < raster.ColumnCount; x++)
+            {
+                int newX = x + columnOffset;
+                if (newX < 0 || newX >= columns)
+                    continue;
+                for (int y = 0; y < raster.RowCount; y++)
+                {
+                    int newY = y + rowOffset;
+                    if (newY >= 0 && newY < rows)
+                        grid[newX, newY] = source[x, y];
+                }
+            }
+
+            var result = new T();
+            raster.CopyPropertiesTo(result);
+            result.Envelope = newEnvelope;
+            result.SetGrid(grid);
+            return result;
+        }
+
+        /// <summary>
+        /// Gives the raster a cut/fill ramp over its value range: values within zeroCutFillRange
+        /// of zero are white, cut (below) runs from red to white, fill (above) from white to blue.
+        /// Default is the only scheme.
+        /// </summary>
+        public static void SetContinuousColorTable(this RasterStore raster, LorvaLioCutFillColorSchemesV2 scheme, double zeroCutFillRange)
+        {
+            var statistics = raster.ZStatistics;
+            double minimum = statistics?.Minimum ?? 0;
+            double maximum = statistics?.Maximum ?? 0;
+            if (double.IsNaN(minimum) || double.IsNaN(maximum))
+                minimum = maximum = 0;
+            double band = Math.Abs(zeroCutFillRange);
+            var table = new ContinuousColorTables();
+            int last = ContinuousColorTables.STEPS - 1;
+            for (int i = 0; i <= last; i++)
+            {
+                double value = minimum + (maximum - minimum) * i / last;
+                if (value < -band)
+                {
+                    // Deepest cut is full red.
+                    double f = minimum < -band ? (value + band) / (minimum + band) : 1;
+                    int fade = (int)Math.Round(255 * (1 - Math.Max(0, Math.Min(1, f))));
+                    table.Set(i, 255, fade, fade);
+                }
+                else if (value > band)
+                {
+                    double f = maximum > band ? (value - band) / (maximum - band) : 1;
+                    int fade = (int)Math.Round(255 * (1 - Math.Max(0, Math.Min(1, f))));
+                    table.Set(i, fade, fade, 255);
+                }
+                else
+                {
+                    table.Set(i, 255, 255, 255);
+                }
+            }
+            raster.ContinuousColorTable = table;
+        }
+
+        /// <summary>
+        /// The UTM centre of a cell of a grid over the envelope.
+        /// </summary>
+        public static Point GridPoint2UTM(double[,] grid, Rect envelope, int column, int row)
+        {
+            double cellWidth = envelope.Width / grid.GetLength(0);
+            double cellHeight = envelope.Height / grid.GetLength(1);
+            return new Point(envelope.X + (column + 0.5) * cellWidth, envelope.Y + envelope.Height - (row + 0.5) * cellHeight);
+        }
+
+        /// <summary>
+        /// The value of the cell holding the UTM point; nullValue outside the grid.
+        /// </summary>
+        public static double GetRasterValue(double[,] grid, Rect envelope, double nullValue, double x, double y)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            int column = (int)Math.Floor((x - envelope.X) / (envelope.Width / columns));
+            int row = (int)Math.Floor((envelope.Y + envelope.Height - y) / (envelope.Height / rows));
+            if (column < 0 || row < 0 || column >= columns || row >= rows)
+                return nullValue;
+            return grid[column, row];
+        }
+
+        /// <summary>
+        /// Linear value on the triangle of cell centres around the UTM point: the four centres
+        /// around it are split into two triangles along the diagonal and the one holding the point
+        /// is used. Where one of its corners is null (or left out by includeCell, given column and
+        /// row) the value of the cell holding the point is used. nullValue when that cell is
+        /// outside the grid or null.
+        /// </summary>
+        public static double GetRasterValueClosestTriangle(double[,] grid, Rect envelope, double pixelSize, double nullValue, double x, double y, Func<int, int, bool> includeCell = null)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            double cellWidth = pixelSize > 0 ? pixelSize : envelope.Width / columns;
+            double cellHeight = pixelSize > 0 ? pixelSize : envelope.Height / rows;
+            double fx = (x - envelope.X) / cellWidth;
+            double fy = (envelope.Y + envelope.Height - y) / cellHeight;
+            int cellX = (int)Math.Floor(fx);
+            int cellY = (int)Math.Floor(fy);
+            if (double.IsNaN(fx) || double.IsNaN(fy) || cellX < 0 || cellY < 0 || cellX >= columns || cellY >= rows || grid[cellX, cellY] == nullValue)
+                return nullValue;
+            double own = grid[cellX, cellY];
+
+            fx -= 0.5;
+            fy -= 0.5;
+            int x0 = (int)Math.Floor(fx);
+            int y0 = (int)Math.Floor(fy);
+            double tx = fx - x0;
+            double ty = fy - y0;
+            double at(int i, int j)
+            {
+                int cx = Math.Max(0, Math.Min(columns - 1, x0 + i));
+                int cy = Math.Max(0, Math.Min(rows - 1, y0 + j));
+                if (includeCell != null && !includeCell(cx, cy))
+                    return double.NaN;
+                double v = grid[cx, cy];
+                return v == nullValue ? double.NaN : v;
+            }
+
+            double z00 = at(0, 0), z11 = at(1, 1);
+            double value;
+            if (tx >= ty)
+            {
+                // Triangle (0,0), (1,0), (1,1).
+                double z10 = at(1, 0);
+                value = z00 + tx * (z10 - z00) + ty * (z11 - z10);
+            }
+            else
+            {
+                // Triangle (0,0), (0,1), (1,1).
+                double z01 = at(0, 1);
+                value = z00 + ty * (z01 - z00) + tx * (z11 - z01);
+            }
+            return double.IsNaN(value) ? own : value;
+        }
+
+        /// <summary>
+        /// The outline, in UTM and anticlockwise, of the largest patch of non-null cells (cells
+        /// touching at a corner belong together), traced along the cell edges and then simplified
+        /// with a tolerance of concavity tenths of a cell: the larger the concavity, the fewer the
+        /// dents kept. Null when the raster holds no value.
+        /// </summary>
+        public static List<Point> GetGridHull(RasterStore raster, double concavity)
+        {
+            var grid = raster.GetGrid();
+            if (grid == null)
+                return null;
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            double nullValue = raster.NullValue;
+            bool hasData(int x, int y) => x >= 0 && y >= 0 && x < columns && y < rows && grid[x, y] != nullValue;
+
+            // Cell corners are numbered (column, row) from the north-west corner of cell (0, 0).
+            // Each edge between a data cell and a non-data cell is directed so the data lies on
+            // its left (north is up), which runs outer rings anticlockwise.
+            var outgoing = new Dictionary<(int, int), List<(int, int)>>();
+            void addEdge((int, int) from, (int, int) to)
+            {
+                if (!outgoing.TryGetValue(from, out var list))
+                    outgoing[from] = list = new List<(int, int)>();
+                list.Add(to);
+            }
+            for (int x = 0; x < columns; x++)
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    if (!hasData(x, y))
+                        continue;
+                    if (!hasData(x, y - 1))
+                        addEdge((x + 1, y), (x, y));
+                    if (!hasData(x - 1, y))
+                        addEdge((x, y), (x, y + 1));
+                    if (!hasData(x, y + 1))
+                        addEdge((x, y + 1), (x + 1, y + 1));
+                    if (!hasData(x + 1, y))
+                        addEdge((x + 1, y + 1), (x + 1, y));
+                }
+            }
+            if (outgoing.Count == 0)
+                return null;
+
+            List<(int, int)> best = null;
+            double bestArea = 0;
+            while (outgoing.Count > 0)
+            {
+                var start = outgoing.Keys.First();
+                var ring = new List<(int, int)> { start };
+                var current = start;
+                (int dx, int dy) heading = (0, 0);
+                while (true)
+                {
+                    var choices = outgoing[current];
+                    // Where two rings touch at a corner, the rightmost turn keeps cells that touch
+                    // diagonally in one ring.
+                    var next = choices.Count == 1 ? choices[0] : choices.OrderBy(c => turn(heading, (c.Item1 - current.Item1, c.Item2 - current.Item2))).First();
+                    choices.Remove(next);
+                    if (choices.Count == 0)
+                        outgoing.Remove(current);
+                    heading = (next.Item1 - current.Item1, next.Item2 - current.Item2);
+                    current = next;
+                    if (current == start)
+                        break;
+                    ring.Add(current);
+                }
+                double area = 0;
+                for (int i = 0; i < ring.Count; i++)
+                {
+                    var a = ring[i];
+                    var b = ring[(i + 1) % ring.Count];
+                    // Rows run southwards, so the sign is flipped to get the map's orientation.
+                    area -= (double)a.Item1 * b.Item2 - (double)b.Item1 * a.Item2;
+                }
+                area /= 2;
+                if (area > bestArea)
+                {
+                    bestArea = area;
+                    best = ring;
+                }
+            }
+            if (best == null)
+                return null;
+
+            double cellWidth = raster.CellWidth;
+            double cellHeight = raster.CellHeight;
+            double north = raster.Envelope.Y + raster.Envelope.Height;
+            var outline = best.Select(c => new Point(raster.Envelope.X + c.Item1 * cellWidth, north - c.Item2 * cellHeight)).ToList();
+            return simplifyRing(outline, Math.Max(0, concavity) / 10 * cellWidth);
+        }
+
+        /// <summary>
+        /// Ranks a step against the heading: 0 a right turn, 1 straight on, 2 a left turn, 3 back.
+        /// </summary>
+        private static int turn((int dx, int dy) heading, (int dx, int dy) step)
+        {
+            if (heading == (0, 0))
+                return 1;
+            // Rows run southwards, so a left turn on the map has a negative cross product here.
+            int cross = heading.dx * step.dy - heading.dy * step.dx;
+            int dot = heading.dx * step.dx + heading.dy * step.dy;
+            return cross > 0 ? 0 : cross < 0 ? 2 : dot > 0 ? 1 : 3;
+        }
+
+        /// <summary>
+        /// Drops points in line with their neighbours, then Douglas-Peucker with the tolerance
+        /// (the ring is split at its first point and the point furthest from it).
+        /// </summary>
+        private static List<Point> simplifyRing(List<Point> ring, double tolerance)
+        {
+            var points = new List<Point>();
+            for (int i = 0; i < ring.Count; i++)
+            {
+                var previous = ring[(i + ring.Count - 1) % ring.Count];
+                var next = ring[(i + 1) % ring.Count];
+                var a = ring[i] - previous;
+                var b = next - ring[i];
+                if (Math.Abs(Vector.CrossProduct(a, b)) > 1e-12)
+                    points.Add(ring[i]);
+            }
+            if (points.Count < 4 || tolerance <= 0)
+                return points;
+
+            int far = 0;
+            double farDistance = -1;
+            for (int i = 1; i < points.Count; i++)
+            {
+                double d = (points[i] - points[0]).Length;
+                if (d > farDistance)
+                {
+                    farDistance = d;
+                    far = i;
+                }
+            }
+            var first = douglasPeucker(points.GetRange(0, far + 1), tolerance);
+            var second = douglasPeucker(points.GetRange(far, points.Count - far).Concat(new[] { points[0] }).ToList(), tolerance);
+            first.RemoveAt(first.Count - 1);
+            second.RemoveAt(second.Count - 1);
+            first.AddRange(second);
+            return first;
+        }
+
+        private static List<Point> douglasPeucker(List<Point> line, double tolerance)
+        {
+            if (line.Count < 3)
+                return new List<Point>(line);
+            var keep = new bool[line.Count];
+            keep[0] = keep[line.Count - 1] = true;
+            var stack = new Stack<(int, int)>();
+            stack.Push((0, line.Count - 1));
+            while (stack.Count > 0)
+            {
+                var (from, to) = stack.Pop();
+                int index = -1;
+                double max = tolerance;
+                for (int i = from + 1; i < to; i++)
+                {
+                    double d = distanceToSegment(line[i], line[from], line[to]);
+                    if (d > max)
+                    {
+                        max = d;
+                        index = i;
+                    }
+                }
+                if (index >= 0)
+                {
+                    keep[index] = true;
+                    stack.Push((from, index));
+                    stack.Push((index, to));
+                }
+            }
+            return line.Where((p, i) => keep[i]).ToList();
+        }
+
+        private static double distanceToSegment(Point p, Point a, Point b)
+        {
+            var d = b - a;
+            double length2 = d.LengthSquared;
+            double t = length2 == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(p - a, d) / length2));
+            return (p - (a + t * d)).Length;
+        }
+    }
+}

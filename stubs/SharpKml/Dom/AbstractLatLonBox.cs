@@ -1,0 +1,21 @@
+// Stand-in for SharpKml.Dom.AbstractLatLonBox (SharpKml package, not served): the north/south/east/west bounds of a box.
+using System.Xml;
+
+namespace SharpKml.Dom
+{
+    public abstract class AbstractLatLonBox : KmlObject
+    {
+        public double? North { get; set; }
+        public double? South { get; set; }
+        public double? East { get; set; }
+        public double? West { get; set; }
+
+        protected override void WriteContent(XmlWriter writer)
+        {
+            WriteValue(writer, "north", North);
+            WriteValue(writer, "south", South);
+            WriteValue(writer, "east", East);
+            WriteValue(writer, "west", West);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for SharpKml.Dom.AltitudeMode (SharpKml package, not served): how altitudes are read.
+namespace SharpKml.Dom
+{
+    public enum AltitudeMode
+    {
+        ClampToGround = 0,
+        RelativeToGround,
+        Absolute
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for SharpKml.Dom.Feature (SharpKml package, not served): the base of named KML features (name, author, description, style url, inline styles).
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace SharpKml.Dom
+{
+    public abstract class Feature : KmlObject
+    {
+        private readonly List<StyleSelector> _styles = new List<StyleSelector>();
+
+        public string Name { get; set; }
+
+        public Atom.Author AtomAuthor { get; set; }
+
+        public Description Description { get; set; }
+
+        public Uri StyleUrl { get; set; }
+
+        public IReadOnlyCollection<StyleSelector> Styles => _styles;
+
+        public void AddStyle(StyleSelector selector)
+        {
+            if (selector == null)
+                throw new ArgumentNullException(nameof(selector));
+            _styles.Add(selector);
+        }
+
+        protected override void WriteContent(XmlWriter writer)
+        {
+            WriteValue(writer, "name", Name);
+            AtomAuthor?.Write(writer);
+            Description?.Write(writer);
+            if (StyleUrl != null)
+                WriteValue(writer, "styleUrl", StyleUrl.OriginalString);
+            foreach (var style in _styles)
+                style.Write(writer);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for SharpKml.Dom.Point (SharpKml package, not served): a point geometry.
+using System.Xml;
+using SharpKml.Base;
+
+namespace SharpKml.Dom
+{
+    public class Point : Geometry
+    {
+        public Vector Coordinate { get; set; }
+
+        public AltitudeMode? AltitudeMode { get; set; }
+
+        protected override string TagName => "Point";
+
+        protected override void WriteContent(XmlWriter writer)
+        {
+            if (AltitudeMode.HasValue)
+                WriteValue(writer, "altitudeMode", AltitudeModeText.Of(AltitudeMode.Value));
+            if (Coordinate != null)
+                writer.WriteElementString("coordinates", KmlNamespace, Coordinate.ToString());
+        }
+    }
+}
