@@ -289,7 +289,7 @@ namespace SurfaceLib.Models
 
             // Disposing the tracker at the end of the using block closes the telemetry
             // measurement, also when an exception or cancellation leaves early.
-            using (var _ = CommonLib.Telemetry.TrackFunction("Autodrains",cancellationToken,
+            using (CommonLib.Telemetry.TrackFunction("Autodrains",cancellationToken,
                 ("Stoplines",this.StopLines.Count),
                 ("Pixel count", rasterStoreSource?.ZStatistics.Count), 
                 ("existing drains",existingDrains?.Count()),

@@ -9,7 +9,7 @@ namespace SurfaceLib.Watersheds
     /// </summary>
     public interface IWatershedSegmentation
     {
-        ( double[,], int) GetWatersheds( double[ , ] grid, double nullValue, int startZone = 0, CancellationToken token = default( CancellationToken ) );
+        ( double[,] zones, int maxZone) GetWatersheds( double[ , ] grid, double nullValue, int startZone = 0, CancellationToken token = default( CancellationToken ) );
     }
 
     #endregion

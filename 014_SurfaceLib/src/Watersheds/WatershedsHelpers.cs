@@ -196,8 +196,8 @@ namespace SurfaceLib.Watersheds
 
             token.ThrowIfCancellationRequested();
 
-            // Zero is passed rather than startZone, so numbering always starts at 0 here.
-            createPixelMapAndHeightSortedArray(0);
+            // Zones are numbered from 1, because 0 is the WSHED label.
+            createPixelMapAndHeightSortedArray(1);
 
             token.ThrowIfCancellationRequested();
             segment();

@@ -87,6 +87,51 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Writes the bitmap as a PNG file.
+        /// </summary>
+        public static void SaveAsPNG(this BitmapSource bitmap, string filename)
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                encoder.Save(stream);
+        }
+
+        /// <summary>
+        /// A bitmap with one pixel per cell of grid[column, row] (row 0 at the top), each cell holding
+        /// a packed colour (alpha, red, green, blue bytes, alpha highest). Null cells are transparent.
+        /// With freeze the bitmap is frozen, so any thread may use it.
+        /// </summary>
+        public static WriteableBitmap CreateBitmapFromARGBByteValues(double[,] grid, double nullValue, bool freeze)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            var pixels = new byte[columns * rows * 4];
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < columns; col++)
+                {
+                    double value = grid[col, row];
+                    if (value == nullValue || double.IsNaN(value))
+                        continue;
+                    uint argb = (uint)(long)value;
+                    int i = (row * columns + col) * 4;
+                    pixels[i] = (byte)argb;
+                    pixels[i + 1] = (byte)(argb >> 8);
+                    pixels[i + 2] = (byte)(argb >> 16);
+                    pixels[i + 3] = (byte)(argb >> 24);
+                }
+            }
+
+            var bitmap = new WriteableBitmap(Math.Max(columns, 1), Math.Max(rows, 1), 96, 96, PixelFormats.Bgra32, null);
+            if (columns > 0 && rows > 0)
+                bitmap.WritePixels(new Int32Rect(0, 0, columns, rows), pixels, columns * 4, 0);
+            if (freeze)
+                bitmap.Freeze();
+            return bitmap;
+        }
+
+        /// <summary>
         /// A GDI+ copy of the bitmap in 32-bit ARGB.
         /// </summary>
         public static System.Drawing.Bitmap ToBitmap(this BitmapSource source)

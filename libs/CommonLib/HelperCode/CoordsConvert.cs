@@ -64,6 +64,17 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Converts an easting (X) and northing (Y) in the zone, e.g. "55S", to a longitude (X) and
+        /// latitude (Y) in degrees.
+        /// </summary>
+        public static Point ConvertUtmToLl(Point utm, string zoneNs)
+        {
+            double lat = 0, lon = 0;
+            IUTM2LatLon(utm.Y, utm.X, zoneNs, ref lat, ref lon);
+            return new Point(lon, lat);
+        }
+
+        /// <summary>
         /// Converts a longitude (X) and latitude (Y) in degrees to easting (X) and northing (Y) in
         /// the given zone. Without a hemisphere ("N" or "S") the latitude's sign decides it.
         /// </summary>

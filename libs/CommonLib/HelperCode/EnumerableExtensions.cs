@@ -65,6 +65,28 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// True when the sequence holds exactly count items; reads at most count + 1 of them.
+        /// </summary>
+        public static bool CountIs<T>(this IEnumerable<T> source, int count)
+        {
+            int seen = 0;
+            foreach (var _ in source)
+            {
+                if (++seen > count)
+                    return false;
+            }
+            return seen == count;
+        }
+
+        /// <summary>
+        /// True when the sequence holds fewer than count items; stops reading once it knows.
+        /// </summary>
+        public static bool CountIsLesserThan<T>(this IEnumerable<T> source, int count)
+        {
+            return !source.CountIsGreaterOrEqualTo(count);
+        }
+
+        /// <summary>
         /// The item with the smallest value, the first one on a tie, and that value.
         /// </summary>
         public static (T item, double value) MinItem<T>(this IEnumerable<T> source, Func<T, double> valueOf)

@@ -15,6 +15,20 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The points as one flat array of coordinates: x0, y0, x1, y1, ...
+        /// </summary>
+        public static double[] PointListToSerialArray(this List<Point> points)
+        {
+            var result = new double[points.Count * 2];
+            for (int i = 0; i < points.Count; i++)
+            {
+                result[i * 2] = points[i].X;
+                result[i * 2 + 1] = points[i].Y;
+            }
+            return result;
+        }
+
+        /// <summary>
         /// The points without their heights.
         /// </summary>
         public static List<Point> To2dPoints(this IEnumerable<XYZPoint<double>> points)

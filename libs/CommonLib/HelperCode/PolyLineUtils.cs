@@ -329,6 +329,15 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// True when point lies within threshold of the straight line through lineStart and
+        /// lineEnd (of lineStart itself when the two are the same), i.e. the three are in a row.
+        /// </summary>
+        public static bool IsColinear(Point point, Point lineStart, Point lineEnd, double threshold)
+        {
+            return PerpendicularDistance(lineStart, lineEnd, point) <= threshold;
+        }
+
+        /// <summary>
         /// The furthest any of the points lies from the line on its left (negative) side and on
         /// its right (positive) side, each at least 0.
         /// </summary>
