@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.LUT;
 using ControlLayerManagement.Models;
 using GongSolutions.Wpf.DragDrop;
 using System.Windows;

@@ -1,7 +1,6 @@
 using ControlLayerManagement.Models;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.Wpf;
 using CommonWindows;
 using DotSpatial.Data;
 using GongSolutions.Wpf.DragDrop;

@@ -24,6 +24,7 @@ namespace JdEicHelpers
         [Description("Levee Tracks")]
         LeveeTracks = 5,
         [Description("Shapefile for Trimble")]
-        Shapefile = 6
+        Shapefile = 6,
+        AB = 7
     }
 }

@@ -19,5 +19,7 @@ namespace JdEicHelpers
         /// </summary>
         [Description("GS3_2630 or Gen4")]
         GS3_2630 = 3,
+
+        GuideXD = 4,
     }
 }

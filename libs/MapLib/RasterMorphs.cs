@@ -418,5 +418,15 @@ namespace MapLib
             double t = length2 == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(p - a, d) / length2));
             return (p - (a + t * d)).Length;
         }
+
+        /// <summary>
+        /// True when pixelSize is an accepted cell size (GridHelpers.GetNearestAcceptableGridCellSize)
+        /// and the envelope's four sides lie on multiples of it.
+        /// </summary>
+        public static bool EnvelopeIsAcceptable(Rect envelope, double pixelSize)
+        {
+            return pixelSize == GridHelpers.GetNearestAcceptableGridCellSize(pixelSize)
+                && GridHelpers.GetAcceptableEnvelopeBasedOnEnvelope(envelope, pixelSize) == envelope;
+        }
     }
 }

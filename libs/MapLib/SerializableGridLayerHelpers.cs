@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 
 namespace MapLib
@@ -40,6 +41,43 @@ namespace MapLib
                 UtmZone = raster.UTMZone,
                 UtmNS = raster.UTMNS,
             };
+        }
+
+        /// <summary>
+        /// The layer on cells of pixelSize over its envelope widened to whole cells of that size
+        /// (GridHelpers.GetAcceptableEnvelopeBasedOnEnvelope), so layers normalised to one size line
+        /// up cell for cell. Each new cell takes the bilinear value of the old cells at its centre
+        /// (RasterMorphs.GetRasterValueClosestQuad), null outside the old grid or on null cells.
+        /// </summary>
+        public static SerializableGridLayer NormalizeFootprint(SerializableGridLayer layer, double pixelSize)
+        {
+            var envelope = GridHelpers.GetAcceptableEnvelopeBasedOnEnvelope(layer.Envelope, pixelSize);
+            var normalized = new SerializableGridLayer
+            {
+                Origin = new Point(envelope.X, envelope.Y),
+                PixelSize = pixelSize,
+                NullValue = layer.NullValue,
+                UtmZone = layer.UtmZone,
+                UtmNS = layer.UtmNS,
+                GridStringFormat = layer.GridStringFormat,
+            };
+            if (layer.Grid == null)
+                return normalized;
+
+            var source = layer.ToRasterStore();
+            int columns = Math.Max(1, (int)Math.Round(envelope.Width / pixelSize));
+            int rows = Math.Max(1, (int)Math.Round(envelope.Height / pixelSize));
+            double north = envelope.Y + rows * pixelSize;
+            var grid = new double[columns, rows];
+            for (int x = 0; x < columns; x++)
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    grid[x, y] = source.GetRasterValueClosestQuad(new Point(envelope.X + (x + 0.5) * pixelSize, north - (y + 0.5) * pixelSize));
+                }
+            }
+            normalized.Grid = grid;
+            return normalized;
         }
     }
 }

@@ -13,7 +13,7 @@ using SurfaceLib;
 using SurfaceLib.HelperCode;
 
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 
 using ControlOverlays;
 using ControlOverlays.HelperCode;

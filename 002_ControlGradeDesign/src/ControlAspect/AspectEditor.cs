@@ -1,5 +1,5 @@
 using ControlGradeDesign.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using ControlTrackMap3D.HelperCode;

@@ -4,7 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.ComponentModel;
 using System.Windows.Controls;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using System;
 namespace ControlAspect
 {

@@ -1,6 +1,6 @@
 using CommonLib.HelperCode;
 using ControlGradeDesign.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using MapLib;
 using ControlOverlays.Models;

@@ -1,5 +1,5 @@
 using ControlLayerManagement;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using MapLib;

@@ -1,4 +1,4 @@
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using CommonWindows.HelperCode;
 using MapLib;

@@ -1,6 +1,6 @@
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using GongSolutions.Wpf.DragDrop;
 using MapLib;

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlOverlays;
 using MapControl = Mapper.MapControl;
 using MapLib;

@@ -4,7 +4,7 @@ using CommonWindows.HelperCode;
 using System;
 using ControlLayerManagement.Models;
 using System.Windows;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using MapLib;
 
 namespace ControlDirectionalSlope

@@ -8,7 +8,7 @@ using System.Windows;
 using CommonLib;
 using CommonLib.HelperCode;
 using Mapper;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using MapLib;
 using System.Windows.Media.Imaging;
 using static MapLib.ShapeSorter;

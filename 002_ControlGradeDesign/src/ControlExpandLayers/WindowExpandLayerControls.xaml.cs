@@ -6,7 +6,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 
 namespace ControlExpandLayers;
 

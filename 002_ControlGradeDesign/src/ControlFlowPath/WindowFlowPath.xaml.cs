@@ -1,7 +1,7 @@
 using CommonLib.HelperCode;
 using CommonLib.Models;
 using CommonWindows.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using DotSpatial.Data;

@@ -1,5 +1,5 @@
 using CommonLib.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays.Commands;
 using ControlOverlays.Models;

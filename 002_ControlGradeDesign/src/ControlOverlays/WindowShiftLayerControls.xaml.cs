@@ -1,5 +1,5 @@
 using CommonWindows.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using MapLib;
 using System;

@@ -1,6 +1,6 @@
 using CommonLib.HelperCode;
 using ControlLayerManagement;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using ControlGradeDesign.HelperCode;

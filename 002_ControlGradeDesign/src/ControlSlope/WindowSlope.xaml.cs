@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using CommonWindows.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using MapLib;
 

@@ -12,7 +12,7 @@ using ControlOverlays;
 using ControlGradeDesign.HelperCode;
 using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using TopoLib;
 using System.Text;
 using System.Windows.Media.Imaging;

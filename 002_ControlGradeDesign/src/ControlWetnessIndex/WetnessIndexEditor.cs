@@ -6,7 +6,7 @@ using CommonWindows.Documents;
 
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using MapLib;
 using ControlOverlays;
 using Mapper;

@@ -12,7 +12,7 @@ using ColorTablesLib = MapLib.ColorTablesLib;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
 using ControlLayerManagement.Misc;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 
 using Mapper;
 

@@ -25,7 +25,6 @@ using CommonLib.MathUtils;
 using SurfaceLib;
 using SurfaceLib.HelperCode;
 using static SurfaceLib.HelperCode.ThinPlate;
-using MapLib.SerializableVersions;
 using NGettext.Wpf;
 
 // ReSharper disable once CheckNamespace
@@ -3138,7 +3137,7 @@ namespace ControlLayerManagement.Models
                         var utmStationCoord = RasterMorphs.GridPoint2UTM(grid, envelope, col, row);
                         if (csvExportMode == CsvExportMode.LatLon)
                         {
-                            System.Windows.Point convertedUtmToLl = utmStationCoord.ConvertUtmToLl(GridLayer.UtmZone + GridLayer.UtmNS);
+                            System.Windows.Point convertedUtmToLl = CoordsConvert.ConvertUtmToLl(utmStationCoord, GridLayer.UtmZone + GridLayer.UtmNS);
                             yield return new Point3D(convertedUtmToLl.X, convertedUtmToLl.Y, val);
                         }
                         else if (csvExportMode == CsvExportMode.Utm)

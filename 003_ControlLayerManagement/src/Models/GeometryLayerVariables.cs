@@ -14,7 +14,6 @@ using System.Windows.Media.Imaging;
 using CommonLib.Models;
 using CommonLib;
 using static CommonLib.Telemetry;
-using CommonWindows.Models;
 
 namespace ControlLayerManagement.Models
 {

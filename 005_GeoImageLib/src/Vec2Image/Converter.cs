@@ -109,6 +109,7 @@ namespace GeoImageLib.Vec2Image
                     break;
 
                 case ShapeType.Polygon:
+                case ShapeType.PolygonZ:
                     // The alternate fill rule leaves inner rings as holes.
                     using (var path = new GraphicsPath(FillMode.Alternate))
                     using (var brush = new SolidBrush(Color.FromArgb(POLYGONFILLALPHA, symbol.Color)))

@@ -28,6 +28,10 @@ namespace GeoImageLib.Vec2Image
         /// <summary>
         /// Multiple feature types.
         /// </summary>
-        Multiple
+        Multiple,
+        /// <summary>
+        /// Polygon or multiple polygon markers whose points may carry heights.
+        /// </summary>
+        PolygonZ
     }
 }

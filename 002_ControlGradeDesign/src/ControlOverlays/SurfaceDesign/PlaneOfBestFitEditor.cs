@@ -14,7 +14,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
-using ControlLayerManagement.Commands;
+using static ControlLayerManagement.Commands;
 using ControlLayerManagement.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;

@@ -1,0 +1,4 @@
+namespace Messaging
+{
+    public delegate void NotificationHandler(IMessage message);
+}

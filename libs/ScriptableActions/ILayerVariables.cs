@@ -1,0 +1,12 @@
+namespace ScriptableActions
+{
+    /// <summary>
+    /// Marks the layers that actions and scripts work on.
+    /// </summary>
+    public interface ILayerVariables
+    {
+        int Id { get; }
+
+        string Name { get; set; }
+    }
+}
