@@ -3137,7 +3137,7 @@ namespace ControlLayerManagement.Models
                         var utmStationCoord = RasterMorphs.GridPoint2UTM(grid, envelope, col, row);
                         if (csvExportMode == CsvExportMode.LatLon)
                         {
-                            System.Windows.Point convertedUtmToLl = CoordsConvert.ConvertUtmToLl(utmStationCoord, GridLayer.UtmZone + GridLayer.UtmNS);
+                            System.Windows.Point convertedUtmToLl = utmStationCoord.ConvertUtmToLl(GridLayer.UtmZone + GridLayer.UtmNS);
                             yield return new Point3D(convertedUtmToLl.X, convertedUtmToLl.Y, val);
                         }
                         else if (csvExportMode == CsvExportMode.Utm)

@@ -9,6 +9,14 @@ namespace CommonLib.HelperCode
     /// </summary>
     public static class PointExtensions
     {
+        /// <summary>
+        /// The UTM point's longitude (X) and latitude (Y), for the zone, e.g. "55S".
+        /// </summary>
+        public static Point ConvertUtmToLl(this Point utm, string zoneNs)
+        {
+            return CoordsConvert.ConvertUtmToLl(utm, zoneNs);
+        }
+
         public static List<Point> ToPoints(this IEnumerable<Point<int>> points)
         {
             return points.Select(p => p.ToPoint()).ToList();
