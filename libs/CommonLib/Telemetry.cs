@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using CommonLib.HelperCode;
 
 namespace CommonLib
 {
@@ -31,12 +32,7 @@ namespace CommonLib
         /// <summary>
         /// The version of the running program, e.g. "1.4.2.0".
         /// </summary>
-        public static string SoftwareVersion => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? string.Empty;
-
-        /// <summary>
-        /// When the running program was built (UTC), as set by SetCodeBuildTime at start.
-        /// </summary>
-        public static DateTime CodeBuildTime { get; private set; }
+        public static string SoftwareVersion => System.Reflection.Assembly.GetEntryAssembly().AssemblyVersionRemote();
 
         public static void SetApplication(SolroraSoftwareNames application)
         {
@@ -46,7 +42,6 @@ namespace CommonLib
 
         public static void SetCodeBuildTime(DateTime buildTimeUtc)
         {
-            CodeBuildTime = buildTimeUtc;
             write("Build time (UTC): " + buildTimeUtc.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
@@ -60,8 +55,6 @@ namespace CommonLib
 
         /// <summary>
         /// Records an exception with its details. isCommon marks failures that are known to happen.
-        /// It is not an extension method, so files importing this class with "using static" can
-        /// call it unqualified.
         /// </summary>
         public static void TrackException(Exception ex, bool isCommon = false, params (string, object)[] additionalDetails)
         {

@@ -1,4 +1,5 @@
 using CommonLib.HelperCode;
+using Shapes2DHelper;
 using System;
 using System.Windows;
 using System.Collections.Generic;
@@ -371,52 +372,12 @@ namespace MapLib
                     far = i;
                 }
             }
-            var first = douglasPeucker(points.GetRange(0, far + 1), tolerance);
-            var second = douglasPeucker(points.GetRange(far, points.Count - far).Concat(new[] { points[0] }).ToList(), tolerance);
+            var first = LineSimplifier.DouglasPeuckerReduction(points.GetRange(0, far + 1), tolerance);
+            var second = LineSimplifier.DouglasPeuckerReduction(points.GetRange(far, points.Count - far).Concat(new[] { points[0] }).ToList(), tolerance);
             first.RemoveAt(first.Count - 1);
             second.RemoveAt(second.Count - 1);
             first.AddRange(second);
             return first;
-        }
-
-        private static List<Point> douglasPeucker(List<Point> line, double tolerance)
-        {
-            if (line.Count < 3)
-                return new List<Point>(line);
-            var keep = new bool[line.Count];
-            keep[0] = keep[line.Count - 1] = true;
-            var stack = new Stack<(int, int)>();
-            stack.Push((0, line.Count - 1));
-            while (stack.Count > 0)
-            {
-                var (from, to) = stack.Pop();
-                int index = -1;
-                double max = tolerance;
-                for (int i = from + 1; i < to; i++)
-                {
-                    double d = distanceToSegment(line[i], line[from], line[to]);
-                    if (d > max)
-                    {
-                        max = d;
-                        index = i;
-                    }
-                }
-                if (index >= 0)
-                {
-                    keep[index] = true;
-                    stack.Push((from, index));
-                    stack.Push((index, to));
-                }
-            }
-            return line.Where((p, i) => keep[i]).ToList();
-        }
-
-        private static double distanceToSegment(Point p, Point a, Point b)
-        {
-            var d = b - a;
-            double length2 = d.LengthSquared;
-            double t = length2 == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(p - a, d) / length2));
-            return (p - (a + t * d)).Length;
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ namespace Messaging
     /// </summary>
     public enum MessageSubtype
     {
-        None,
         /// <summary>A variable of the project changed, so the project needs saving.</summary>
         VariableChanged,
         /// <summary>A layer's graphics (its geometry) changed.</summary>

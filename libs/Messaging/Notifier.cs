@@ -5,18 +5,13 @@ using System.Diagnostics;
 namespace Messaging
 {
     /// <summary>
-    /// The program-wide publish/subscribe hub. Info and Error notes go to Notification (and the trace
-    /// log); System messages go to SystemNotification unless their subtype is muted.
+    /// The program-wide publish/subscribe hub. Info and Error notes go to the trace log; System
+    /// messages go to SystemNotification unless their subtype is muted.
     /// </summary>
     public static class Notifier
     {
         private static readonly object _lock = new object();
         private static readonly HashSet<MessageSubtype> _disabledSubtypes = new HashSet<MessageSubtype>();
-
-        /// <summary>
-        /// Info and error notes for the user.
-        /// </summary>
-        public static event NotificationHandler Notification;
 
         /// <summary>
         /// System messages between parts of the program.
@@ -25,28 +20,24 @@ namespace Messaging
 
         public static void Info(string text)
         {
-            var message = new Message(MessageType.Info, MessageSubtype.None, text, null, null);
-            Trace.WriteLine(message.ToString());
-            Notification?.Invoke(message);
+            Trace.WriteLine("Info: " + text);
         }
 
         public static void Error(string text, Exception exception)
         {
-            var message = new Message(MessageType.Error, MessageSubtype.None, text, exception, null);
-            Trace.WriteLine(message.ToString());
-            Notification?.Invoke(message);
+            Trace.WriteLine(exception == null ? "Error: " + text : $"Error: {text} ({exception.Message})");
         }
 
         /// <summary>
-        /// Sends a system message about sender. A change of a layer's data or graphics is a change of
+        /// Sends a system message of the subtype. A change of a layer's data or graphics is a change of
         /// the project too, so it is followed by a VariableChanged message.
         /// </summary>
         public static void System(MessageSubtype subtype, object sender)
         {
-            send(subtype, sender);
+            send(subtype);
             if (subtype == MessageSubtype.DataCollectorChanged || subtype == MessageSubtype.GraphicsChanged)
             {
-                send(MessageSubtype.VariableChanged, sender);
+                send(MessageSubtype.VariableChanged);
             }
         }
 
@@ -72,11 +63,11 @@ namespace Messaging
             }
         }
 
-        private static void send(MessageSubtype subtype, object sender)
+        private static void send(MessageSubtype subtype)
         {
             if (!IsSystemNotificationEnabled(subtype))
                 return;
-            SystemNotification?.Invoke(new Message(MessageType.System, subtype, null, null, sender));
+            SystemNotification?.Invoke(new Message(subtype));
         }
     }
 }

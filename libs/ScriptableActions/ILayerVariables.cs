@@ -5,8 +5,5 @@ namespace ScriptableActions
     /// </summary>
     public interface ILayerVariables
     {
-        int Id { get; }
-
-        string Name { get; set; }
     }
 }

@@ -6,11 +6,6 @@ namespace GongSolutions.Wpf.DragDrop
 {
     public static class DragDrop
     {
-        /// <summary>
-        /// The clipboard format under which an object dragged by this library travels.
-        /// </summary>
-        public static readonly DataFormat DataFormat = DataFormats.GetDataFormat("GongSolutions.Wpf.DragDrop");
-
         public static readonly DependencyProperty IsDropTargetProperty =
             DependencyProperty.RegisterAttached("IsDropTarget", typeof(bool), typeof(DragDrop), new UIPropertyMetadata(false, onIsDropTargetChanged));
 
@@ -52,7 +47,7 @@ namespace GongSolutions.Wpf.DragDrop
             if (handler == null)
                 return;
 
-            var dropInfo = new DropInfo(sender, e);
+            var dropInfo = new DropInfo(e);
             handler.DragOver(dropInfo);
             e.Effects = dropInfo.Effects;
             e.Handled = !dropInfo.NotHandled;
@@ -64,7 +59,7 @@ namespace GongSolutions.Wpf.DragDrop
             if (handler == null)
                 return;
 
-            var dropInfo = new DropInfo(sender, e);
+            var dropInfo = new DropInfo(e);
             handler.DragOver(dropInfo);
             if (dropInfo.Effects == DragDropEffects.None)
             {

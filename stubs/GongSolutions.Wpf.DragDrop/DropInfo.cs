@@ -6,9 +6,8 @@ namespace GongSolutions.Wpf.DragDrop
 {
     public class DropInfo : IDropInfo
     {
-        public DropInfo(object sender, DragEventArgs e)
+        public DropInfo(DragEventArgs e)
         {
-            VisualTarget = sender as UIElement;
             Data = GetData(e.Data);
         }
 
@@ -18,18 +17,13 @@ namespace GongSolutions.Wpf.DragDrop
 
         public bool NotHandled { get; set; }
 
-        public UIElement VisualTarget { get; }
-
         /// <summary>
-        /// A drag started by this library carries its object under DragDrop.DataFormat; a drag with a
-        /// single format hands that format's data; anything else hands the data object itself.
+        /// A drag with a single format hands that format's data; anything else hands the data object itself.
         /// </summary>
         private static object GetData(IDataObject dataObject)
         {
             if (dataObject == null)
                 return null;
-            if (dataObject.GetDataPresent(DragDrop.DataFormat.Name))
-                return dataObject.GetData(DragDrop.DataFormat.Name);
             var formats = dataObject.GetFormats();
             if (formats != null && formats.Length == 1)
                 return dataObject.GetData(formats[0]);

@@ -8,7 +8,7 @@ namespace Squirrel
 {
     public static class EasyModeMixin
     {
-        public static void CreateShortcutForThisExe(this IUpdateManager This)
+        public static void CreateShortcutForThisExe(this UpdateManager This)
         {
             var exe = Environment.ProcessPath;
             var shellType = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : null;
@@ -27,7 +27,7 @@ namespace Squirrel
             }
         }
 
-        public static void RemoveShortcutForThisExe(this IUpdateManager This)
+        public static void RemoveShortcutForThisExe(this UpdateManager This)
         {
             foreach (var path in shortcutPaths(This))
             {
@@ -36,7 +36,7 @@ namespace Squirrel
             }
         }
 
-        private static string[] shortcutPaths(IUpdateManager manager)
+        private static string[] shortcutPaths(UpdateManager manager)
         {
             var name = manager.ApplicationName + ".lnk";
             return new[]

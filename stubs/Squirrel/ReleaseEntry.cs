@@ -11,30 +11,28 @@ namespace Squirrel
     public class ReleaseEntry
     {
         private static readonly Regex _fileNamePattern = new Regex(
-            @"^(?<name>.+?)-(?<version>\d+(\.\d+){0,3}(-(?!full\.nupkg$|delta\.nupkg$)[0-9A-Za-z\.]+)?)(?<kind>-full|-delta)?\.nupkg$",
+            @"^.+?-(?<version>\d+(\.\d+){0,3}(-(?!full\.nupkg$|delta\.nupkg$)[0-9A-Za-z\.]+)?)(?<kind>-full|-delta)?\.nupkg$",
             RegexOptions.IgnoreCase);
 
-        public ReleaseEntry(string sha1, string filename, long filesize, string packageName, SemanticVersion version, bool isDelta)
+        private ReleaseEntry(string sha1, string filename, long filesize, SemanticVersion version, bool isDelta)
         {
             SHA1 = sha1;
             Filename = filename;
             Filesize = filesize;
-            PackageName = packageName;
             Version = version;
             IsDelta = isDelta;
         }
 
-        public string SHA1 { get; }
-        public string Filename { get; }
-        public long Filesize { get; }
-        public string PackageName { get; }
+        internal string SHA1 { get; }
+        internal string Filename { get; }
+        internal long Filesize { get; }
         public SemanticVersion Version { get; }
-        public bool IsDelta { get; }
+        internal bool IsDelta { get; }
 
         /// <summary>
         /// Reads one RELEASES line.
         /// </summary>
-        public static ReleaseEntry ParseReleaseEntry(string line)
+        private static ReleaseEntry ParseReleaseEntry(string line)
         {
             var parts = (line ?? string.Empty).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 3)
@@ -42,14 +40,14 @@ namespace Squirrel
             var match = _fileNamePattern.Match(parts[1]);
             if (!match.Success)
                 throw new FormatException($"'{parts[1]}' is not a release package name.");
-            return new ReleaseEntry(parts[0], parts[1], long.Parse(parts[2], CultureInfo.InvariantCulture), match.Groups["name"].Value,
+            return new ReleaseEntry(parts[0], parts[1], long.Parse(parts[2], CultureInfo.InvariantCulture),
                 SemanticVersion.Parse(match.Groups["version"].Value), string.Equals(match.Groups["kind"].Value, "-delta", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
         /// Reads a RELEASES file's text; blank lines and lines starting with # are skipped.
         /// </summary>
-        public static List<ReleaseEntry> ParseReleaseFile(string fileContents)
+        internal static List<ReleaseEntry> ParseReleaseFile(string fileContents)
         {
             var entries = new List<ReleaseEntry>();
             foreach (var line in (fileContents ?? string.Empty).Split('\n'))

@@ -9,14 +9,14 @@ namespace Squirrel
     public static class SquirrelAwareApp
     {
         /// <summary>
-        /// Looks at the first argument (the program's own arguments when none are given). For
-        /// --squirrel-install, -updated, -obsolete and -uninstall followed by a version, the hook is
-        /// run and the process ends, as such a run exists only for the hook; for
-        /// --squirrel-firstrun, onFirstRun is run and the program goes on. Otherwise nothing happens.
+        /// Looks at the program's first argument. For --squirrel-install, -updated, -obsolete and
+        /// -uninstall followed by a version, the hook is run and the process ends, as such a run
+        /// exists only for the hook; for --squirrel-firstrun, onFirstRun is run and the program
+        /// goes on. Otherwise nothing happens.
         /// </summary>
-        public static void HandleEvents(Action<Version> onInitialInstall = null, Action<Version> onAppUpdate = null, Action<Version> onAppObsoleted = null, Action<Version> onAppUninstall = null, Action onFirstRun = null, string[] arguments = null)
+        public static void HandleEvents(Action<Version> onInitialInstall = null, Action<Version> onAppUpdate = null, Action<Version> onAppObsoleted = null, Action<Version> onAppUninstall = null, Action onFirstRun = null)
         {
-            var args = arguments ?? Environment.GetCommandLineArgs().Skip(1).ToArray();
+            var args = Environment.GetCommandLineArgs().Skip(1).ToArray();
             if (args.Length == 0)
                 return;
 

@@ -17,24 +17,24 @@ using NuGet;
 
 namespace Squirrel
 {
-    public class UpdateManager : IUpdateManager
+    public class UpdateManager : IDisposable
     {
         private const string RELEASES_FILE_NAME = "RELEASES";
         private readonly string _urlOrPath;
 
-        public UpdateManager(string urlOrPath, string applicationName = null, string rootDirectory = null)
+        public UpdateManager(string urlOrPath)
         {
             _urlOrPath = urlOrPath ?? string.Empty;
-            ApplicationName = applicationName ?? Assembly.GetEntryAssembly()?.GetName().Name ?? "Application";
-            RootAppDirectory = rootDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ApplicationName);
+            ApplicationName = Assembly.GetEntryAssembly()?.GetName().Name ?? "Application";
+            RootAppDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ApplicationName);
         }
 
-        public string ApplicationName { get; }
+        internal string ApplicationName { get; }
 
         /// <summary>
         /// The folder the program's versions (app-&lt;version&gt;) and downloaded packages live in.
         /// </summary>
-        public string RootAppDirectory { get; }
+        private string RootAppDirectory { get; }
 
         private string packagesDirectory => Path.Combine(RootAppDirectory, "packages");
 
@@ -56,7 +56,7 @@ namespace Squirrel
                 .OrderBy(r => r.Version)
                 .LastOrDefault();
             progress?.Invoke(100);
-            return new UpdateInfo(current, newest == null ? new List<ReleaseEntry>() : new List<ReleaseEntry> { newest });
+            return new UpdateInfo(newest == null ? new List<ReleaseEntry>() : new List<ReleaseEntry> { newest });
         }
 
         /// <summary>

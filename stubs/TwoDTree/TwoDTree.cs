@@ -11,15 +11,12 @@ namespace TwoDTree.Double
     {
         private TwoDTreeNode<T> _root;
 
-        public int Count { get; private set; }
-
         /// <summary>
         /// Adds a value at (x, y); several values may share one location.
         /// </summary>
         public void Insert(double x, double y, T value)
         {
             var node = new TwoDTreeNode<T>(x, y, value);
-            Count++;
             if (_root == null)
             {
                 _root = node;

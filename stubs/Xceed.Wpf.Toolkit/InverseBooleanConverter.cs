@@ -1,4 +1,4 @@
-// Helper of the Extended WPF Toolkit stand-in (the package is not served): true becomes false and back.
+// Part of the stand-in for the Extended WPF Toolkit (the package is not served): BusyIndicator disables its content through it while busy.
 using System;
 using System.Globalization;
 using System.Windows.Data;

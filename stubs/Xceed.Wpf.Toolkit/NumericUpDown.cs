@@ -83,7 +83,7 @@ namespace Xceed.Wpf.Toolkit
                 {
                     if (_textBox.IsKeyboardFocusWithin)
                     {
-                        spin(e.Delta > 0 ? SpinDirection.Increase : SpinDirection.Decrease);
+                        spin(e.Delta > 0);
                         e.Handled = true;
                     }
                 };
@@ -91,12 +91,12 @@ namespace Xceed.Wpf.Toolkit
 
             if (GetTemplateChild("PART_Up") is RepeatButton up)
             {
-                up.Click += (s, e) => spin(SpinDirection.Increase);
+                up.Click += (s, e) => spin(true);
             }
 
             if (GetTemplateChild("PART_Down") is RepeatButton down)
             {
-                down.Click += (s, e) => spin(SpinDirection.Decrease);
+                down.Click += (s, e) => spin(false);
             }
 
             showValue();
@@ -110,17 +110,17 @@ namespace Xceed.Wpf.Toolkit
                     commitText();
                     break;
                 case Key.Up:
-                    spin(SpinDirection.Increase);
+                    spin(true);
                     e.Handled = true;
                     break;
                 case Key.Down:
-                    spin(SpinDirection.Decrease);
+                    spin(false);
                     e.Handled = true;
                     break;
             }
         }
 
-        private void spin(SpinDirection direction)
+        private void spin(bool increase)
         {
             if (!IsEnabled)
             {
@@ -130,8 +130,8 @@ namespace Xceed.Wpf.Toolkit
             commitText();
             var step = Increment ?? T.One;
             var start = Value ?? (Minimum.HasValue && Minimum.Value > T.Zero ? Minimum.Value : T.Zero);
-            Value = direction == SpinDirection.Increase ? add(start, step) : add(start, -step);
-            Spinned?.Invoke(this, new SpinEventArgs(direction));
+            Value = increase ? add(start, step) : add(start, -step);
+            Spinned?.Invoke(this, new SpinEventArgs());
         }
 
         /// <summary>Adds without wrapping: a byte at 255 stays 255 instead of overflowing.</summary>

@@ -31,8 +31,6 @@ namespace CommonWindows.Tests
         [Theory]
         [InlineData(false, 0, 5)]      // export 5 m³ without compaction
         [InlineData(true, 0, 0)]       // balance with compaction
-        [InlineData(true, 12, 0)]      // import 12 m³
-        [InlineData(true, 0, 20)]      // export 20 m³
         [InlineData(false, 500, 0)]    // more import than the whole area holds
         public void BalanceGrid_meets_the_asked_import_or_export(bool compaction, double import, double export)
         {

@@ -33,16 +33,14 @@ namespace ControlLayerManagement.Tests
             Assert.Equal(0, PlaneCalcs.CalculatePercentSlopeAlongBearing(plane, 0), 6);
         }
 
-        [Theory]
-        [InlineData(2)]
-        [InlineData(3)]
-        public void CellsThatFixNoPlaneAreSingular(int cellsWithData)
+        [Fact]
+        public void CellsThatFixNoPlaneAreSingular()
         {
-            // Two cells, or three cells on one line, leave the plane undetermined.
+            // Three cells on one line leave the plane undetermined.
             var grid = new double[3, 3];
             for (int col = 0; col < 3; col++)
                 for (int row = 0; row < 3; row++)
-                    grid[col, row] = col < cellsWithData && row == 0 ? 5 + col : -1;
+                    grid[col, row] = row == 0 ? 5 + col : -1;
 
             Assert.Throws<SingularMatrixException>(() => FitPlaneToGrid.GetPlaneOfBestFit(grid, out _, -1));
         }

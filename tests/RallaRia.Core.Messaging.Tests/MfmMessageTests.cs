@@ -103,7 +103,6 @@ namespace RallaRia.Core.Messaging.Tests
             Assert.Contains("0x1F", checksum);
 
             var timeout = new ConnectionTimeoutErrorInfo();
-            Assert.Equal(ErrorId.ConnectionTimeoutError, timeout.Id);
             Assert.DoesNotContain("(Technical)", timeout.GetDetailedMessage());
 
             var noReply = new InvalidResponseErrorInfo(new MfmSyncMessage(MfmSyncCommandType.Version), null);

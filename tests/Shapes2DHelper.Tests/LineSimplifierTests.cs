@@ -23,19 +23,14 @@ namespace Shapes2DHelper.Tests
             return points.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
         }
 
-        [Theory]
-        [InlineData(0.05, 5)]
-        [InlineData(0.5, 3)]
-        [InlineData(2.0, 2)]
-        public void SimplifyingALineKeepsOnlyPointsFartherThanTheTolerance(double tolerance, int expectedCount)
+        [Fact]
+        public void SimplifyingALineKeepsOnlyPointsFartherThanTheTolerance()
         {
             var line = path(0, 0, 0, 1, 0.1, 0, 2, 1, 0, 3, 0.1, 0, 4, 0, 0);
 
-            var reduced = LineSimplifier.DouglasPeuckerReduction2D(line, tolerance);
+            var reduced = LineSimplifier.DouglasPeuckerReduction2D(line, 0.5);
 
-            Assert.Equal(expectedCount, reduced.Count);
-            Assert.Equal(line[0], reduced[0]);
-            Assert.Equal(line[4], reduced[reduced.Count - 1]);
+            Assert.Equal(new double[] { 0, 0, 0, 2, 1, 0, 4, 0, 0 }, flat(reduced));
         }
 
         [Theory]

@@ -14,14 +14,6 @@ namespace ControlLayerManagement.Models
     [Serializable]
     public class LayerVariablesCollection : ObservableCollection<LayerVariables>
     {
-        public LayerVariablesCollection()
-        {
-        }
-
-        public LayerVariablesCollection(IEnumerable<LayerVariables> layers) : base(layers)
-        {
-        }
-
         /// <summary>
         /// The shown (active) layers, in list order.
         /// </summary>

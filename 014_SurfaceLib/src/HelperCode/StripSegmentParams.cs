@@ -6,14 +6,13 @@ namespace SurfaceLib.HelperCode
     /// </summary>
     public class StripSegmentParams
     {
-        /// <param name="sideMinimum">Offset of the strip's near side from its centre line.</param>
-        /// <param name="width">Width of the strip.</param>
+        /// <summary>
+        /// The strip's side offset and width are not needed by the height calculation.
+        /// </summary>
         public StripSegmentParams(double minimum, double maximum, double sideMinimum, double width, LinearBestFitParams primaryFitParams, LinearBestFitParams secondaryFitParams)
         {
             Minimum = minimum;
             Maximum = maximum;
-            SideMinimum = sideMinimum;
-            Width = width;
             PrimaryFitParams = primaryFitParams;
             SecondaryFitParams = secondaryFitParams;
         }
@@ -23,18 +22,16 @@ namespace SurfaceLib.HelperCode
         /// the old line and the secondary line are kept.
         /// </summary>
         public StripSegmentParams(StripSegmentParams segment, double slope, double intercept)
-            : this(segment.Minimum, segment.Maximum, segment.SideMinimum, segment.Width,
-                  new LinearBestFitParams(slope, intercept, segment.PrimaryFitParams.MeanX), segment.SecondaryFitParams)
         {
+            Minimum = segment.Minimum;
+            Maximum = segment.Maximum;
+            PrimaryFitParams = new LinearBestFitParams(slope, intercept, segment.PrimaryFitParams.MeanX);
+            SecondaryFitParams = segment.SecondaryFitParams;
         }
 
         public double Minimum { get; }
 
         public double Maximum { get; }
-
-        public double SideMinimum { get; }
-
-        public double Width { get; }
 
         public double Middle => 0.5 * (Minimum + Maximum);
 

@@ -5,8 +5,7 @@ using System.Collections.Generic;
 namespace SurfaceLib.Models
 {
     /// <summary>
-    /// AutoDrains' flow tracing called on a raster. AutoDrains is not a static class, so its own
-    /// method can't take "this".
+    /// AutoDrains' flow tracing called on a raster.
     /// </summary>
     public static class AutoDrainsExtensions
     {

@@ -10,7 +10,7 @@ namespace CommonLib.HelperCode
     {
         public static double Rad2Deg(double radians)
         {
-            return radians * 180.0 / Math.PI;
+            return UnitConversions.Rad2Deg(radians);
         }
 
         /// <summary>

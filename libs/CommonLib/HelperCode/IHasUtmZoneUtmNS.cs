@@ -6,11 +6,5 @@ namespace CommonLib.HelperCode
     /// </summary>
     public interface IHasUtmZoneUtmNS
     {
-        int UtmZone { get; set; }
-
-        /// <summary>
-        /// "N" or "S"
-        /// </summary>
-        string UtmNS { get; set; }
     }
 }

@@ -5,7 +5,6 @@ namespace CommonLib.HelperCode
     /// </summary>
     public enum LiquidVolumeTypes
     {
-        AcreInches,
-        Megaliters
+        AcreInches
     }
 }

@@ -16,15 +16,7 @@ namespace CommonLib.HelperCode
         /// </summary>
         public static double LengthOfPolyline(this List<Point> polyline)
         {
-            double length = 0;
-            if (polyline == null)
-                return length;
-
-            for (int i = 1; i < polyline.Count; i++)
-            {
-                length += (polyline[i] - polyline[i - 1]).Length;
-            }
-            return length;
+            return Length(polyline);
         }
 
         /// <summary>

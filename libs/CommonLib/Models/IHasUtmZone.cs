@@ -1,10 +1,9 @@
 namespace CommonLib.Models
 {
     /// <summary>
-    /// An object with a UTM zone (1 to 60).
+    /// An object located in a UTM zone.
     /// </summary>
     public interface IHasUtmZone
     {
-        int UtmZone { get; set; }
     }
 }

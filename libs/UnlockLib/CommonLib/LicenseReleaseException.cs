@@ -8,8 +8,5 @@ namespace CommonLib
     /// </summary>
     public class LicenseReleaseException : Exception
     {
-        public LicenseReleaseException(string message, Exception innerException = null) : base(message, innerException)
-        {
-        }
     }
 }

@@ -4,15 +4,16 @@ using DotSpatial.Topology;
 
 namespace DotSpatial.Data
 {
-    public class Feature : IFeature
+    internal class Feature : IFeature
     {
-        public Feature(IBasicGeometry geometry)
+        public Feature(IBasicGeometry geometry, DataRow dataRow)
         {
             BasicGeometry = geometry;
+            DataRow = dataRow;
         }
 
         public IBasicGeometry BasicGeometry { get; }
 
-        public DataRow DataRow { get; set; }
+        public DataRow DataRow { get; }
     }
 }

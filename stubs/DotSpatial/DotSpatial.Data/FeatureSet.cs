@@ -4,24 +4,24 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using CommonLib.HelperCode;
+using DotSpatial.Projections;
 using DotSpatial.Topology;
 
 namespace DotSpatial.Data
 {
-    public class FeatureSet : DataSet
+    public class FeatureSet
     {
-        private readonly List<IFeature> _features = new List<IFeature>();
-
-        public FeatureSet()
-        {
-        }
-
         public FeatureSet(FeatureType featureType)
         {
             FeatureType = featureType;
         }
 
-        public FeatureType FeatureType { get; set; }
+        internal FeatureType FeatureType { get; }
+
+        /// <summary>
+        /// The projection the coordinates are in; written to the .prj file.
+        /// </summary>
+        public ProjectionInfo Projection { get; set; }
 
         /// <summary>
         /// Regular (or Planar) for X/Y coordinates, Z when they carry elevations. (The package's own
@@ -32,9 +32,9 @@ namespace DotSpatial.Data
         /// <summary>
         /// The attributes: one row per feature, in the order the features were added.
         /// </summary>
-        public virtual DataTable DataTable { get; set; } = new DataTable();
+        public DataTable DataTable { get; } = new DataTable();
 
-        public IList<IFeature> Features => _features;
+        internal List<Feature> Features { get; } = new List<Feature>();
 
         /// <summary>
         /// Adds the geometry as a new feature with a new, empty row in the DataTable.
@@ -43,11 +43,10 @@ namespace DotSpatial.Data
         {
             if (geometry == null)
                 throw new ArgumentNullException(nameof(geometry));
-            var feature = new Feature(geometry);
             var row = DataTable.NewRow();
             DataTable.Rows.Add(row);
-            feature.DataRow = row;
-            _features.Add(feature);
+            var feature = new Feature(geometry, row);
+            Features.Add(feature);
             return feature;
         }
 
@@ -55,14 +54,13 @@ namespace DotSpatial.Data
         /// Saves the features as a shapefile. The extension of fileName is replaced by .shp, .shx,
         /// .dbf and .prj for the four files.
         /// </summary>
-        public virtual void SaveAs(string fileName, bool overwrite)
+        public void SaveAs(string fileName, bool overwrite)
         {
             string shpFile = Path.ChangeExtension(fileName, ".shp");
             if (!overwrite && File.Exists(shpFile))
                 throw new IOException("The file " + shpFile + " already exists.");
 
             ShapefileWriter.Write(this, shpFile);
-            Filename = shpFile;
         }
     }
 }

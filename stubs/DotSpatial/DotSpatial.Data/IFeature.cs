@@ -1,16 +1,13 @@
 // Stand-in for DotSpatial.Data.IFeature (DotSpatial package, not served): a geometry with its row of attributes.
 using System.Data;
-using DotSpatial.Topology;
 
 namespace DotSpatial.Data
 {
     public interface IFeature
     {
-        IBasicGeometry BasicGeometry { get; }
-
         /// <summary>
         /// The feature's row in its feature set's DataTable.
         /// </summary>
-        DataRow DataRow { get; set; }
+        DataRow DataRow { get; }
     }
 }

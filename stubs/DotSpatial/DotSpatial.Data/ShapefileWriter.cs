@@ -31,9 +31,6 @@ namespace DotSpatial.Data
         {
             bool hasZ = featureSet.CoordinateType == CoordinateType.Z;
             var featureType = featureSet.FeatureType;
-            if (featureType == FeatureType.Unspecified && featureSet.Features.Count > 0)
-                featureType = inferType(featureSet.Features[0].BasicGeometry);
-
             int shapeType;
             switch (featureType)
             {
@@ -54,7 +51,7 @@ namespace DotSpatial.Data
             var allPoints = new List<Coordinate>();
             foreach (var feature in featureSet.Features)
             {
-                var parts = getParts(feature.BasicGeometry, featureType);
+                var parts = getParts(feature.BasicGeometry);
                 allPoints.AddRange(parts.SelectMany(p => p.Points));
                 records.Add(shapeType == PointShape || shapeType == PointZShape
                     ? pointRecord(shapeType, parts)
@@ -95,52 +92,39 @@ namespace DotSpatial.Data
                 File.Delete(prjFile);
         }
 
-        private static FeatureType inferType(IBasicGeometry geometry)
-        {
-            if (geometry is Topology.Point)
-                return FeatureType.Point;
-            if (geometry is Topology.Polygon || geometry is MultiPolygon)
-                return FeatureType.Polygon;
-            return FeatureType.Line;
-        }
-
         /// <summary>
-        /// The parts of a geometry; polygon shells turn clockwise and holes counter-clockwise, as the
-        /// format asks.
+        /// The parts of a geometry; polygon shells turn clockwise, as the format asks.
         /// </summary>
-        private static List<Part> getParts(IBasicGeometry geometry, FeatureType featureType)
+        private static List<Part> getParts(IBasicGeometry geometry)
         {
             var parts = new List<Part>();
-            if (geometry is Topology.Polygon polygon)
+            switch (geometry)
             {
-                parts.Add(new Part { Points = orient(polygon.Shell.Coordinates, true) });
-                foreach (var hole in polygon.Holes)
-                    parts.Add(new Part { Points = orient(hole.Coordinates, false) });
-            }
-            else if (geometry.NumGeometries > 1 || geometry is MultiPolygon)
-            {
-                for (int i = 0; i < geometry.NumGeometries; i++)
-                    parts.AddRange(getParts(geometry.GetBasicGeometryN(i), featureType));
-            }
-            else if (featureType == FeatureType.Polygon)
-            {
-                parts.Add(new Part { Points = orient(new LinearRing(geometry.Coordinates).Coordinates, true) });
-            }
-            else
-            {
-                parts.Add(new Part { Points = geometry.Coordinates.ToList() });
+                case Topology.Polygon polygon:
+                    parts.Add(new Part { Points = clockwise(polygon.Shell) });
+                    break;
+                case MultiPolygon multiPolygon:
+                    foreach (var member in multiPolygon.Polygons)
+                        parts.AddRange(getParts(member));
+                    break;
+                case LineString lineString:
+                    parts.Add(new Part { Points = lineString.Coordinates.ToList() });
+                    break;
+                case Topology.Point point:
+                    parts.Add(new Part { Points = new List<Coordinate> { point.Coordinate } });
+                    break;
             }
             return parts;
         }
 
-        private static List<Coordinate> orient(IList<Coordinate> ring, bool clockwise)
+        private static List<Coordinate> clockwise(IList<Coordinate> ring)
         {
             var points = ring.ToList();
             double area2 = 0;
             for (int i = 0; i < points.Count - 1; i++)
                 area2 += points[i].X * points[i + 1].Y - points[i + 1].X * points[i].Y;
             // A positive signed area is counter-clockwise.
-            if ((area2 > 0 && clockwise) || (area2 < 0 && !clockwise))
+            if (area2 > 0)
                 points.Reverse();
             return points;
         }

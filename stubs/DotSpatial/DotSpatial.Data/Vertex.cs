@@ -1,15 +1,7 @@
-// Stand-in for DotSpatial.Data.Vertex (DotSpatial package, not served): an X/Y position.
+// Stand-in for DotSpatial.Data.Vertex (DotSpatial package, not served): the code names it only in nameof(Vertex).
 namespace DotSpatial.Data
 {
     public struct Vertex
     {
-        public double X;
-        public double Y;
-
-        public Vertex(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
     }
 }

@@ -3,14 +3,14 @@ namespace DotSpatial.Projections
 {
     public class Datum
     {
-        public Datum(string name, Spheroid spheroid)
+        internal Datum(string name, Spheroid spheroid)
         {
             Name = name;
             Spheroid = spheroid;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
-        public Spheroid Spheroid { get; set; }
+        public Spheroid Spheroid { get; }
     }
 }

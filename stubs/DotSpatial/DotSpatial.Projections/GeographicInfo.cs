@@ -3,14 +3,14 @@ namespace DotSpatial.Projections
 {
     public class GeographicInfo
     {
-        public GeographicInfo(string name, Datum datum)
+        internal GeographicInfo(string name, Datum datum)
         {
             Name = name;
             Datum = datum;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
-        public Datum Datum { get; set; }
+        public Datum Datum { get; }
     }
 }

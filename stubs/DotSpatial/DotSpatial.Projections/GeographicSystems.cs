@@ -5,7 +5,7 @@ namespace DotSpatial.Projections
 {
     public class GeographicSystems
     {
-        public GeographicSystems()
+        internal GeographicSystems()
         {
             World = new World();
         }

@@ -3,14 +3,14 @@ namespace DotSpatial.Projections
 {
     public class LinearUnit
     {
-        public LinearUnit(string name, double meters)
+        internal LinearUnit(string name, double meters)
         {
             Name = name;
             Meters = meters;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
-        public double Meters { get; set; }
+        internal double Meters { get; }
     }
 }

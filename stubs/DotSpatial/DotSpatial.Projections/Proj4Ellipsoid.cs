@@ -3,8 +3,6 @@ namespace DotSpatial.Projections
 {
     public enum Proj4Ellipsoid
     {
-        Custom = 0,
-        GRS_1980 = 22,
         WGS_1984 = 43
     }
 }

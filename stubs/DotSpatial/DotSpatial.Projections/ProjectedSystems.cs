@@ -5,12 +5,7 @@ namespace DotSpatial.Projections
 {
     public class ProjectedSystems
     {
-        public ProjectedSystems()
-        {
-            UtmWgs1984 = new UtmWgs1984();
-        }
-
-        public UtmWgs1984 UtmWgs1984 { get; }
+        private readonly UtmWgs1984 _utmWgs1984 = new UtmWgs1984();
 
         public string[] Names
         {
@@ -20,7 +15,7 @@ namespace DotSpatial.Projections
         /// <summary>Null for an unknown category name.</summary>
         public CoordinateSystemCategory GetCategory(string name)
         {
-            return name == nameof(UtmWgs1984) ? UtmWgs1984 : null;
+            return name == nameof(UtmWgs1984) ? _utmWgs1984 : null;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace DotSpatial.Projections
         {
         }
 
-        public string Name { get; set; }
+        public string Name { get; private set; }
 
         public GeographicInfo GeographicInfo { get; private set; }
 
@@ -29,14 +29,14 @@ namespace DotSpatial.Projections
 
         public bool IsSouth { get; private set; }
 
-        public bool IsLatLon { get; private set; }
+        private bool IsLatLon { get; set; }
 
         /// <summary>The projection method; null for a geographic system.</summary>
-        public ITransform Transform { get; private set; }
+        public ProjectionTransform Transform { get; private set; }
 
-        internal string ProjectionMethod { get; private set; }
+        private string ProjectionMethod { get; set; }
 
-        internal IReadOnlyList<(string Name, double Value)> Parameters { get; private set; } = new List<(string, double)>();
+        private IReadOnlyList<(string Name, double Value)> Parameters { get; set; } = new List<(string, double)>();
 
         /// <summary>The same system as ProjNET sees it, built from its WKT on first use.</summary>
         internal CoordinateSystem CoordinateSystem
@@ -65,8 +65,8 @@ namespace DotSpatial.Projections
         }
 
         /// <summary>
-        /// Reads the proj4 keys that describe WGS 1984 / GRS 1980 systems: +proj=longlat, utm, tmerc,
-        /// laea or merc, with +zone, +south, +lat_0, +lon_0, +k/+k_0, +x_0, +y_0 (metres), +units or +to_meter.
+        /// Reads the proj4 keys of a local WGS 1984 system: +proj=tmerc or laea, +lat_0, +lon_0,
+        /// +x_0, +y_0 (metres) and +units (m, ft or us-ft).
         /// </summary>
         public static ProjectionInfo FromProj4String(string proj4String)
         {
@@ -78,30 +78,17 @@ namespace DotSpatial.Projections
                 keys[equals < 0 ? item : item.Substring(0, equals)] = equals < 0 ? string.Empty : item.Substring(equals + 1);
             }
 
-            double number(string key, double fallback)
+            double number(string key)
             {
-                return keys.TryGetValue(key, out var text) ? double.Parse(text, CultureInfo.InvariantCulture) : fallback;
+                return keys.TryGetValue(key, out var text) ? double.Parse(text, CultureInfo.InvariantCulture) : 0;
             }
 
-            keys.TryGetValue("ellps", out var ellipsoid);
-            keys.TryGetValue("datum", out var datumName);
-            var spheroid = string.Equals(ellipsoid, "GRS80", StringComparison.OrdinalIgnoreCase) ? Spheroid.Grs80() : Spheroid.Wgs84();
-            if (datumName != null && !string.Equals(datumName, "WGS84", StringComparison.OrdinalIgnoreCase))
+            if (keys.TryGetValue("datum", out var datumName) && !string.Equals(datumName, "WGS84", StringComparison.OrdinalIgnoreCase))
             {
                 throw new NotSupportedException("Datum " + datumName + " is not supported; use WGS84.");
             }
 
-            var geographic = new GeographicInfo("GCS_" + spheroid.Name, new Datum("D_" + spheroid.Name, spheroid));
             keys.TryGetValue("proj", out var proj);
-            switch (proj)
-            {
-                case "longlat":
-                case "latlong":
-                    return Geographic(geographic.Name, geographic.Datum);
-                case "utm":
-                    return Utm((int)number("zone", 0), keys.ContainsKey("south"));
-            }
-
             string method;
             switch (proj)
             {
@@ -111,51 +98,41 @@ namespace DotSpatial.Projections
                 case "laea":
                     method = "Lambert_Azimuthal_Equal_Area";
                     break;
-                case "merc":
-                    method = "Mercator_1SP";
-                    break;
                 default:
                     throw new NotSupportedException("Projection " + proj + " is not supported.");
             }
 
-            var unit = new LinearUnit("Meter", 1);
-            if (keys.TryGetValue("to_meter", out var toMeter))
+            keys.TryGetValue("units", out var units);
+            LinearUnit unit;
+            switch (units)
             {
-                unit = new LinearUnit("Custom", double.Parse(toMeter, CultureInfo.InvariantCulture));
-            }
-            else if (keys.TryGetValue("units", out var units))
-            {
-                switch (units)
-                {
-                    case "m":
-                        break;
-                    case "km":
-                        unit = new LinearUnit("Kilometer", 1000);
-                        break;
-                    case "ft":
-                        unit = new LinearUnit("Foot", 0.3048);
-                        break;
-                    case "us-ft":
-                        unit = new LinearUnit("Foot_US", 1200.0 / 3937.0);
-                        break;
-                    default:
-                        throw new NotSupportedException("Unit " + units + " is not supported.");
-                }
+                case null:
+                case "m":
+                    unit = new LinearUnit("Meter", 1);
+                    break;
+                case "ft":
+                    unit = new LinearUnit("Foot", 0.3048);
+                    break;
+                case "us-ft":
+                    unit = new LinearUnit("Foot_US", 1200.0 / 3937.0);
+                    break;
+                default:
+                    throw new NotSupportedException("Unit " + units + " is not supported.");
             }
 
             // proj4 gives the false origin in metres; WKT wants it in the projected unit.
             var parameters = new List<(string, double)>
             {
-                ("latitude_of_origin", number("lat_0", 0)),
-                ("central_meridian", number("lon_0", 0)),
-                ("scale_factor", number("k_0", number("k", 1))),
-                ("false_easting", number("x_0", 0) / unit.Meters),
-                ("false_northing", number("y_0", 0) / unit.Meters)
+                ("latitude_of_origin", number("lat_0")),
+                ("central_meridian", number("lon_0")),
+                ("scale_factor", 1),
+                ("false_easting", number("x_0") / unit.Meters),
+                ("false_northing", number("y_0") / unit.Meters)
             };
-            return Projected("Custom_" + method, geographic, method, parameters, unit);
+            return Projected("Custom_" + method, new GeographicInfo("GCS_WGS_1984", new Datum("D_WGS_1984", Spheroid.Wgs84())), method, parameters, unit);
         }
 
-        internal static ProjectionInfo Geographic(string name, Datum datum)
+        private static ProjectionInfo Geographic(string name, Datum datum)
         {
             return new ProjectionInfo
             {
@@ -191,7 +168,7 @@ namespace DotSpatial.Projections
             return info;
         }
 
-        internal static ProjectionInfo Projected(string name, GeographicInfo geographic, string method, List<(string, double)> parameters, LinearUnit unit)
+        private static ProjectionInfo Projected(string name, GeographicInfo geographic, string method, List<(string, double)> parameters, LinearUnit unit)
         {
             return new ProjectionInfo
             {

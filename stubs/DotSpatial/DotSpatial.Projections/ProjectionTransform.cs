@@ -2,9 +2,9 @@
 // the maths is done by ProjNET.
 namespace DotSpatial.Projections
 {
-    internal class ProjectionTransform : ITransform
+    public class ProjectionTransform
     {
-        public ProjectionTransform(string name)
+        internal ProjectionTransform(string name)
         {
             Name = name;
         }

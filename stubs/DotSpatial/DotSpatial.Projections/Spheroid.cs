@@ -3,7 +3,7 @@ namespace DotSpatial.Projections
 {
     public class Spheroid
     {
-        public Spheroid(Proj4Ellipsoid knownEllipsoid, string name, double equatorialRadius, double inverseFlattening)
+        private Spheroid(Proj4Ellipsoid knownEllipsoid, string name, double equatorialRadius, double inverseFlattening)
         {
             KnownEllipsoid = knownEllipsoid;
             Name = name;
@@ -13,20 +13,15 @@ namespace DotSpatial.Projections
 
         public Proj4Ellipsoid KnownEllipsoid { get; }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
-        public double EquatorialRadius { get; }
+        internal double EquatorialRadius { get; }
 
-        public double InverseFlattening { get; }
+        internal double InverseFlattening { get; }
 
         internal static Spheroid Wgs84()
         {
             return new Spheroid(Proj4Ellipsoid.WGS_1984, "WGS_1984", 6378137, 298.257223563);
-        }
-
-        internal static Spheroid Grs80()
-        {
-            return new Spheroid(Proj4Ellipsoid.GRS_1980, "GRS_1980", 6378137, 298.257222101);
         }
     }
 }

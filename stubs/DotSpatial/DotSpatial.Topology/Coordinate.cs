@@ -18,24 +18,15 @@ namespace DotSpatial.Topology
         /// </summary>
         public double Z = double.NaN;
 
-        public Coordinate()
-        {
-        }
-
         public Coordinate(double x, double y)
         {
             X = x;
             Y = y;
         }
 
-        public Coordinate(double x, double y, double z) : this(x, y)
+        internal Coordinate(double x, double y, double z) : this(x, y)
         {
             Z = z;
-        }
-
-        public override string ToString()
-        {
-            return double.IsNaN(Z) ? $"({X}, {Y})" : $"({X}, {Y}, {Z})";
         }
     }
 }

@@ -3,10 +3,8 @@ namespace DotSpatial.Topology
 {
     public enum FeatureType
     {
-        Unspecified = 0,
-        Point = 1,
-        Line = 2,
-        Polygon = 3,
-        MultiPoint = 4
+        Point,
+        Line,
+        Polygon
     }
 }

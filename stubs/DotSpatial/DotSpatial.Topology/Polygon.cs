@@ -1,32 +1,25 @@
-// Stand-in for DotSpatial.Topology.Polygon (DotSpatial package, not served): a polygon given by its outer ring (shell) and optional holes.
+// Stand-in for DotSpatial.Topology.Polygon (DotSpatial package, not served): a polygon given by its outer ring (shell).
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DotSpatial.Topology
 {
     public class Polygon : IBasicGeometry
     {
-        public Polygon(IEnumerable<Coordinate> shell) : this(new LinearRing(shell))
+        /// <summary>
+        /// The shell is closed: when its last coordinate differs from the first, the first is added again.
+        /// </summary>
+        public Polygon(IEnumerable<Coordinate> shell)
         {
+            Shell = new List<Coordinate>(shell);
+            if (Shell.Count > 0)
+            {
+                var first = Shell[0];
+                var last = Shell[Shell.Count - 1];
+                if (first.X != last.X || first.Y != last.Y)
+                    Shell.Add(new Coordinate(first.X, first.Y, first.Z));
+            }
         }
 
-        public Polygon(LinearRing shell, params LinearRing[] holes)
-        {
-            Shell = shell;
-            Holes = holes ?? new LinearRing[0];
-        }
-
-        public LinearRing Shell { get; }
-
-        public LinearRing[] Holes { get; }
-
-        public IList<Coordinate> Coordinates => Shell.Coordinates.Concat(Holes.SelectMany(h => h.Coordinates)).ToList();
-
-        public int NumGeometries => 1;
-
-        public IBasicGeometry GetBasicGeometryN(int index)
-        {
-            return this;
-        }
+        internal List<Coordinate> Shell { get; }
     }
 }

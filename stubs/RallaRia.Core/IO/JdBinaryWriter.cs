@@ -46,14 +46,9 @@ namespace RallaRia.Core.IO
             }
         }
 
-        public void Flush()
-        {
-            _stream.Flush();
-        }
-
         public void Dispose()
         {
-            Flush();
+            _stream.Flush();
         }
     }
 }

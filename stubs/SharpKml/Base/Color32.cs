@@ -3,25 +3,25 @@ namespace SharpKml.Base
 {
     public struct Color32
     {
+        private readonly byte _alpha;
+        private readonly byte _blue;
+        private readonly byte _green;
+        private readonly byte _red;
+
         public Color32(byte alpha, byte blue, byte green, byte red)
         {
-            Alpha = alpha;
-            Blue = blue;
-            Green = green;
-            Red = red;
+            _alpha = alpha;
+            _blue = blue;
+            _green = green;
+            _red = red;
         }
-
-        public byte Alpha { get; }
-        public byte Blue { get; }
-        public byte Green { get; }
-        public byte Red { get; }
 
         /// <summary>
         /// The KML form: alpha, blue, green, red as lowercase hex, e.g. opaque red is "ff0000ff".
         /// </summary>
         public override string ToString()
         {
-            return $"{Alpha:x2}{Blue:x2}{Green:x2}{Red:x2}";
+            return $"{_alpha:x2}{_blue:x2}{_green:x2}{_red:x2}";
         }
     }
 }

@@ -3,23 +3,15 @@ namespace SharpKml.Base
 {
     public class Vector
     {
-        public Vector()
-        {
-        }
+        private readonly double _latitude;
+        private readonly double _longitude;
 
         public Vector(double latitude, double longitude)
         {
-            Latitude = latitude;
-            Longitude = longitude;
+            _latitude = latitude;
+            _longitude = longitude;
         }
 
-        public Vector(double latitude, double longitude, double altitude) : this(latitude, longitude)
-        {
-            Altitude = altitude;
-        }
-
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
         public double? Altitude { get; set; }
 
         /// <summary>
@@ -27,7 +19,7 @@ namespace SharpKml.Base
         /// </summary>
         public override string ToString()
         {
-            string text = Element.FormatDouble(Longitude) + "," + Element.FormatDouble(Latitude);
+            string text = Element.FormatDouble(_longitude) + "," + Element.FormatDouble(_latitude);
             if (Altitude.HasValue)
                 text += "," + Element.FormatDouble(Altitude.Value);
             return text;

@@ -3,8 +3,6 @@ namespace SharpKml.Dom
 {
     public enum AltitudeMode
     {
-        ClampToGround = 0,
-        RelativeToGround,
-        Absolute
+        ClampToGround
     }
 }

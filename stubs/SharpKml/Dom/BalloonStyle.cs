@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace SharpKml.Dom
 {
-    public class BalloonStyle : SubStyle
+    public class BalloonStyle : KmlObject
     {
         public string Text { get; set; }
 

@@ -4,7 +4,7 @@ using SharpKml.Base;
 
 namespace SharpKml.Dom
 {
-    public abstract class ColorStyle : SubStyle
+    public abstract class ColorStyle : KmlObject
     {
         public Color32? Color { get; set; }
 

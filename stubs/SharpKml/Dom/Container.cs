@@ -9,8 +9,6 @@ namespace SharpKml.Dom
     {
         private readonly List<Feature> _features = new List<Feature>();
 
-        public IReadOnlyCollection<Feature> Features => _features;
-
         public void AddFeature(Feature feature)
         {
             if (feature == null)

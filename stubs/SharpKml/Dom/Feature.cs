@@ -7,7 +7,7 @@ namespace SharpKml.Dom
 {
     public abstract class Feature : KmlObject
     {
-        private readonly List<StyleSelector> _styles = new List<StyleSelector>();
+        private readonly List<Style> _styles = new List<Style>();
 
         public string Name { get; set; }
 
@@ -17,13 +17,13 @@ namespace SharpKml.Dom
 
         public Uri StyleUrl { get; set; }
 
-        public IReadOnlyCollection<StyleSelector> Styles => _styles;
+        public IReadOnlyCollection<Style> Styles => _styles;
 
-        public void AddStyle(StyleSelector selector)
+        public void AddStyle(Style style)
         {
-            if (selector == null)
-                throw new ArgumentNullException(nameof(selector));
-            _styles.Add(selector);
+            if (style == null)
+                throw new ArgumentNullException(nameof(style));
+            _styles.Add(style);
         }
 
         protected override void WriteContent(XmlWriter writer)

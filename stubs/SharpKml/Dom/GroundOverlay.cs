@@ -3,8 +3,12 @@ using System.Xml;
 
 namespace SharpKml.Dom
 {
-    public class GroundOverlay : Overlay
+    public class GroundOverlay : Feature
     {
+        public int? DrawOrder { get; set; }
+
+        public Icon Icon { get; set; }
+
         public LatLonBox Bounds { get; set; }
 
         protected override string TagName => "GroundOverlay";
@@ -12,6 +16,8 @@ namespace SharpKml.Dom
         protected override void WriteContent(XmlWriter writer)
         {
             base.WriteContent(writer);
+            WriteValue(writer, "drawOrder", DrawOrder);
+            Icon?.Write(writer);
             Bounds?.Write(writer);
         }
     }

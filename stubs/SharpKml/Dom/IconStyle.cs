@@ -22,14 +22,12 @@ namespace SharpKml.Dom
         /// <summary>
         /// The image of an icon style.
         /// </summary>
-        public sealed class IconLink : BasicLink
+        public sealed class IconLink : Dom.Icon
         {
             public IconLink(Uri href)
             {
                 Href = href;
             }
-
-            protected override string TagName => "Icon";
         }
     }
 }

@@ -9,15 +9,16 @@ namespace SharpKml.Dom
 
         public AltitudeMode? AltitudeMode { get; set; }
 
-        public bool? Tessellate { get; set; }
-
         protected override string TagName => "LineString";
 
         protected override void WriteContent(XmlWriter writer)
         {
-            WriteValue(writer, "tessellate", Tessellate);
             if (AltitudeMode.HasValue)
-                WriteValue(writer, "altitudeMode", AltitudeModeText.Of(AltitudeMode.Value));
+            {
+                // KML spells the mode in lower camel case, e.g. "clampToGround".
+                string mode = AltitudeMode.Value.ToString();
+                WriteValue(writer, "altitudeMode", char.ToLowerInvariant(mode[0]) + mode.Substring(1));
+            }
             Coordinates?.Write(writer);
         }
     }

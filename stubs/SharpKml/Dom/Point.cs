@@ -8,14 +8,10 @@ namespace SharpKml.Dom
     {
         public Vector Coordinate { get; set; }
 
-        public AltitudeMode? AltitudeMode { get; set; }
-
         protected override string TagName => "Point";
 
         protected override void WriteContent(XmlWriter writer)
         {
-            if (AltitudeMode.HasValue)
-                WriteValue(writer, "altitudeMode", AltitudeModeText.Of(AltitudeMode.Value));
             if (Coordinate != null)
                 writer.WriteElementString("coordinates", KmlNamespace, Coordinate.ToString());
         }

@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace SharpKml.Dom
 {
-    public class Style : StyleSelector
+    public class Style : KmlObject
     {
         public IconStyle Icon { get; set; }
         public LabelStyle Label { get; set; }

@@ -4,9 +4,9 @@ using System;
 
 namespace NuGet
 {
-    public sealed class SemanticVersion : IComparable, IComparable<SemanticVersion>, IEquatable<SemanticVersion>
+    public sealed class SemanticVersion : IComparable<SemanticVersion>
     {
-        public SemanticVersion(Version version, string specialVersion = null)
+        internal SemanticVersion(Version version, string specialVersion = null)
         {
             Version = version ?? throw new ArgumentNullException(nameof(version));
             SpecialVersion = specialVersion ?? string.Empty;
@@ -20,16 +20,16 @@ namespace NuGet
         /// <summary>
         /// The pre-release label after the dash; empty for a release.
         /// </summary>
-        public string SpecialVersion { get; }
+        private string SpecialVersion { get; }
 
-        public static SemanticVersion Parse(string text)
+        internal static SemanticVersion Parse(string text)
         {
             if (!TryParse(text, out var version))
                 throw new ArgumentException($"'{text}' is not a valid version.", nameof(text));
             return version;
         }
 
-        public static bool TryParse(string text, out SemanticVersion version)
+        internal static bool TryParse(string text, out SemanticVersion version)
         {
             version = null;
             if (string.IsNullOrWhiteSpace(text))
@@ -61,26 +61,6 @@ namespace NuGet
             if (other.SpecialVersion.Length == 0)
                 return -1;
             return string.Compare(SpecialVersion, other.SpecialVersion, StringComparison.OrdinalIgnoreCase);
-        }
-
-        public int CompareTo(object obj)
-        {
-            return CompareTo(obj as SemanticVersion);
-        }
-
-        public bool Equals(SemanticVersion other)
-        {
-            return CompareTo(other) == 0;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as SemanticVersion);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(normalise(Version), SpecialVersion.ToUpperInvariant());
         }
 
         public override string ToString()

@@ -52,7 +52,7 @@ namespace ImportExportLib.DotSpatial
         /// <summary>
         /// The point moved from one projection to another; Z is kept.
         /// </summary>
-        public static XYZPoint Reproject(XYZPoint point, ProjectionInfo from, ProjectionInfo to)
+        public static XYZPoint Reproject(this XYZPoint point, ProjectionInfo from, ProjectionInfo to)
         {
             return Reproject(new List<XYZPoint> { point }, from, to)[0];
         }

@@ -5,7 +5,7 @@ namespace DotSpatial.Projections.GeographicCategories
     {
         public readonly ProjectionInfo WGS1984;
 
-        public World()
+        internal World()
         {
             WGS1984 = ProjectionInfo.FromEpsgCode(4326);
             Add(nameof(WGS1984), () => ProjectionInfo.FromEpsgCode(4326));

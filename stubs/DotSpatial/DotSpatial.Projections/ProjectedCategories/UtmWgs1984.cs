@@ -3,7 +3,7 @@ namespace DotSpatial.Projections.ProjectedCategories
 {
     public class UtmWgs1984 : CoordinateSystemCategory
     {
-        public UtmWgs1984()
+        internal UtmWgs1984()
         {
             for (var zone = 1; zone <= 60; zone++)
             {

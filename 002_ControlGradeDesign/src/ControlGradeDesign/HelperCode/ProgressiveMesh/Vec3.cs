@@ -53,11 +53,6 @@ namespace ControlGradeDesign.HelperCode.ProgressiveMesh
             return new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         }
 
-        public static Vec3 operator *(Vec3 a, float s)
-        {
-            return new Vec3(a.X * s, a.Y * s, a.Z * s);
-        }
-
         public static Vec3 operator /(Vec3 a, float s)
         {
             return new Vec3(a.X / s, a.Y / s, a.Z / s);
@@ -86,11 +81,6 @@ namespace ControlGradeDesign.HelperCode.ProgressiveMesh
         public override int GetHashCode()
         {
             return HashCode.Combine(X, Y, Z);
-        }
-
-        public override string ToString()
-        {
-            return $"({X}, {Y}, {Z})";
         }
     }
 }
