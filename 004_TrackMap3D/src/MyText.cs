@@ -72,7 +72,7 @@ namespace TrackMap3D
             float fSize = (float)(_size * yScale);
             if (fSize < MinimumTextPixelSize)
                 fSize = MinimumTextPixelSize;
-            var font = GDIObjectCache.GetFont(_fontFamilyName, fSize, _bold);
+            var font = GDIObjectCache.GetFont(_fontFamilyName, fSize, _bold, false);
 
             var textSize = gr.MeasureString(_text, font);
 

@@ -1,6 +1,5 @@
 using System.IO;
 using CommonLib.HelperCode;
-using CommonLib.Logging;
 using GeoImageLib.GeoImages;
 using System.Windows.Media;
 

@@ -25,6 +25,18 @@ namespace JdEicHelpers
         LeveeTracks = 5,
         [Description("Shapefile for Trimble")]
         Shapefile = 6,
-        AB = 7
+        /// <summary>
+        /// ABLine's type label, so CalcCurrentCurveType finds AB for it.
+        /// </summary>
+        [Description("AB Line")]
+        AB = 7,
+        [Description("Wide Curve")]
+        WideCurve = 8,
+        [Description("Contour")]
+        Contour = 9,
+        [Description("Tram Center")]
+        TramCenter = 10,
+        [Description("Tram Right")]
+        TramRight = 11
     }
 }

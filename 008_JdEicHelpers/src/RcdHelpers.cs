@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.WrapperObjects.MapWinGisHelpers;
 using RallaRia.EIC.Models.RCD;
 using RallaRia.EIC.Models.RCD.Datagroup;
 using RallaRia.EIC.Models.RCD.Enums;

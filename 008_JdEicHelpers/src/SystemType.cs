@@ -21,5 +21,20 @@ namespace JdEicHelpers
         GS3_2630 = 3,
 
         GuideXD = 4,
+
+        [Description("GS2_2630")]
+        GS2_2630 = 5,
+
+        ExactEmerge = 6,
+
+        xRate = 7,
+
+        iSense = 8,
+
+        JohnDoe20 = 9,
+
+        JohnDoe21 = 10,
+
+        RallaRia = 11,
     }
 }

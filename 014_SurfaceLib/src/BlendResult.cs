@@ -10,5 +10,7 @@ namespace SurfaceLib
         MaxedIterations,
         Stalled,
         Completed,
+        CantSmoothIsConvex,
+        CouldntAttainSlope,
     }
 }

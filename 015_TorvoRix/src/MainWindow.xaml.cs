@@ -397,7 +397,7 @@ namespace TorvoRix
                     {
                         if (MessageBox.Show(this, outcome + "\n\nClick yes to open a browser and download the installer", "Update failed", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes)
                         {
-                            System.Diagnostics.Process.Start(userFriendlyUpdateUrl);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(userFriendlyUpdateUrl) { UseShellExecute = true });
                         }
                     }
                     else

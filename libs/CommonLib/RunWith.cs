@@ -29,5 +29,26 @@ namespace CommonLib
                 await Task.Delay(delayMilliseconds);
             }
         }
+
+        /// <summary>
+        /// Runs func; when it runs out of memory, collects garbage and runs it once more (a second
+        /// failure is thrown).
+        /// </summary>
+        public static T RetryIfRunsOutOfMemory<T>(Func<T> func)
+        {
+            if (func == null)
+                throw new ArgumentNullException(nameof(func));
+            try
+            {
+                return func();
+            }
+            catch (OutOfMemoryException)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+            }
+            return func();
+        }
     }
 }

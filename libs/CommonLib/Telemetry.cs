@@ -91,6 +91,32 @@ namespace CommonLib
         }
 
         /// <summary>
+        /// Starts timing a function (and its variant) that shows its progress in a busy status; a
+        /// cancel asked for there is recorded.
+        /// </summary>
+        public static FunctionTracker TrackFunction(string name, string variant, HelperCode.BusyStatus busyStatus, params (string, object)[] details)
+        {
+            var tracker = TrackFunction(name, variant, details);
+            if (busyStatus != null)
+            {
+                busyStatus.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(HelperCode.BusyStatus.IsCancelled) && busyStatus.IsCancelled)
+                        tracker.AddParameter("Cancelled", true);
+                };
+            }
+            return tracker;
+        }
+
+        /// <summary>
+        /// Records something unexpected that was worked around, with its details.
+        /// </summary>
+        public static void Warn(string message, params (string, object)[] details)
+        {
+            write("Warning: " + message + formatDetails(details));
+        }
+
+        /// <summary>
         /// Records an error that was handled, with its details.
         /// </summary>
         public static void Error(string message, params (string, object)[] details)
@@ -145,6 +171,21 @@ namespace CommonLib
             /// </summary>
             public bool Success { get; set; } = true;
 
+            /// <summary>
+            /// Set when the user cancelled the function; it is then recorded as cancelled, not as
+            /// succeeded or failed.
+            /// </summary>
+            public bool IsUserCancelled { get; set; }
+
+            /// <summary>
+            /// Records an exception the function caught; the function is then recorded as failed.
+            /// </summary>
+            public void TrackException(Exception ex)
+            {
+                Success = false;
+                Telemetry.TrackException(ex, false, ("function", _name));
+            }
+
             public void AddParameter(string name, object value)
             {
                 lock (_parameters)
@@ -168,7 +209,7 @@ namespace CommonLib
                 (string, object)[] parameters;
                 lock (_parameters)
                     parameters = _parameters.ToArray();
-                write("Function " + _name + (Success ? " succeeded" : " failed") + " in " + _stopwatch.ElapsedMilliseconds + " ms"
+                write("Function " + _name + (IsUserCancelled ? " cancelled by the user" : Success ? " succeeded" : " failed") + " in " + _stopwatch.ElapsedMilliseconds + " ms"
                     + formatDetails(parameters));
             }
         }

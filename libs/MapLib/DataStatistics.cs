@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace MapLib
 {
@@ -45,6 +47,52 @@ namespace MapLib
             Mean = sum / count;
             // Population deviation; rounding can leave a tiny negative variance for equal values.
             StandardDeviation = Math.Sqrt(Math.Max(0, sumSquares / count - Mean * Mean));
+        }
+
+        /// <summary>
+        /// Statistics of the values that are numbers (NaN is left out).
+        /// </summary>
+        public DataStatistics(IEnumerable<double> values)
+            : this(toGrid(values), double.NaN)
+        {
+        }
+
+        private static double[,] toGrid(IEnumerable<double> values)
+        {
+            var list = values?.ToList() ?? new List<double>();
+            var grid = new double[list.Count, 1];
+            for (int i = 0; i < list.Count; i++)
+                grid[i, 0] = list[i];
+            return grid;
+        }
+
+        /// <summary>
+        /// Makes these the statistics of this set of values and the other's together; an empty
+        /// set (Count 0) takes the other's as they are.
+        /// </summary>
+        public void MergeWith(DataStatistics other)
+        {
+            if (other == null || other.Count == 0)
+                return;
+            if (Count == 0)
+            {
+                Minimum = other.Minimum;
+                Maximum = other.Maximum;
+                Mean = other.Mean;
+                StandardDeviation = other.StandardDeviation;
+                Count = other.Count;
+                return;
+            }
+            double count = Count + other.Count;
+            double mean = (Mean * Count + other.Mean * other.Count) / count;
+            // Pooled population variance: each part's spread plus its mean's distance from the whole mean.
+            double variance = (Count * (StandardDeviation * StandardDeviation + (Mean - mean) * (Mean - mean))
+                + other.Count * (other.StandardDeviation * other.StandardDeviation + (other.Mean - mean) * (other.Mean - mean))) / count;
+            Minimum = Math.Min(Minimum, other.Minimum);
+            Maximum = Math.Max(Maximum, other.Maximum);
+            Mean = mean;
+            StandardDeviation = Math.Sqrt(Math.Max(0, variance));
+            Count = (int)count;
         }
 
         public double Minimum { get; set; }

@@ -9,6 +9,20 @@ namespace MapLib
     /// </summary>
     public class LineworkPath
     {
+        public LineworkPath()
+        {
+        }
+
+        /// <summary>
+        /// The points in order, under the label.
+        /// </summary>
+        public LineworkPath(IEnumerable<XYZPoint> path, string label)
+        {
+            Label = label;
+            foreach (var p in path)
+                Path.Add(new XYZPoint<double>(p.X, p.Y, p.Z));
+        }
+
         public string Label { get; set; }
 
         public Color LineColor { get; set; }

@@ -35,12 +35,30 @@ namespace MapLib
         }
 
         /// <summary>
+        /// The raster drawn with its own ramp (the selected surface ramp when it has none) over the
+        /// range of the given statistics (its own without).
+        /// </summary>
+        public static WriteableBitmap CreateBitmapUsingContinuousColors(this RasterStore raster, DataStatistics statistics = null, bool useHillshading = false)
+        {
+            return continuous(raster.GetGrid(), raster.NullValue, statistics ?? raster.ZStatistics, raster.ContinuousColorTable ?? ColorTablesLib.SelectedContinuousColorTable(),
+                raster.RasterDataType, useHillshading, raster.CellWidth);
+        }
+
+        /// <summary>
         /// Colours each cell by the first class holding its value; cells no class holds are
         /// transparent.
         /// </summary>
         public static WriteableBitmap CreateBitmapUsingThematicColors(double[,] grid, double nullValue, List<DiscreteColorTableEntry> colorTable, bool useHillShade)
         {
             return thematic(grid, nullValue, colorTable, useHillShade, 1);
+        }
+
+        /// <summary>
+        /// The raster drawn with its thematic classes; hill shading uses the real cell size.
+        /// </summary>
+        public static WriteableBitmap CreateBitmapUsingThematicColors(this RasterStore raster, bool useHillShade)
+        {
+            return thematic(raster.GetGrid(), raster.NullValue, raster.ColorTableList, useHillShade, raster.CellWidth);
         }
 
         /// <summary>
@@ -149,6 +167,45 @@ namespace MapLib
             double length = Math.Sqrt(dzdx * dzdx + dzdy * dzdy + 1);
             double shade = (-dzdx * sunX - dzdy * sunY + sunZ) / length;
             return Math.Max(0, Math.Min(1, shade));
+        }
+    
+
+        /// <summary>
+        /// A raster of the bitmap's colours over the extent: one cell per pixel (row 0 the top,
+        /// north), each holding the packed colour (alpha, red, green, blue bytes, alpha highest);
+        /// fully transparent pixels are null cells.
+        /// </summary>
+        public static RasterStoreFast ToRasterStore(this BitmapSource bitmap, Rect extent, int utmZone, string utmNs)
+        {
+            if (bitmap == null)
+                throw new ArgumentNullException(nameof(bitmap));
+
+            var source = bitmap.Format == PixelFormats.Bgra32 ? bitmap : new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
+            int columns = source.PixelWidth, rows = source.PixelHeight;
+            var pixels = new byte[columns * rows * 4];
+            source.CopyPixels(pixels, columns * 4, 0);
+
+            const double nullValue = -1;
+            var grid = new double[columns, rows];
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < columns; col++)
+                {
+                    int i = (row * columns + col) * 4;
+                    uint argb = (uint)pixels[i + 3] << 24 | (uint)pixels[i + 2] << 16 | (uint)pixels[i + 1] << 8 | pixels[i];
+                    grid[col, row] = pixels[i + 3] == 0 ? nullValue : argb;
+                }
+            }
+
+            var raster = new RasterStoreFast(RasterDataTypes.ARGBBYTE, "Image")
+            {
+                Envelope = extent,
+                NullValue = nullValue,
+                UTMZone = utmZone,
+                UTMNS = utmNs,
+            };
+            raster.Grid = grid;
+            return raster;
         }
     }
 }

@@ -85,6 +85,40 @@ namespace MapLib
         }
 
         /// <summary>
+        /// GetRasterValueClosestQuad at (x, y). With clampToEdge a point outside the grid is first
+        /// moved to the nearest point on its edge; without, NullValue is returned there.
+        /// </summary>
+        public static double GetRasterValueClosestQuad(this RasterStore raster, double x, double y, bool clampToEdge)
+        {
+            if (clampToEdge && raster.GetGrid() != null)
+            {
+                var envelope = raster.Envelope;
+                // Kept just inside the east and south edges, which belong to no cell.
+                x = Math.Max(envelope.Left, Math.Min(envelope.Right - raster.CellWidth * 1e-9, x));
+                y = Math.Max(envelope.Top + raster.CellHeight * 1e-9, Math.Min(envelope.Bottom, y));
+            }
+
+            return GetRasterValueClosestQuad(raster, new Point(x, y));
+        }
+
+        /// <summary>
+        /// The value of the raster cell holding the UTM point (NullValue for an empty cell); null
+        /// outside the grid.
+        /// </summary>
+        public static double? GetRasterValue(this RasterStore raster, Point utm)
+        {
+            var grid = raster.GetGrid();
+            if (grid == null)
+                return null;
+            var envelope = raster.Envelope;
+            int column = (int)Math.Floor((utm.X - envelope.X) / raster.CellWidth);
+            int row = (int)Math.Floor((envelope.Y + envelope.Height - utm.Y) / raster.CellHeight);
+            if (column < 0 || row < 0 || column >= grid.GetLength(0) || row >= grid.GetLength(1))
+                return null;
+            return grid[column, row];
+        }
+
+        /// <summary>
         /// A raster of type T over newEnvelope with the cell size of the source: the source's cells
         /// are copied to where they lie, every other cell is null.
         /// </summary>
@@ -388,6 +422,291 @@ namespace MapLib
         {
             return pixelSize == GridHelpers.GetNearestAcceptableGridCellSize(pixelSize)
                 && GridHelpers.GetAcceptableEnvelopeBasedOnEnvelope(envelope, pixelSize) == envelope;
+        }
+    
+
+        /// <summary>
+        /// The value of the cell holding the point (NullValue for an empty cell); null outside the
+        /// grid.
+        /// </summary>
+        public static double? GetRasterValue(this RasterStore raster, double x, double y)
+        {
+            return GetRasterValue(raster, new Point(x, y));
+        }
+
+        /// <summary>
+        /// The UTM centre of cell (x, y) of a grid over the envelope with the given cell sizes.
+        /// </summary>
+        public static Point GridPoint2UTM(double cellWidth, double cellHeight, Rect envelope, int x, int y)
+        {
+            return new Point(envelope.X + (x + 0.5) * cellWidth, envelope.Y + envelope.Height - (y + 0.5) * cellHeight);
+        }
+
+        public static Point GridPoint2UTM(double cellWidth, double cellHeight, Rect envelope, Point<int> gridPoint)
+        {
+            return GridPoint2UTM(cellWidth, cellHeight, envelope, gridPoint.X, gridPoint.Y);
+        }
+
+        /// <summary>
+        /// Bilinear value between the four cell centres around (x, y) of a grid over the envelope,
+        /// weighting only the non-null ones; nullValue outside the grid or where the point's own
+        /// cell is null. With clampToEdge a point outside is first moved onto the grid's edge.
+        /// </summary>
+        public static double GetRasterValueClosestQuad(this double[,] grid, Rect envelope, double nullValue, double x, double y, bool clampToEdge = false)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            double cellWidth = envelope.Width / columns, cellHeight = envelope.Height / rows;
+            if (clampToEdge)
+            {
+                x = Math.Max(envelope.Left, Math.Min(envelope.Right - cellWidth * 1e-9, x));
+                y = Math.Max(envelope.Top + cellHeight * 1e-9, Math.Min(envelope.Bottom, y));
+            }
+            double fx = (x - envelope.X) / cellWidth;
+            double fy = (envelope.Y + envelope.Height - y) / cellHeight;
+            int cellX = (int)Math.Floor(fx);
+            int cellY = (int)Math.Floor(fy);
+            if (double.IsNaN(fx) || double.IsNaN(fy) || cellX < 0 || cellY < 0 || cellX >= columns || cellY >= rows || grid[cellX, cellY] == nullValue)
+                return nullValue;
+            fx -= 0.5;
+            fy -= 0.5;
+            int x0 = (int)Math.Floor(fx);
+            int y0 = (int)Math.Floor(fy);
+            double tx = fx - x0, ty = fy - y0;
+            double sum = 0, weights = 0;
+            for (int i = 0; i <= 1; i++)
+            {
+                for (int j = 0; j <= 1; j++)
+                {
+                    int cx = Math.Max(0, Math.Min(columns - 1, x0 + i));
+                    int cy = Math.Max(0, Math.Min(rows - 1, y0 + j));
+                    double value = grid[cx, cy];
+                    if (value == nullValue)
+                        continue;
+                    double weight = (i == 0 ? 1 - tx : tx) * (j == 0 ? 1 - ty : ty);
+                    sum += weight * value;
+                    weights += weight;
+                }
+            }
+            return weights > 0 ? sum / weights : grid[cellX, cellY];
+        }
+
+        /// <summary>
+        /// A copy of the raster with its own copy of the grid.
+        /// </summary>
+        public static RasterStore Clone(RasterStore raster)
+        {
+            return raster.Clone();
+        }
+
+        /// <summary>
+        /// Whether the cell is off the grid, on its outer row or column, null, or next to a null cell.
+        /// </summary>
+        public static bool IsOnBoundry(RasterStoreFast raster, Point<int> gridPoint)
+        {
+            var grid = raster.Grid;
+            int columns = raster.ColumnCount, rows = raster.RowCount;
+            if (gridPoint.X < 0 || gridPoint.Y < 0 || gridPoint.X >= columns || gridPoint.Y >= rows)
+                return true;
+            return GridHelpers.IsOnGridBoundary(grid, columns, rows, gridPoint.X, gridPoint.Y, raster.NullValue);
+        }
+
+        /// <summary>
+        /// The grid turned so that the compass bearing angleDegrees runs down its rows (the way
+        /// south runs in a plain grid) and the bearing 90° anticlockwise of it along its columns
+        /// (the way east runs); a bearing of 180 leaves the grid as it is. The turned grid has the source's cell size and lies in a frame turned about the centre
+        /// of the source envelope; newEnvelope gets its envelope in that frame. Cells take the
+        /// bilinear source value at their centre, null outside the source.
+        /// </summary>
+        public static double[,] RotateGrid(double[,] grid, Rect envelope, double angleDegrees, double nullValue, ref Rect newEnvelope)
+        {
+            double cellSize = envelope.Width / grid.GetLength(0);
+            double cx = envelope.X + envelope.Width / 2, cy = envelope.Y + envelope.Height / 2;
+            double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue;
+            foreach (var corner in new[] { envelope.TopLeft, envelope.TopRight, envelope.BottomLeft, envelope.BottomRight })
+            {
+                var turned = toTurnedFrame(corner, cx, cy, angleDegrees);
+                minX = Math.Min(minX, turned.X); maxX = Math.Max(maxX, turned.X);
+                minY = Math.Min(minY, turned.Y); maxY = Math.Max(maxY, turned.Y);
+            }
+            int columns = Math.Max(1, (int)Math.Ceiling((maxX - minX) / cellSize - 1e-9));
+            int rows = Math.Max(1, (int)Math.Ceiling((maxY - minY) / cellSize - 1e-9));
+            newEnvelope = new Rect(cx - columns * cellSize / 2, cy - rows * cellSize / 2, columns * cellSize, rows * cellSize);
+            var result = new double[columns, rows];
+            var turnedEnvelope = newEnvelope;
+            System.Threading.Tasks.Parallel.For(0, columns, x =>
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    var utm = fromTurnedFrame(GridPoint2UTM(cellSize, cellSize, turnedEnvelope, x, y), cx, cy, angleDegrees);
+                    result[x, y] = GetRasterValueClosestQuad(grid, envelope, nullValue, utm.X, utm.Y);
+                }
+            });
+            return result;
+        }
+
+        /// <summary>
+        /// The reverse of RotateGrid: each non-null cell of the destination grid (over its UTM
+        /// envelope) takes the value of the turned grid at its centre, bilinear with interpolate or
+        /// that of the cell holding it otherwise; where the turned grid has none the cell is left
+        /// as it is. The frame is turned about the centre of the turned envelope.
+        /// </summary>
+        public static void RotateGridInto(double[,] turnedGrid, Rect turnedEnvelope, ref double[,] destination, Rect destinationEnvelope, double angleDegrees, double nullValue, bool interpolate)
+        {
+            double cx = turnedEnvelope.X + turnedEnvelope.Width / 2, cy = turnedEnvelope.Y + turnedEnvelope.Height / 2;
+            int columns = destination.GetLength(0), rows = destination.GetLength(1);
+            double cellWidth = destinationEnvelope.Width / columns, cellHeight = destinationEnvelope.Height / rows;
+            var target = destination;
+            System.Threading.Tasks.Parallel.For(0, columns, x =>
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    if (target[x, y] == nullValue)
+                        continue;
+                    var turned = toTurnedFrame(GridPoint2UTM(cellWidth, cellHeight, destinationEnvelope, x, y), cx, cy, angleDegrees);
+                    double value = interpolate
+                        ? GetRasterValueClosestQuad(turnedGrid, turnedEnvelope, nullValue, turned.X, turned.Y)
+                        : GetRasterValue(turnedGrid, turnedEnvelope, nullValue, turned.X, turned.Y);
+                    if (value != nullValue)
+                        target[x, y] = value;
+                }
+            });
+        }
+
+        private static Point toTurnedFrame(Point utm, double cx, double cy, double angleDegrees)
+        {
+            // The bearing of the columns, 90° anticlockwise of the rows' bearing.
+            double angle = (angleDegrees - 90) * Math.PI / 180;
+            double sin = Math.Sin(angle), cos = Math.Cos(angle);
+            double dx = utm.X - cx, dy = utm.Y - cy;
+            // Columns follow that bearing; rows (south in the frame) follow it + 90°.
+            return new Point(cx + dx * sin + dy * cos, cy - dx * cos + dy * sin);
+        }
+
+        private static Point fromTurnedFrame(Point turned, double cx, double cy, double angleDegrees)
+        {
+            double angle = (angleDegrees - 90) * Math.PI / 180;
+            double sin = Math.Sin(angle), cos = Math.Cos(angle);
+            double dx = turned.X - cx, dy = turned.Y - cy;
+            return new Point(cx + sin * dx - cos * dy, cy + cos * dx + sin * dy);
+        }
+
+        /// <summary>
+        /// The mean of the non-null cells of the kernelSize by kernelSize block of cells centred on
+        /// the cell holding the UTM point (kernelSize 1: that cell alone); nullValue when that cell
+        /// is outside the grid or null.
+        /// </summary>
+        public static double GetRasterValueKernelAveraged(double[,] grid, Rect envelope, double nullValue, double x, double y, int kernelSize)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            double fx = (x - envelope.X) / (envelope.Width / columns);
+            double fy = (envelope.Y + envelope.Height - y) / (envelope.Height / rows);
+            if (double.IsNaN(fx) || double.IsNaN(fy))
+                return nullValue;
+            int column = (int)Math.Floor(fx);
+            int row = (int)Math.Floor(fy);
+            if (column < 0 || row < 0 || column >= columns || row >= rows || grid[column, row] == nullValue)
+                return nullValue;
+
+            int size = Math.Max(1, kernelSize);
+            int first = -(size - 1) / 2;
+            double sum = 0;
+            int count = 0;
+            for (int i = first; i < first + size; i++)
+            {
+                for (int j = first; j < first + size; j++)
+                {
+                    int cx = column + i, cy = row + j;
+                    if (cx < 0 || cy < 0 || cx >= columns || cy >= rows || grid[cx, cy] == nullValue)
+                        continue;
+                    sum += grid[cx, cy];
+                    count++;
+                }
+            }
+            return sum / count;
+        }
+
+        /// <summary>
+        /// The mean of the non-null cells among the four cell centres around the UTM point, each
+        /// weighted by the inverse of its distance from the point (a centre on the point gives its
+        /// own value). Cells are cellWidth square (the envelope's division when not above 0).
+        /// nullValue when the point's own cell is outside the grid or null.
+        /// </summary>
+        public static double GetRasterValueBilinearDistanceWeighted(double[,] grid, Rect envelope, double cellWidth, double nullValue, double x, double y)
+        {
+            int columns = grid.GetLength(0);
+            int rows = grid.GetLength(1);
+            double width = cellWidth > 0 ? cellWidth : envelope.Width / columns;
+            double height = cellWidth > 0 ? cellWidth : envelope.Height / rows;
+            double fx = (x - envelope.X) / width;
+            double fy = (envelope.Y + envelope.Height - y) / height;
+            if (double.IsNaN(fx) || double.IsNaN(fy))
+                return nullValue;
+            int cellX = (int)Math.Floor(fx);
+            int cellY = (int)Math.Floor(fy);
+            if (cellX < 0 || cellY < 0 || cellX >= columns || cellY >= rows || grid[cellX, cellY] == nullValue)
+                return nullValue;
+
+            int x0 = (int)Math.Floor(fx - 0.5);
+            int y0 = (int)Math.Floor(fy - 0.5);
+            double sum = 0, weights = 0;
+            for (int i = 0; i <= 1; i++)
+            {
+                for (int j = 0; j <= 1; j++)
+                {
+                    int cx = x0 + i, cy = y0 + j;
+                    if (cx < 0 || cy < 0 || cx >= columns || cy >= rows || grid[cx, cy] == nullValue)
+                        continue;
+                    double distance = Math.Sqrt(Math.Pow((cx + 0.5 - fx) * width, 2) + Math.Pow((cy + 0.5 - fy) * height, 2));
+                    if (distance < 1e-9 * width)
+                        return grid[cx, cy];
+                    sum += grid[cx, cy] / distance;
+                    weights += 1 / distance;
+                }
+            }
+            return weights > 0 ? sum / weights : grid[cellX, cellY];
+        }
+
+        /// <summary>
+        /// The value at the UTM point of a straight line fitted, by weighted least squares, to the
+        /// surface's cell values along the bearing (degrees, 0 north) through the point, sampled a
+        /// cell apart up to filterSize / 2 either side. Samples nearer the point weigh more (the
+        /// weight falls linearly with the distance). nullValue when the point's own cell is outside
+        /// the grid or null.
+        /// </summary>
+        public static double GetRasterValueInlineRegressionWeighted(SerializableGridLayer gridLayer, Point point, double angle, double filterSize)
+        {
+            var grid = gridLayer.Grid;
+            var envelope = gridLayer.Envelope;
+            double nullValue = gridLayer.NullValue;
+            if (grid == null || GetRasterValue(grid, envelope, nullValue, point.X, point.Y) == nullValue)
+                return nullValue;
+
+            double spacing = gridLayer.PixelSize > 0 ? gridLayer.PixelSize : envelope.Width / grid.GetLength(0);
+            double half = Math.Max(0, filterSize / 2);
+            int steps = spacing > 0 ? (int)Math.Floor(half / spacing) : 0;
+            double sw = 0, swd = 0, swv = 0, swdd = 0, swdv = 0;
+            for (int k = -steps; k <= steps; k++)
+            {
+                double d = k * spacing;
+                var p = GeoCalcs.MovePoint(point, angle, d);
+                double v = GetRasterValue(grid, envelope, nullValue, p.X, p.Y);
+                if (v == nullValue || double.IsNaN(v))
+                    continue;
+                double w = 1 - Math.Abs(d) / (half + spacing);
+                sw += w;
+                swd += w * d;
+                swv += w * v;
+                swdd += w * d * d;
+                swdv += w * d * v;
+            }
+
+            double denominator = sw * swdd - swd * swd;
+            if (Math.Abs(denominator) < 1e-12)
+                return swv / sw;
+            double slope = (sw * swdv - swd * swv) / denominator;
+            return (swv - slope * swd) / sw;
         }
     }
 }

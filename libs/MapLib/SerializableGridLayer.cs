@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Windows;
 using System.Xml.Serialization;
+using g3;
 
 namespace MapLib
 {
@@ -122,6 +123,19 @@ namespace MapLib
                 }
                 return stats;
             }
+        }
+
+        /// <summary>
+        /// The grid as a triangle mesh with a vertex at the centre of each non-null cell; the
+        /// vertices are relative to the returned offset, the centre of the south-west cell.
+        /// </summary>
+        public (DMesh3 mesh, Point offset) ToMesh()
+        {
+            var envelope = Envelope;
+            var half = PixelSize / 2;
+            var cellCentres = new Rect(envelope.X + half, envelope.Y + half,
+                Math.Max(0, envelope.Width - PixelSize), Math.Max(0, envelope.Height - PixelSize));
+            return MeshHelpers.ToMesh(_grid, cellCentres, NullValue);
         }
 
         /// <summary>

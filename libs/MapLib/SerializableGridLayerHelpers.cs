@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 
 namespace MapLib
@@ -78,6 +80,70 @@ namespace MapLib
             }
             normalized.Grid = grid;
             return normalized;
+        }
+    
+
+        /// <summary>
+        /// A copy of the layer with its own copy of the grid.
+        /// </summary>
+        public static SerializableGridLayer Clone(SerializableGridLayer layer)
+        {
+            return layer.Clone();
+        }
+
+        /// <summary>
+        /// A copy of the layer's georeference and null value holding the given grid.
+        /// </summary>
+        public static SerializableGridLayer Clone(SerializableGridLayer layer, double[,] grid)
+        {
+            return new SerializableGridLayer
+            {
+                Grid = grid,
+                Origin = layer.Origin,
+                PixelSize = layer.PixelSize,
+                NullValue = layer.NullValue,
+                UtmZone = layer.UtmZone,
+                UtmNS = layer.UtmNS,
+                GridStringFormat = layer.GridStringFormat,
+            };
+        }
+
+        /// <summary>
+        /// A layer over the boundary's extent, snapped outwards to whole cells, with every cell null.
+        /// </summary>
+        public static SerializableGridLayer CreateEmptySerializableGridLayerFromBoundary(List<Point> boundary, double nullValue, double cellSize, int utmZone, string utmNS)
+        {
+            return CreateDefaultSerializableGridLayerFromBoundary(boundary, nullValue, nullValue, cellSize, utmZone, utmNS);
+        }
+
+        /// <summary>
+        /// A layer over the boundary's extent, snapped outwards to whole cells: cells whose centre
+        /// lies inside the boundary hold defaultValue, the others are null.
+        /// </summary>
+        public static SerializableGridLayer CreateDefaultSerializableGridLayerFromBoundary(List<Point> boundary, double nullValue, double defaultValue, double cellSize, int utmZone, string utmNS)
+        {
+            double minX = boundary.Min(p => p.X), maxX = boundary.Max(p => p.X);
+            double minY = boundary.Min(p => p.Y), maxY = boundary.Max(p => p.Y);
+            minX = Math.Floor(minX / cellSize) * cellSize;
+            minY = Math.Floor(minY / cellSize) * cellSize;
+            int columns = Math.Max(1, (int)Math.Ceiling((maxX - minX) / cellSize - 1e-9));
+            int rows = Math.Max(1, (int)Math.Ceiling((maxY - minY) / cellSize - 1e-9));
+            var grid = GridHelpers.InitializeGridWithValue(columns, rows, nullValue);
+            var layer = new SerializableGridLayer
+            {
+                Grid = grid,
+                Origin = new Point(minX, minY),
+                PixelSize = cellSize,
+                NullValue = nullValue,
+                UtmZone = utmZone,
+                UtmNS = utmNS,
+            };
+            if (defaultValue.Equals(nullValue))
+                return layer;
+            var raster = new RasterStoreFast { Envelope = layer.Envelope, NullValue = nullValue, Grid = grid };
+            foreach (var cell in raster.GridPointsInPolygonByScanLineOblique(boundary))
+                grid[cell.X, cell.Y] = defaultValue;
+            return layer;
         }
     }
 }

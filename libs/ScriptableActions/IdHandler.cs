@@ -46,6 +46,31 @@ namespace ScriptableActions
             Interlocked.Exchange(ref _lastId, 0);
         }
 
+        /// <summary>
+        /// Hands out Ids above lastId from now on (when lastId is above the last one handed out),
+        /// e.g. after loading another project, which numbers from 1 again, beside the open one.
+        /// </summary>
+        public static void ContinueAfter(int lastId)
+        {
+            int current;
+            do
+            {
+                current = _lastId;
+                if (current >= lastId)
+                    return;
+            }
+            while (Interlocked.CompareExchange(ref _lastId, lastId, current) != current);
+        }
+
+        /// <summary>
+        /// Gives the object a new Id, e.g. when it moves into a project whose objects may carry its
+        /// old one.
+        /// </summary>
+        public void RenewId()
+        {
+            _id = nextId();
+        }
+
         private static int nextId()
         {
             return Interlocked.Increment(ref _lastId);

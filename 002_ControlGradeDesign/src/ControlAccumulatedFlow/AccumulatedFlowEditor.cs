@@ -21,11 +21,8 @@ using ControlOverlays.Models;
 
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.ImageUtility;
-using CommonLib.HelperCode.Geometry.Utility;
 
 using MapLib;
-using CommonLib.HelperCode.Geometry.Models;
 
 namespace ControlAccumulatedFlow
 {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.ImageUtility;
 
 using CommonWindows.HelperCode;
 

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
-using static ControlTrackMap3D.HelperCode.Utilities;
 
 namespace ControlAspect
 {

@@ -2,7 +2,6 @@ using ControlGradeDesign.HelperCode;
 using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
 using ControlOverlays;
-using ControlTrackMap3D.HelperCode;
 using Mapper;
 using MapLib;
 using System.ComponentModel;

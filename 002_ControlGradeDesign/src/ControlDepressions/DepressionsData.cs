@@ -4,7 +4,6 @@ using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
 using CommonLib.HelperCode;
 using CommonLib.Models;
-using CommonLib.WPF;
 using ControlGradeDesign.Overlays.Depressions;
 using ControlLayerManagement.Models;
 using GeoImageLib;

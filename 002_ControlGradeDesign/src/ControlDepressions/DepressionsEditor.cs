@@ -7,7 +7,6 @@ using System.Windows;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using System.ComponentModel;
-using ControlGradeDesign.Models;
 using System.Collections;
 using MapLib;
 using System.Collections.Concurrent;
@@ -24,7 +23,6 @@ using ControlOverlays;
 using ControlOverlays.Models;
 using System.Threading;
 using System.Windows.Media;
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using NGettext.Wpf;
 
 namespace ControlDepressions
@@ -954,7 +952,7 @@ namespace ControlDepressions
 
         protected override void MapControl_MouseDownEvent(object sender, Mapper.MapControl.OnMouseUpOrDownEventArgs e)
         {
-            if (EditMode == EditModes.None || !MouseHelpers.IsOnlyLeftPressed) return;
+            if (EditMode == OverlayEditMode.None || !MouseHelpers.IsOnlyLeftPressed) return;
 
             // The result is marked as not populated before sampling, so the window does not show
             // old results for the new point while the sample runs.

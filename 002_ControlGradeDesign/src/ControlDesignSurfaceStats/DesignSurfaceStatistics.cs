@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using GradeDesignProjectVariables;
 using ControlLayerManagement.Models;
+using MapLib;
 using System.Xml.Serialization;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -198,7 +199,7 @@ namespace ControlDesignSurfaceStats
 				this.Statistics = null;
 				return;
 			}
-			var design_cutfillDif = ElevationLayerVariables.CalculateCutFillStats( cutFillLayer.GridLayer, CompactionRatio );
+			var design_cutfillDif = ElevationLayerVariables.CalculateCutFillStats( cutFillLayer.GridLayer, CompactionRatio, null );
 
 			// Subtract the moving rock layers from the design surface
 			var designMovingRock_Difference = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats( cutFillGridLayer, clippedDesignSurface.GridLayer );

@@ -10,7 +10,6 @@ using ControlLayerManagement.Models;
 using ControlOverlays;
 
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.Geometry.Utility;
 using CommonLib.Models;
 
 using GradeDesignProjectVariables;

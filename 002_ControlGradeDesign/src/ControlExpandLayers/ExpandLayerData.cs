@@ -65,7 +65,7 @@ public class ExpandLayerData : LayerVariables, ICacheable
         {
             // Changing the project raises ActiveSurfaces too, so the combo box reloads, and the
             // surface selection is reset to the new project's list.
-            if (setValue(ref _projVars, value, [nameof(ActiveSurfaces)]))
+            if (setValue(ref _projVars, value, nameof(ProjVars), nameof(ActiveSurfaces)))
                 SurfaceLayer = GetSelectedOrFirstActiveSurface(ActiveSurfaces);
         }
     }

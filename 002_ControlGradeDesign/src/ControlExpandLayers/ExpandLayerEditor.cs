@@ -11,7 +11,6 @@ using Mapper;
 using static ControlLayerManagement.Commands;
 using MapLib;
 using System.Windows.Media.Imaging;
-using static MapLib.ShapeSorter;
 using System.Windows.Threading;
 using System.Threading;
 
@@ -89,8 +88,8 @@ public class ExpandLayerEditor : OverlayEditor
         {
             // Natural takes priority over trend; if neither is set, the closest-value method is
             // used.
-            SurfaceLib.ExpandContract.ExpandMethod method = _data.UseNaturalMethod ? SurfaceLib.ExpandContract.ExpandMethod.usingNaturalNeighbors :
-                _data.UseTrendMethod ? SurfaceLib.ExpandContract.ExpandMethod.usingfAverageTrend : SurfaceLib.ExpandContract.ExpandMethod.usingfClosestValue;
+            SurfaceLib.ExpandContract.ExpandMethod method = _data.UseNaturalMethod ? SurfaceLib.ExpandContract.ExpandMethod.Natural :
+                _data.UseTrendMethod ? SurfaceLib.ExpandContract.ExpandMethod.Trend : SurfaceLib.ExpandContract.ExpandMethod.Flat;
             SurfaceLib.ExpandContract.ExpandOrContractRaster(rasterStore, expandBy, method, _data.KernelSize, _data.BusyStatus.ProgressChangedEventHandler, token);
             // Checked again so a cancel that arrives just as the call ends still skips storing the
             // result.

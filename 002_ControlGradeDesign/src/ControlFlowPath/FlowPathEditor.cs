@@ -2,7 +2,7 @@ using ControlGradeDesign.HelperCode;
 using ControlOverlays;
 using CommonLib;
 using CommonLib.HelperCode;
-using ControlOverlays.Commands;
+using static ControlOverlays.Commands;
 using MapLib;
 using MapLib.SurfaceCreation;
 using Mapper;
@@ -11,13 +11,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Remoting.Contexts;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using ControlLayerManagement.Models;
 using System.ComponentModel;
-using static CommonLib.HelperCode.ArrayExtensions;
 using System.Windows.Input;
 using Shapes2DHelper;
 
@@ -298,7 +296,7 @@ namespace ControlFlowPath
                 });
                 // This line runs even after cancellation or failure, when FlowPaths stays null.
                 // Update then leaves the previous shapes on the map.
-                data.CacheValues();
+                CacheUtil.CacheValues(data);
                 data.BusyStatus.BusyIndicatorText = "Drawing on the surface";
                 Update();
             }

@@ -403,7 +403,7 @@ namespace ControlFlowPath
                     continue;
                 yield return new LineworkPath
                 {
-                    Path = path.Select(p => new XYZPoint<double>(p)).ToList(),
+                    Path = path.Select(p => new XYZPoint<double>(p.X, p.Y)).ToList(),
                     Label = string.IsNullOrEmpty(DisplayName) ? "Flow Paths" : DisplayName,
                     LineColor = LineColor
                 };

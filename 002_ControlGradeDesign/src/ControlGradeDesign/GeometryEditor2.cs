@@ -5,7 +5,6 @@ using CommonLib.HelperCode;
 using ControlGradeDesign.HelperCode;
 using Mapper;
 using Mapper.HelperCode;
-using GradeDesignProject;
 using Shapes;
 using System;
 using System.Collections.Generic;
@@ -1244,13 +1243,13 @@ namespace ControlGradeDesign
             }
             // With two points the moving end is the last point. Once the ring is closed the last
             // point is the closing copy of the first, so the moving point is second to last.
-            if (incomplete.Count == 2)
+            if (incomplete.Length == 2)
             {
                 incomplete[1] = geoLocation;
             }
-            else if(incomplete.Count > 2)
+            else if(incomplete.Length > 2)
             {
-                incomplete[incomplete.Count - 2] = geoLocation;
+                incomplete[incomplete.Length - 2] = geoLocation;
             }
             MapControl.UpdateInteractiveShapes(MapperLayerNewGeometry, new List<IShape>() { _newGeometryLine });
         }
@@ -1258,13 +1257,13 @@ namespace ControlGradeDesign
         {
             var points = _newGeometryLine.Points;
             Point[] copy;
-            if (points == null || points.Count == 0)
+            if (points == null || points.Length == 0)
             {
                 // The first click stores the point twice so that the mouse move has a second point
                 // to drag as the rubber-band end.
                 copy = new Point[] { point, point };
             }
-            else if(points.Count == 2) 
+            else if(points.Length == 2) 
             {
                 // The second click turns the two-point rubber band into a closed ring: first
                 // point, moving end, new point, then the first point again so the outline closes.
@@ -1272,8 +1271,8 @@ namespace ControlGradeDesign
             }
             else
             {
-                copy = new Point[points.Count + 1];
-                for (int n =0;n < points.Count; ++n)
+                copy = new Point[points.Length + 1];
+                for (int n =0;n < points.Length; ++n)
                 {
                     copy[n] = points[n];
                 }

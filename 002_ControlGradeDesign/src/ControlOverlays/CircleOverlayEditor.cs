@@ -242,7 +242,7 @@ namespace ControlOverlays
                     double angle = 0;
                     // Distance and bearing from centre to cursor become radius and angle, so the
                     // radius handle follows the mouse.
-                    layer.Radius = Convert.ToSingle(MapLib.Utility.GetDistanceAngle(layer.Center, geoLocation, out angle));
+                    layer.Radius = Convert.ToSingle(Utility.GetDistanceAngle(layer.Center, geoLocation, out angle));
                     layer.Angle = angle;
                     Update();
                     break;
@@ -264,7 +264,7 @@ namespace ControlOverlays
             _circleShape.BoundaryWidth = layer.LineThickness;
             _measurementShape.StartPoint = _centerNode.CenterUtm;
             _measurementShape.EndPoint = _radiusNode.CenterUtm;
-            _measurementText.Text = HelperCode.Utility.FormatDistance(layer.Radius);
+            _measurementText.Text = Utility.FormatDistance(layer.Radius);
             // The radius label sits at the midpoint of the centre-to-edge arrow, e.g. centre (0,0)
             // and edge (10,4) give (5,2).
             _measurementText.Location = new Point((_centerNode.CenterUtm.X + _radiusNode.CenterUtm.X) / 2,
@@ -274,7 +274,7 @@ namespace ControlOverlays
             // than along it.
             _measurementText.OffsetAngle = _measurementText.TextAngle + 90;
             _areaText.Location = layer.Center;
-            _areaText.Text = layer.ShowArea ? HelperCode.Utility.FormatArea(layer.Area, 1) : "";
+            _areaText.Text = layer.ShowArea ? Utility.FormatArea(layer.Area, 1) : "";
             // The area label is nudged to the side opposite the radius handle so the two labels do
             // not overlap.
             _areaText.Offset = _radiusNode.CenterUtm.Y > _centerNode.CenterUtm.Y ? -12d : 12d;

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
-using ControlOverlays.HelperCode.ProjectItems;
 using ControlOverlays.Models;
 
 namespace ControlOverlays

@@ -1,6 +1,7 @@
 using CommonLib.HelperCode;
 using ControlGradeDesign.HelperCode;
 using ControlOverlays.Models;
+using Mapper;
 using Mapper.HelperCode;
 using Shapes;
 using System.Collections.Generic;

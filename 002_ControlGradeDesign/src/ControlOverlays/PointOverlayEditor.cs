@@ -1,9 +1,9 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.LoggingCode;
 using ControlGradeDesign.HelperCode;
 using ControlOverlays.Models;
 using CommonWindows.Extensions;
+using MapLib;
 using Mapper;
 using Mapper.HelperCode;
 using Shapes;
@@ -282,7 +282,7 @@ namespace ControlOverlays
     protected override void MapControl_MouseDownEvent(object sender, MapControl.OnMouseUpOrDownEventArgs e)
     {
       // ignore if not in create mode
-      if (EditMode != Mapper.OverlayEditMode.Create) return;
+      if (EditMode != OverlayEditMode.Create) return;
       // Only a new point in its first create step reacts; later states ignore the click.
       if (CreateState != 0) return;
 
@@ -292,7 +292,7 @@ namespace ControlOverlays
     protected override void MapControl_ShapeMouseDownEvent(object sender, OnShapeMouseButtonEventArgs e)
     {
       // ignore if not in create mode
-      if (EditMode != Mapper.OverlayEditMode.Create) return;
+      if (EditMode != OverlayEditMode.Create) return;
 
       Point pt = MapControl.CoordinateConverter.PixelToReal_Point(e.MouseButtonEventArgs.GetPosition(MapControl));
       processMouseDown(pt);
@@ -307,7 +307,7 @@ namespace ControlOverlays
       else
       {
         // left click - continue
-        EditMode = Mapper.OverlayEditMode.None;
+        EditMode = OverlayEditMode.None;
 
         // get elevation from back map
         var elev = _layer.GetElevation(geoLocation);

@@ -10,6 +10,7 @@ using ControlGradeDesign;
 using ControlGradeDesign.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
+using Mapper;
 using Mapper.HelperCode;
 using Shapes;
 

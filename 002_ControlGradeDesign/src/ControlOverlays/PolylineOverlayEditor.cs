@@ -103,7 +103,7 @@ namespace ControlOverlays
                     node.PointName = (point_index++).ToString();
                 }
             }
-            MapControl.UpdateDraggablePointsLayer(_existingNodeLayer, addNodes.ToList(), draggable: true);
+            MapControl.UpdateDraggablePointsLayer(_existingNodeLayer, addNodes.ToList(), pointsAreDraggable: true);
 
             // Keep nodes on top of the shape
             MapControl.SetLayerZIndex(MapperLayerNameNodes, ZIndex + 2);

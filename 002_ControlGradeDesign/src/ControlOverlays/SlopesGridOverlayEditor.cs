@@ -1,14 +1,12 @@
 using ControlGradeDesign;
 using ControlOverlays.Models;
-using ControlPropertyGrid;
-using ControlRotatorKnob;
 using Mapper;
 using Shapes;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
-using static ControlGradeDesign.Commands;
+using static ControlOverlays.Commands;
 
 namespace ControlOverlays
 {

@@ -1,5 +1,4 @@
 using CommonLib;
-using CommonLib.Controls;
 using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
@@ -55,7 +54,7 @@ namespace ControlOverlays
             {
                 // The overlay is exported alone, as one-item list, writing its values at each grid
                 // point.
-                LayerVariables.ExportToCsv(dialog.FileName, new List<LayerVariables> { overlay }, CsvExportMode.PointValues);
+                LayerVariables.ExportToCsv(dialog.FileName, new List<LayerVariables> { overlay }, CsvExportMode.PointValues, null);
                 MessageBox.Show("Export to CSV complete", "Export to CSV", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             catch (Exception ex)

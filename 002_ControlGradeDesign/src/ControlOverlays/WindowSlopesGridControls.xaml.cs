@@ -1,7 +1,5 @@
 using CommonWindows.HelperCode;
-using ControlLayerPropertiesAddIn;
 using ControlOverlays.Models;
-using ControlPropertyGrid;
 using System.Windows;
 using System.Windows.Controls;
 

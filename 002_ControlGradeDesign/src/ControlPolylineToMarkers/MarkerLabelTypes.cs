@@ -19,5 +19,10 @@ namespace ControlPolylineToMarkers
     /// Indicates that labels should not be displayed.
     /// </summary>
     None = 2,
+
+    /// <summary>
+    /// Indicates that the elevation at the marker should be displayed.
+    /// </summary>
+    Elevation = 3,
   }
 }

@@ -7,7 +7,6 @@ using ControlOverlays;
 using ControlOverlays.Models;
 using GradeDesignProjectVariables;
 using ScriptableActions;
-using SurfaceLib.HelperCode.Models;
 using Ookii.Dialogs.Wpf;
 
 #nullable enable

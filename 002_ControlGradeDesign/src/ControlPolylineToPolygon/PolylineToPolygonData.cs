@@ -5,7 +5,6 @@ using ControlOverlays;
 using ControlOverlays.Models;
 using GradeDesignProjectVariables;
 using ScriptableActions;
-using SurfaceLib.HelperCode.Models;
 
 #nullable enable
 

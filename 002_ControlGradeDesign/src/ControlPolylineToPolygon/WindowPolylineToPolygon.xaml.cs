@@ -27,7 +27,7 @@ namespace ControlPolylineToPolygon
 
 		private PolylineToPolygonEditor? _editor => _data!.Editor as PolylineToPolygonEditor;
 
-		private void onClosing(object sender, CancelEventArgs args)
+		private void onClosing(object? sender, CancelEventArgs args)
 		{
 			_editor!.OnClosing();
 		}

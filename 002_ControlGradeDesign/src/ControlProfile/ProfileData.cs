@@ -291,8 +291,8 @@ namespace ControlProfile
                 // A and B are rotated about D, keeping their current distances from it. ABdir of
                 // 90 converts a compass bearing into a math angle, so alpha is measured
                 // counter-clockwise from east.
-                PointA = ControlOverlays.Utility.MovePoint(pd, DistanceAD, alpha + 180);
-                PointB = ControlOverlays.Utility.MovePoint(pd, DistanceBD, alpha);
+                PointA = Mapper.Utility.MovePoint(pd, DistanceAD, alpha + 180);
+                PointB = Mapper.Utility.MovePoint(pd, DistanceBD, alpha);
 
                 _stateCounter++;
 
@@ -594,7 +594,7 @@ namespace ControlProfile
                         var dx = p.X - coordinates.X;
                         var dy = p.Y - coordinates.Y;
                         var angle = CommonLib.HelperCode.UnitConversions.Rad2Deg(Math.Atan2(dy, dx));
-                        PointB = ControlOverlays.Utility.MovePoint(p, DistanceBD, angle);
+                        PointB = Mapper.Utility.MovePoint(p, DistanceBD, angle);
                         // The math angle is converted back into a compass bearing and wrapped into
                         // the 0..360 range, mirroring the AngleAB setter.
                         _angleAB = 90.0 - angle;
@@ -626,7 +626,7 @@ namespace ControlProfile
                         var dx = coordinates.X - p.X;
                         var dy = coordinates.Y - p.Y;
                         var angle = CommonLib.HelperCode.UnitConversions.Rad2Deg(Math.Atan2(dy, dx));
-                        PointA = ControlOverlays.Utility.MovePoint(p, DistanceAD, angle + 180);
+                        PointA = Mapper.Utility.MovePoint(p, DistanceAD, angle + 180);
                         _angleAB = 90.0 - angle;
                         if (_angleAB < 0.0)
                         {
@@ -685,6 +685,24 @@ namespace ControlProfile
             }
             OnPropertyChanged("Points");
             IsPolyline = true;
+            UpdateProfileInfo();
+            return true;
+        }
+
+        /// <summary>
+        /// Appends a vertex as the new end point B (a profile is one line).
+        /// </summary>
+        bool IGeometryLayer.AddVertex(Point coordinates, int feature)
+        {
+            Points.Add(coordinates);
+
+            _potentialPoints = null;
+
+            _stateCounter++;
+
+            IsPolyline = true;
+            OnPropertyChanged("PointB");
+            OnPropertyChanged("Points");
             UpdateProfileInfo();
             return true;
         }

@@ -215,7 +215,7 @@ namespace ControlProfile
             _polylineShape.Points = data.Points.ToArray();
 
             MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()),
-                drawPoints: true, drawLabels: true, minZoom: 1.0);
+                true, true, 1.0);
 
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, new List<IShape>() { _polylineShape, _pointAText, _pointBText });
 
@@ -679,7 +679,7 @@ namespace ControlProfile
                 _potentialNode.CenterUtm = potential;
 
                 MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint>() {_potentialNode},
-                    drawPoints: true, drawLabels: false, minZoom: 1.0);
+                    true, false, 1.0);
 
                 _potentialPoint = potential;
                 _potentialPointIndex = closestPoint;

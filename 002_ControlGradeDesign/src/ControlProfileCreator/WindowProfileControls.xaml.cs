@@ -807,7 +807,7 @@ namespace ControlProfileCreator
                         {
                         System.IO.File.WriteAllText(fileName, sb.ToString());
                         if (MessageBox.Show("Would you like to browse the folder where the export file was saved?", "Export complete", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
-                            System.Diagnostics.Process.Start(System.IO.Path.GetDirectoryName(fileName));
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.GetDirectoryName(fileName)) { UseShellExecute = true });
                         }
                     catch (Exception ex)
                         {

@@ -71,8 +71,8 @@ namespace ControlRegionBlending
 			}
 			var inputSurface = ElevationLayerVariables.FindTopSurface(
 				realWorldLocation,
-				elevationLayers.Cast<ElevationLayerVariables>(),
-				onlySurveyedSurfaces: true);
+				elevationLayers.Cast<ElevationLayerVariables>().Where(l => l.SurfaceType == SurfaceType.Original),
+				activeOnly: true);
 			if (inputSurface == null)
 			{
 				MessageBox.Show("Please click in the region you wish to smooth with a valid surface shown.");
@@ -266,7 +266,7 @@ namespace ControlRegionBlending
 				var isTeleporting = (point - previsous).Length > raster.CellHeight * 4;
 				if (isTeleporting)
 				{
-					yield return boundary.Slice(startIndex, i).ToList();
+					yield return boundary.Skip(startIndex).Take(i - startIndex).ToList();
 					// Skips the point after the jump, so it starts neither the next run nor closes
 					// the last.
 					startIndex = i + 1;
@@ -276,7 +276,7 @@ namespace ControlRegionBlending
 			// A trailing run is returned only when points remain after the last split.
 			if (startIndex != boundary.Count)
 			{
-				yield return boundary.Slice(startIndex).ToList();
+				yield return boundary.Skip(startIndex).ToList();
 			}
 		}
 

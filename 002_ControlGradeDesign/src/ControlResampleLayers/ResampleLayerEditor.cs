@@ -15,7 +15,7 @@ using Mapper;
 using ScriptableActions;
 using SurfaceLib;
 using SurfaceLib.HelperCode;
-using SurfaceLib.HelperCode.PlanarSmoothing;
+using static SurfaceLib.HelperCode.PlanarSmoothing;
 
 #nullable enable
 

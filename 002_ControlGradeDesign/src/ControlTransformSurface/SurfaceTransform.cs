@@ -6,6 +6,7 @@ using CommonLib.Models;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using GradeDesignProjectVariables;
+using Mapper;
 using ImportExportHelper.Readers;
 
 namespace ControlTransformSurface

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using CommonWindows.Documents;
 
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
@@ -127,7 +126,7 @@ namespace ControlWetnessIndex
                             RangeClipMode.ClipToBothMinAndMaximum, false, false, false);
                         break;
                     case WetnessOutputs.MaxSlopeDirection:
-                        wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(_filteredSourceGrid, _sourceRasterStore.NullValue, false, surfaceIsInPercentSlope: false);
+                        wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(_filteredSourceGrid, _sourceRasterStore.NullValue, false);
                         break;
                     case WetnessOutputs.CatchmentArea:
                         wetness = ControlWetnessIndex.WetnessIndex.GetWetnessIndex(_filteredSourceGrid, _sourceRasterStore.NullValue, true);

@@ -8,7 +8,6 @@ using BackgroundWorker = System.ComponentModel.BackgroundWorker;
 using RunWorkerCompletedEventArgs = System.ComponentModel.RunWorkerCompletedEventArgs;
 using System.Xml.Serialization;
 using Mapper;
-using CommonWindows.Documents;
 using System.Threading.Tasks;
 
 using ControlLayerManagement;

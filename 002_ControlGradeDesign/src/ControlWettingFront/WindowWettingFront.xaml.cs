@@ -3,7 +3,6 @@ using System.Windows.Markup;
 using System.Windows;
 using System.ComponentModel;
 
-using CommonWindows.Documents;
 using CommonWindows.HelperCode;
 using MapLib;
 using CommonLib.HelperCode;
@@ -11,7 +10,6 @@ using CommonLib.HelperCode;
 using ColorTablesLib = MapLib.ColorTablesLib;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Misc;
 using static ControlLayerManagement.Commands;
 
 using Mapper;

@@ -20,7 +20,7 @@ using System.Windows.Threading;
 using CommonLib.HelperCode;
 using CommonLib.Models;
 using ControlGradeDesign;
-using ControlGradeDesign.Commands;
+using static ControlGradeDesign.Commands;
 using ControlGradeDesign.HelperCode;
 using CommonLib;
 using CommonWindows;
@@ -1880,7 +1880,7 @@ namespace Mapper
         //If they're not even looking at this...we might as well just return
         if (!ShowSatelliteImagery ||
             ctrlGradeDesign.Instance.Permissions.SatelliteImageryEnabled !=
-            CanDoEnum.Yes ||
+            Permission.Granted ||
             !ctrlGradeDesign.Instance.GlobalSettings.SatelliteImageryEnabled || !UTMManager.IsUtmZone(this.UTMZone))
         {
           DispatcherHelper.RunOnUI(() => { SatelliteLayers.Clear(); });
@@ -2239,7 +2239,7 @@ namespace Mapper
         KmzRelated.SaveImageAsKmz(fileName, layerName, bmp,
           Colors.White,
           bounds, UTMZone + UTMNS);
-        System.Diagnostics.Process.Start(fileName);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fileName) { UseShellExecute = true });
       }
       catch (System.ComponentModel.Win32Exception winEx)
       {
@@ -2305,11 +2305,11 @@ namespace Mapper
 
           string utmnsz = $"{UTMZone.ToString()}{UTMNS}";
           //get the lat/longs of the corner coords at the middle of the pixel
-          CoordsConvert.IUTM2LatLon(midyminus, midx, utmnsz, out pixelBottomLeftLatitude, out pixelBottomLeftLongitude);
-          CoordsConvert.IUTM2LatLon(midy, midxplus, utmnsz, out pixelTopRightLatitude, out pixelTopRightLongitude);
+          CoordsConvert.IUTM2LatLon(midyminus, midx, utmnsz, ref pixelBottomLeftLatitude, ref pixelBottomLeftLongitude);
+          CoordsConvert.IUTM2LatLon(midy, midxplus, utmnsz, ref pixelTopRightLatitude, ref pixelTopRightLongitude);
 
-          CoordsConvert.IUTM2LatLon(tlY, tlX, utmnsz, out latD1, out lonD1);
-          CoordsConvert.IUTM2LatLon(botrightY, botrightX, utmnsz, out latD2, out lonD2);
+          CoordsConvert.IUTM2LatLon(tlY, tlX, utmnsz, ref latD1, ref lonD1);
+          CoordsConvert.IUTM2LatLon(botrightY, botrightX, utmnsz, ref latD2, ref lonD2);
 
           var pixelWidthInDegrees = Math.Abs(pixelTopRightLongitude - pixelBottomLeftLongitude);     //pixel width in degrees
           var pixelHeightInDegrees = Math.Abs(pixelTopRightLatitude - pixelBottomLeftLatitude);      //pixel height in degrees
@@ -3660,7 +3660,7 @@ namespace Mapper
     /// <param name="draggablePoints"></param>
     /// <param name="pointsAreDraggable"></param>
     public void SetDraggablePointsLayer(String name, List<DraggablePoint> draggablePoints,
-      Boolean pointsAreDraggable, Boolean movePointWhenDragged, Double layerOpacityDuringDrag)
+      Boolean pointsAreDraggable = true, Boolean movePointWhenDragged = true, Double layerOpacityDuringDrag = 1.0)
     {
       if (!DraggablePointsLayerExists(name))
       {
@@ -3697,7 +3697,7 @@ namespace Mapper
     }
 
     public void UpdateDraggablePointsLayer(String name, List<DraggablePoint> draggablePoints, 
-      Boolean pointsAreDraggable, Boolean movePointWhenDragged, Double layerOpacityDuringDrag)
+      Boolean pointsAreDraggable = true, Boolean movePointWhenDragged = true, Double layerOpacityDuringDrag = 1.0)
     {
       if (!DraggablePointsLayerExists(name))
       {

@@ -59,6 +59,39 @@ namespace SurfaceLib.HelperCode
             }
         }
 
+        /// <summary>
+        /// Finds the vertical shift (bias) of a design for which cut = targetCutFillRatio · (fill −
+        /// volumeToIgnore), by Newton steps on the volumes and areas the evaluation gives for a
+        /// shift (raising the design by one unit takes one unit of volume per cut cell off the cut
+        /// and adds one per fill cell to the fill). Volumes are in cell units. Stops when the
+        /// balance is within tolerance; exceededIterations tells whether it stopped after the
+        /// iteration limit instead. The evaluation is called last with the returned shift. Returns
+        /// the shift and the cut/fill ratio reached, cut / (fill − volumeToIgnore).
+        /// </summary>
+        public static (double bias, double cutFillRatio) EstimateVerticalShiftForVolumes(double volumeToIgnore, double targetCutFillRatio,
+            Func<double, (double cutVolume, double cutArea, double fillVolume, double fillArea)> evaluate, double tolerance, out bool exceededIterations)
+        {
+            const int maximumIterations = 50;
+            double bias = 0;
+            var result = evaluate(bias);
+            exceededIterations = true;
+            for (int i = 0; i < maximumIterations; i++)
+            {
+                double imbalance = result.cutVolume - targetCutFillRatio * (result.fillVolume - volumeToIgnore);
+                if (Math.Abs(imbalance) <= tolerance)
+                {
+                    exceededIterations = false;
+                    break;
+                }
+                double slope = -result.cutArea - targetCutFillRatio * result.fillArea;
+                // With no changed cell the balance does not move with the shift; step by one unit
+                // towards it instead.
+                bias += slope != 0 ? -imbalance / slope : Math.Sign(imbalance);
+                result = evaluate(bias);
+            }
+            return (bias, result.cutVolume / (result.fillVolume - volumeToIgnore));
+        }
+
         private static double balance(double[,] originalGrid, double[,] designGrid, double nullValue, double compactionRatio, double cellArea, double shift)
         {
             double fill = 0, cut = 0;

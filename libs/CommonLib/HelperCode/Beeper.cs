@@ -8,6 +8,11 @@ namespace CommonLib.HelperCode
     /// </summary>
     public static class Beeper
     {
+        /// <summary>
+        /// The usual short alert tone (800 Hz for 200 ms).
+        /// </summary>
+        public static void Beep() => Beep(800, 200);
+
         public static void Beep(int frequency, int durationMs)
         {
             // Only Windows can play a tone of a given pitch; elsewhere there is no sound.

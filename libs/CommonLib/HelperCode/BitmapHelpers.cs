@@ -131,6 +131,153 @@ namespace CommonLib.HelperCode
             return bitmap;
         }
 
+        // The largest side ResizeByScreenCoordinate makes.
+        private const int MAXRESIZEPIXELS = 4096;
+
+        /// <summary>
+        /// The bitmap, which covers extent, placed into a transparent bitmap that covers
+        /// targetExtent (both north-up map rectangles, Y growing north), at the bitmap's own
+        /// resolution but no more than 4096 pixels a side. Parts outside targetExtent are cut off.
+        /// </summary>
+        public static BitmapSource ResizeByScreenCoordinate(BitmapSource bitmap, Rect extent, Rect targetExtent)
+        {
+            if (bitmap == null)
+                throw new ArgumentNullException(nameof(bitmap));
+            if (!(extent.Width > 0 && extent.Height > 0 && targetExtent.Width > 0 && targetExtent.Height > 0))
+                throw new ArgumentException("Both extents need a size.");
+
+            double width = targetExtent.Width * bitmap.PixelWidth / extent.Width;
+            double height = targetExtent.Height * bitmap.PixelHeight / extent.Height;
+            double shrink = Math.Min(1, MAXRESIZEPIXELS / Math.Max(width, height));
+            int pixelWidth = Math.Max(1, (int)Math.Round(width * shrink));
+            int pixelHeight = Math.Max(1, (int)Math.Round(height * shrink));
+            double scaleX = pixelWidth / targetExtent.Width;
+            double scaleY = pixelHeight / targetExtent.Height;
+
+            // Pixel rows run south, so the image's top is its north edge (Y + Height).
+            var placement = new Rect(
+                (extent.X - targetExtent.X) * scaleX,
+                (targetExtent.Y + targetExtent.Height - (extent.Y + extent.Height)) * scaleY,
+                extent.Width * scaleX,
+                extent.Height * scaleY);
+
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+                context.DrawImage(bitmap, placement);
+            var result = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96, PixelFormats.Pbgra32);
+            result.Render(visual);
+            result.Freeze();
+            return result;
+        }
+
+        /// <summary>
+        /// The bitmap, which covers extent, redrawn with one pixel per cell of cellSize over
+        /// targetExtent (both north-up map rectangles, Y growing north); parts of targetExtent the
+        /// bitmap does not cover are transparent.
+        /// </summary>
+        public static BitmapSource Resize(BitmapSource bitmap, Rect extent, double cellSize, Rect targetExtent)
+        {
+            if (bitmap == null)
+                throw new ArgumentNullException(nameof(bitmap));
+            if (!(cellSize > 0 && extent.Width > 0 && extent.Height > 0 && targetExtent.Width > 0 && targetExtent.Height > 0))
+                throw new ArgumentException("The extents and the cell size need a size.");
+
+            int pixelWidth = Math.Max(1, (int)Math.Round(targetExtent.Width / cellSize));
+            int pixelHeight = Math.Max(1, (int)Math.Round(targetExtent.Height / cellSize));
+            double scaleX = pixelWidth / targetExtent.Width;
+            double scaleY = pixelHeight / targetExtent.Height;
+
+            // Pixel rows run south, so the image's top is its north edge (Y + Height).
+            var placement = new Rect(
+                (extent.X - targetExtent.X) * scaleX,
+                (targetExtent.Y + targetExtent.Height - (extent.Y + extent.Height)) * scaleY,
+                extent.Width * scaleX,
+                extent.Height * scaleY);
+
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+                context.DrawImage(bitmap, placement);
+            var result = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96, PixelFormats.Pbgra32);
+            result.Render(visual);
+            result.Freeze();
+            return result;
+        }
+
+        /// <summary>
+        /// The bitmap's pixels in its own pixel format, with no padding between rows.
+        /// </summary>
+        public static BitmapPixelData ConvertToBytes(this BitmapSource bitmap)
+        {
+            int bytesPerPixel = (bitmap.Format.BitsPerPixel + 7) / 8;
+            int bytesPerRow = bitmap.PixelWidth * bytesPerPixel;
+            var pixels = new byte[bytesPerRow * bitmap.PixelHeight];
+            bitmap.CopyPixels(pixels, bytesPerRow, 0);
+            return new BitmapPixelData
+            {
+                Pixels = pixels,
+                PixelWidth = bitmap.PixelWidth,
+                PixelHeight = bitmap.PixelHeight,
+                BytesPerPixel = bytesPerPixel,
+                BytesPerRow = bytesPerRow
+            };
+        }
+
+        /// <summary>
+        /// Writes pixels, rows stride bytes apart, into the rectangle of the bitmap.
+        /// </summary>
+        public static void CopyFromBytes(this WriteableBitmap bitmap, Int32Rect rect, byte[] pixels, int stride)
+        {
+            bitmap.WritePixels(rect, pixels, stride, 0);
+        }
+
+        /// <summary>
+        /// The bitmap cut down to the smallest rectangle holding every pixel that is not
+        /// edgeColor (alpha ignored); imageRect is that rectangle. A bitmap of edgeColor only is
+        /// returned whole.
+        /// </summary>
+        public static BitmapSource TrimEdges(this BitmapSource bitmap, Color edgeColor, out Int32Rect imageRect)
+        {
+            var (pixels, width, height) = toBgra32(bitmap);
+            int left = width, right = -1, top = height, bottom = -1;
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int i = (y * width + x) * 4;
+                    if (pixels[i] != edgeColor.B || pixels[i + 1] != edgeColor.G || pixels[i + 2] != edgeColor.R)
+                    {
+                        left = Math.Min(left, x);
+                        right = Math.Max(right, x);
+                        top = Math.Min(top, y);
+                        bottom = Math.Max(bottom, y);
+                    }
+                }
+            }
+            if (right < 0)
+            {
+                imageRect = new Int32Rect(0, 0, width, height);
+                return bitmap;
+            }
+            imageRect = new Int32Rect(left, top, right - left + 1, bottom - top + 1);
+            var cropped = new CroppedBitmap(bitmap, imageRect);
+            cropped.Freeze();
+            return cropped;
+        }
+
+        /// <summary>
+        /// The bitmap encoded as PNG.
+        /// </summary>
+        public static byte[] ToByteArray(this System.Drawing.Bitmap bitmap)
+        {
+            if (bitmap == null)
+                throw new ArgumentNullException(nameof(bitmap));
+            using (var stream = new MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return stream.ToArray();
+            }
+        }
+
         /// <summary>
         /// A GDI+ copy of the bitmap in 32-bit ARGB.
         /// </summary>

@@ -17,11 +17,23 @@ namespace CommonLib.HelperCode
         private int _busyIndicatorProgressValue;
         private TimeSpan _displayDelay;
         private bool _allowCancel;
+        private bool _isIndeterminate;
+        private System.Threading.CancellationTokenSource _cancellationTokenSource = new System.Threading.CancellationTokenSource();
 
         public bool IsBusy
         {
             get => _isBusy;
-            private set => setValue(ref _isBusy, value);
+            private set => setValue(ref _isBusy, value, nameof(IsBusy), nameof(ShowBusyIndicator));
+        }
+
+        /// <summary>
+        /// Shows (true) or hides (false) the busy indicator directly, for work not run through
+        /// Start; the same state as IsBusy.
+        /// </summary>
+        public bool ShowBusyIndicator
+        {
+            get => IsBusy;
+            set => IsBusy = value;
         }
 
         public string BusyIndicatorText
@@ -67,12 +79,61 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Whether the progress is unknown, so the indicator shows motion instead of a percentage.
+        /// </summary>
+        public bool IsIndeterminate
+        {
+            get => _isIndeterminate;
+            set => setValue(ref _isIndeterminate, value);
+        }
+
+        /// <summary>
+        /// The token the running work watches; Cancel cancels it. Work started after a cancel,
+        /// once nothing is running, gets a fresh token.
+        /// </summary>
+        public System.Threading.CancellationToken CancellationToken
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    return _cancellationTokenSource.Token;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Asks the running work to stop: sets IsCancelled and cancels CancellationToken.
+        /// </summary>
+        public void Cancel()
+        {
+            System.Threading.CancellationTokenSource source;
+            lock (_lock)
+            {
+                source = _cancellationTokenSource;
+            }
+            IsCancelled = true;
+            source.Cancel();
+        }
+
+        private void renewCancellationIfCancelled()
+        {
+            lock (_lock)
+            {
+                if (_cancellationTokenSource.IsCancellationRequested)
+                    _cancellationTokenSource = new System.Threading.CancellationTokenSource();
+            }
+        }
+
+        /// <summary>
         /// Shows the text with the progress at zero until the returned scope is disposed.
         /// </summary>
         public IDisposable Start(string text)
         {
             lock (_lock)
             {
+                if (_running == 0 && _cancellationTokenSource.IsCancellationRequested)
+                    _cancellationTokenSource = new System.Threading.CancellationTokenSource();
                 _running++;
             }
 
@@ -81,6 +142,47 @@ namespace CommonLib.HelperCode
             IsBusy = true;
             return new Scope(this);
         }
+
+        /// <summary>
+        /// Start, with whether the user may cancel the work and how long it runs before the
+        /// indicator shows.
+        /// </summary>
+        public IDisposable Start(string text, bool allowCancel, TimeSpan displayDelay)
+        {
+            AllowCancel = allowCancel;
+            DisplayDelay = displayDelay;
+            return Start(text);
+        }
+
+        /// <summary>
+        /// Start, with whether the user may cancel the work.
+        /// </summary>
+        public IDisposable Start(string text, bool allowCancel) => Start(text, allowCancel, TimeSpan.Zero);
+
+        /// <summary>
+        /// Start with the indeterminate flag, the delay before the indicator shows (none when
+        /// null), the starting progress in percent, and whether the user may cancel.
+        /// </summary>
+        public IDisposable Start(string text, bool isIndeterminate, TimeSpan? displayDelay, int progress, bool canCancel)
+        {
+            AllowCancel = canCancel;
+            DisplayDelay = displayDelay ?? TimeSpan.Zero;
+            var scope = Start(text);
+            IsIndeterminate = isIndeterminate;
+            BusyIndicatorProgressValue = Math.Max(0, Math.Min(100, progress));
+            return scope;
+        }
+
+        /// <summary>
+        /// Reports progress into the status: the percentage, and the text when the report carries
+        /// one as its user state.
+        /// </summary>
+        public System.ComponentModel.ProgressChangedEventHandler ProgressChangedEventHandler => (sender, e) =>
+        {
+            BusyIndicatorProgressValue = Math.Max(0, Math.Min(100, e.ProgressPercentage));
+            if (e.UserState is string text)
+                BusyIndicatorText = text;
+        };
 
         /// <summary>
         /// Ends every running piece of work at once (scopes still open then end nothing more) and
@@ -93,6 +195,7 @@ namespace CommonLib.HelperCode
                 _running = 0;
             }
 
+            renewCancellationIfCancelled();
             IsBusy = false;
             IsCancelled = false;
             BusyIndicatorText = string.Empty;

@@ -72,6 +72,23 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Remembers the current value of each [Cache] property of the object (SaveCachableValues
+        /// under the object's own entry).
+        /// </summary>
+        public static void CacheValues(object target)
+        {
+            SaveCachableValues(target);
+        }
+
+        /// <summary>
+        /// SaveCachableValues for a target of a known type.
+        /// </summary>
+        public static void SaveCachableValues<T>(T target, string key = null) where T : class
+        {
+            SaveCachableValues((object)target, key);
+        }
+
+        /// <summary>
         /// Remembers the current value of each [Cache] property.
         /// </summary>
         public static void SaveCachableValues(object target, string key = null)

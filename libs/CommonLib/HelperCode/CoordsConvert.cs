@@ -16,6 +16,22 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Converts a UTM position to latitude and longitude in degrees.
         /// </summary>
+        public static void IUTM2LatLon(double northing, double easting, int zone, string ns, ref double lat, ref double lon)
+        {
+            IUTM2LatLon(northing, easting, zone + ns, ref lat, ref lon);
+        }
+
+        /// <summary>
+        /// Converts a latitude and longitude in degrees to UTM in the zone they lie in.
+        /// </summary>
+        public static Point ConvertLlToUtm(double lat, double lon)
+        {
+            return ConvertLlToUtm(new Point(lon, lat), GetUtmZone(lat, lon), GetUtmNS(lat, lon));
+        }
+
+        /// <summary>
+        /// Converts a UTM position to latitude and longitude in degrees.
+        /// </summary>
         public static void IUTM2LatLon(double northing, double easting, string zoneNs, ref double lat, ref double lon)
         {
             if (string.IsNullOrWhiteSpace(zoneNs))
@@ -72,6 +88,15 @@ namespace CommonLib.HelperCode
             double lat = 0, lon = 0;
             IUTM2LatLon(utm.Y, utm.X, zoneNs, ref lat, ref lon);
             return new Point(lon, lat);
+        }
+
+        /// <summary>
+        /// Converts an easting and northing in the zone number and hemisphere ("N" or "S") to a
+        /// longitude (X) and latitude (Y) in degrees.
+        /// </summary>
+        public static Point ConvertUtmToLl(double easting, double northing, int utmZone, string utmNS)
+        {
+            return ConvertUtmToLl(new Point(easting, northing), utmZone + utmNS);
         }
 
         /// <summary>

@@ -13,6 +13,15 @@ namespace CommonLib.HelperCode
     public static class EnumerableExtensions
     {
         /// <summary>
+        /// Adds the item and returns it.
+        /// </summary>
+        public static T AddR<T>(this ICollection<T> collection, T item)
+        {
+            collection.Add(item);
+            return item;
+        }
+
+        /// <summary>
         /// A new observable collection holding the items in order.
         /// </summary>
         public static ObservableCollection<T> ToObservable<T>(this IEnumerable<T> source)
@@ -113,6 +122,22 @@ namespace CommonLib.HelperCode
         {
             foreach (var item in items)
                 collection.Add(item);
+        }
+
+        public static void AddAll<T>(this ICollection<T> collection, params T[] items)
+        {
+            foreach (var item in items)
+                collection.Add(item);
+        }
+
+        /// <summary>
+        /// Removes each of the items from the collection (the items are listed first, so they may
+        /// be drawn from the collection itself).
+        /// </summary>
+        public static void RemoveAll<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (var item in items.ToList())
+                collection.Remove(item);
         }
 
         /// <summary>

@@ -11,6 +11,62 @@ namespace CommonLib.HelperCode
     public static class FileHelpers
     {
         /// <summary>
+        /// Names are cut to this many characters before a suffix is added.
+        /// </summary>
+        private const int MAX_NAME_LENGTH = 64;
+
+        /// <summary>
+        /// The name with every character a file name cannot hold replaced by '_'.
+        /// </summary>
+        public static string MakeValidFileName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return "_";
+            }
+            var invalid = Path.GetInvalidFileNameChars();
+            var chars = name.ToCharArray();
+            for (var i = 0; i < chars.Length; i++)
+            {
+                if (Array.IndexOf(invalid, chars[i]) >= 0 || chars[i] == '/' || chars[i] == '\\')
+                {
+                    chars[i] = '_';
+                }
+            }
+            return new string(chars);
+        }
+
+        /// <summary>
+        /// The name cut to MAX_NAME_LENGTH characters, followed by " " and the number, e.g. "Line 2".
+        /// </summary>
+        public static string RestrictNameLengthAndAlwaysAddSuffix(string name, int suffix)
+        {
+            name = (name ?? string.Empty).Trim();
+            if (name.Length > MAX_NAME_LENGTH)
+            {
+                name = name.Substring(0, MAX_NAME_LENGTH).TrimEnd();
+            }
+            return name.Length == 0 ? suffix.ToString() : name + " " + suffix;
+        }
+
+        /// <summary>
+        /// Asks the user for a file to save to, with the dialog's title, default extension and
+        /// filter; an empty string when the user cancels.
+        /// </summary>
+        public static string GetFilenameToSaveTo(string title, string defaultExtension, string filter)
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Title = title,
+                DefaultExt = defaultExtension,
+                Filter = filter,
+                AddExtension = true,
+                OverwritePrompt = true,
+            };
+            return dialog.ShowDialog() == true ? dialog.FileName : string.Empty;
+        }
+
+        /// <summary>
         /// Creates a new, empty folder in the user's temporary folder and returns its path.
         /// </summary>
         public static string GetTemporaryDirectory()

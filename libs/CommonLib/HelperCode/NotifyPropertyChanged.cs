@@ -15,6 +15,14 @@ namespace CommonLib.HelperCode
         [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
 
+        public delegate void PropertyChangingHandler(string propertyName, object oldValue, object newValue);
+
+        /// <summary>
+        /// Raised by setValue before a new value is stored, with the old and the new value.
+        /// </summary>
+        [field: NonSerialized]
+        public event PropertyChangingHandler PropertyChanging;
+
         /// <summary>
         /// Set by a subclass once its own cleanup in Dispose(bool) has run; the base never sets it.
         /// </summary>
@@ -35,14 +43,16 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
-        /// Stores value in field and raises PropertyChanged for propertyName and every name in
-        /// alsoChanged. Returns false, raising nothing, when the field already holds an equal value.
+        /// Raises PropertyChanging, stores value in field and raises PropertyChanged for propertyName
+        /// and every name in alsoChanged. Returns false, raising nothing, when the field already
+        /// holds an equal value.
         /// </summary>
         protected bool setValue<T>(ref T field, T value, [CallerMemberName] string propertyName = null, params string[] alsoChanged)
         {
             if (EqualityComparer<T>.Default.Equals(field, value))
                 return false;
 
+            PropertyChanging?.Invoke(propertyName, field, value);
             field = value;
             onPropertyChanged(propertyName, alsoChanged);
             return true;

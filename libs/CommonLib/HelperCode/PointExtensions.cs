@@ -17,6 +17,54 @@ namespace CommonLib.HelperCode
             return CoordsConvert.ConvertUtmToLl(utm, zoneNs);
         }
 
+        /// <summary>
+        /// The extent from minimum to maximum grown by factor and widened or heightened to the
+        /// width/height aspect ratio, both around its centre. Returns its south-west (minimum)
+        /// corner, and its size in adjustedSize.
+        /// </summary>
+        public static Point GetAdjustedExtent(this Point minimum, Point maximum, double aspectRatio, double factor, out Size adjustedSize)
+        {
+            double width = (maximum.X - minimum.X) * factor;
+            double height = (maximum.Y - minimum.Y) * factor;
+            if (aspectRatio > 0)
+            {
+                if (height * aspectRatio > width)
+                    width = height * aspectRatio;
+                else
+                    height = width / aspectRatio;
+            }
+            adjustedSize = new Size(width, height);
+            double cx = (minimum.X + maximum.X) / 2;
+            double cy = (minimum.Y + maximum.Y) / 2;
+            return new Point(cx - width / 2, cy - height / 2);
+        }
+
+        public static Vector ToVector(this Point point)
+        {
+            return new Vector(point.X, point.Y);
+        }
+
+        public static bool HasNaN(this Point point)
+        {
+            return double.IsNaN(point.X) || double.IsNaN(point.Y);
+        }
+
+        /// <summary>
+        /// The point turned about center clockwise by the angle in degrees, as Vector.Rotate turns.
+        /// </summary>
+        public static Point RotateAroundPoint(this Point point, Point center, double degrees)
+        {
+            return center + (point - center).Rotate(degrees);
+        }
+
+        /// <summary>
+        /// The X and Y of a 3-D point.
+        /// </summary>
+        public static Point ToPoint(this System.Windows.Media.Media3D.Point3D point)
+        {
+            return new Point(point.X, point.Y);
+        }
+
         public static List<Point> ToPoints(this IEnumerable<Point<int>> points)
         {
             return points.Select(p => p.ToPoint()).ToList();
@@ -39,6 +87,16 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// The points without their heights.
         /// </summary>
+        public static List<Point> To2dPoints(this IEnumerable<XYZPoint> points)
+        {
+            var result = new List<Point>();
+            foreach (var p in points)
+            {
+                result.Add(new Point(p.X, p.Y));
+            }
+            return result;
+        }
+
         public static List<Point> To2dPoints(this IEnumerable<XYZPoint<double>> points)
         {
             return points.Select(p => new Point(p.X, p.Y)).ToList();

@@ -103,6 +103,46 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The Y of the line at x, read linearly between the points on either side; the points
+        /// run in increasing X. Beyond the ends the end point's Y is returned. index is the index
+        /// of the point at or before x (-1 before the first); NaN for an empty line.
+        /// </summary>
+        public static double InterpolateForY(List<Point> line, double x, out int index)
+        {
+            index = -1;
+            if (line == null || line.Count == 0)
+                return double.NaN;
+            if (x <= line[0].X)
+            {
+                index = x < line[0].X ? -1 : 0;
+                return line[0].Y;
+            }
+            for (int i = 1; i < line.Count; i++)
+            {
+                if (x <= line[i].X)
+                {
+                    index = i - 1;
+                    var a = line[i - 1];
+                    var b = line[i];
+                    if (b.X == a.X)
+                        return b.Y;
+                    return a.Y + (x - a.X) / (b.X - a.X) * (b.Y - a.Y);
+                }
+            }
+            index = line.Count - 1;
+            return line[line.Count - 1].Y;
+        }
+
+        /// <summary>
+        /// The direction from one point to another in degrees, measured clockwise from +Y (0 to
+        /// +Y, 90 to +X), as Vector.Rotate turns; 0 for equal points.
+        /// </summary>
+        public static double DegreeFromPointToPoint(Point from, Point to)
+        {
+            return new Vector(to.X - from.X, to.Y - from.Y).ToDegrees();
+        }
+
+        /// <summary>
         /// Unit vector at right angles to the segment from p0 to p1, pointing to its right.
         /// </summary>
         public static Vector GetUnitSideStep(Point p0, Point p1)
@@ -135,6 +175,14 @@ namespace CommonLib.HelperCode
         public static double DistanceOfPointToLine(Point a, Point b, Point p, bool isSegment)
         {
             return (p - nearestPointOnSegment(a, b, p, isSegment)).Length;
+        }
+
+        /// <summary>
+        /// The point of the segment a-b nearest to p.
+        /// </summary>
+        public static Point GetNearestPointOnLineSegment(Point a, Point b, Point p)
+        {
+            return nearestPointOnSegment(a, b, p, true);
         }
 
         /// <summary>
@@ -189,6 +237,73 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// The point of the line nearest to p and the segment it lies on.
         /// </summary>
+        public static (Point, (Point, Point)) GetNearestPointAndSegmentOnLine(List<Point> line, Point p, out int index)
+        {
+            var segment = GetNearestSegmentOfLine(line, p, out index);
+            return (nearestPointOnSegment(segment.Item1, segment.Item2, p), segment);
+        }
+
+        /// <summary>
+        /// Where segment a1-a2 crosses or touches segment b1-b2; null when they do not meet (or are
+        /// parallel).
+        /// </summary>
+        public static Point? FindIntersectionOfLineSegmentWithLineSegment(Point a1, Point a2, Point b1, Point b2)
+        {
+            var da = a2 - a1;
+            var db = b2 - b1;
+            var denominator = da.X * db.Y - da.Y * db.X;
+            if (denominator == 0)
+                return null;
+            var ab = b1 - a1;
+            var t = (ab.X * db.Y - ab.Y * db.X) / denominator;
+            var u = (ab.X * da.Y - ab.Y * da.X) / denominator;
+            if (t < 0 || t > 1 || u < 0 || u > 1)
+                return null;
+            return a1 + t * da;
+        }
+
+        /// <summary>
+        /// The points with points added between any two further apart than maxLength, so that no
+        /// segment is longer.
+        /// </summary>
+        public static IEnumerable<Point> LimitSegmentLength(this IEnumerable<Point> points, double maxLength)
+        {
+            var first = true;
+            var previous = default(Point);
+            foreach (var point in points)
+            {
+                if (!first && maxLength > 0)
+                {
+                    int pieces = (int)Math.Ceiling((point - previous).Length / maxLength);
+                    for (int k = 1; k < pieces; k++)
+                        yield return Interpolate(previous, point, (double)k / pieces);
+                }
+                yield return point;
+                previous = point;
+                first = false;
+            }
+        }
+
+        /// <summary>
+        /// Smooths a line in place by running an exponential moving average along it and then back
+        /// again: each point moves towards the smoothed point before it by the forward factor (and
+        /// then towards the one after it by the backward factor), 0 keeping it and 1 taking that
+        /// point. The end points stay.
+        /// </summary>
+        public static void SmoothPointsTwoWay(ref Point[] points, double forwardFactor, double backwardFactor)
+        {
+            if (points == null || points.Length < 3)
+                return;
+            forwardFactor = Math.Max(0, Math.Min(1, forwardFactor));
+            backwardFactor = Math.Max(0, Math.Min(1, backwardFactor));
+            var result = (Point[])points.Clone();
+            for (int i = 1; i < result.Length - 1; i++)
+                result[i] = Interpolate(result[i], result[i - 1], forwardFactor);
+            for (int i = result.Length - 2; i > 0; i--)
+                result[i] = Interpolate(result[i], result[i + 1], backwardFactor);
+            points = result;
+        }
+
         public static (Point, (Point, Point)) GetNearestPointAndSegmentOnLine(List<Point> line, Point p)
         {
             var segment = GetNearestSegmentOfLine(line, p, out _);
@@ -345,6 +460,89 @@ namespace CommonLib.HelperCode
                     positive = Math.Max(positive, offset);
             }
             return (negative, positive);
+        }
+
+        /// <summary>
+        /// The point the given distance along the line from its start; the start for a distance
+        /// below 0, the end for one past the line's length.
+        /// </summary>
+        public static Point PointAtDistanceAlongLine(this IList<Point> line, double distance)
+        {
+            if (line == null || line.Count == 0)
+                throw new ArgumentException("The line has no points.", nameof(line));
+            if (distance <= 0)
+                return line[0];
+            for (int i = 0; i < line.Count - 1; i++)
+            {
+                double segment = (line[i + 1] - line[i]).Length;
+                if (distance <= segment)
+                    return segment == 0 ? line[i] : Interpolate(line[i], line[i + 1], distance / segment);
+                distance -= segment;
+            }
+            return line[line.Count - 1];
+        }
+
+        /// <summary>
+        /// Markers where the line's elevation crosses a whole multiple of height (e.g. every 0.1 m
+        /// of rise or fall), in order along the line, each with the elevation of its level. The
+        /// elevation is sampled along the line (at most 0.5 apart, and at each vertex) through
+        /// elevationAt, and a crossing is placed between two samples by linear interpolation. A
+        /// sample with no elevation (null) breaks the line: no crossing is looked for across it.
+        /// None for a height not above 0.
+        /// </summary>
+        public static List<XYZPoint> PolylineToMarkersVertical(List<Point> line, double height, Func<Point, double?> elevationAt)
+        {
+            const double sampleSpacing = 0.5;
+            var markers = new List<XYZPoint>();
+            if (line == null || line.Count == 0 || !(height > 0))
+                return markers;
+
+            var samples = new List<Point> { line[0] };
+            for (int i = 0; i < line.Count - 1; i++)
+            {
+                double segment = (line[i + 1] - line[i]).Length;
+                int steps = Math.Max(1, (int)Math.Ceiling(segment / sampleSpacing));
+                for (int s = 1; s <= steps; s++)
+                    samples.Add(Interpolate(line[i], line[i + 1], (double)s / steps));
+            }
+
+            Point? previous = null;
+            double previousZ = 0;
+            foreach (var sample in samples)
+            {
+                double? z = elevationAt(sample);
+                if (z == null || double.IsNaN(z.Value))
+                {
+                    previous = null;
+                    continue;
+                }
+                if (previous is Point from && z.Value != previousZ)
+                {
+                    // Levels strictly past the previous sample's and up to this sample's, in the
+                    // order they are met.
+                    long fromLevel = (long)Math.Floor(previousZ / height);
+                    long toLevel = (long)Math.Floor(z.Value / height);
+                    if (toLevel > fromLevel)
+                    {
+                        for (long level = fromLevel + 1; level <= toLevel; level++)
+                            markers.Add(crossing(from, previousZ, sample, z.Value, level * height));
+                    }
+                    else if (toLevel < fromLevel)
+                    {
+                        for (long level = fromLevel; level > toLevel; level--)
+                            markers.Add(crossing(from, previousZ, sample, z.Value, level * height));
+                    }
+                }
+                previous = sample;
+                previousZ = z.Value;
+            }
+            return markers;
+        }
+
+        private static XYZPoint crossing(Point a, double za, Point b, double zb, double level)
+        {
+            var p = Interpolate(a, b, (level - za) / (zb - za));
+            return new XYZPoint(p.X, p.Y, level);
         }
     }
 }

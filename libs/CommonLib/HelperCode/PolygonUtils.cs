@@ -58,5 +58,26 @@ namespace CommonLib.HelperCode
         {
             return SignedPolygonArea(polygon) < 0;
         }
+    
+
+        /// <summary>
+        /// A copy of the ring, unclosed, without repeated consecutive points, turning clockwise
+        /// (Y pointing up).
+        /// </summary>
+        public static List<Point> NormalizePolygonClockwise(IEnumerable<Point> polygon)
+        {
+            var ring = new List<Point>();
+            if (polygon == null)
+                return ring;
+            foreach (var point in polygon)
+            {
+                if (ring.Count == 0 || ring[ring.Count - 1] != point)
+                    ring.Add(point);
+            }
+            ring.UnclosePolygon();
+            if (ring.Count >= 3 && !ring.IsClockwise())
+                ring.Reverse();
+            return ring;
+        }
     }
 }

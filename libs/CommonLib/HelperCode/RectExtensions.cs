@@ -59,6 +59,25 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The rectangle grown about its centre, in width or in height, to the aspect ratio of a
+        /// width x height area; unchanged when it is empty or the area has no size.
+        /// </summary>
+        public static Rect ExpandToAspectRatio(this Rect rect, double width, double height)
+        {
+            if (rect.IsEmpty || width <= 0 || height <= 0)
+                return rect;
+            double aspect = width / height;
+            double newWidth = rect.Width;
+            double newHeight = rect.Height;
+            if (newHeight * aspect > newWidth)
+                newWidth = newHeight * aspect;
+            else
+                newHeight = newWidth / aspect;
+            var center = rect.GetCenter();
+            return new Rect(center.X - newWidth / 2, center.Y - newHeight / 2, newWidth, newHeight);
+        }
+
+        /// <summary>
         /// The rectangle grown to hold the point; the rectangle itself when there is no point.
         /// </summary>
         public static Rect Union(this Rect rect, Point? point)

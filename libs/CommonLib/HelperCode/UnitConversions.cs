@@ -30,5 +30,26 @@ namespace CommonLib.HelperCode
             int index = (int)Math.Round(normalized / 22.5) % CARDINAL_MARKS.Length;
             return CARDINAL_MARKS[index];
         }
+    
+
+        /// <summary>
+        /// Degrees to radians.
+        /// </summary>
+        public static double Deg2Rad(double degrees)
+        {
+            return degrees * Math.PI / 180.0;
+        }
+
+        /// <summary>
+        /// The point turned about the origin by the angle in degrees, clockwise for a positive
+        /// angle as a compass bearing turns (Y pointing up, north): (0, 1) turned by 90 is (1, 0).
+        /// </summary>
+        public static System.Windows.Point RotatePointAroundOrigin(double angle, System.Windows.Point point)
+        {
+            var radians = Deg2Rad(angle);
+            var cos = Math.Cos(radians);
+            var sin = Math.Sin(radians);
+            return new System.Windows.Point(point.X * cos + point.Y * sin, -point.X * sin + point.Y * cos);
+        }
     }
 }

@@ -124,6 +124,79 @@ namespace CommonLib.HelperCode
             return roundToOneSignificantFigure(cubicMeters / unit) * unit;
         }
 
+        /// <summary>
+        /// The length unit water depths are shown in.
+        /// </summary>
+        public static LengthTypes WaterDepthType { get; set; } = LengthTypes.Millimeters;
+
+        public static LiquidVolumeTypes IrrigationVolumeType { get; set; } = LiquidVolumeTypes.AcreInches;
+
+        private const double CUBIC_METERS_PER_ACRE_INCH = SQUARE_METERS_PER_ACRE * METERS_PER_INCH;
+
+        private static string lengthAbbreviation(LengthTypes type)
+        {
+            switch (type)
+            {
+                case LengthTypes.Feet:
+                    return "ft";
+                case LengthTypes.Inches:
+                    return "in";
+                case LengthTypes.Millimeters:
+                    return "mm";
+                default:
+                    return "m";
+            }
+        }
+
+        public static double Meters2ChosenWaterDepthUnits(this double meters)
+        {
+            return meters / metersPerLengthUnit(WaterDepthType);
+        }
+
+        public static double ChosenWaterDepthUnits2Meters(this double value)
+        {
+            return value * metersPerLengthUnit(WaterDepthType);
+        }
+
+        public static string CurrentWaterDepthUnitAbbreviation()
+        {
+            return lengthAbbreviation(WaterDepthType);
+        }
+
+        /// <summary>
+        /// The water depth in the chosen unit with its abbreviation, e.g. "25 mm".
+        /// </summary>
+        public static string FormatAsChosenWaterDepthUnits(this double meters, string format = "0.##", IFormatProvider formatProvider = null)
+        {
+            return meters.Meters2ChosenWaterDepthUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentWaterDepthUnitAbbreviation();
+        }
+
+        public static double CubicMeters2ChosenIrrigationVolumeUnits(this double cubicMeters)
+        {
+            return cubicMeters / CUBIC_METERS_PER_ACRE_INCH;
+        }
+
+        public static string CurrentIrrigationVolumeUnitAbbreviation()
+        {
+            return "ac-in";
+        }
+
+        /// <summary>
+        /// The volume of water in the chosen unit with its abbreviation, e.g. "3.2 ac-in".
+        /// </summary>
+        public static string FormatAsChosenIrrigationUnits(this double cubicMeters, string format = "0.##", IFormatProvider formatProvider = null)
+        {
+            return cubicMeters.CubicMeters2ChosenIrrigationVolumeUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentIrrigationVolumeUnitAbbreviation();
+        }
+
+        /// <summary>
+        /// The area in the chosen unit with its abbreviation, e.g. "1.5 ha".
+        /// </summary>
+        public static string FormatAsChosenAreaUnits(this double squareMeters, string format = "0.##", IFormatProvider formatProvider = null)
+        {
+            return squareMeters.SquareMeters2ChosenAreaUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentAreaUnitAbbreviation();
+        }
+
         private static double roundToOneSignificantFigure(double value)
         {
             if (value == 0 || double.IsNaN(value) || double.IsInfinity(value))

@@ -15,9 +15,32 @@ namespace CommonLib.HelperCode
             Z = z;
         }
 
+        /// <summary>
+        /// A point on the ground plane: Z is 0.
+        /// </summary>
+        public XYZPoint(double x, double y) : this(x, y, 0)
+        {
+        }
+
+        public XYZPoint(XYZPoint<double> point) : this(point.X, point.Y, point.Z)
+        {
+        }
+
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
+
+        /// <summary>
+        /// False when the point was read without an elevation, so Z is only a placeholder.
+        /// </summary>
+        public bool HasZ { get; set; } = true;
+
+        private System.Collections.Generic.Dictionary<string, object> _exports;
+
+        /// <summary>
+        /// Named values carried with the point, e.g. "Name" from an imported file.
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, object> Exports => _exports ??= new System.Collections.Generic.Dictionary<string, object>();
 
         public bool Equals(XYZPoint other)
         {
@@ -43,6 +66,11 @@ namespace CommonLib.HelperCode
         public Point ToPoint()
         {
             return new Point(X, Y);
+        }
+
+        public System.Windows.Media.Media3D.Point3D ToPoint3D()
+        {
+            return new System.Windows.Media.Media3D.Point3D(X, Y, Z);
         }
     }
 }

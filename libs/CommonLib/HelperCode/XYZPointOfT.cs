@@ -21,5 +21,13 @@ namespace CommonLib.HelperCode
         public T Y { get; set; }
 
         public T Z { get; set; }
+
+        /// <summary>
+        /// The point's X and Y.
+        /// </summary>
+        public System.Windows.Point ToPoint()
+        {
+            return new System.Windows.Point(System.Convert.ToDouble(X), System.Convert.ToDouble(Y));
+        }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using CommonLib.WPFHelperCode;
-using ControlGradeDesign.Shapefiles;
 using CommonLib.HelperCode;
 using DotSpatial.Projections;
 using ImportExportLib;

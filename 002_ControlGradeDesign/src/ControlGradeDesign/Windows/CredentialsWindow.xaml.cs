@@ -291,7 +291,7 @@ namespace ControlGradeDesign.Windows
 
         private void visitSOLRORAWeb(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("http://solrora.com");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://solrora.com") { UseShellExecute = true });
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using Mapper;
 using Mapper.HelperCode;
 using MessagingModel;
 using Shapes;
-using Shapes.Converters.From;
 using Shapes2DHelper;
 using SurfaceLib.HelperCode;
 using SurfaceLib.Models;

@@ -23,6 +23,7 @@ using CommonWindows.Extensions;
 using ControlLayerManagement.Models;
 using CommonLib.Models;
 using ImportExportLib;
+using Utility = Mapper.Utility;
 
 namespace ControlOverlays.Models
 {
@@ -407,7 +408,7 @@ namespace ControlOverlays.Models
         {
             // Linework uses 5-degree steps, giving 72 points plus the closing point.
             const double LINEWORK_CIRCLE_DEGREES = 5;
-            var pts = Shapes.ShapeCircle.GetCirclePoints(LINEWORK_CIRCLE_DEGREES, Center, Radius).Select(p => new XYZPoint<double>(p)).ToList();
+            var pts = Shapes.ShapeCircle.GetCirclePoints(LINEWORK_CIRCLE_DEGREES, Center, Radius).Select(p => new XYZPoint<double>(p.X, p.Y)).ToList();
             pts.Add(pts[0]);
             yield return new LineworkPath { Label = DisplayName, LineColor = LineColor, Width = LineThickness, Path = pts };
         }

@@ -18,6 +18,7 @@ using DotSpatial.Topology;
 using ImportExportLib;
 using ImportExportLib.DotSpatial;
 using MapLib;
+using Mapper;
 using SharpKml.Base;
 using SharpKml.Dom;
 using Point = System.Windows.Point;

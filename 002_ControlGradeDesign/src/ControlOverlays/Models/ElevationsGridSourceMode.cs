@@ -27,5 +27,16 @@ namespace ControlOverlays.Models
     /// overlapping data values.
     /// </summary>
     AllLayers = 2,
+
+    /// <summary>
+    /// The name the elevations grid reads <see cref="TopLayer"/> by: the first layer with a value.
+    /// </summary>
+    FirstAvailable = TopLayer,
+
+    /// <summary>
+    /// The name the slopes grid reads <see cref="TopLayer"/> by: the first active layer with a
+    /// value.
+    /// </summary>
+    ActiveOrSelectedLayer = TopLayer,
   }
 }

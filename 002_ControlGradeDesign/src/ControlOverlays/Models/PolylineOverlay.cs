@@ -740,6 +740,18 @@ namespace ControlOverlays.Models {
             resetSmoothing();
             return added;
         }
+        /// <summary>
+        /// Appends a vertex to the end of polyline feature; a feature past the last polyline (or a
+        /// layer without polylines) gets it at the end of the vertex list.
+        /// </summary>
+        bool IGeometryLayer.AddVertex(Point coordinates, int feature) {
+            if (feature < 0 || feature >= PolylineIndices.Count - 1) {
+                AddVertex(coordinates);
+                return true;
+            }
+            InsertVertex(PolylineIndices[feature + 1], coordinates);
+            return true;
+        }
         public virtual int VertexCount {
             get {
                 return Vertices.Count;

@@ -1,6 +1,5 @@
 using CommonLib.HelperCode;
 using CommonLib.Models;
-using CommonWindows.DataContexts;
 using CommonWindows.Extensions;
 using ControlLayerManagement.Models;
 using DotSpatial.Data;
@@ -8,6 +7,7 @@ using DotSpatial.Projections;
 using DotSpatial.Topology;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using ImportExportLib;
+using Mapper;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using SharpKml.Base;

@@ -5,6 +5,7 @@ using CommonLib.Models;
 using CommonLib.WindowsShellHelpers;
 using ControlLayerManagement.BaseControls;
 using ControlLayerManagement.Models;
+using Mapper;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;

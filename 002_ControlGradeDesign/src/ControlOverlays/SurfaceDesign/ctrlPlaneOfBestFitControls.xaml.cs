@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
-using Utility = CommonLib.HelperCode.Utility;
 
 namespace ControlOverlays.SurfaceDesign;
 

@@ -688,9 +688,9 @@ namespace ControlOverlays.SurfaceSweepTool
         }
       }
       if (newNodesAreSameNumber)
-        MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), updateOnlyVisualizations: true, interactive: true, opacity: 1);
+        MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), true, true, 1);
       else
-        MapControl.SetDraggablePointsLayer(MapperLayerNameNodes, _listOfDragPoints, updateOnlyVisualizations: true, interactive: true, opacity: 1);
+        MapControl.SetDraggablePointsLayer(MapperLayerNameNodes, _listOfDragPoints, true, true, 1);
     }
     private void drawDrainPaths()
     {

@@ -1,13 +1,7 @@
-using CommonLib.Acquisition;
-using CommonLib.AppStyling;
 using CommonLib.HelperCode;
-using CommonLib.IconFonts;
 using Mapper.HelperCode;
 using MapperToolbar;
 using Shapes;
-using Shapes.GraphicShapes;
-using Shapes.HelperCode;
-using Shapes.Shape_Objects;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,6 +5,9 @@ using System.Linq;
 using CommonLib.HelperCode;
 using DotSpatial.Data;
 using DotSpatial.Projections;
+using MapLib;
+using netDxf;
+using netDxf.Entities;
 
 namespace ImportExportLib.DotSpatial
 {
@@ -76,6 +79,42 @@ namespace ImportExportLib.DotSpatial
                 result.Add(new XYZPoint(xy[i * 2], xy[i * 2 + 1], z[i]));
             }
             return result;
+        }
+
+        /// <summary>
+        /// Each marker as a DXF point with its label as a 1 m high text at the same place.
+        /// </summary>
+        public static IEnumerable<EntityObject> ToDXFMarkers(IEnumerable<PointLabel> markers)
+        {
+            foreach (var marker in markers ?? Enumerable.Empty<PointLabel>())
+            {
+                if (marker?.Position == null)
+                {
+                    continue;
+                }
+                var position = marker.Position;
+                yield return new netDxf.Entities.Point(position.X, position.Y, position.Z);
+                if (!string.IsNullOrWhiteSpace(marker.Label))
+                {
+                    yield return new Text(marker.Label, new Vector3(position.X, position.Y, position.Z), 1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each line with at least two vertices as a DXF 3-D polyline.
+        /// </summary>
+        public static IEnumerable<EntityObject> ToDXFLines(IEnumerable<LineworkPath> linework)
+        {
+            foreach (var line in linework ?? Enumerable.Empty<LineworkPath>())
+            {
+                var vertices = line?.Path?.Where(v => v != null).Select(v => new Vector3(v.X, v.Y, v.Z)).ToList();
+                if (vertices == null || vertices.Count < 2)
+                {
+                    continue;
+                }
+                yield return new Polyline(vertices);
+            }
         }
     }
 }

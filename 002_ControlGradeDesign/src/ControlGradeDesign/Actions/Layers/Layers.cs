@@ -11,6 +11,7 @@ using MapLib;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using BrirorenImageLib.HelperCode;
+using Units = ControlGradeDesign.Actions.Surfaces.Units;
 
 namespace ControlGradeDesign.Actions.Layers
 {

@@ -1,8 +1,6 @@
-using ControlGradeDesign.ViewModels.Overlays;
 using ControlLayerManagement.Models;
-using ControlOverlays.GridPowerTool;
 using ControlOverlays.Models;
-using ImageLib.Data;
+using MapLib;
 using ScriptableActions;
 using System;
 using System.Windows;

@@ -1,6 +1,6 @@
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
-using ImageLib.Data;
+using MapLib;
 using ScriptableActions;
 using System;
 using System.Windows;

@@ -1,6 +1,5 @@
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
-using ImageLib.Data;
 using ScriptableActions;
 using System;
 using System.Collections.Generic;

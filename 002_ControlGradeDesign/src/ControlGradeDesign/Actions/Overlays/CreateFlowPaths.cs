@@ -1,7 +1,6 @@
 using ControlFlowPath;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
-using ImageLib.Data;
 using ScriptableActions;
 using System;
 using System.Collections.Generic;

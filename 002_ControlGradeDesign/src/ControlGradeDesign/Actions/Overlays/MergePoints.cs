@@ -1,5 +1,6 @@
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
+using MapLib;
 using ScriptableActions;
 using System;
 using System.Collections.Generic;

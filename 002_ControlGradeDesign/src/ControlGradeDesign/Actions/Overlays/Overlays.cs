@@ -6,6 +6,7 @@ using System.Linq;
 using ScriptableActions;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
+using MapLib;
 
 namespace ControlGradeDesign.Actions.Overlays
 {

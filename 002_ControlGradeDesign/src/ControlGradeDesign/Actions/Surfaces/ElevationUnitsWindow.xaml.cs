@@ -53,14 +53,4 @@ namespace ControlGradeDesign.Actions.Surfaces
             Close();
         }
     }
-
-    /// <summary>
-    /// Meters is the zero value and the DataUnits default, matching the radio button checked
-    /// initially.
-    /// </summary>
-    public enum Units
-    {
-        Meters,
-        Feet,
-    }
 }

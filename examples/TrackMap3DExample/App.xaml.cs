@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TrackMap3DExample
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace ImportExportLib.ReprojectionHelpers
+{
+    /// <summary>
+    /// The character between the columns of a delimited text file.
+    /// </summary>
+    public enum ImportFileDelimiters
+    {
+        Comma,
+        Tab,
+        Semicolon,
+        Space,
+    }
+}

@@ -1,0 +1,13 @@
+namespace MapLib.Design_Tools
+{
+    /// <summary>
+    /// Which of a node's curve handles move together when one is dragged.
+    /// </summary>
+    public enum CurveLink
+    {
+        None,
+        Left,
+        Right,
+        Both,
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the display maker's RallaRia.EIC SDK (not served): a Machine of a setup.
+using RallaRia.EIC.Models.RCD.Datagroup;
+
+namespace RallaRia.EIC.Models.RCD.Setup
+{
+    public interface IMachine : INamedObject
+    {
+    }
+}
