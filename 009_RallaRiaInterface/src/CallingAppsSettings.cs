@@ -30,7 +30,11 @@ namespace RallaRiaInterface
             Product,
             RequestTokenUrl,
             AuthorizeUrl,
-            AccessTokenUrl
+            AccessTokenUrl,
+            /// <summary>
+            /// The id of the app's contribution definition that uploaded map layers are filed under.
+            /// </summary>
+            ContributionDefinition
         }
 
         public class AppSettings

@@ -109,6 +109,24 @@ namespace CommonLib
         }
 
         /// <summary>
+        /// Starts timing a function that shows its progress in a busy status; a cancel asked for
+        /// there is recorded.
+        /// </summary>
+        public static FunctionTracker TrackFunction(string name, HelperCode.BusyStatus busyStatus, params (string, object)[] details)
+        {
+            var tracker = new FunctionTracker(name, details);
+            if (busyStatus != null)
+            {
+                busyStatus.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(HelperCode.BusyStatus.IsCancelled) && busyStatus.IsCancelled)
+                        tracker.AddParameter("Cancelled", true);
+                };
+            }
+            return tracker;
+        }
+
+        /// <summary>
         /// Records something unexpected that was worked around, with its details.
         /// </summary>
         public static void Warn(string message, params (string, object)[] details)
@@ -122,6 +140,37 @@ namespace CommonLib
         public static void Error(string message, params (string, object)[] details)
         {
             write("Error: " + message + formatDetails(details));
+        }
+
+        /// <summary>
+        /// Records a named event in the older form.
+        /// </summary>
+        public static void Obsolete_TrackEvent(string name)
+        {
+            write("Event: " + name);
+        }
+
+        /// <summary>
+        /// Records the use of a feature in the older form: category, measure, item and flag, then
+        /// name/value pairs.
+        /// </summary>
+        public static void Obsolete_TrackFeature(string category, string measure, string item, string flag = null, params string[] namedValues)
+        {
+            write("Feature: " + string.Join("/", category, measure, item, flag) + formatDetails(pairs(namedValues)));
+        }
+
+        /// <summary>
+        /// As above, with how long the feature was in use.
+        /// </summary>
+        public static void Obsolete_TrackFeature(string category, string measure, string item, string flag, TimeSpan duration, params string[] namedValues)
+        {
+            write("Feature: " + string.Join("/", category, measure, item, flag) + " for " + (long)duration.TotalMilliseconds + " ms" + formatDetails(pairs(namedValues)));
+        }
+
+        private static IEnumerable<(string, object)> pairs(string[] namedValues)
+        {
+            for (int i = 0; namedValues != null && i + 1 < namedValues.Length; i += 2)
+                yield return (namedValues[i], namedValues[i + 1]);
         }
 
         private static string formatDetails(IEnumerable<(string, object)> details)

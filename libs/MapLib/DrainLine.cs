@@ -13,6 +13,11 @@ namespace MapLib
     /// </summary>
     public class DrainLine : NotifyPropertyChanged
     {
+        /// <summary>
+        /// The colour drains are drawn in unless given another.
+        /// </summary>
+        public static readonly System.Windows.Media.Color DefaultDrainColour = System.Windows.Media.Colors.Blue;
+
         private IList<XYZPoint> _points = new List<XYZPoint>();
         private List<XYZPoint> _autoDrainRawPoints;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows;
@@ -281,6 +282,150 @@ namespace MapLib
             geometry.TextureCoordinates = textureCoordinates;
             geometry.TriangleIndices = indices;
             return geometry;
+        }
+
+        /// <summary>
+        /// The raster as a triangle mesh with a vertex at the centre of each non-null cell (see
+        /// ToMesh); the vertices are relative to the returned offset, the centre of the south-west
+        /// cell.
+        /// </summary>
+        public static (DMesh3 mesh, Point offset) ToMesh(this RasterStore raster)
+        {
+            var envelope = raster.Envelope;
+            var cellWidth = raster.CellWidth;
+            var cellHeight = raster.CellHeight;
+            var cellCentres = new Rect(envelope.X + cellWidth / 2, envelope.Y + cellHeight / 2,
+                Math.Max(0, envelope.Width - cellWidth), Math.Max(0, envelope.Height - cellHeight));
+            return ToMesh(raster.GetGrid(), cellCentres, raster.NullValue);
+        }
+
+        /// <summary>
+        /// The mean vertical distance (metres, that is cubic metres of earth per square metre)
+        /// between the mesh, its vertices relative to offset, and the raster, over the raster's
+        /// non-null cells whose centre lies under a triangle; 0 where there is none.
+        /// </summary>
+        public static double AverageDiffFromGridLayer(this DMesh3 mesh, Point offset, RasterStore raster,
+            ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
+        {
+            var grid = raster?.GetGrid();
+            if (mesh == null || grid == null || mesh.TriangleCount == 0)
+                return 0;
+
+            int columns = raster.ColumnCount;
+            int rows = raster.RowCount;
+            var envelope = raster.Envelope;
+            double cellWidth = raster.CellWidth;
+            double cellHeight = raster.CellHeight;
+            double north = envelope.Y + envelope.Height;
+            var counted = new bool[columns, rows];
+            double sum = 0;
+            long count = 0;
+            int done = 0;
+            int total = mesh.TriangleCount;
+            int reportEvery = Math.Max(1, total / 100);
+
+            foreach (var t in mesh.Triangles())
+            {
+                if (done++ % reportEvery == 0)
+                {
+                    canceller.ThrowIfCancellationRequested();
+                    progressChanged?.Invoke(null, new ProgressChangedEventArgs(done * 100 / total, null));
+                }
+
+                var a = mesh.GetVertex(t.a);
+                var b = mesh.GetVertex(t.b);
+                var c = mesh.GetVertex(t.c);
+                double ax = a.x + offset.X, ay = a.y + offset.Y;
+                double bx = b.x + offset.X, by = b.y + offset.Y;
+                double cx = c.x + offset.X, cy = c.y + offset.Y;
+                double det = (by - cy) * (ax - cx) + (cx - bx) * (ay - cy);
+                if (Math.Abs(det) < 1e-12)
+                    continue;
+
+                int firstColumn = Math.Max(0, (int)Math.Ceiling((Math.Min(ax, Math.Min(bx, cx)) - envelope.X) / cellWidth - 0.5));
+                int lastColumn = Math.Min(columns - 1, (int)Math.Floor((Math.Max(ax, Math.Max(bx, cx)) - envelope.X) / cellWidth - 0.5));
+                int firstRow = Math.Max(0, (int)Math.Ceiling((north - Math.Max(ay, Math.Max(by, cy))) / cellHeight - 0.5));
+                int lastRow = Math.Min(rows - 1, (int)Math.Floor((north - Math.Min(ay, Math.Min(by, cy))) / cellHeight - 0.5));
+                for (int column = firstColumn; column <= lastColumn; column++)
+                {
+                    double x = envelope.X + (column + 0.5) * cellWidth;
+                    for (int row = firstRow; row <= lastRow; row++)
+                    {
+                        if (counted[column, row] || isNull(grid[column, row], raster.NullValue))
+                            continue;
+
+                        double y = north - (row + 0.5) * cellHeight;
+                        double wa = ((by - cy) * (x - cx) + (cx - bx) * (y - cy)) / det;
+                        double wb = ((cy - ay) * (x - cx) + (ax - cx) * (y - cy)) / det;
+                        double wc = 1 - wa - wb;
+                        if (wa < -1e-9 || wb < -1e-9 || wc < -1e-9)
+                            continue;
+
+                        counted[column, row] = true;
+                        sum += Math.Abs(wa * a.z + wb * b.z + wc * c.z - grid[column, row]);
+                        count++;
+                    }
+                }
+            }
+
+            progressChanged?.Invoke(null, new ProgressChangedEventArgs(100, null));
+            return count == 0 ? 0 : sum / count;
+        }
+
+        /// <summary>
+        /// AverageDiffFromGridLayer over the grid layer's cells.
+        /// </summary>
+        public static double AverageDiffFromGridLayer(this DMesh3 mesh, Point offset, SerializableGridLayer gridLayer,
+            ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
+        {
+            return mesh.AverageDiffFromGridLayer(offset, gridLayer?.ToRasterStore(), progressChanged, canceller);
+        }
+
+        /// <summary>
+        /// Drapes the mesh, its vertices relative to offset, over a surface: each vertex takes the
+        /// elevation getElevation gives at its UTM position. Vertices where it gives none are
+        /// removed with their triangles. Returns the mesh, changed in place.
+        /// </summary>
+        public static DMesh3 SetMeshElevationsFrom(DMesh3 mesh, Point offset, Func<Point, double?> getElevation,
+            ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
+        {
+            if (mesh == null)
+                return null;
+
+            var offSurface = new HashSet<int>();
+            int done = 0;
+            int total = Math.Max(1, mesh.VertexCount);
+            int reportEvery = Math.Max(1, total / 100);
+            foreach (var vID in mesh.VertexIndices().ToList())
+            {
+                if (done++ % reportEvery == 0)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    progressChanged?.Invoke(null, new ProgressChangedEventArgs(done * 100 / total, null));
+                }
+
+                var v = mesh.GetVertex(vID);
+                var z = getElevation(new Point(offset.X + v.x, offset.Y + v.y));
+                if (z.HasValue && !double.IsNaN(z.Value))
+                    mesh.SetVertex(vID, new Vector3d(v.x, v.y, z.Value));
+                else
+                    offSurface.Add(vID);
+            }
+
+            if (offSurface.Count > 0)
+            {
+                foreach (var tID in mesh.TriangleIndices().ToList())
+                {
+                    var t = mesh.GetTriangle(tID);
+                    if (offSurface.Contains(t.a) || offSurface.Contains(t.b) || offSurface.Contains(t.c))
+                        mesh.RemoveTriangle(tID, false);
+                }
+                foreach (var vID in offSurface)
+                    mesh.RemoveVertex(vID);
+            }
+
+            progressChanged?.Invoke(null, new ProgressChangedEventArgs(100, null));
+            return mesh;
         }
 
         private static bool isNull(double value, double nullValue) => double.IsNaN(value) || value == nullValue;

@@ -14,5 +14,10 @@ namespace MapLib
         public int X { get; set; }
 
         public int Y { get; set; }
+
+        public static implicit operator PoInt(CommonLib.HelperCode.Point<int> point)
+        {
+            return new PoInt(point.X, point.Y);
+        }
     }
 }

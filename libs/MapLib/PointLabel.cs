@@ -158,6 +158,20 @@ namespace MapLib
             };
         }
 
+        /// <summary>
+        /// The position, taken to be in the given UTM zone, as longitude (X), latitude (Y) and its
+        /// elevation (Z); null without a position.
+        /// </summary>
+        public XYZPoint ToLatLonXYZ(int utmZone, string utmNs)
+        {
+            if (_position == null)
+            {
+                return null;
+            }
+            var lonLat = CoordsConvert.ConvertUtmToLl(_position.X, _position.Y, utmZone, utmNs);
+            return new XYZPoint(lonLat.X, lonLat.Y, _position.Z) { HasZ = _position.HasZ };
+        }
+
         private void set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             if (Equals(field, value))

@@ -71,6 +71,14 @@ namespace MapLib
             return CreateBitmapUsingContinuousColors(raster, useHillShade);
         }
 
+        /// <summary>
+        /// The raster drawn as Raster2Bitmap draws it.
+        /// </summary>
+        public static WriteableBitmap ToBitmap(this RasterStore raster, bool useHillShade)
+        {
+            return Raster2Bitmap(raster, useHillShade);
+        }
+
         private static WriteableBitmap continuous(double[,] grid, double nullValue, DataStatistics statistics, ContinuousColorTables colorTable, RasterDataTypes rasterDataType, bool useHillShade, double cellSize)
         {
             if (rasterDataType == RasterDataTypes.ARGBBYTE)

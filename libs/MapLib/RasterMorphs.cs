@@ -426,6 +426,70 @@ namespace MapLib
     
 
         /// <summary>
+        /// A raster over both rasters' extents, on the cells of the first (its extent widened to
+        /// whole cells of it), whose cells are combine(value1, nullValue1, value2, nullValue2) of the
+        /// two rasters' cells holding the cell's centre; a raster without a value there gives its
+        /// null value. The result's null value is the second raster's.
+        /// </summary>
+        public static RasterStoreFast UnionRasters(RasterStore raster1, RasterStore raster2, Func<double, double, double, double, double> combine)
+        {
+            var envelope1 = raster1.Envelope;
+            double cellWidth = raster1.CellWidth;
+            double cellHeight = raster1.CellHeight;
+            var extent = Rect.Union(envelope1, raster2.Envelope);
+            double west = envelope1.X + Math.Floor((extent.Left - envelope1.X) / cellWidth + 1e-6) * cellWidth;
+            double south = envelope1.Y + Math.Floor((extent.Top - envelope1.Y) / cellHeight + 1e-6) * cellHeight;
+            int columns = Math.Max(1, (int)Math.Ceiling((extent.Right - west) / cellWidth - 1e-6));
+            int rows = Math.Max(1, (int)Math.Ceiling((extent.Bottom - south) / cellHeight - 1e-6));
+            double north = south + rows * cellHeight;
+            double nullValue1 = raster1.NullValue;
+            double nullValue2 = raster2.NullValue;
+            var grid = new double[columns, rows];
+            for (int x = 0; x < columns; x++)
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    var centre = new Point(west + (x + 0.5) * cellWidth, north - (y + 0.5) * cellHeight);
+                    var value1 = raster1.GetRasterValue(centre) ?? nullValue1;
+                    var value2 = raster2.GetRasterValue(centre) ?? nullValue2;
+                    grid[x, y] = combine(value1, nullValue1, value2, nullValue2);
+                }
+            }
+
+            var union = new RasterStoreFast(raster1.RasterDataType, raster1.RasterName)
+            {
+                Envelope = new Rect(west, south, columns * cellWidth, rows * cellHeight),
+                NullValue = nullValue2,
+                UTMZone = raster1.UTMZone,
+                UTMNS = raster1.UTMNS,
+            };
+            union.SetGrid(grid);
+            return union;
+        }
+
+        /// <summary>
+        /// The centres of the raster's non-null cells in UTM, with the cell's value as Z, row by row
+        /// from the north.
+        /// </summary>
+        public static IEnumerable<XYZPoint> RasterToUTMPoints(this RasterStore raster)
+        {
+            var grid = raster.GetGrid();
+            if (grid == null)
+                yield break;
+            for (int y = 0; y < raster.RowCount; y++)
+            {
+                for (int x = 0; x < raster.ColumnCount; x++)
+                {
+                    var z = grid[x, y];
+                    if (z == raster.NullValue || double.IsNaN(z))
+                        continue;
+                    var centre = GridPoint2UTM(raster.CellWidth, raster.CellHeight, raster.Envelope, x, y);
+                    yield return new XYZPoint(centre.X, centre.Y, z);
+                }
+            }
+        }
+
+        /// <summary>
         /// The value of the cell holding the point (NullValue for an empty cell); null outside the
         /// grid.
         /// </summary>
@@ -707,6 +771,30 @@ namespace MapLib
                 return swv / sw;
             double slope = (sw * swdv - swd * swv) / denominator;
             return (swv - slope * swd) / sw;
+        }
+
+        /// <summary>
+        /// A thinned copy of surveyed shapes for large surveys: of the points falling in one grid
+        /// cell (cellSize metres, aligned to whole multiples) of a shape, only the first is kept,
+        /// in the shape's order.
+        /// </summary>
+        public static List<List<XYZPoint>> SimplifySurvey(List<List<XYZPoint>> shapes, double cellSize = 1.0)
+        {
+            var result = new List<List<XYZPoint>>();
+            if (shapes == null)
+                return result;
+            foreach (var shape in shapes)
+            {
+                var seen = new HashSet<(long, long)>();
+                var kept = new List<XYZPoint>();
+                foreach (var point in shape ?? new List<XYZPoint>())
+                {
+                    if (seen.Add(((long)Math.Floor(point.X / cellSize), (long)Math.Floor(point.Y / cellSize))))
+                        kept.Add(point);
+                }
+                result.Add(kept);
+            }
+            return result;
         }
     }
 }

@@ -100,6 +100,42 @@ namespace g3
             return _vertices[vID];
         }
 
+        /// <summary>
+        /// Moves the vertex to a new position.
+        /// </summary>
+        public void SetVertex(int vID, Vector3d vNewPos)
+        {
+            if (!IsVertex(vID))
+                throw new ArgumentOutOfRangeException(nameof(vID), "Not a vertex of the mesh.");
+            _vertices[vID] = vNewPos;
+        }
+
+        /// <summary>
+        /// Removes the vertex; with bRemoveAllTriangles the triangles using it go first (their
+        /// other vertices stay). Fails when triangles still use it.
+        /// </summary>
+        public MeshResult RemoveVertex(int vID, bool bRemoveAllTriangles = true, bool bPreserveManifold = false)
+        {
+            if (!IsVertex(vID))
+                return MeshResult.Failed_NotAVertex;
+
+            if (bRemoveAllTriangles && _vertexTriangleCount[vID] > 0)
+            {
+                for (var tID = 0; tID < _triangles.Count; tID++)
+                {
+                    var t = _triangles[tID];
+                    if (_triangleAlive[tID] && (t.a == vID || t.b == vID || t.c == vID))
+                        RemoveTriangle(tID, false);
+                }
+            }
+            if (_vertexTriangleCount[vID] > 0)
+                return MeshResult.Failed_VertexStillReferenced;
+
+            _vertexAlive[vID] = false;
+            VertexCount--;
+            return MeshResult.Ok;
+        }
+
         public Index3i GetTriangle(int tID)
         {
             if (!IsTriangle(tID))

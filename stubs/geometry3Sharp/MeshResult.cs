@@ -5,6 +5,8 @@ namespace g3
     public enum MeshResult
     {
         Ok,
-        Failed_NotATriangle
+        Failed_NotATriangle,
+        Failed_NotAVertex,
+        Failed_VertexStillReferenced
     }
 }

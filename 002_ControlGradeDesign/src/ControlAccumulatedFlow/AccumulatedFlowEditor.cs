@@ -16,7 +16,6 @@ using ControlLayerManagement.Models;
 using static ControlLayerManagement.Commands;
 
 using ControlOverlays;
-using ControlOverlays.HelperCode;
 using ControlOverlays.Models;
 
 using CommonLib;

@@ -16,9 +16,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
 using CommonLib;
-using MapLib.Models;
 using SurfaceLib.Models;
-using Point = CommonLib.ESRIShapeFile.Point;
 using ControlOverlays.SurfaceDesign;
 
 namespace ControlBustGilgais

@@ -113,6 +113,7 @@ namespace ControlBustGilgais
     private void buttonCancelRun_Click(object sender, RoutedEventArgs e)
     {
       Telemetry.Obsolete_TrackFeature(TOOL_NAME, "Cancel", "Design", "Window");
+      _data.BusyStatus.Cancel();
     }
 
     private void buttonSlopeChange_Click(object sender, RoutedEventArgs e)

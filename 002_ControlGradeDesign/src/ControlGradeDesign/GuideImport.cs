@@ -1,13 +1,18 @@
 using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
+using GradeDesignProjectVariables;
 using ImportExportLib;
+using Mapper;
+using Microsoft.Win32;
 using Shapes2DHelper;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using static NGettext.Wpf.Translation;
 
 namespace ControlGradeDesign
 {
@@ -24,6 +29,78 @@ namespace ControlGradeDesign
         /// How far (m) a simplified line may stray from the line imported.
         /// </summary>
         public const double SIMPLIFY_TOLERANCE = 0.1;
+
+        /// <summary>
+        /// Asks for the files (shapefiles, or CSV files with fromCsv) and adds their guides to the
+        /// project's guides, in its UTM zone; a project without a zone yet takes the zone of the
+        /// first shapefile's .prj. For CSV files the user chooses polyline or point guides. A file
+        /// that cannot be read is reported and skipped. False when nothing was asked for.
+        /// </summary>
+        public static bool Import(Window owner, ProjectVariables projVars, MapControl mapper, bool fromCsv, bool simplify, BusyStatus busyStatus)
+        {
+            var title = fromCsv ? _("Import CSV") : _("Import guides");
+            var dialog = new OpenFileDialog
+            {
+                Title = title,
+                Filter = fromCsv ? _("Delimited text") + " (*.csv;*.txt;*.xyz)|*.csv;*.txt;*.xyz" : _("Shapefiles") + " (*.shp)|*.shp",
+                Multiselect = true,
+            };
+            if (dialog.ShowDialog(owner) != true)
+                return false;
+
+            if (!projVars.IsUtmZoneDefined && !fromCsv
+                && ImportHelpers.TryReadUtmZoneFromPrj(dialog.FileNames[0], out int zone, out string hemisphere))
+            {
+                projVars.UtmZone = zone;
+                projVars.UtmNs = hemisphere;
+                mapper.UTMZone = zone;
+                mapper.UTMNS = hemisphere;
+            }
+            if (!projVars.IsUtmZoneDefined)
+            {
+                MessageBoxHelper.Show(owner, _("Please import a surface first, so that the project has a UTM zone for the guides."), title);
+                return false;
+            }
+
+            bool asPolyline = true;
+            if (fromCsv)
+            {
+                var answer = MessageBoxHelper.Show(owner, _("Join the points of each file into a polyline guide? (No: import them as point guides.)"),
+                    title, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+                if (answer == MessageBoxResult.Cancel)
+                    return false;
+                asPolyline = answer == MessageBoxResult.Yes;
+            }
+
+            foreach (var file in dialog.FileNames)
+            {
+                List<LayerVariables> guides;
+                try
+                {
+                    using (busyStatus.Start(_("Importing guides")))
+                    {
+                        guides = fromCsv
+                            ? FromCsv(file, projVars.UtmZone, projVars.UtmNs, asPolyline, simplify)
+                            : FromShapefile(file, projVars.UtmZone, projVars.UtmNs, simplify);
+                    }
+                }
+                catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
+                {
+                    MessageBoxHelper.Show(owner, Path.GetFileName(file) + ": " + ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    continue;
+                }
+                if (guides.Count == 0)
+                {
+                    MessageBoxHelper.Show(owner, Path.GetFileName(file) + ": " + _("No lines or points were found."), title);
+                }
+                foreach (var guide in guides)
+                {
+                    guide.IsActive = true;
+                    projVars.OverlayLayers.Insert(0, guide);
+                }
+            }
+            return true;
+        }
 
         /// <summary>
         /// The shapefile's guides; throws InvalidDataException when the file is not a shapefile.

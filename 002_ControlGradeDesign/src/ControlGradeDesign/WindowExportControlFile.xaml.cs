@@ -11,7 +11,6 @@ using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using ControlGradeDesign.HelperCode;
 using CommonLib;
-using CommonLib.HelperCode.Extensions;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using g3;
@@ -21,9 +20,7 @@ using MapLib;
 using CommonWindows;
 using Shapes;
 using CommonLib.Models;
-using KML;
 
-using MapLib.DataSources;
 using Point = System.Windows.Point;
 
 namespace ControlGradeDesign
@@ -133,7 +130,7 @@ namespace ControlGradeDesign
         {
            
             // Export is blocked in any permission state other than Enabled.
-            if (ctrlGradeDesign.Instance.Permissions.CanExport != AppPermissionsState.Enabled)
+            if (ctrlGradeDesign.Instance.Permissions.CanExport != Permission.Granted)
             {
                 MessageBoxHelper.Show("You can't save data in demo mode.");
                 return;
@@ -328,15 +325,15 @@ namespace ControlGradeDesign
                 return false;
             }
 
-            var zone = lineworkLayers.FirstOrDefault()?.UtmZone ?? exportedPoints.First().UtmZone;
-            var ns = lineworkLayers.FirstOrDefault()?.UtmNs ?? exportedPoints.First().UtmNs;
+            var zone = lineworkLayers.FirstOrDefault()?.UtmZone ?? ((IHasUtmZoneUtmNs)exportedPoints.First()).UtmZone;
+            var ns = lineworkLayers.FirstOrDefault()?.UtmNs ?? ((IHasUtmZoneUtmNs)exportedPoints.First()).UtmNs;
             var exportHandler = new FieldLevelXML_Export();
             exportHandler.InterpolateMeters = interpolateMeters;
             return exportHandler.Export(filename, null, exportedPoints.SelectMany(m => m.ExportMarkers()), lineworkLayers.SelectMany(l => l.ExportAsLinework()), null, null, zone, ns);
         }
         /// <summary>
-        /// Needs an original and a design surface. Their grids are normalized in place before being
-        /// turned into rasters. The user picks a projection and then mesh options. Cancelling
+        /// Needs an original and a design surface. Their grids are normalized onto one lattice before
+        /// being turned into rasters. The user picks a projection and then mesh options. Cancelling
         /// either dialog returns early and leaves the window open.
         /// </summary>
         private async Task exportEzigradeAsync(string filename, ElevationLayerVariables originalSurface, ElevationLayerVariables designSurface, ElevationLayerVariables differenceSurface, List<IExportAsMarkers> exportedPoints, IEnumerable<IExportToLineworkWithUtmInfo> lineworkLayers)
@@ -361,10 +358,10 @@ namespace ControlGradeDesign
 
                     // Normalizing first aligns the grids, so design and original rasters can be
                     // unioned cell for cell and sampled onto the same mesh.
-                    ExportControlFileModel.NormalizeElevationGrids(originalSurface?.GridLayer, designSurface.GridLayer,
+                    (var originalGrid, var designGrid, _) = ExportControlFileModel.NormalizeElevationGrids(originalSurface?.GridLayer, designSurface.GridLayer,
                         differenceSurface?.GridLayer);
-                    var designStore = designSurface.GridLayer.ToRasterStore("Serialized Grid");
-                    var originalStore = originalSurface.GridLayer.ToRasterStore("Serialized Grid");
+                    var designStore = designGrid.ToRasterStore("Serialized Grid");
+                    var originalStore = originalGrid.ToRasterStore("Serialized Grid");
                     // The union only shapes the surface given to the mesh simplifier. A cell is
                     // null only when both inputs are null. A cell with one value doubles it, so
                     // its magnitude matches a two-value cell. For example, design 101 with
@@ -618,7 +615,7 @@ namespace ControlGradeDesign
                             }
                             continue;
                         }
-                        regionPolylines.AddRange(lineworkLayer.ExportAsLinework().Select(linework => XYZPointHelpers.To2dPoints(linework.Path).ToList()));
+                        regionPolylines.AddRange(lineworkLayer.ExportAsLinework().Select(linework => linework.Path.To2dPoints().ToList()));
                     }
                     // includedMarkers is never set to true in this method. As a result, every
                     // qualifying marker is added to benchmarks and the shape switch below does not

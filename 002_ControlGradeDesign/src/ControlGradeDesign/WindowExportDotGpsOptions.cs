@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.WpfHelpers;
 using CommonWindows.HelperCode;
 using ControlLayerManagement.Models;
 using g3;

@@ -1,7 +1,6 @@
 using CommonLib.HelperCode;
 using g3;
 using ImportExportLib;
-using ImportExportLib.IG;
 using MapLib;
 using System;
 using System.Threading;

@@ -60,6 +60,13 @@ namespace ControlOverlays
             new RoutedUICommand("Create slope indicator", "CreateSlopeIndicator", typeof(Commands));
 
         /// <summary>
+        /// Clears the undo and redo history (an editor whose vertex numbering changed under the
+        /// recorded steps).
+        /// </summary>
+        public static RoutedUICommand ResetUndoRedo { get; private set; } =
+            new RoutedUICommand("Reset undo and redo", "ResetUndoRedo", typeof(Commands));
+
+        /// <summary>
         /// CreateFlowPaths and OVERLAYCREATEFLOWPATHS1 both return this one instance, so handlers
         /// bound through either name receive the same command.
         /// </summary>

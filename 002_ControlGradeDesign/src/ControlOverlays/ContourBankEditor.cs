@@ -2,7 +2,6 @@ using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.ContoursTool.ContourModels;
-using ControlOverlays.Forms;
 using ControlOverlays.HelperCode;
 using ControlOverlays.Models;
 using GradeDesignProjectVariables;
@@ -866,7 +865,7 @@ namespace ControlOverlays
                             // middle to get a perpendicular bearing; the marker is then laid along
                             // that bearing from the profile's leftmost to its rightmost node
                             // offset.
-                            var lineStart = PointAtDistanceAlongLine(line2D, distance + markerWidth / 2);
+                            var lineStart = PolyLineUtils.PointAtDistanceAlongLine(line2D, distance + markerWidth / 2);
                             var lineEnd = PointAtDistanceAlongInfiniteLine(line2D, distance - markerWidth / 2);
                             var midPoint = ((lineEnd.ToVector() + lineStart.ToVector()) / 2).ToPoint();
                             var center = PointAtDistanceAlongInfiniteLine(line2D, distance);
@@ -955,7 +954,7 @@ namespace ControlOverlays
                         return;
                     double leftOffset = -markerWidth;
                     double rightOffset = markerWidth;
-                    var lineStart = PointAtDistanceAlongLine(line2D, distance + markerWidth / 2);
+                    var lineStart = PolyLineUtils.PointAtDistanceAlongLine(line2D, distance + markerWidth / 2);
                     var lineEnd = PointAtDistanceAlongInfiniteLine(line2D, distance - markerWidth / 2);
                     var midPoint = ((lineEnd.ToVector() + lineStart.ToVector()) / 2).ToPoint();
                     var center = PointAtDistanceAlongInfiniteLine(line2D, distance);
@@ -1632,7 +1631,7 @@ namespace ControlOverlays
                 layer.IsActive = true;
                 _data.CreatedDesignSurfaces.Add(layer);
                 _data.CreatedDesignBalanceSurfaces.Add(layer);
-                Commands.LayerAddDesignElevation.Execute(
+                ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(
                     new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer>(
                         layer, layer, 0, true, null), MapControl);
                 _data.HasDesignBalanceLayer = true;
@@ -1786,7 +1785,7 @@ namespace ControlOverlays
                 if (IsInUnitTest)
                     _data.ElevationLayers.Add(_data.ActiveDesignSurface);
                 else
-                    Commands.LayerAddDesignElevation.Execute(
+                    ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(
                             new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer>
                                 (_data.ActiveDesignSurface, _data.ActiveDesignSurface, 0, true, null), MapControl);
             }
@@ -1856,7 +1855,7 @@ namespace ControlOverlays
         {
             if (_data.CreatedDesignBalanceSurfaces != null)
             {
-                Commands.LayersDelete.Execute(
+                ControlLayerManagement.Commands.LayersDelete.Execute(
                         new Tuple<LayerVariablesCollection, List<LayerVariables>>(
                                 _data.ElevationLayers, _data.CreatedDesignBalanceSurfaces), MapControl);
                 _data.CreatedDesignSurfaces.RemoveAll(_data.CreatedDesignBalanceSurfaces);

@@ -1733,9 +1733,7 @@ namespace ControlOverlays
                 model.Annotations.Add(selectedNodeAnnotation);
                 model.Annotations.AddAll(Annotations);
 
-                model.LegendPlacement = LegendPlacement.Inside;
-                model.LegendPosition = LegendPosition.RightBottom;
-                model.LegendBackground = OxyColor.FromAColor(204, OxyColors.White);
+                model.Legends.Add(new OxyPlot.Legends.Legend { LegendPlacement = OxyPlot.Legends.LegendPlacement.Inside, LegendPosition = OxyPlot.Legends.LegendPosition.RightBottom, LegendBackground = OxyColor.FromAColor(204, OxyColors.White) });
             
                 ProfileModel = model;
             }
@@ -2143,13 +2141,13 @@ namespace ControlOverlays
             {
                 centerInfoTextbox.Text = $"Warning: {(surfaceElevation > 0 ? "Above" : "Below")} design by {surfaceElevation:N2}m";
                 centerInfoTextbox.Foreground = Brushes.Red;
-                centerInfoTextbox.FontWeight = FontWeights.Bold;
+                centerInfoTextbox.FontWeight = System.Windows.FontWeights.Bold;
                 centerInfoTextbox.ToolTip = "The cross section design doesn't go through (0,0). This will cause your design height to deviate from that specified in the long section. Most of the time, cross sections should go through (0,0).";
             }
             else
             {
                 centerInfoTextbox.ToolTip = "";
-                centerInfoTextbox.FontWeight = FontWeights.Normal;
+                centerInfoTextbox.FontWeight = System.Windows.FontWeights.Normal;
                 centerInfoTextbox.Text = "Path centerline is at (0,0)";
                 centerInfoTextbox.Foreground = Brushes.Black;
             }

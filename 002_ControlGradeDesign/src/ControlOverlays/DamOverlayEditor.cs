@@ -1,7 +1,7 @@
 using CommonLib.HelperCode;
 using static ControlLayerManagement.Commands;
 using ControlLayerManagement.Models;
-using ControlOverlays.Commands;
+using static ControlOverlays.Commands;
 using ControlOverlays.Models;
 using MapLib;
 using MapLib.Design_Tools;

@@ -19,5 +19,10 @@ namespace ControlOverlays
     /// Indicates that both the existing overlay is editable and new ones can be created.
     /// </summary>
     Create = 2,
+
+    /// <summary>
+    /// Another name for <see cref="None"/>: editing is off.
+    /// </summary>
+    Off = None,
   }
 }

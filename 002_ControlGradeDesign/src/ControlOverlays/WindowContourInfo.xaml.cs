@@ -1,12 +1,12 @@
 using CommonLib;
 using CommonLib.HelperCode;
+using ControlOverlays.ContoursTool.ContourModels;
 using MapLib;
 using System;
 using System.IO;
 using System.Text;
 using System.Windows;
 
-using static MapLib.Constants;
 
 namespace ControlOverlays
 {

@@ -7,6 +7,7 @@ namespace ControlOverlays
     using System.Windows.Documents;
     using System.Windows.Input;
     using CommonWindows.HelperCode;
+    using ControlOverlays.ContoursTool.ContourModels;
     using Xceed.Wpf.Toolkit;
 
     public partial class WindowHydraulicSettings
@@ -187,6 +188,6 @@ namespace ControlOverlays
         private void uriOpenLinkInBrowser_Click(
             object sender,
             RoutedEventArgs e)
-            => Process.Start(((Hyperlink)sender).NavigateUri.ToString());
+            => Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()) { UseShellExecute = true });
     }
 }

@@ -192,7 +192,7 @@ namespace ControlOverlays
             {
                 var profileModel = new PlotModel() { PlotMargins = new OxyThickness(0, 0, 0, 0) };
 
-                var yAxis = new LinearAxisWithZoomSync
+                LinearAxisWithZoomSync yAxis = new LinearAxisWithZoomSync
                 {
                     PositionAtZeroCrossing = true,
                     TickStyle = TickStyle.Crossing,
@@ -242,8 +242,7 @@ namespace ControlOverlays
                     DirtBalanceMarkerDistance = double.NaN;
                 };
 
-                profileModel.LegendPlacement = LegendPlacement.Inside;
-                profileModel.LegendPosition = LegendPosition.RightBottom;
+                profileModel.Legends.Add(new OxyPlot.Legends.Legend { LegendPlacement = OxyPlot.Legends.LegendPlacement.Inside, LegendPosition = OxyPlot.Legends.LegendPosition.RightBottom });
 
                 ProfileModel = profileModel;
             }

@@ -1,6 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.Message;
 using CommonLib.Models;
 using CommonWindows.HelperCode;
 using GeoImageLib.GeoImages;

@@ -7,7 +7,6 @@ using ControlLayerManagement.Models;
 using ControlOverlays;
 using GradeDesignProjectVariables;
 using Mapper;
-using ImportExportHelper.Readers;
 
 namespace ControlTransformSurface
 {
@@ -245,6 +244,14 @@ namespace ControlTransformSurface
             _stateCounter++;
             OnPropertyChanged(WORKING_SELECTION_NAME);
             OnPropertyChanged("HaveSelectedSurface");
+        }
+
+        /// <summary>
+        /// The selected area and surface, announced together under this name by SetSelection.
+        /// </summary>
+        public Tuple<BoundaryLayerVariables, RegionLayerVariables, RegionPolygon, ElevationLayerVariables> SelectionPropertyGroup
+        {
+            get { return Tuple.Create(SelectedBoundary, SelectedRegion, SelectedRegionPart, SelectedSurface); }
         }
 
         public BoundaryLayerVariables SelectedBoundary { get; private set; }

@@ -768,7 +768,7 @@ namespace ControlTransformSurface
 
                 // Calculate stats for part differences
                 string partDifferenceStatsStr = ElevationLayerVariables.CalculateCutFillStats(
-                        _partSurfaceDiffLayer.GridLayer, compactionRatio);
+                        _partSurfaceDiffLayer.GridLayer, compactionRatio, null);
 
                 string designSurfaceDifferencesStatsStr = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(
                         differenceGrid, _clippedDesignSurface.GridLayer);
@@ -833,7 +833,7 @@ namespace ControlTransformSurface
                 double? compactionRatio = layer.CompactionRatio;
 
                 string designSurfaceCutFillStatsStr = ElevationLayerVariables.CalculateCutFillStats(
-                        _designSurfaceDiffLayer.GridLayer, compactionRatio);
+                        _designSurfaceDiffLayer.GridLayer, compactionRatio, null);
 
                 string designSurfaceDifferencesStatsStr = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(
                      differenceGrid, transformLayer.GridLayer);

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Security.Cryptography.X509Certificates;
 using CommonLib.HelperCode;
-using CommonLib.Types.BaseTypes;
 using CommonWindows.HelperCode;
 
 namespace ControlTransformSurface

@@ -2090,12 +2090,15 @@ namespace Mapper
           Cursor = ImageLib.Cursors.GetCursor(ImageLib.Properties.Resources.CursorRuler);
           break;
         case MappingCursorType.SlopeCross:
+        case MappingCursorType.HandCross:
           Cursor = ImageLib.Cursors.GetCursor(ImageLib.Properties.Resources.CursorSlopeCross);
           break;
         case MappingCursorType.SlopeCrossPlus:
+        case MappingCursorType.HandPlusCross:
           Cursor = ImageLib.Cursors.GetCursor(ImageLib.Properties.Resources.CursorSlopeCrossPlus);
           break;
         case MappingCursorType.SlopeCrossMinus:
+        case MappingCursorType.HandMinusCross:
           Cursor = ImageLib.Cursors.GetCursor(ImageLib.Properties.Resources.CursorSlopeCrossMinus);
           break;
         case MappingCursorType.NoCross:

@@ -1294,7 +1294,7 @@ namespace ControlLayerManagement.Models
         /// The output uses the design layer's own grid and envelope. Only cells with a design value
         /// and a source elevation get a difference (design minus source).
         /// </summary>
-        public static ElevationLayerVariables CreateDifferenceLayer(ElevationLayerVariables designLayer, List<ElevationLayerVariables> sourcesList, out SerializableGridLayer clippedSourceGridLayer)
+        public static ElevationLayerVariables CreateDifferenceLayer(ElevationLayerVariables designLayer, IReadOnlyList<ElevationLayerVariables> sourcesList, out SerializableGridLayer clippedSourceGridLayer)
         {
             clippedSourceGridLayer = null;
 
@@ -1531,7 +1531,7 @@ namespace ControlLayerManagement.Models
         }
 
         public static string GetStatisticsText(ElevationLayerVariables differenceLayer, ElevationLayerVariables combinedDesignsLayer, ElevationLayerVariables combinedOriginalsLayer, 
-            double? compactionRatio, double? importExport, string delimiter = null, bool showUnits = true)
+            double? compactionRatio, double? importExport = null, string delimiter = null, bool showUnits = true)
         {
             var differenceStatsText = CalculateCutFillStats(differenceLayer.GridLayer, compactionRatio, importExport, delimiter, showUnits);
             var statsText = CalculateNewSurfaceDifferencesStats(combinedOriginalsLayer.GridLayer, combinedDesignsLayer.GridLayer, delimiter, showUnits);
@@ -1641,7 +1641,7 @@ namespace ControlLayerManagement.Models
         }
 
         public static string CompileEarthWorksDetails(double? compactionRatio, double? importExport, string delimiter, bool showUnits, 
-            double totalCutVolume, double totalCutArea, double totalFillVolume, double totalFillArea, double totalArea, double? maxCut, double? maxFill,
+            double totalCutVolume, double totalCutArea, double totalFillVolume, double totalFillArea, double totalArea, double? maxCut = null, double? maxFill = null,
             bool heading = true, double? averageHaulMeters = null)
         {
             var importExportChosenUnits = importExport?.CubicMeters2ChosenVolumeUnits();

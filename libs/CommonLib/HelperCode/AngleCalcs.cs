@@ -20,7 +20,7 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// The angle brought into [0, 360), e.g. -90 becomes 270 and 360 becomes 0.
         /// </summary>
-        public static double NormalizeAngle0To360(double angle)
+        public static double NormalizeAngle0To360(this double angle)
         {
             angle %= 360;
             return angle < 0 ? angle + 360 : angle;

@@ -279,6 +279,18 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The step (0 to 255) of a 256-step colour table for the value, where minimum is step 0
+        /// and minimum + range step 255; values beyond take the end steps, and a range of zero or
+        /// less gives step 0.
+        /// </summary>
+        public static int ScaledValue(double value, double range, double minimum)
+        {
+            if (!(range > 0) || double.IsNaN(value))
+                return 0;
+            return (int)Math.Max(0, Math.Min(255, Math.Round((value - minimum) / range * 255)));
+        }
+
+        /// <summary>
         /// A GDI+ copy of the bitmap in 32-bit ARGB.
         /// </summary>
         public static System.Drawing.Bitmap ToBitmap(this BitmapSource source)

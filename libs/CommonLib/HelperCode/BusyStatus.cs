@@ -20,6 +20,18 @@ namespace CommonLib.HelperCode
         private bool _isIndeterminate;
         private System.Threading.CancellationTokenSource _cancellationTokenSource = new System.Threading.CancellationTokenSource();
 
+        public BusyStatus()
+        {
+        }
+
+        /// <summary>
+        /// A status whose indicator text starts as the given text.
+        /// </summary>
+        public BusyStatus(string busyIndicatorText)
+        {
+            _busyIndicatorText = busyIndicatorText ?? string.Empty;
+        }
+
         public bool IsBusy
         {
             get => _isBusy;
@@ -158,6 +170,12 @@ namespace CommonLib.HelperCode
         /// Start, with whether the user may cancel the work.
         /// </summary>
         public IDisposable Start(string text, bool allowCancel) => Start(text, allowCancel, TimeSpan.Zero);
+
+        /// <summary>
+        /// Start, with whether the user may cancel the work; useAbortUi offers the cancel for long
+        /// work (a balanced design) even where the work is otherwise not cancellable.
+        /// </summary>
+        public IDisposable Start(string text, bool isCancellable, bool useAbortUi) => Start(text, isCancellable || useAbortUi);
 
         /// <summary>
         /// Start with the indeterminate flag, the delay before the indicator shows (none when

@@ -22,6 +22,14 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The sequence, or an empty one when it is null.
+        /// </summary>
+        public static IEnumerable<T> OrEmptyIfNull<T>(this IEnumerable<T> source)
+        {
+            return source ?? Enumerable.Empty<T>();
+        }
+
+        /// <summary>
         /// A new observable collection holding the items in order.
         /// </summary>
         public static ObservableCollection<T> ToObservable<T>(this IEnumerable<T> source)

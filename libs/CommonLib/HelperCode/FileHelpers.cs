@@ -37,6 +37,14 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// True when the name is not blank and holds no character MakeValidFileName would replace.
+        /// </summary>
+        public static bool IsValidFileName(string name)
+        {
+            return !string.IsNullOrWhiteSpace(name) && MakeValidFileName(name) == name;
+        }
+
+        /// <summary>
         /// The name cut to MAX_NAME_LENGTH characters, followed by " " and the number, e.g. "Line 2".
         /// </summary>
         public static string RestrictNameLengthAndAlwaysAddSuffix(string name, int suffix)

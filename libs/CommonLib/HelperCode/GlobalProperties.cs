@@ -29,6 +29,22 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Where the user's sign-in tokens for the cloud are kept (a folder of the settings folder).
+        /// </summary>
+        public static string CookieFolder => Path.Combine(GlobalSettingsPath, "Cookies");
+
+        /// <summary>
+        /// The temporary folder a shapefile export leaves its zip in for the cloud upload.
+        /// </summary>
+        public static string ShapefileUploadTempFolder => Path.Combine(Path.GetTempPath(), "TorvoRix", "ShapefileUpload");
+
+        /// <summary>
+        /// The temporary folder the curve (RCD) export writes to when the curves are uploaded to
+        /// the cloud instead of saved.
+        /// </summary>
+        public static string CurverUploadTempFolder => Path.Combine(Path.GetTempPath(), "TorvoRix", "CurveUpload");
+
+        /// <summary>
         /// The program that is running (the one telemetry was set to at start).
         /// </summary>
         public static SolroraSoftwareNames ApplicationName => Telemetry.ApplicationName;

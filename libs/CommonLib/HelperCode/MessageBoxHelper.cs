@@ -111,6 +111,20 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// Shows the box without waiting, as ShowNonblocking, and hands the answer to the callback
+        /// once the user has given it.
+        /// </summary>
+        public static void ShowNonblockingWithCallback(string text, string caption, MessageBoxButton button, MessageBoxImage icon, System.Action<MessageBoxResult> callback)
+        {
+            void show() => callback?.Invoke(MessageBox.Show(text, caption ?? string.Empty, button, icon));
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+                System.Threading.Tasks.Task.Run(show);
+            else
+                dispatcher.BeginInvoke(new System.Action(show));
+        }
+
+        /// <summary>
         /// Shows the box without waiting: it is queued on the UI thread and the caller goes on.
         /// </summary>
         public static void ShowNonblocking(string text, string caption = "", MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)

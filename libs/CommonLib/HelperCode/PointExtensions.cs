@@ -44,6 +44,22 @@ namespace CommonLib.HelperCode
             return new Vector(point.X, point.Y);
         }
 
+        /// <summary>
+        /// The point with the given height.
+        /// </summary>
+        public static System.Windows.Media.Media3D.Point3D To3D(this Point point, double z)
+        {
+            return new System.Windows.Media.Media3D.Point3D(point.X, point.Y, z);
+        }
+
+        /// <summary>
+        /// The points in plan (X and Y).
+        /// </summary>
+        public static List<Point> ToPointsList(this IEnumerable<System.Windows.Media.Media3D.Point3D> points)
+        {
+            return points.Select(p => new Point(p.X, p.Y)).ToList();
+        }
+
         public static bool HasNaN(this Point point)
         {
             return double.IsNaN(point.X) || double.IsNaN(point.Y);

@@ -84,8 +84,9 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Sum of the segment lengths.
         /// </summary>
-        public static double Length(this IList<Point> polyline)
+        public static double Length(this IEnumerable<Point> points)
         {
+            var polyline = points as IList<Point> ?? (points == null ? null : new List<Point>(points));
             double length = 0;
             for (int i = 1; i < (polyline?.Count ?? 0); i++)
             {
@@ -466,8 +467,9 @@ namespace CommonLib.HelperCode
         /// The point the given distance along the line from its start; the start for a distance
         /// below 0, the end for one past the line's length.
         /// </summary>
-        public static Point PointAtDistanceAlongLine(this IList<Point> line, double distance)
+        public static Point PointAtDistanceAlongLine(this IEnumerable<Point> points, double distance)
         {
+            var line = points as IList<Point> ?? new List<Point>(points ?? new Point[0]);
             if (line == null || line.Count == 0)
                 throw new ArgumentException("The line has no points.", nameof(line));
             if (distance <= 0)
@@ -480,6 +482,193 @@ namespace CommonLib.HelperCode
                 distance -= segment;
             }
             return line[line.Count - 1];
+        }
+
+        /// <summary>
+        /// The point the given distance along the line from its start, the first and last
+        /// segments running on past the line's ends: a negative distance lies before the start,
+        /// one past the length beyond the end.
+        /// </summary>
+        public static Point PointAtDistanceAlongInfiniteLine(IEnumerable<Point> line, double distance)
+        {
+            var points = line as IList<Point> ?? new List<Point>(line);
+            if (points.Count == 0)
+                throw new ArgumentException("The line has no points.", nameof(line));
+            if (points.Count == 1)
+                return points[0];
+            if (distance < 0)
+                return extend(points[0], points[1], distance);
+            double total = Length(points);
+            if (distance > total)
+                return extend(points[points.Count - 1], points[points.Count - 2], total - distance);
+            return PointAtDistanceAlongLine(points, distance);
+        }
+
+        /// <summary>
+        /// The point the distance from a towards b (away from b when negative).
+        /// </summary>
+        private static Point extend(Point a, Point b, double distance)
+        {
+            var d = b - a;
+            if (d.Length == 0)
+                return a;
+            d.Normalize();
+            return a + distance * d;
+        }
+
+        public static double LengthOfPolyline(this IEnumerable<Point> polyline)
+        {
+            return Length(polyline as IList<Point> ?? new List<Point>(polyline));
+        }
+
+        /// <summary>
+        /// Plan length of a line of 3-D points (X and Y only).
+        /// </summary>
+        public static double LengthOfPolyline(this IEnumerable<Point3D> polyline)
+        {
+            var points = new List<Point>();
+            foreach (var p in polyline)
+                points.Add(new Point(p.X, p.Y));
+            return Length(points);
+        }
+
+        /// <summary>
+        /// Squared distance of p from the segment a-b.
+        /// </summary>
+        public static double DistanceOfPointToLineSquared(Point a, Point b, Point p)
+        {
+            return (p - nearestPointOnSegment(a, b, p, true)).LengthSquared;
+        }
+
+        /// <summary>
+        /// As the four-point form; includeEndPoints false leaves out a meeting at an end of either
+        /// segment.
+        /// </summary>
+        public static Point? FindIntersectionOfLineSegmentWithLineSegment(Point a1, Point a2, Point b1, Point b2, bool includeEndPoints)
+        {
+            var point = FindIntersectionOfLineSegmentWithLineSegment(a1, a2, b1, b2);
+            if (point == null || includeEndPoints)
+                return point;
+            var p = point.Value;
+            return p == a1 || p == a2 || p == b1 || p == b2 ? null : point;
+        }
+
+        /// <summary>
+        /// Whether the segment from start to end crosses or touches the path; where gets the
+        /// fraction along start-end of the first such point.
+        /// </summary>
+        public static bool LineSegmentIntersectsPath(this Point start, Point end, IReadOnlyList<Point> path, ref double where)
+        {
+            if (path == null)
+                return false;
+            double best = double.PositiveInfinity;
+            for (int i = 0; i < path.Count - 1; i++)
+            {
+                if (segmentIntersection(start, end, path[i], path[i + 1], out double t) && t < best)
+                    best = t;
+            }
+            if (double.IsPositiveInfinity(best))
+                return false;
+            where = best;
+            return true;
+        }
+
+        /// <summary>
+        /// As above, in X and Y, for a path of 3-D points.
+        /// </summary>
+        public static bool LineSegmentIntersectsPath(this XYZPoint start, XYZPoint end, IReadOnlyList<XYZPoint> path, ref double where)
+        {
+            if (start == null || end == null || path == null)
+                return false;
+            var points = new List<Point>(path.Count);
+            foreach (var p in path)
+                points.Add(new Point(p.X, p.Y));
+            return LineSegmentIntersectsPath(new Point(start.X, start.Y), new Point(end.X, end.Y), points, ref where);
+        }
+
+        /// <summary>
+        /// The first point going along the line where the elevation (read through elevationAt,
+        /// null for none) reaches the given one, found between samples at most 0.5 apart by linear
+        /// interpolation; foundIndex gets the index of the line segment it lies on. Null when the
+        /// line never reaches it.
+        /// </summary>
+        public static Point? PolylineToPointFromElevation(this IList<Point> line, double elevation, Func<Point, double?> elevationAt, out int? foundIndex)
+        {
+            const double sampleSpacing = 0.5;
+            foundIndex = null;
+            if (line == null || line.Count == 0)
+                return null;
+            Point? previous = null;
+            double previousZ = 0;
+            for (int i = 0; i < line.Count; i++)
+            {
+                int steps = i == 0 ? 0 : Math.Max(1, (int)Math.Ceiling((line[i] - line[i - 1]).Length / sampleSpacing));
+                for (int s = i == 0 ? 0 : 1; s <= steps; s++)
+                {
+                    var sample = i == 0 ? line[0] : Interpolate(line[i - 1], line[i], (double)s / steps);
+                    double? z = elevationAt(sample);
+                    if (z == null || double.IsNaN(z.Value))
+                    {
+                        previous = null;
+                        continue;
+                    }
+                    if (z.Value == elevation)
+                    {
+                        foundIndex = Math.Max(0, i - 1);
+                        return sample;
+                    }
+                    if (previous is Point from && (previousZ - elevation) * (z.Value - elevation) < 0)
+                    {
+                        foundIndex = i - 1;
+                        return Interpolate(from, sample, (elevation - previousZ) / (z.Value - previousZ));
+                    }
+                    previous = sample;
+                    previousZ = z.Value;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The index of the segment the distance along the line falls on; line.Count - 1 past the
+        /// line's end.
+        /// </summary>
+        public static int GetLineSegmentIndexFromDistance(this List<Point> line, double distance)
+        {
+            if (line == null || line.Count == 0)
+                return 0;
+            double along = 0;
+            for (int i = 0; i < line.Count - 1; i++)
+            {
+                along += (line[i + 1] - line[i]).Length;
+                if (distance <= along)
+                    return i;
+            }
+            return line.Count - 1;
+        }
+
+        /// <summary>
+        /// The distance along the line from its start to its vertex at index.
+        /// </summary>
+        public static double DistanceToLineSegment(this List<Point> line, int index)
+        {
+            double along = 0;
+            for (int i = 0; i < index && i < line.Count - 1; i++)
+                along += (line[i + 1] - line[i]).Length;
+            return along;
+        }
+
+        /// <summary>
+        /// The distance along the line to the foot of the point on its nearest segment. Throws
+        /// InvalidOperationException for a line of fewer than two points.
+        /// </summary>
+        public static double DistanceOfPointAlongLine(this List<Point> line, Point point)
+        {
+            if (line == null || line.Count < 2)
+                throw new InvalidOperationException("A line of at least two points is needed.");
+            GetNearestSegmentOfLine(line, point, out int index);
+            var foot = nearestPointOnSegment(line[index], line[index + 1], point);
+            return DistanceToLineSegment(line, index) + (foot - line[index]).Length;
         }
 
         /// <summary>

@@ -14,5 +14,14 @@ namespace CommonLib.HelperCode
         {
             handler?.Invoke(null, new ProgressChangedEventArgs(percent, message));
         }
+
+        /// <summary>
+        /// Calls the handler as the sender, with the percentage and message; a null handler is
+        /// skipped.
+        /// </summary>
+        public static void Report(this ProgressChangedEventHandler handler, object sender, int percent, string message)
+        {
+            handler?.Invoke(sender, new ProgressChangedEventArgs(percent, message));
+        }
     }
 }

@@ -9,6 +9,19 @@ namespace CommonLib.HelperCode
     public static class UIHelper
     {
         /// <summary>
+        /// Redraws the element now: its layout and rendering are invalidated and the dispatcher
+        /// runs everything queued down to render priority.
+        /// </summary>
+        public static void Refresh(this UIElement element)
+        {
+            if (element == null)
+                return;
+            element.InvalidateMeasure();
+            element.InvalidateVisual();
+            element.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new System.Action(() => { }));
+        }
+
+        /// <summary>
         /// Opens the element's tool tip at once and closes it after the given time; nothing happens
         /// when sender is not an element with a tool tip.
         /// </summary>
@@ -63,6 +76,42 @@ namespace CommonLib.HelperCode
         public static T TryFindParent<T>(this DependencyObject child) where T : DependencyObject
         {
             return FindAncestor<T>(child);
+        }
+
+        /// <summary>
+        /// Every element of type T below parent in the visual tree, nearest first.
+        /// </summary>
+        public static System.Collections.Generic.IEnumerable<T> FindVisualChildren<T>(this DependencyObject parent) where T : DependencyObject
+        {
+            var queue = new System.Collections.Generic.Queue<DependencyObject>();
+            if (parent != null)
+                queue.Enqueue(parent);
+            while (queue.Count > 0)
+            {
+                var current = queue.Dequeue();
+                int count = current is Visual || current is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetChildrenCount(current) : 0;
+                for (int i = 0; i < count; i++)
+                {
+                    var child = VisualTreeHelper.GetChild(current, i);
+                    if (child is T found)
+                        yield return found;
+                    queue.Enqueue(child);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The first element of type T below parent in the visual tree (nearest first), with the
+        /// given name when one is given; null when there is none.
+        /// </summary>
+        public static T FindChild<T>(this DependencyObject parent, string childName = null) where T : DependencyObject
+        {
+            foreach (var child in parent.FindVisualChildren<T>())
+            {
+                if (string.IsNullOrEmpty(childName) || (child is FrameworkElement element && element.Name == childName))
+                    return child;
+            }
+            return null;
         }
 
         /// <summary>

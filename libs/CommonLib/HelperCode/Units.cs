@@ -90,9 +90,22 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// The length in the chosen unit with its abbreviation, e.g. "12.5 m".
         /// </summary>
-        public static string FormatAsChosenLengthUnits(this double meters, string format = "0.##")
+        public static string FormatAsChosenLengthUnits(this double meters, string format = "0.##", IFormatProvider formatProvider = null)
         {
-            return meters.Meters2ChosenLengthUnits().ToString(format, CultureInfo.CurrentCulture) + " " + CurrentLengthUnitAbbreviation();
+            return meters.Meters2ChosenLengthUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentLengthUnitAbbreviation();
+        }
+
+        /// <summary>
+        /// A speed in metres per second in the chosen length unit per second (m/s or ft/s).
+        /// </summary>
+        public static double MetersPerSecond2ChosenVelocityUnits(this double metersPerSecond)
+        {
+            return isImperial ? metersPerSecond / METERS_PER_FOOT : metersPerSecond;
+        }
+
+        public static string CurrentVelocityUnitAbbreviation()
+        {
+            return isImperial ? "ft/s" : "m/s";
         }
 
         /// <summary>
@@ -181,6 +194,11 @@ namespace CommonLib.HelperCode
             return "ac-in";
         }
 
+        public static string CurrentIrrigationVolumeUnitName()
+        {
+            return "acre-inch";
+        }
+
         /// <summary>
         /// The volume of water in the chosen unit with its abbreviation, e.g. "3.2 ac-in".
         /// </summary>
@@ -195,6 +213,14 @@ namespace CommonLib.HelperCode
         public static string FormatAsChosenAreaUnits(this double squareMeters, string format = "0.##", IFormatProvider formatProvider = null)
         {
             return squareMeters.SquareMeters2ChosenAreaUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentAreaUnitAbbreviation();
+        }
+
+        /// <summary>
+        /// The solid volume in the chosen unit with its abbreviation, e.g. "120 m³".
+        /// </summary>
+        public static string FormatAsChosenVolumeUnits(this double cubicMeters, string format = "0.##", IFormatProvider formatProvider = null)
+        {
+            return cubicMeters.CubicMeters2ChosenVolumeUnits().ToString(format, formatProvider ?? CultureInfo.CurrentCulture) + " " + CurrentSolidVolumeUnitAbbreviation();
         }
 
         private static double roundToOneSignificantFigure(double value)

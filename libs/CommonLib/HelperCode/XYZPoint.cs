@@ -16,6 +16,13 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
+        /// The point 0, 0, 0.
+        /// </summary>
+        public XYZPoint() : this(0, 0, 0)
+        {
+        }
+
+        /// <summary>
         /// A point on the ground plane: Z is 0.
         /// </summary>
         public XYZPoint(double x, double y) : this(x, y, 0)
@@ -71,6 +78,14 @@ namespace CommonLib.HelperCode
         public System.Windows.Media.Media3D.Point3D ToPoint3D()
         {
             return new System.Windows.Media.Media3D.Point3D(X, Y, Z);
+        }
+
+        /// <summary>
+        /// The point in plan (X and Y).
+        /// </summary>
+        public static explicit operator Point(XYZPoint point)
+        {
+            return point.ToPoint();
         }
     }
 }

@@ -161,6 +161,68 @@ namespace MapLib.Design_Tools
         }
 
         /// <summary>
+        /// The guide lines in plan: one per offset of the line's and its profiles' Guidelines,
+        /// running beside the line at that offset (positive to the right going along it); each
+        /// with whether it is closed, as a polygon line is.
+        /// </summary>
+        public List<(bool IsClosed, List<Point> Path)> GetGuidelines()
+        {
+            var guides = new List<(bool, List<Point>)>();
+            var geometry = SweepGeometry.Create(this);
+            if (geometry == null && Points2D.Count() < 2)
+                return guides;
+            var line = (geometry?.Line ?? Points2D).ToList();
+            bool closed = geometry?.IsClosed ?? false;
+            var offsets = _guidelines.Concat(_profiles.SelectMany(p => p.Guidelines)).Select(g => Math.Round(g, 6)).Distinct();
+            foreach (var offset in offsets)
+            {
+                var path = offsetLine(line, offset, closed);
+                if (path.Count > 1)
+                    guides.Add((closed, path));
+            }
+            return guides;
+        }
+
+        /// <summary>
+        /// The line moved sideways by the offset: each vertex along the bisector of the segments
+        /// meeting there, so the offset segments stay parallel to the line's.
+        /// </summary>
+        private static List<Point> offsetLine(List<Point> line, double offset, bool closed)
+        {
+            var result = new List<Point>();
+            int count = closed ? line.Count - 1 : line.Count;
+            for (int i = 0; i < count; i++)
+            {
+                Vector? before = i > 0 ? line[i] - line[i - 1] : closed ? line[i] - line[count - 1] : (Vector?)null;
+                Vector? after = i < line.Count - 1 ? line[i + 1] - line[i] : (Vector?)null;
+                var right = new Vector();
+                foreach (var segment in new[] { before, after })
+                {
+                    if (segment is Vector d && d.Length > 0)
+                    {
+                        d.Normalize();
+                        right += new Vector(d.Y, -d.X);
+                    }
+                }
+                if (right.Length == 0)
+                    continue;
+                right.Normalize();
+                // On a bend the vertex moves further, by 1 / cos of half the turn (at most 4 times).
+                double scale = 1;
+                if (before is Vector b && b.Length > 0)
+                {
+                    b.Normalize();
+                    double cos = Math.Abs(right.X * b.Y - right.Y * b.X);
+                    scale = cos > 0.25 ? 1 / cos : 4;
+                }
+                result.Add(line[i] + offset * scale * right);
+            }
+            if (closed && result.Count > 0)
+                result.Add(result[0]);
+            return result;
+        }
+
+        /// <summary>
         /// The cells the line's profiles cover (between their end nodes), and for a closed line
         /// the cells inside it.
         /// </summary>

@@ -209,5 +209,40 @@ namespace ControlGradeDesign.HelperCode
     /// Show the CrossR cursor.
     /// </summary>
     CrossR = 40,
+
+    /// <summary>
+    /// Show the Bucket cursor (adding to the start of a sweep line).
+    /// </summary>
+    Bucket = 41,
+
+    /// <summary>
+    /// Show the LeftArrow cursor (adding to the end of a sweep line).
+    /// </summary>
+    LeftArrow = 42,
+
+    /// <summary>
+    /// Show the EditAutodrains cursor.
+    /// </summary>
+    EditAutodrains = 43,
+
+    /// <summary>
+    /// Show the EditAutodrainsAdd cursor.
+    /// </summary>
+    EditAutodrainsAdd = 44,
+
+    /// <summary>
+    /// Show the HandCross cursor (a fit may be placed here).
+    /// </summary>
+    HandCross = 45,
+
+    /// <summary>
+    /// Show the HandPlusCross cursor (a fit may be merged here).
+    /// </summary>
+    HandPlusCross = 46,
+
+    /// <summary>
+    /// Show the HandMinusCross cursor (a fit may be cleared here).
+    /// </summary>
+    HandMinusCross = 47,
   }
 }

@@ -1,8 +1,5 @@
-using CommonLib.PlatformAbstractionLayer;
 using CommonWindows.HelperCode;
-using ControlGradeDesign.HelperClasses;
 using ControlLayerManagement.Models;
-using CoordinateSystem;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using g3;
@@ -13,8 +10,6 @@ using netDxf;
 using netDxf.Entities;
 using Ookii.Dialogs.Wpf;
 using ScriptableActions;
-using ShapeDIV;
-using Shapes2D;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,9 +19,7 @@ using System.Windows.Media.Media3D;
 using UnlockLib;
 using CommonLib.HelperCode;
 using Microsoft.Win32;
-using ControlGradeDesign.HelperClasses.Mapping;
 using ImportExportLib.DotSpatial;
-using MapLib.HelperCode;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -376,7 +369,7 @@ namespace ControlGradeDesign.Windows
                                 // export points as DXF point entities
                                 foreach (var utmPoint in listOfPointsLatLon)
                                 {
-                                    Point3D point = (Point3D)utmPoint;
+                                    Point3D point = utmPoint.ToPoint3D();
                                     netDxf.Entities.Point point1 = new netDxf.Entities.Point(point.X, point.Y, point.Z);
                                     
                                     dxf.AddEntity(point1);

@@ -3,15 +3,10 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using CommonLib;
-using CommonLib.GradeMap;
 using CommonLib.HelperCode;
-using CommonLib.WPFHelperCode;
 using CommonWindows.HelperCode;
-using ControlGradeDesign.Shapefiles;
 using ImportExportLib;
 using Ookii.Dialogs.Wpf;
-using static CommonLib.WPFHelperCode.WpfUnitConversions;
-using static MapLib.MapLibConstantValues;
 using static NGettext.Wpf.Translation;
 
 namespace ControlGradeDesign.Windows

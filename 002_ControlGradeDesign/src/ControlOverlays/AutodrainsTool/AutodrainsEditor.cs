@@ -6,7 +6,6 @@ using CommonLib;
 using MapLib;
 using Mapper;
 using Mapper.HelperCode;
-using MessagingModel;
 using Shapes;
 using Shapes2DHelper;
 using SurfaceLib.HelperCode;
@@ -21,7 +20,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using CommonLib.HelperCode.Extension;
 
 namespace ControlOverlays.AutodrainsTool
 {
@@ -203,7 +201,7 @@ namespace ControlOverlays.AutodrainsTool
                     // Clear removes every layer of this editor, including the stop lines, nodes
                     // and the potential node, before the new drains are pushed.
                     Clear();
-                    MapControl.UpdateInteractiveShapes(OverlayEditor.MapperLayerNameShapes, path);
+                    MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, path);
                     SetZIndex(ZIndex);
                     _data.IsDirty = false;
                     return true;
@@ -218,12 +216,12 @@ namespace ControlOverlays.AutodrainsTool
 
         protected override void SetZIndex(int zIndex)
         {
-            MapControl.SetLayerZIndex(OverlayEditor.MapperLayerNameShapes, zIndex);
-            MapControl.SetLayerZIndex(OverlayEditor.MapperLayerNameShapes2, zIndex);
+            MapControl.SetLayerZIndex(MapperLayerNameShapes, zIndex);
+            MapControl.SetLayerZIndex(MapperLayerNameShapes2, zIndex);
             // Nodes sit two levels above the lines. The potential node is placed at ZIndex + 1,
             // between the lines and the vertices.
-            MapControl.SetLayerZIndex(OverlayEditor.MapperLayerNameNodes, zIndex + 2);
-            MapControl.SetLayerZIndex(OverlayEditor.MapperLayerNameNodes2, zIndex + 2);
+            MapControl.SetLayerZIndex(MapperLayerNameNodes, zIndex + 2);
+            MapControl.SetLayerZIndex(MapperLayerNameNodes2, zIndex + 2);
         }
 
         public async override void Update()
@@ -236,11 +234,11 @@ namespace ControlOverlays.AutodrainsTool
 
         public override void Clear()
         {
-            MapControl.DeleteInteractiveVectorLayer(OverlayEditor.MapperLayerNameShapes);
+            MapControl.DeleteInteractiveVectorLayer(MapperLayerNameShapes);
             
-            MapControl.DeleteInteractiveVectorLayer(OverlayEditor.MapperLayerNameShapes2);
-            MapControl.DeleteDraggablePointsLayers(OverlayEditor.MapperLayerNameNodes);
-            MapControl.DeleteDraggablePointsLayers(OverlayEditor.MapperLayerNameNodes2);
+            MapControl.DeleteInteractiveVectorLayer(MapperLayerNameShapes2);
+            MapControl.DeleteDraggablePointsLayers(MapperLayerNameNodes);
+            MapControl.DeleteDraggablePointsLayers(MapperLayerNameNodes2);
             MapControl.DeleteDraggablePointsLayers(POTENTIAL_NODE_LAYER_NAME);
             _listOfDragPoints = null;
             _stopPaths = null;
@@ -256,7 +254,7 @@ namespace ControlOverlays.AutodrainsTool
         protected override void MapControl_MouseDownEvent(object sender, MapControl.OnMouseUpOrDownEventArgs e)
         {
             //if we're not editing this particular set of lines get out of here!
-            if (EditMode == OverlayLayerStates.None || !MouseHelpers.IsOnlyLeftPressed || _data.SelectedStopLine == null)
+            if (EditMode == OverlayEditMode.None || !MouseHelpers.IsOnlyLeftPressed || _data.SelectedStopLine == null)
             {
                 return;
             }
@@ -284,7 +282,7 @@ namespace ControlOverlays.AutodrainsTool
 
         protected override void MapControl_MouseMoveEvent(object sender, MapControl.OnMouseMoveEventArgs e)
         {
-            if (_data.SelectedStopLine == null || EditMode == OverlayLayerStates.None)
+            if (_data.SelectedStopLine == null || EditMode == OverlayEditMode.None)
             {
                 MapControl.TypeOfCursor = MappingCursorType.Default;
                 return;
@@ -294,9 +292,9 @@ namespace ControlOverlays.AutodrainsTool
 
             updateCursor(null, null);
 
-            //get the nearest point, normal vector and tangent vector
+            //get the nearest point and its segment
             int index;
-            (Point nearestPoint, Vector _, Vector _) = PolyLineUtils.GetNearestPointAndSegmentOnLine(_data.SelectedStopLine.Item2.ToList(), mousePosUTM, out index);
+            (Point nearestPoint, _) = PolyLineUtils.GetNearestPointAndSegmentOnLine(_data.SelectedStopLine.Item2.ToList(), mousePosUTM, out index);
 
             double distance = (nearestPoint - mousePosUTM).Length;
             // Reset to -1 so a stale index from an earlier move is not reused. Note that -1 given
@@ -568,8 +566,8 @@ namespace ControlOverlays.AutodrainsTool
             }
 
             //delete and redraw all the labels
-            MapControl.DeleteDraggablePointsLayers(OverlayEditor.MapperLayerNameNodes2);
-            MapControl.SetDraggablePointsLayer(OverlayEditor.MapperLayerNameNodes2, exitRamps, false, false, 1);
+            MapControl.DeleteDraggablePointsLayers(MapperLayerNameNodes2);
+            MapControl.SetDraggablePointsLayer(MapperLayerNameNodes2, exitRamps, false, false, 1);
 
         }
 
@@ -632,11 +630,11 @@ namespace ControlOverlays.AutodrainsTool
             //draw them up
             if (performUpdateNotReplace)
             {
-                MapControl.UpdateDraggablePointsLayer(OverlayEditor.MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), true, true, 1);
+                MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), true, true, 1);
             }
             else
             {
-                MapControl.SetDraggablePointsLayer(OverlayEditor.MapperLayerNameNodes, _listOfDragPoints, true, true, 1);
+                MapControl.SetDraggablePointsLayer(MapperLayerNameNodes, _listOfDragPoints, true, true, 1);
             }
         }
 
@@ -646,7 +644,7 @@ namespace ControlOverlays.AutodrainsTool
             // changes. Otherwise the existing shapes are reused and only their points are set.
             if (_stopPaths == null || _stopPaths.Length != _data.StopLines.Count)
             {
-                MapControl.DeleteInteractiveVectorLayer(OverlayEditor.MapperLayerNameShapes2);
+                MapControl.DeleteInteractiveVectorLayer(MapperLayerNameShapes2);
                 _stopPaths = new ShapePolyLine[_data.StopLines.Count];
             }
 
@@ -679,7 +677,7 @@ namespace ControlOverlays.AutodrainsTool
 
             //send the stop lines off to be drawn
 
-            MapControl.UpdateInteractiveShapes(OverlayEditor.MapperLayerNameShapes2, _stopPaths.ToList());
+            MapControl.UpdateInteractiveShapes(MapperLayerNameShapes2, _stopPaths.ToList());
 
             SetZIndex(ZIndex);
         }

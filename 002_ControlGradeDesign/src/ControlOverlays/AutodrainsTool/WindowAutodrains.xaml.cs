@@ -12,7 +12,6 @@ using NGettext.Wpf;
 using MapLib;
 using CommonWindows.HelperCode;
 using CommonLib.HelperCode;
-using ControlOverlays.CanalGuidesTool;
 using ControlOverlays.Models;
 using ControlLayerManagement.Models;
 using ControlOverlays.SurfaceSweepTool;

@@ -1,4 +1,3 @@
-using CommonLib.BaseControls;
 using Messaging;
 using System.Windows;
 using System.Windows.Controls;

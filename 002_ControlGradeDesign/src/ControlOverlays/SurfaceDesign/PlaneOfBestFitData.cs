@@ -1,9 +1,5 @@
-using CommonLib.BaseControls;
 using CommonLib.HelperCode;
-using CommonLib.Interfaces;
 using CommonLib.Models;
-using CommonLib.WindowsShellHelpers;
-using ControlLayerManagement.BaseControls;
 using ControlLayerManagement.Models;
 using Mapper;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using static ControlLayerManagement.Commands;
-using ControlLayerManagement.HelperCode;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using MapLib;
@@ -1453,7 +1452,7 @@ namespace ControlOverlays.SurfaceDesign
 									  "Error in OmniFit", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.No);
 					if (answer == MessageBoxResult.Yes)
 					{
-						Process.Start($"https://aka.ms/vs/17/release/vc_redist.x{(Environment.Is64BitProcess ? "64" : "86")}.exe");
+						Process.Start(new ProcessStartInfo($"https://aka.ms/vs/17/release/vc_redist.x{(Environment.Is64BitProcess ? "64" : "86")}.exe") { UseShellExecute = true });
 					}
 				}), DispatcherPriority.Send);
 			}
@@ -1604,7 +1603,7 @@ namespace ControlOverlays.SurfaceDesign
 				raster.SetGrid(rotGrid);
 
 				raster.NullValue = nullValue;
-				var breachedRaster = ControlPlaneOfBestFit.GilgaiBustingHelpers.GetBreachedRasterStore(raster, progressChanged: progressChanged);
+				var breachedRaster = ControlPlaneOfBestFit.GilgaiBustingHelpers.GetBreachedRasterStore(raster, progressChangedEventHandler: progressChanged);
 				double[,] bgg = breachedRaster.GetGrid();
 				int rows = rotGrid.GetLength(0);
 				int cols = rotGrid.GetLength(1);

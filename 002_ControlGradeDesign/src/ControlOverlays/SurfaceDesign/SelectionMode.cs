@@ -25,5 +25,10 @@ namespace ControlOverlays.SurfaceDesign
     /// Indicates that the polygon is a selection polygon part.
     /// </summary>
     RegionPart = 3,
+
+    /// <summary>
+    /// Another name for <see cref="None"/>: nothing is being selected.
+    /// </summary>
+    Off = None,
   }
 }

@@ -38,7 +38,12 @@ namespace ControlOverlays.SurfaceDesign
     /// <summary>
     /// Indicates that the new surface should be an omnidirectional deprecated surface.
     /// </summary>
-    MultiFit2 = 6
+    MultiFit2 = 6,
+
+    /// <summary>
+    /// Another name for <see cref="PlaneOfBestFit"/>.
+    /// </summary>
+    BestFitPlane = PlaneOfBestFit
 
   }
 }

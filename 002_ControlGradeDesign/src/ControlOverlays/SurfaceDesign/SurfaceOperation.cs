@@ -20,6 +20,11 @@ namespace ControlOverlays.SurfaceDesign
     /// <summary>
     /// Indicates that the surface should be removed from the act.
     /// </summary>
-    Clear = 2
+    Clear = 2,
+
+    /// <summary>
+    /// Another name for <see cref="Replace"/>: the fit makes a new surface in place of the old.
+    /// </summary>
+    New = Replace
   }
 }

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media.Media3D;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.WorldGrid;
 using MapLib;
 using MapLib.Design_Tools;
 using Newtonsoft.Json;

@@ -2,7 +2,6 @@ using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using ControlLayerManagement;
 using ControlOverlays.Models;
-using DeclaredNames;
 using Mapper;
 using Mapper.HelperCode;
 using MapLib;
@@ -25,7 +24,6 @@ using CommonLib.HelperCode;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 using CommonWindows.HelperCode;
-using CommonLib.Testing;
 using ScriptableActions;
 
 namespace ControlOverlays.SurfaceSweepTool

@@ -102,7 +102,7 @@ namespace CtrlGradeDesign.Windows.Import.ImportSubcontrols
 
 		private void utmMap_Click(object sender, RoutedEventArgs e)
 		{
-			Process.Start(((Hyperlink)sender).NavigateUri.ToString());
+			Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()) { UseShellExecute = true });
 		}
 	}
 }

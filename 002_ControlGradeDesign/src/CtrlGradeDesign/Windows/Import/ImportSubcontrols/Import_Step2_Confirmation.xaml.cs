@@ -1,7 +1,6 @@
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.Models;
-using CommonLib.SettingsFunctions;
 
 using TrackMap3D;
 
@@ -13,7 +12,6 @@ using GongSolutions.Wpf.DragDrop.Utilities;
 
 using ImportExportLib;
 
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 using MapLib;
 
@@ -612,7 +610,7 @@ namespace CtrlGradeDesign.Windows.Import.ImportSubcontrols
             }
             catch (Exception ex)
             {
-                ex.TrackException();
+                Telemetry.TrackException(ex);
                 MessageBoxHelper.Show(Translation._("Couldn't finish drawing preview map. Please try again.") + Environment.NewLine + Translation._("Detail: ") + ex.Message, Translation._("Alert"));
             }
         }
@@ -765,7 +763,7 @@ namespace CtrlGradeDesign.Windows.Import.ImportSubcontrols
                     {
                         var ptList = line.Path.To2dPoints().ToList();
                         cancellationToken.ThrowIfCancellationRequested();
-                        var myPoly = new MyPolyline(ptList.DouglasPeuckerReductionMaybeRing(approxD),
+                        var myPoly = new MyPolyline(LineSimplifier.DouglasPeuckerReductionMaybeRing(ptList, approxD),
                             line.LineColor,
                             line.Width / 10);
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using CommonLib.HelperCode;
-using CommonLib.Types;
 using ImportExportLib;
 using Xceed.Wpf.Toolkit;
 

@@ -1,9 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using CommonLib.HelperCode;
-using CommonLib.SpatialHelpers;
-using CommonLib.SpatialHelpers.GeoCoord;
-using ControlLayerManagement.HelperClasses;
 using ImportExportLib;
 using ImportExportLib.ReprojectionHelpers;
 

@@ -1,0 +1,12 @@
+namespace RallaRiaInterface.Jd.JdStructures
+{
+    /// <summary>
+    /// A client (grower) of an organization.
+    /// </summary>
+    public class JdClient
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}
