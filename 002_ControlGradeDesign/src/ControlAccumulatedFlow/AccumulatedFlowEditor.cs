@@ -16,6 +16,7 @@ using ControlLayerManagement.Models;
 using static ControlLayerManagement.Commands;
 
 using ControlOverlays;
+using ControlOverlays.HelperCode;
 using ControlOverlays.Models;
 
 using CommonLib;

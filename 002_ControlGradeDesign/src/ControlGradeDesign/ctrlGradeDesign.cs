@@ -565,6 +565,8 @@ namespace ControlGradeDesign
             bind(ControlOverlays.Commands.CreateContourLines, createContourLines_Executed);
             bind(ControlOverlays.Commands.CreateSlopeIndicator, createSlopeIndicator_Executed);
             bind(ControlOverlays.Commands.CreateFlowPaths, createFlowPaths_Executed);
+            bind(ControlOverlays.Commands.CreateDam, createDam_Executed);
+            bind(ControlOverlays.Commands.ResetUndoRedo, (s, e) => _undoManager.Reset());
             bind(ControlOverlays.Commands.MoveVertex, overlayMoveVertex_Executed);
             bind(ControlOverlays.Commands.DeleteVertex, overlayDeleteVertex_Executed);
             bind(ControlOverlays.Commands.InsertVertex, overlayInsertVertex_Executed);
@@ -584,6 +586,8 @@ namespace ControlGradeDesign
             menuItemImportLayersFromProject.Click += (s, e) => importLayersFromProject();
             menuItemImportData.Click += (s, e) => importData();
             buttonImport.Click += (s, e) => importData();
+            layersTabControl.AllowDrop = true;
+            layersTabControl.Drop += layersTabControl_Drop;
             menuPrint.Click += (s, e) => printMap();
             menuLayerDeleter.Click += (s, e) => deleteLayersInBulk();
             MenuItemGuidesLayerEdit.Click += (s, e) => editGuide();
@@ -606,6 +610,7 @@ namespace ControlGradeDesign
 
             addLayersMenuItems();
             addGuideToolMenuItems();
+            addExportMenuItems();
 
             // The map.
             mapper.ContextMenuOpening += (s, e) => _lastContextMenuUtmPosition = mapper.GetUtmPosition(Mouse.GetPosition(mapper));
@@ -822,6 +827,10 @@ namespace ControlGradeDesign
         {
             switch (layer)
             {
+                case DamOverlay dam:
+                    return new DamOverlayEditor(mapper, dam);
+                case ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay sweep:
+                    return new ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor(mapper, sweep);
                 case PointOverlay point:
                     return new PointOverlayEditor(mapper, point);
                 case LineOverlay line:
@@ -1190,27 +1199,66 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
-        /// Opens surface files (.pcti) and georeferenced images as new surfaces.
+        /// The import wizard (a dropped file goes straight to its importer); the layers confirmed in
+        /// it are added to the project.
         /// </summary>
-        private void importData()
+        private void importData(string filename = null)
+        {
+            if (!importAllowed())
+                return;
+
+            var owner = Window.GetWindow(this);
+            var window = new CtrlGradeDesign.Windows.Import.WindowImportData(this, filename) { Owner = owner };
+            if (window.ShowDialog() != true)
+                return;
+            var actions = CtrlGradeDesign.Windows.Import.ImportToProject.CreateActions(ProjVars, window.Results, window.ImportedLayers, window.GuideMergeOption, owner);
+            if (actions == null || actions.Count == 0)
+                return;
+            foreach (var action in actions)
+            {
+                runAction(action);
+            }
+            mapper.ZoomToFullExtent(true);
+        }
+
+        private bool importAllowed()
         {
             if (Permissions.CanImport == Permission.ClosedForServiceOrMaintenance)
             {
                 MessageBoxHelper.Show(Window.GetWindow(this), _("Importing is not available at the moment."), _("Import"));
-                return;
+                return false;
             }
+            return true;
+        }
 
-            var imageExtensions = GeoImageLib.GeoImageFactory.AcceptedImageExtensions.Select(x => "*" + x).ToList();
-            var dialog = new OpenFileDialog
-            {
-                Filter = _("Surfaces and images") + "|*.pcti;" + string.Join(";", imageExtensions) + "|" + _("All files") + "|*.*",
-                Multiselect = true,
-                CheckFileExists = true,
-            };
-            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+        /// <summary>
+        /// Files dropped on the layers panel: surfaces (.pcti) and georeferenced images open as new
+        /// surfaces; any other file goes to the import wizard's importer for it.
+        /// </summary>
+        private void layersTabControl_Drop(object sender, DragEventArgs e)
+        {
+            if (!(e.Data.GetData(DataFormats.FileDrop) is string[] files) || files.Length == 0 || !importAllowed())
                 return;
+            e.Handled = true;
 
-            var files = dialog.FileNames;
+            var layerFiles = files.Where(f => string.Equals(Path.GetExtension(f), ".pcti", StringComparison.OrdinalIgnoreCase)
+                                              || GeoImageLib.GeoImageFactory.AcceptedImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).ToArray();
+            if (layerFiles.Length > 0)
+                openLayerFiles(layerFiles);
+            foreach (var file in files.Except(layerFiles))
+            {
+                if (CtrlGradeDesign.Windows.Import.WindowImportData.ImportFor(CtrlGradeDesign.Windows.Import.WindowImportData.CreateImports(), file) == null)
+                    MessageBoxHelper.Show(Window.GetWindow(this), Path.GetFileName(file) + ": " + _("This kind of file can't be imported."), _("Import"));
+                else
+                    importData(file);
+            }
+        }
+
+        /// <summary>
+        /// Opens surface files (.pcti) and georeferenced images as new surfaces.
+        /// </summary>
+        private void openLayerFiles(string[] files)
+        {
             var projVars = ProjVars;
             using (BusyIndicationStatus.Start(_("Importing")))
             {
@@ -2479,6 +2527,7 @@ namespace ControlGradeDesign
         private void openToolWindow(ToggleButton button, OverlayEditor editor)
         {
             var window = editor.CreateControlWindow();
+            editor.ControlWindow = window;
             if (window != null)
                 openToolWindow(button, window);
         }
@@ -2950,6 +2999,8 @@ namespace ControlGradeDesign
                 return startNewGuide(button, new SlopeIndicator());
             if (ReferenceEquals(button, buttonSurfaceProfile))
                 return startSurfaceProfile(button);
+            if (ReferenceEquals(button, buttonExportControlFile))
+                return startExportControlFile(button);
             if (ReferenceEquals(button, buttonCreateCombinationSurface))
                 return startCombineSurfaces(button);
             if (ReferenceEquals(button, buttonCreateDifferenceSurface))
@@ -3006,6 +3057,14 @@ namespace ControlGradeDesign
                 return startToolWindow(button, new ControlWarpSurface.WarpSurfaceEditor(mapper, new ControlWarpSurface.SurfaceWarp { ProjVars = projVars, UtmZone = projVars.UtmZone, UtmNs = projVars.UtmNs }), true);
             if (ReferenceEquals(button, buttonBustGilgais))
                 return startToolWindow(button, new ControlBustGilgais.BustGilgaisEditor(mapper, new ControlBustGilgais.BustGilgaisData { ProjVars = projVars }));
+            if (ReferenceEquals(button, buttonOverlayDam))
+                return startDam(button);
+            if (ReferenceEquals(button, buttonCreateSweepSurface))
+                return startSweepSurface(button);
+            if (ReferenceEquals(button, buttonCreateAutodrains))
+                return startAutodrains(button);
+            if (ReferenceEquals(button, buttonCreateContourBanks2))
+                return startContourBanks(button);
             return true;
         }
 
@@ -3049,6 +3108,162 @@ namespace ControlGradeDesign
             {
                 closeActiveTool();
             }
+        }
+
+        #endregion
+
+        #region Drainage design tools
+
+        /// <summary>
+        /// A new dam, drawn on the map as a polygon; once placed (CreateDam) its window asks for
+        /// the kind of dam and designs it.
+        /// </summary>
+        private bool startDam(ToggleButton button)
+        {
+            var projVars = ProjVars;
+            var dam = new DamOverlay { IsActive = true, IsTemporaryLayer = true, ElevationLayers = projVars.ElevationLayers, OverlayLayers = projVars.OverlayLayers };
+            if (projVars.IsUtmZoneDefined)
+            {
+                dam.UtmZone = projVars.UtmZone;
+                dam.UtmNs = projVars.UtmNs;
+            }
+            var editor = new DamOverlayEditor(mapper, dam);
+            editor.EditMode = OverlayEditMode.Create;
+            _creatingGuideEditor = editor;
+            _toolClosers[button] = () =>
+            {
+                if (ReferenceEquals(_creatingGuideEditor, editor))
+                    _creatingGuideEditor = null;
+                editor.EditMode = OverlayEditMode.None;
+                if (!projVars.OverlayLayers.Contains(dam))
+                    editor.Clear();
+            };
+            return true;
+        }
+
+        private void createDam_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (!(e.Parameter is DamOverlay dam))
+                return;
+            var (zone, hemisphere) = zoneOf(dam);
+            addGuide(dam, new Actions.Overlays.CreateDam(ProjVars.OverlayLayers, coordinatesOf(dam), zone, hemisphere) { NewLayer = dam });
+            if (dam.Editor is DamOverlayEditor editor && buttonOverlayDam.IsChecked == true && !_toolWindows.ContainsKey(buttonOverlayDam))
+                openToolWindow(buttonOverlayDam, editor);
+        }
+
+        /// <summary>
+        /// The sweep surface tool (drains and banks) on the first shown surface, with one line to
+        /// draw; or on the design autodrains handed on.
+        /// </summary>
+        private bool startSweepSurface(ToggleButton button)
+        {
+            var projVars = ProjVars;
+            var surface = projVars.ElevationLayers.GetActiveRealSurfaces().FirstOrDefault();
+            if (surface == null)
+            {
+                MessageBoxHelper.Show(Window.GetWindow(this), _("Please show a surface to design on."), ControlLayerManagement.Naming.SweepTool);
+                return false;
+            }
+            var sweep = _sweepSurfaceToOpen ?? new ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay();
+            _sweepSurfaceToOpen = null;
+            sweep.IsActive = true;
+            sweep.ElevationLayers = projVars.ElevationLayers;
+            sweep.OverlayLayers = projVars.OverlayLayers;
+            if (projVars.IsUtmZoneDefined)
+            {
+                sweep.UtmZone = projVars.UtmZone;
+                sweep.UtmNs = projVars.UtmNs;
+            }
+            if (sweep.SelectedSurface == null)
+                sweep.SelectedSurface = surface;
+            if (sweep.SweepLines.Count == 0)
+                sweep.AddSweepLine();
+            var editor = sweep.Editor as ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor ?? new ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor(mapper, sweep);
+            editor.EditMode = OverlayEditMode.Edit;
+            var window = editor.CreateControlWindow();
+            editor.ControlWindow = window;
+            openToolWindow(button, window);
+            _toolClosers[button] = () => editor.EditMode = OverlayEditMode.None;
+            return true;
+        }
+
+        private ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay _sweepSurfaceToOpen;
+
+        /// <summary>
+        /// Autodrains on the shown surfaces; what its window makes of them goes on as guides, or
+        /// into the sweep surface tool.
+        /// </summary>
+        private bool startAutodrains(ToggleButton button)
+        {
+            var projVars = ProjVars;
+            if (projVars.ElevationLayers.GetActiveRealSurfaces().Count == 0)
+            {
+                MessageBoxHelper.Show(Window.GetWindow(this), _("Please show a surface to find drains on."), _("Autodrains"));
+                return false;
+            }
+            var data = new ControlOverlays.AutodrainsTool.AutodrainsData(projVars.ElevationLayers, projVars.OverlayLayers, BusyIndicationStatus) { IsActive = true };
+            var editor = new ControlOverlays.AutodrainsTool.AutodrainsEditor(mapper, data);
+            editor.EditMode = OverlayEditMode.Edit;
+            var window = editor.CreateControlWindow();
+            window.Closed += (s, e) =>
+            {
+                var result = data.ResultLayer;
+                data.Dispose();
+                Dispatcher.BeginInvoke(new Action(() => takeAutodrainsResult(result)));
+            };
+            openToolWindow(button, window);
+            _toolClosers[button] = () => editor.EditMode = OverlayEditMode.None;
+            return true;
+        }
+
+        private void takeAutodrainsResult(LayerVariables result)
+        {
+            var projVars = ProjVars;
+            if (result is ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay sweep)
+            {
+                _sweepSurfaceToOpen = sweep;
+                buttonCreateSweepSurface.IsChecked = true;
+            }
+            else if (result is PolylineOverlay guides && guides.VertexCount > 1)
+            {
+                if (projVars.IsUtmZoneDefined)
+                {
+                    guides.UtmZone = projVars.UtmZone;
+                    guides.UtmNs = projVars.UtmNs;
+                }
+                guides.IsActive = true;
+                runAction(new Actions.Overlays.CreatePolyline(projVars.OverlayLayers, coordinatesOf(guides), guides.PolylineIndices?.ToArray()) { NewLayer = guides });
+                selectLayerTab("GUIDE");
+            }
+        }
+
+        /// <summary>
+        /// The contour banks tool: a new design on the first shown surface, or the one kept with
+        /// the selected guide.
+        /// </summary>
+        private bool startContourBanks(ToggleButton button)
+        {
+            var projVars = ProjVars;
+            var surface = projVars.ElevationLayers.GetActiveRealSurfaces().FirstOrDefault();
+            if (surface == null)
+            {
+                MessageBoxHelper.Show(Window.GetWindow(this), _("Please show a surface to design on."), _("Contour banks"));
+                return false;
+            }
+            var data = (selectedGuide() as PolylineOverlay)?.HackyContoursOverlay as ControlOverlays.ContoursTool.ContourModels.ContourBankData
+                ?? new ControlOverlays.ContoursTool.ContourModels.ContourBankData { UtmZone = projVars.IsUtmZoneDefined ? projVars.UtmZone : mapper.UTMZone, UtmNs = projVars.UtmNs };
+            data.IsActive = true;
+            data.ElevationLayers = projVars.ElevationLayers;
+            data.OverlayLayers = projVars.OverlayLayers;
+            if (data.SelectedSurface == null)
+                data.SelectedSurface = data.FindSurfaceUnderStartLines() ?? surface;
+            var editor = data.Editor as ContourBankEditor ?? new ContourBankEditor(mapper, data);
+            editor.EditMode = OverlayEditMode.Edit;
+            var window = editor.CreateControlWindow();
+            editor.ControlWindow = window;
+            openToolWindow(button, window);
+            _toolClosers[button] = () => editor.EditMode = OverlayEditMode.None;
+            return true;
         }
 
         #endregion

@@ -41,14 +41,15 @@ namespace ControlOverlays
         {
             if (_data == null)
                 return;
+            // The editor follows the data's changes from here on, so what is set up below is
+            // traced and drawn.
+            _editor?.OnControlWindowLoaded();
             if (_data.SelectedSurface == null)
                 _data.SelectedSurface = _data.FindSurfaceUnderStartLines() ?? _data.ElevationLayers?.GetActiveRealSurfaces().FirstOrDefault();
             if (_data.ContourSets.Count == 0)
                 _data.AddContourSet();
             if (_data.SelectedSurfaceRasterStore != null)
                 importExportProfile.PixelWidth = _data.SelectedSurfaceRasterStore.CellWidth / 2;
-            profilesList.SelectedIndex = 0;
-            _editor?.OnControlWindowLoaded();
             _editor?.Update();
         }
 

@@ -68,10 +68,13 @@ namespace ControlOverlays.SurfaceSweepTool
             {
                 foreach (var path in linework.ExportAsLinework())
                 {
-                    var points = path.Path.Select(p => new Point3D(p.X, p.Y, p.Z)).ToList();
+                    var points = path.Path.Select(p => new Point3D(p.X, p.Y, double.IsNaN(p.Z) ? 0 : p.Z)).ToList();
                     if (points.Count < 2)
                         continue;
                     var line = newLine(isPolygon);
+                    // Lines without heights take theirs from the surface (see SweepLineExtended).
+                    if (points.All(p => p.Z == 0))
+                        line.LongitudinalDesign.CreateMethod = DrainCreateMethod.FromSurface;
                     line.Points = points;
                     SweepLines.Add(line);
                 }
@@ -122,12 +125,12 @@ namespace ControlOverlays.SurfaceSweepTool
         }
 
         /// <summary>
-        /// The line's stats and its longitudinal design read the overlay's rasters.
+        /// The line's longitudinal design reads the surface the lines are swept over.
         /// </summary>
         private void connect(SweepLineExtended line)
         {
             line.GetSelectedSurfaceRaster = () => SelectedSurfaceRaster;
-            line.GetWorkingRaster = () => DesignRaster ?? SelectedSurfaceRaster;
+            line.GetWorkingRaster = () => SelectedSurfaceRaster;
         }
 
         private void watchLines()

@@ -136,6 +136,10 @@ namespace ControlOverlays.ContoursTool.ContourModels
         public ContourSet AddContourSet()
         {
             var set = new ContourSet { Name = "Contours " + (ContourSets.Count + 1) };
+            set.AddContour(1);
+            ContourSets.Add(set);
+            SelectedContourSet = set;
+            // The start line goes in once the set is there, so its contours are traced.
             var raster = SelectedSurfaceRasterStore;
             if (raster != null)
             {
@@ -143,13 +147,12 @@ namespace ControlOverlays.ContoursTool.ContourModels
                 var aspect = TopoLib.GridCalcs.CalculateAspectSlopeAndElevation(raster.Grid, raster.Envelope, raster.NullValue, center, 5).Item1;
                 double uphill = double.IsNaN(aspect) ? 0 : aspect + 180;
                 double half = Math.Min(raster.Envelope.Width, raster.Envelope.Height) / 6;
+                set.IsUphill = true;
                 set.StartLine.Add(GeoCalcs.MovePoint(center, uphill + 180, half));
                 set.StartLine.Add(GeoCalcs.MovePoint(center, uphill, half));
             }
-            set.AddContour(1);
-            ContourSets.Add(set);
-            SelectedContourSet = set;
             RefreshPrevailingSlopeAndIsUphill(set);
+            OnPropertyChanged(nameof(CurrentStartLine));
             return set;
         }
 

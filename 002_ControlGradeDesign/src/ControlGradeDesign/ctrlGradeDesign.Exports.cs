@@ -1,0 +1,262 @@
+using CommonLib;
+using CommonLib.HelperCode;
+using CommonWindows.HelperCode;
+using ControlLayerManagement.Models;
+using ImportExportLib.ReprojectionHelpers;
+using MapLib;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using static NGettext.Wpf.Translation;
+
+namespace ControlGradeDesign
+{
+    /// <summary>
+    /// The main screen's exports: to machine control (the Export button), the selected guides'
+    /// (Guides menu) and the selected surface's (Layers menu).
+    /// </summary>
+    public partial class ctrlGradeDesign
+    {
+        /// <summary>
+        /// The export to machine control. Its list starts with the shown original, design and
+        /// cut/fill surfaces and the selected guides; more layers can be dropped on it.
+        /// </summary>
+        private bool startExportControlFile(ToggleButton button)
+        {
+            if (Permissions.CanExport == Permission.ClosedForServiceOrMaintenance)
+            {
+                MessageBoxHelper.Show(Window.GetWindow(this), _("Exporting is not available at the moment."), _("Export"));
+                return false;
+            }
+
+            var data = new ExportControlFileModel { ProjVars = ProjVars };
+            CacheUtil.PopulateFromCache(data);
+            foreach (var surface in ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().Where(l => l.IsActive && l.GridLayer != null
+                && (l.SurfaceType == SurfaceType.OriginalSurface || l.SurfaceType == SurfaceType.DesignSurface || l.SurfaceType == SurfaceType.DifferenceSurface)))
+            {
+                data.AddToList(surface);
+            }
+            foreach (var guide in selectedGuides())
+            {
+                data.AddToList(guide);
+            }
+            openToolWindow(button, new WindowExportControlFile(data));
+            return true;
+        }
+
+        /// <summary>
+        /// The Guides menu's exports of the selected guides, and the Layers menu's of the selected
+        /// surface.
+        /// </summary>
+        private void addExportMenuItems()
+        {
+            MenuItem item(MenuItem menu, string header, Action click, Func<bool> enabled)
+            {
+                var menuItem = new MenuItem { Header = header };
+                menuItem.Click += (s, e) => click();
+                menu.SubmenuOpened += (s, e) => menuItem.IsEnabled = enabled();
+                return menuItem;
+            }
+
+            var guides = MenuItemGuides.Items;
+            guides.Add(new Separator());
+            guides.Add(item(MenuItemGuides, _("Export guidance _lines..."), exportGuidanceLines,
+                () => selectedGuides().Any(g => g is IExportToLinework || g is IExportAsMarkers)));
+            guides.Add(item(MenuItemGuides, _("Export to _CSV..."), exportGuidesToCsv, () => LayerVariables.CanExportToCsv(selectedGuides())));
+            guides.Add(item(MenuItemGuides, _("Export _shapefile for Trimble..."), exportGuidesToTrimbleShapefile,
+                () => LayerVariables.CanExportToShapefile(selectedGuides())));
+
+            var layers = MenuItemLayers.Items;
+            layers.Add(new Separator());
+            layers.Add(item(MenuItemLayers, _("Classify selected surface into _zones..."), classifySelectedSurface, () => selectedSurface() != null));
+            layers.Add(item(MenuItemLayers, _("Export selected _image to a display..."), exportSelectedAerialImage,
+                () => selectedSurface()?.SourceColorIsARGBByte == true));
+        }
+
+        private List<LayerVariables> selectedGuides()
+        {
+            return ProjVars?.OverlayLayers.Where(l => l.IsSelected).ToList() ?? new List<LayerVariables>();
+        }
+
+        /// <summary>
+        /// The selected guides' lines and points as guidance for an in-cab display.
+        /// </summary>
+        private void exportGuidanceLines()
+        {
+            var owner = Window.GetWindow(this);
+            var title = _("Export guidance lines");
+            if (!Permissions.CanExportGuidanceLines)
+            {
+                MessageBoxHelper.Show(owner, _("You can't save data in demo mode."), title);
+                return;
+            }
+
+            var guides = selectedGuides();
+            if (!guides.Any())
+            {
+                return;
+            }
+            var paths = guides.OfType<IExportToLinework>().SelectMany(g => g.ExportAsLinework()).ToList();
+            var markers = guides.OfType<IExportAsMarkers>().SelectMany(g => g.ExportMarkers()).ToList();
+            var (zone, hemisphere) = zoneOf(guides[0]);
+            JdEicHelpers.WindowExportCurve window;
+            try
+            {
+                window = new JdEicHelpers.WindowExportCurve(null, null, null, paths, zone, hemisphere, null, markers) { Owner = owner };
+            }
+            catch (ArgumentOutOfRangeException e)
+            {
+                MessageBoxHelper.Show(owner, e.Message, title);
+                return;
+            }
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// The selected guides as a CSV table in the projection the user picks.
+        /// </summary>
+        private void exportGuidesToCsv()
+        {
+            var owner = Window.GetWindow(this);
+            var guides = selectedGuides();
+            if (!LayerVariables.CanExportToCsv(guides))
+            {
+                return;
+            }
+
+            var options = new Windows.WindowSelectProjectionForCsvOutput
+            {
+                Owner = owner,
+                CoordinateSystemType = Windows.ScopedCoordinateSystemTypes.NamedSystem,
+            };
+            var (zone, hemisphere) = zoneOf(guides[0]);
+            options.SetProjectionToUtm(zone, hemisphere);
+            options.ShowDialog();
+            if (options.IsCancelled)
+            {
+                return;
+            }
+            var projection = options.GetSelectedProjectionInfo();
+            if (projection == null)
+            {
+                return;
+            }
+
+            var dialog = new SaveFileDialog
+            {
+                FileName = FileHelpers.MakeValidFileName(guides[0].DisplayName),
+                Filter = _("CSV files") + " (*.csv)|*.csv|" + _("All files") + " (*.*)|*.*",
+                AddExtension = true,
+                OverwritePrompt = true,
+            };
+            if (dialog.ShowDialog(owner) != true)
+            {
+                return;
+            }
+
+            char delimiter;
+            switch (options.FileDelimiter)
+            {
+                case ImportFileDelimiters.Comma:
+                    delimiter = ',';
+                    break;
+                case ImportFileDelimiters.Semicolon:
+                    delimiter = ';';
+                    break;
+                case ImportFileDelimiters.Space:
+                    delimiter = ' ';
+                    break;
+                default:
+                    delimiter = '\t';
+                    break;
+            }
+            try
+            {
+                LayerVariables.ExportToCsv(dialog.FileName, guides, CsvExportMode.NamedCoordinateSystem, projection, delimiter,
+                    options.IncludeColumnHeaders, options.ForceCultureInvariantNumberFormat, options.UseDateColumn ? options.DateColumnText : string.Empty);
+                DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBoxHelper.Show(owner, _("Export to CSV has failed: ") + e.Message, _("Export to CSV"));
+            }
+        }
+
+        /// <summary>
+        /// The selected guides as a latitude/longitude shapefile with Trimble's columns, in the
+        /// client, farm and field folders the user names.
+        /// </summary>
+        private void exportGuidesToTrimbleShapefile()
+        {
+            var owner = Window.GetWindow(this);
+            var guides = selectedGuides();
+            if (!LayerVariables.CanExportToShapefile(guides))
+            {
+                return;
+            }
+
+            var window = new Windows.WindowExportPolylineShapefileForTrimble
+            {
+                Owner = owner,
+                FileName = FileHelpers.MakeValidFileName(guides[0].DisplayName),
+            };
+            window.ShowDialog();
+            if (window.IsCancelled)
+            {
+                return;
+            }
+            try
+            {
+                LayerVariables.ExportToShapefile(window.FilePath, guides.OfType<IExportToShapefile>(), CsvExportMode.LatLon, true);
+                DialogBoxHelper.OpenExportedFileOrFolder(window.FilePath, owner);
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBoxHelper.Show(owner, _("Export to shapefile has failed: ") + e.Message, _("Export shapefile"));
+            }
+        }
+
+        /// <summary>
+        /// The selected surface classified into zones and saved as a prescription shapefile.
+        /// </summary>
+        private void classifySelectedSurface()
+        {
+            var surface = selectedSurface();
+            if (surface == null)
+            {
+                return;
+            }
+            var window = new RasterToVector.WindowClassify(surface.ToRasterStore(), BusyIndicationStatus) { Owner = Window.GetWindow(this) };
+            CacheUtil.PopulateFromCache(window);
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// The selected image surface as an aerial image for an in-cab display, placed by its
+        /// extent in latitude and longitude.
+        /// </summary>
+        private void exportSelectedAerialImage()
+        {
+            var surface = selectedSurface();
+            var grid = surface?.GridLayer;
+            if (grid?.Grid == null || !surface.SourceColorIsARGBByte)
+            {
+                return;
+            }
+
+            var envelope = grid.Envelope;
+            var southWest = CoordsConvert.ConvertUtmToLl(envelope.Left, envelope.Top, grid.UtmZone, grid.UtmNS);
+            var northEast = CoordsConvert.ConvertUtmToLl(envelope.Right, envelope.Bottom, grid.UtmZone, grid.UtmNS);
+            var boundingBox = new Rect(southWest, northEast);
+            var image = BitmapHelpers.CreateBitmapFromARGBByteValues(grid.Grid, grid.NullValue, true).ToBitmap();
+            new JdEicHelpers.WindowExportAerialImage(null, null, null, image, boundingBox) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+    }
+}
