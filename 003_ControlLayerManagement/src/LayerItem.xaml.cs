@@ -250,6 +250,7 @@ namespace ControlLayerManagement
 				return;
 
 			_dragPerformed = true;
+			DragDrop.DoDragDrop(this, new DataObject(_layerVariables), DragDropEffects.Copy | DragDropEffects.Move);
 		}
 
 		private void onMouseUp(object sender, MouseButtonEventArgs args)

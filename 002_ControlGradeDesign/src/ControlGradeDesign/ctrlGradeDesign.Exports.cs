@@ -76,6 +76,8 @@ namespace ControlGradeDesign
             layers.Add(item(MenuItemLayers, _("Classify selected surface into _zones..."), classifySelectedSurface, () => selectedSurface() != null));
             layers.Add(item(MenuItemLayers, _("Export selected _image to a display..."), exportSelectedAerialImage,
                 () => selectedSurface()?.SourceColorIsARGBByte == true));
+            layers.Add(item(MenuItemLayers, _("_Upload selected boundaries..."), uploadSelectedBoundaries,
+                () => ProjVars?.BoundaryLayers.Any(l => l.IsSelected) == true));
         }
 
         private List<LayerVariables> selectedGuides()
@@ -115,6 +117,30 @@ namespace ControlGradeDesign
                 return;
             }
             window.ShowDialog();
+            if (window.IsUploadClicked)
+                new ControlRallaRiaFieldOperation.WindowRallaRiaFieldOperation { Owner = owner }.ShowDialog(RallaRiaInterface.MyJdTaskWindowTypes.File);
+        }
+
+        /// <summary>
+        /// The selected boundaries as a shapefile uploaded to the operations center.
+        /// </summary>
+        private void uploadSelectedBoundaries()
+        {
+            var owner = Window.GetWindow(this);
+            var window = new JdEicHelpers.WindowExportShapefile { Owner = owner };
+            window.ShowDialog();
+            if (!window.IsUploadClicked)
+                return;
+            var folder = GlobalProperties.ShapefileUploadTempFolder;
+            var shapes = Path.Combine(folder, "shapes");
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(shapes);
+            var shp = Path.Combine(shapes, FileHelpers.MakeValidFileName(window.FileName) + ".shp");
+            LayerVariables.ExportToShapefile(shp, ProjVars.BoundaryLayers.Where(l => l.IsSelected).OfType<IExportToShapefile>(), CsvExportMode.LatLon, false);
+            JdEicHelpers.RcdHelpers.CreateMetadataForJdocUpload(shp, window.Client, window.Farm);
+            System.IO.Compression.ZipFile.CreateFromDirectory(shapes, Path.Combine(folder, Path.GetFileNameWithoutExtension(shp) + ".zip"));
+            new ControlRallaRiaFieldOperation.WindowRallaRiaFieldOperation { Owner = owner }.ShowDialog(RallaRiaInterface.MyJdTaskWindowTypes.Shapefile);
         }
 
         /// <summary>

@@ -80,6 +80,7 @@ namespace ControlGradeDesign
                 typeof(ControlLayerManagement.Models.ElevationLayerVariables), typeof(ControlLayerManagement.Models.BoundaryLayerVariables), typeof(ControlLayerManagement.Models.RegionLayerVariables),
                 typeof(PointOverlay), typeof(LineOverlay), typeof(CircleOverlay), typeof(StripOverlay), typeof(PolylineOverlay), typeof(PolygonOverlay),
                 typeof(ABLinesOverlay), typeof(ElevationsGridOverlay), typeof(SlopesGridOverlay), typeof(ContourLinesOverlay), typeof(SlopeIndicator),
+                typeof(ControlFlowPath.FlowPathOverlay),
             };
 
             GlobalSettings = loadGlobalSettings();
