@@ -131,8 +131,6 @@ namespace ControlOverlays
 
         public bool IsThumbviewEditor => ParentEditor != null;
 
-        public bool IsPrintEditor => _isPrintEditor;
-
         public Window ParentWindow => Window.GetWindow(MapControl) ?? Application.Current?.MainWindow;
 
         /// <summary>
