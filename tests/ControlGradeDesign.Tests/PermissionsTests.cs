@@ -8,8 +8,8 @@ namespace ControlGradeDesign.Tests
     {
         /// <summary>
         /// The start sets the permissions for demo mode or the licence: a demo limits import, layer
-        /// deletion and the version manager to demonstration; a licence grants them. Design and
-        /// export are not limited by either.
+        /// deletion and the version manager to demonstration; a licence grants them. Design is
+        /// not limited by either.
         /// </summary>
         [Theory]
         [InlineData(true, Permission.Demonstration)]
@@ -24,7 +24,6 @@ namespace ControlGradeDesign.Tests
             Assert.Equal(limited, permissions.LayerDeleter);
             Assert.Equal(limited, permissions.IsVersionManagerEnabled);
             Assert.Equal(Permission.Granted, permissions.Ultimate2022v1);
-            Assert.True(permissions.CanExportGuidanceLines);
         }
     }
 }

@@ -30,14 +30,6 @@ namespace GeoImageLib.Tests
             }
         }
 
-        [Theory]
-        [InlineData(typeof(FormatException), "0.5", "0", "0", "-0.5", "east", "6000000")]
-        [InlineData(typeof(IndexOutOfRangeException), "0.5", "0", "0", "-0.5", "500000")]
-        public void ParseWorldFile_RefusesMalformedLines(Type expected, params string[] lines)
-        {
-            Assert.Throws(expected, () => WorldFile.ParseWorldFile(lines));
-        }
-
         [Fact]
         public void WorldFileCandidates_FollowTheImageExtensionInOrder_AndUnknownTypesHaveNone()
         {

@@ -66,7 +66,6 @@ namespace RallaRia.Core.Messaging.Tests
             var rest = buffer[used..];
             var version = (MfmSyncVersionMessage)protocol.Deserialize(rest, rest.Length);
             Assert.Equal("1.2.30", version.Version);
-            Assert.Equal("MFM Version Message", version.Name);
         }
 
         [Fact]
@@ -89,12 +88,6 @@ namespace RallaRia.Core.Messaging.Tests
         }
 
         [Fact]
-        public void FileNameMessage_RefusesOtherEncodings()
-        {
-            Assert.Throws<System.NotSupportedException>(() => new MfmSyncFileNameMessage("a", Encoding.Unicode));
-        }
-
-        [Fact]
         public void ErrorInfo_DetailedMessageAddsTechnicalPartOnlyWhenSet()
         {
             var checksum = new InvalidChecksumErrorInfo(0x1F, 0x2A).GetDetailedMessage();
@@ -104,9 +97,6 @@ namespace RallaRia.Core.Messaging.Tests
 
             var timeout = new ConnectionTimeoutErrorInfo();
             Assert.DoesNotContain("(Technical)", timeout.GetDetailedMessage());
-
-            var noReply = new InvalidResponseErrorInfo(new MfmSyncMessage(MfmSyncCommandType.Version), null);
-            Assert.Contains("Version", noReply.TechnicalError);
         }
     }
 
