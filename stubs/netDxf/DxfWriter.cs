@@ -21,12 +21,12 @@ namespace netDxf
         }
 
         /// <summary>
-        /// Starts an entity: its name and layer.
+        /// Starts an entity: its name, on layer "0".
         /// </summary>
-        public void Start(string entityName, string layer)
+        public void Start(string entityName)
         {
             Pair(0, entityName);
-            Pair(8, string.IsNullOrEmpty(layer) ? "0" : layer);
+            Pair(8, "0");
         }
 
         /// <summary>

@@ -76,6 +76,9 @@ namespace ControlGradeDesign
             layers.Add(item(MenuItemLayers, _("Classify selected surface into _zones..."), classifySelectedSurface, () => selectedSurface() != null));
             layers.Add(item(MenuItemLayers, _("Export selected _image to a display..."), exportSelectedAerialImage,
                 () => selectedSurface()?.SourceColorIsARGBByte == true));
+            layers.Add(item(MenuItemLayers, _("Export to _KML/KMZ..."), exportSelectedLayersToKml,
+                () => ProjVars != null && LayerVariables.CanExportToKml(ProjVars.AllLayers.Where(l => l.IsSelected).ToList())));
+            layers.Add(item(MenuItemLayers, _("Export selected surface to a CSV _grid..."), exportSelectedSurfaceToCsvGrid, () => selectedSurface() != null));
             layers.Add(item(MenuItemLayers, _("_Upload selected boundaries..."), uploadSelectedBoundaries,
                 () => ProjVars?.BoundaryLayers.Any(l => l.IsSelected) == true));
         }
@@ -250,6 +253,67 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
+        /// The selected layers as a KML file, or a KMZ with the surfaces' images.
+        /// </summary>
+        private void exportSelectedLayersToKml()
+        {
+            var owner = Window.GetWindow(this);
+            var layers = ProjVars.AllLayers.Where(l => l.IsSelected).ToList();
+            var dialog = new SaveFileDialog
+            {
+                FileName = FileHelpers.MakeValidFileName(layers[0].DisplayName),
+                Filter = _("KMZ files") + " (*.kmz)|*.kmz|" + _("KML files") + " (*.kml)|*.kml",
+                AddExtension = true,
+                OverwritePrompt = true,
+            };
+            if (dialog.ShowDialog(owner) != true)
+            {
+                return;
+            }
+            try
+            {
+                LayerVariables.ExportToKml(dialog.FileName, layers, string.Equals(Path.GetExtension(dialog.FileName), ".kmz", StringComparison.OrdinalIgnoreCase),
+                    Path.GetFileNameWithoutExtension(dialog.FileName));
+                DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBoxHelper.Show(owner, _("Export to KML has failed: ") + e.Message, _("Export to KML"));
+            }
+        }
+
+        /// <summary>
+        /// The selected surface's cells as a CSV grid.
+        /// </summary>
+        private void exportSelectedSurfaceToCsvGrid()
+        {
+            var owner = Window.GetWindow(this);
+            var surface = selectedSurface();
+            var dialog = new SaveFileDialog
+            {
+                FileName = FileHelpers.MakeValidFileName(surface.DisplayName),
+                Filter = _("CSV files") + " (*.csv)|*.csv|" + _("All files") + " (*.*)|*.*",
+                AddExtension = true,
+                OverwritePrompt = true,
+            };
+            if (dialog.ShowDialog(owner) != true)
+            {
+                return;
+            }
+            try
+            {
+                LayerVariables.ExportToCsvGrid(dialog.FileName, new List<LayerVariables> { surface }, CsvExportMode.Grid, ',');
+                DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBoxHelper.Show(owner, _("Export to CSV has failed: ") + e.Message, _("Export to CSV"));
+            }
+        }
+
+        /// <summary>
         /// The selected surface classified into zones and saved as a prescription shapefile.
         /// </summary>
         private void classifySelectedSurface()
@@ -282,7 +346,12 @@ namespace ControlGradeDesign
             var northEast = CoordsConvert.ConvertUtmToLl(envelope.Right, envelope.Bottom, grid.UtmZone, grid.UtmNS);
             var boundingBox = new Rect(southWest, northEast);
             var image = BitmapHelpers.CreateBitmapFromARGBByteValues(grid.Grid, grid.NullValue, true).ToBitmap();
-            new JdEicHelpers.WindowExportAerialImage(null, null, null, image, boundingBox) { Owner = Window.GetWindow(this) }.ShowDialog();
+            new JdEicHelpers.WindowExportAerialImage(null, null, null, image, boundingBox)
+            {
+                Owner = Window.GetWindow(this),
+                SystemTypes = new List<JdEicHelpers.SystemType> { JdEicHelpers.SystemType.GS2_2600, JdEicHelpers.SystemType.GS2_2630, JdEicHelpers.SystemType.GS3_2630 },
+                SystemType = JdEicHelpers.SystemType.GS3_2630,
+            }.ShowDialog();
         }
     }
 }

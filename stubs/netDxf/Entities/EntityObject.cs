@@ -4,11 +4,6 @@ namespace netDxf.Entities
 {
     public abstract class EntityObject
     {
-        /// <summary>
-        /// The layer the entity is drawn on (group code 8).
-        /// </summary>
-        public string Layer { get; set; } = "0";
-
         internal abstract void Write(DxfWriter writer);
     }
 }

@@ -19,7 +19,7 @@ namespace netDxf.Entities
 
         internal override void Write(DxfWriter writer)
         {
-            writer.Start("3DFACE", Layer);
+            writer.Start("3DFACE");
             writer.Vector(10, FirstVertex);
             writer.Vector(11, SecondVertex);
             writer.Vector(12, ThirdVertex);

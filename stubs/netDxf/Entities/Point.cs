@@ -12,7 +12,7 @@ namespace netDxf.Entities
 
         internal override void Write(DxfWriter writer)
         {
-            writer.Start("POINT", Layer);
+            writer.Start("POINT");
             writer.Vector(10, Position);
         }
     }

@@ -15,19 +15,19 @@ namespace netDxf.Entities
 
         internal override void Write(DxfWriter writer)
         {
-            writer.Start("POLYLINE", Layer);
+            writer.Start("POLYLINE");
             writer.Pair(66, "1");
             writer.Vector(10, new Vector3(0, 0, 0));
             // 8: 3-D polyline.
             writer.Pair(70, "8");
             foreach (var vertex in Vertexes)
             {
-                writer.Start("VERTEX", Layer);
+                writer.Start("VERTEX");
                 writer.Vector(10, vertex);
                 // 32: vertex of a 3-D polyline.
                 writer.Pair(70, "32");
             }
-            writer.Start("SEQEND", Layer);
+            writer.Start("SEQEND");
         }
     }
 }

@@ -18,7 +18,7 @@ namespace netDxf.Entities
 
         internal override void Write(DxfWriter writer)
         {
-            writer.Start("TEXT", Layer);
+            writer.Start("TEXT");
             writer.Vector(10, Position);
             writer.Pair(40, DxfWriter.Number(Height));
             // A line break would end the value early.

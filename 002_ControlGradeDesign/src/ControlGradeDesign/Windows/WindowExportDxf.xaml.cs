@@ -393,14 +393,14 @@ namespace ControlGradeDesign.Windows
                                 #region Markers
                                 // In the point export, Markers and Lines are not checked for null,
                                 // unlike in the face export below.
-                                foreach(var entObj in DotSpatialHelpers.ToDXFMarkers(Markers.SelectMany(m => m.ExportMarkers())))
+                                foreach(var entObj in DotSpatialHelpers.ToDXFMarkers(Markers.SelectMany(m => m.ExportMarkers()), piUtm, piTo))
                                 {
                                     dxf.AddEntity(entObj);
                                 }
                                 #endregion
 
                                 #region Lines
-                                foreach(var entObj in DotSpatialHelpers.ToDXFLines(Lines.SelectMany(l => l.ExportAsLinework())))
+                                foreach(var entObj in DotSpatialHelpers.ToDXFLines(Lines.SelectMany(l => l.ExportAsLinework()), piUtm, piTo))
                                 {
                                     dxf.AddEntity(entObj);
                                 }
@@ -531,7 +531,7 @@ namespace ControlGradeDesign.Windows
                                 #region Markers
                                 if(Markers != null)
                                 {
-                                    foreach (var entObj in DotSpatialHelpers.ToDXFMarkers(Markers.SelectMany(m => m.ExportMarkers())))
+                                    foreach (var entObj in DotSpatialHelpers.ToDXFMarkers(Markers.SelectMany(m => m.ExportMarkers()), piUtm, piTo))
                                     {
                                         dxf.AddEntity(entObj);
                                     }
@@ -542,7 +542,7 @@ namespace ControlGradeDesign.Windows
 
                                 if (Lines != null)
                                 {
-                                    foreach (var entObj in DotSpatialHelpers.ToDXFLines(Lines.SelectMany(l => l.ExportAsLinework())))
+                                    foreach (var entObj in DotSpatialHelpers.ToDXFLines(Lines.SelectMany(l => l.ExportAsLinework()), piUtm, piTo))
                                     {
                                         dxf.AddEntity(entObj);
                                     }

@@ -82,9 +82,10 @@ namespace ImportExportLib.DotSpatial
         }
 
         /// <summary>
-        /// Each marker as a DXF point with its label as a 1 m high text at the same place.
+        /// Each marker, moved from one projection to another, as a DXF point with its label as a
+        /// 1 m high text at the same place.
         /// </summary>
-        public static IEnumerable<EntityObject> ToDXFMarkers(IEnumerable<PointLabel> markers)
+        public static IEnumerable<EntityObject> ToDXFMarkers(IEnumerable<PointLabel> markers, ProjectionInfo from, ProjectionInfo to)
         {
             foreach (var marker in markers ?? Enumerable.Empty<PointLabel>())
             {
@@ -92,7 +93,7 @@ namespace ImportExportLib.DotSpatial
                 {
                     continue;
                 }
-                var position = marker.Position;
+                var position = marker.Position.Reproject(from, to);
                 yield return new netDxf.Entities.Point(position.X, position.Y, position.Z);
                 if (!string.IsNullOrWhiteSpace(marker.Label))
                 {
@@ -102,13 +103,15 @@ namespace ImportExportLib.DotSpatial
         }
 
         /// <summary>
-        /// Each line with at least two vertices as a DXF 3-D polyline.
+        /// Each line with at least two vertices, moved from one projection to another, as a DXF 3-D
+        /// polyline.
         /// </summary>
-        public static IEnumerable<EntityObject> ToDXFLines(IEnumerable<LineworkPath> linework)
+        public static IEnumerable<EntityObject> ToDXFLines(IEnumerable<LineworkPath> linework, ProjectionInfo from, ProjectionInfo to)
         {
             foreach (var line in linework ?? Enumerable.Empty<LineworkPath>())
             {
-                var vertices = line?.Path?.Where(v => v != null).Select(v => new Vector3(v.X, v.Y, v.Z)).ToList();
+                var vertices = line?.Path?.Where(v => v != null).Select(v => new XYZPoint(v.X, v.Y, v.Z).Reproject(from, to))
+                    .Select(v => new Vector3(v.X, v.Y, v.Z)).ToList();
                 if (vertices == null || vertices.Count < 2)
                 {
                     continue;
