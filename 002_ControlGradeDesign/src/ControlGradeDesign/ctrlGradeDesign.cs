@@ -2092,6 +2092,11 @@ namespace ControlGradeDesign
                 else
                 {
                     var newBoundary = BoundaryLayerVariables.Create(args.Item2.ToList());
+                    if (newBoundary == null)
+                    {
+                        MessageBoxHelper.Show(Window.GetWindow(this), GeometryValidityErrors.BoundaryIntersectsItself.getValidationErrorMessage(), _("New boundary"));
+                        return;
+                    }
                     newBoundary.UtmZone = zone;
                     newBoundary.UtmNs = hemisphere;
                     newBoundary.IsActive = true;
@@ -2985,15 +2990,15 @@ namespace ControlGradeDesign
             if (ReferenceEquals(button, buttonOverlayStripNew))
                 return startNewGuide(button, new StripOverlay());
             if (ReferenceEquals(button, buttonOverlayPolylineNew))
-                return startNewGuide(button, new PolylineOverlay());
+                return startNewGuide(button, new PolylineOverlay { ElevationLayers = projVars.ElevationLayers });
             if (ReferenceEquals(button, buttonOverlayPolygonNew))
                 return startNewGuide(button, new PolygonOverlay());
             if (ReferenceEquals(button, buttonOverlayABLinesNew))
                 return startNewGuide(button, new ABLinesOverlay());
             if (ReferenceEquals(button, buttonOverlayElevationsGridNew))
-                return startNewGuide(button, new ElevationsGridOverlay());
+                return startNewGuide(button, new ElevationsGridOverlay { ElevationLayers = projVars.ElevationLayers });
             if (ReferenceEquals(button, buttonOverlaySlopesGridNew))
-                return startNewGuide(button, new SlopesGridOverlay());
+                return startNewGuide(button, new SlopesGridOverlay { ElevationLayers = projVars.ElevationLayers });
             if (ReferenceEquals(button, buttonOverlayContoursNew))
                 return startNewGuide(button, new ContourLinesOverlay());
             if (ReferenceEquals(button, buttonSlopeIndicatorNew))

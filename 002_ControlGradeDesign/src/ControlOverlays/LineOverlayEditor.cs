@@ -100,12 +100,12 @@ namespace ControlOverlays
 
         protected override void MapControl_MouseDownEvent(object sender, MapControl.OnMouseUpOrDownEventArgs e)
         {
-            if (EditMode != OverlayEditMode.Create)
+            if (EditMode != OverlayEditMode.Create || CreateState != 0)
             {
                 return;
             }
-            // a click on a shape (such as the line being drawn) comes through the shape handler
-            // instead
+            // once a line is started, its second click comes through the shape handler (the line
+            // being drawn lies under the cursor); a click on a shape raises both events
             processMouseDown(e.location_Real);
         }
 

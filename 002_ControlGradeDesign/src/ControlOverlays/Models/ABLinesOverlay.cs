@@ -440,11 +440,7 @@ namespace ControlOverlays.Models
         /// <summary>
         /// Unit vector of a compass bearing (degrees clockwise from north) in map coordinates.
         /// </summary>
-        private static Vector direction(double bearing)
-        {
-            var radians = (90 - bearing) * Math.PI / 180;
-            return new Vector(Math.Cos(radians), Math.Sin(radians));
-        }
+        private static Vector direction(double bearing) => (Vector)Mapper.Utility.MovePoint(new Point(), 1, 90 - bearing);
 
         private static double normalize(double bearing)
         {

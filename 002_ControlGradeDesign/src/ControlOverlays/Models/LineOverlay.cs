@@ -128,6 +128,9 @@ namespace ControlOverlays.Models
 
         public override string TypeAndName => string.IsNullOrEmpty(DisplayName) ? "Line label guide" : $"Line label guide \"{DisplayName}\"";
 
+        public override double GetDistanceTo(Point queryLocationUtm) => Items.Select(i =>
+            PolyLineUtils.DistanceOfPointToLine(i.StartPoint, i.EndPoint, queryLocationUtm, true)).DefaultIfEmpty(double.PositiveInfinity).Min();
+
         #endregion
 
         #region Items

@@ -398,6 +398,10 @@ namespace ControlOverlays.Models
 
         public override string TypeAndName => string.IsNullOrEmpty(DisplayName) ? "Slope indicator" : $"Slope indicator \"{DisplayName}\"";
 
+        /// <summary>The distance to the main, side and slope lines, drawn from the indicator's base point.</summary>
+        public override double GetDistanceTo(Point queryLocationUtm) => new[] { MainLineEndPoint, SideLineEndPoint, SlopeLineEndPoint }.Min(end =>
+            PolyLineUtils.DistanceOfPointToLine(BasePointUtm, end, queryLocationUtm - (IndicatorBasePoint - BasePointUtm), true));
+
         #endregion
 
         /// <summary>
@@ -592,11 +596,7 @@ namespace ControlOverlays.Models
             return a * Math.Sin(radians) + b * Math.Cos(radians);
         }
 
-        private static Point move(Point p, double distance, double heading)
-        {
-            var radians = heading * Math.PI / 180;
-            return new Point(p.X + distance * Math.Sin(radians), p.Y + distance * Math.Cos(radians));
-        }
+        private static Point move(Point p, double distance, double heading) => Mapper.Utility.MovePoint(p, distance, 90 - heading);
 
         private static double normalize(double heading)
         {

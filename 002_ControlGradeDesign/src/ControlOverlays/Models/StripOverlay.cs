@@ -156,6 +156,10 @@ namespace ControlOverlays.Models
 
         public override string TypeAndName => string.IsNullOrEmpty(DisplayName) ? "Strip guide" : $"Strip guide \"{DisplayName}\"";
 
+        public override double GetDistanceTo(Point queryLocationUtm) => Math.Min(
+            PolyLineUtils.DistanceOfPointToLine(BaselineStart, BaselineEnd, queryLocationUtm, true),
+            PolyLineUtils.DistanceOfPointToLine(ToplineStart, ToplineEnd, queryLocationUtm, true));
+
         #endregion
 
         #region IGeometryLayer
@@ -244,11 +248,7 @@ namespace ControlOverlays.Models
         /// <summary>
         /// Unit vector of a compass bearing (degrees clockwise from north) in map coordinates.
         /// </summary>
-        private static Vector direction(double bearing)
-        {
-            var radians = (90 - bearing) * Math.PI / 180;
-            return new Vector(Math.Cos(radians), Math.Sin(radians));
-        }
+        private static Vector direction(double bearing) => (Vector)Mapper.Utility.MovePoint(new Point(), 1, 90 - bearing);
 
         private static Point move(Point p, double distance, double bearing) => p + direction(bearing) * distance;
 
