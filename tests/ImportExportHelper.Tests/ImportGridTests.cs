@@ -68,10 +68,10 @@ namespace ImportExportHelper.Tests
                 }
             }
 
-            var points = LAS_Import.ReadPoints(file);
+            var points = new System.Collections.Generic.List<(double, double, double)>();
+            LAS_Import.ReadPoints(file, (x, y, z) => points.Add((System.Math.Round(x, 6), System.Math.Round(y, 6), System.Math.Round(z, 6))), null, default);
 
-            Assert.Equal(new[] { (400000.1, 6100000.2, 100.5), (400000.3, 6100000.4, 100.7) },
-                points.ConvertAll(p => (System.Math.Round(p.X, 6), System.Math.Round(p.Y, 6), System.Math.Round(p.Z, 6))));
+            Assert.Equal(new[] { (400000.1, 6100000.2, 100.5), (400000.3, 6100000.4, 100.7) }, points);
         }
 
         [Fact]

@@ -31,6 +31,22 @@ namespace ImportExportHelper.Tests
         }
 
         [Fact]
+        public void LatLonCsvWithNoZoneSetLandsInTheZoneOfItsFirstPoint()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "Lat,Lon,Z\n-27.5,151.25,402\n-27.49,151.26,403\n");
+            var import = new CSV_Import();
+
+            Assert.Null(import.Scan(file, default));
+            Assert.True(import.LooksGeographic);
+            // As the import does with no projection chosen and the points looking geographic.
+            var points = ImportHelpers.ReprojectToUtm(import.ReadPoints(file), DotSpatial.Projections.KnownCoordinateSystems.Geographic.World.WGS1984, import.UtmManager);
+
+            Assert.Equal((56, "S"), (import.UtmManager.UTMZone, import.UtmManager.UTMNS));
+            Assert.Equal((327132, 6956964, 402.0), (System.Math.Round(points[0].X), System.Math.Round(points[0].Y), points[0].Z));
+        }
+
+        [Fact]
         public void ShapefilePointsComeWithTheirElevationsAndNames()
         {
             var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".shp");

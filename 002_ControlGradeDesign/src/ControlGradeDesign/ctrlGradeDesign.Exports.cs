@@ -78,6 +78,7 @@ namespace ControlGradeDesign
                 () => selectedSurface()?.SourceColorIsARGBByte == true));
             layers.Add(item(MenuItemLayers, _("_Upload selected boundaries..."), uploadSelectedBoundaries,
                 () => ProjVars?.BoundaryLayers.Any(l => l.IsSelected) == true));
+            layers.Add(item(MenuItemLayers, _("Operations center _import..."), importFromOperationsCenter, () => ProjVars != null));
         }
 
         private List<LayerVariables> selectedGuides()
@@ -141,6 +142,19 @@ namespace ControlGradeDesign
             JdEicHelpers.RcdHelpers.CreateMetadataForJdocUpload(shp, window.Client, window.Farm);
             System.IO.Compression.ZipFile.CreateFromDirectory(shapes, Path.Combine(folder, Path.GetFileNameWithoutExtension(shp) + ".zip"));
             new ControlRallaRiaFieldOperation.WindowRallaRiaFieldOperation { Owner = owner }.ShowDialog(RallaRiaInterface.MyJdTaskWindowTypes.Shapefile);
+        }
+
+        /// <summary>
+        /// The operations center in its import mode: it can upload the selected surfaces, and the
+        /// layer images it fetches are added to the project.
+        /// </summary>
+        private void importFromOperationsCenter()
+        {
+            var window = new ControlRallaRiaFieldOperation.WindowRallaRiaFieldOperation { Owner = Window.GetWindow(this) };
+            window.uploadLayers = ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().Where(l => l.IsSelected && l.GridLayer != null).Select(l => l.ToRasterStore()).ToList();
+            window.ShowDialog(RallaRiaInterface.MyJdTaskWindowTypes.Import);
+            foreach (var image in window.geoImages)
+                runAction(new Actions.Layers.AddLayer(ProjVars.ElevationLayers, Actions.Layers.OpenLayers.GeoImage2ElevationLayerVariables(image, null), 0));
         }
 
         /// <summary>

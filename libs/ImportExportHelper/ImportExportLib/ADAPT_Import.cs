@@ -115,8 +115,6 @@ namespace ImportExportLib
             var first = layers.SelectMany(l => l.Points).SelectMany(p => p).FirstOrDefault();
             if (first == null)
                 return results;
-            if (!UtmManager.IsUTMZoneSet())
-                UtmManager.SetUtmZone((int)Math.Floor((first.X + 180) / 6) + 1, first.Y < 0 ? "S" : "N");
 
             var wgs84 = KnownCoordinateSystems.Geographic.World.WGS1984;
             foreach (var layer in layers)

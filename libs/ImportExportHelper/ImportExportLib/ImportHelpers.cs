@@ -87,11 +87,15 @@ namespace ImportExportLib
         /// <summary>
         /// The points moved from the source projection into the manager's UTM zone, keeping each
         /// point's HasZ and Exports; the same list when the source is null or already that zone.
+        /// A manager without a zone is given the source's UTM zone, or a geographic first point's.
         /// </summary>
         public static List<XYZPoint> ReprojectToUtm(List<XYZPoint> points, ProjectionInfo source, UTMManager utmManager)
         {
             if (source == null || points.Count == 0)
                 return points;
+            if (!utmManager.IsUTMZoneSet())
+                utmManager.SetUtmZone(source.Zone ?? CoordsConvert.GetUtmZone(points[0].Y, points[0].X),
+                    source.Zone == null ? CoordsConvert.GetUtmNS(points[0].Y, points[0].X) : source.IsSouth ? "S" : "N");
             var target = DotSpatialHelpers.GetUTMProjectionInfo(utmManager.UTMZone, utmManager.UTMNS);
             if (source.ToEsriString() == target.ToEsriString())
                 return points;

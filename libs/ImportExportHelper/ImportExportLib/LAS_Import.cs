@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
@@ -108,16 +107,6 @@ namespace ImportExportLib
             {
                 return LasHeader.Read(reader);
             }
-        }
-
-        /// <summary>
-        /// The points used for the surface, with the file's scale and offset applied.
-        /// </summary>
-        public static List<XYZPoint> ReadPoints(string filename, CancellationToken cancellationToken = default)
-        {
-            var points = new List<XYZPoint>();
-            ReadPoints(filename, (x, y, z) => points.Add(new XYZPoint(x, y, z)), null, cancellationToken);
-            return points;
         }
 
         /// <summary>

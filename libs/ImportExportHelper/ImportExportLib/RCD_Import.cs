@@ -99,8 +99,6 @@ namespace ImportExportLib
             var first = flags.Concat(layers.SelectMany(l => l.points)).FirstOrDefault();
             if (first == null)
                 return results;
-            if (!UtmManager.IsUTMZoneSet())
-                UtmManager.SetUtmZone((int)Math.Floor((first.X + 180) / 6) + 1, first.Y < 0 ? "S" : "N");
 
             var wgs84 = KnownCoordinateSystems.Geographic.World.WGS1984;
             if (flags.Count > 0)

@@ -106,7 +106,7 @@ namespace ImportExportLib
                 return null;
 
             var source = sourceProjection(filename);
-            if (source != null && UtmManager.IsUTMZoneSet())
+            if (source != null)
             {
                 shapes = shapes.Select(shape => ImportHelpers.ReprojectToUtm(shape, source, UtmManager)).ToList();
             }

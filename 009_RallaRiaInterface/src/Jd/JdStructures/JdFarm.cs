@@ -5,8 +5,6 @@ namespace RallaRiaInterface.Jd.JdStructures
     /// </summary>
     public class JdFarm
     {
-        public string Id { get; set; }
-
         public string Name { get; set; }
     }
 }

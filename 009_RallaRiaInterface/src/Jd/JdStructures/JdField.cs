@@ -8,8 +8,6 @@ namespace RallaRiaInterface.Jd.JdStructures
     /// </summary>
     public class JdField
     {
-        public string Id { get; set; }
-
         public string Name { get; set; }
 
         [JsonProperty("links")]
