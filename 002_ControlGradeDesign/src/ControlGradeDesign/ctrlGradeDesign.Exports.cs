@@ -81,7 +81,7 @@ namespace ControlGradeDesign
             layers.Add(item(MenuItemLayers, _("Export selected surface to a CSV _grid..."), exportSelectedSurfaceToCsvGrid, () => selectedSurface() != null));
             layers.Add(item(MenuItemLayers, _("_Upload selected boundaries..."), uploadSelectedBoundaries,
                 () => ProjVars?.BoundaryLayers.Any(l => l.IsSelected) == true));
-            layers.Add(item(MenuItemLayers, _("Operations center _import..."), importFromOperationsCenter, () => ProjVars != null));
+            layers.Add(item(MenuItemLayers, _("Import from the _operations center..."), importFromOperationsCenter, () => ProjVars != null));
         }
 
         private List<LayerVariables> selectedGuides()
