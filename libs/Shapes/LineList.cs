@@ -11,8 +11,6 @@ namespace Shapes
     {
         private readonly List<ShapeArrow> _lines = new List<ShapeArrow>();
 
-        public int Count => _lines.Count;
-
         public ShapeArrow this[int index] => _lines[index];
 
         public ShapeArrow Add(Color color, double thickness, DashStyle dash, bool arrowAtStart, bool arrowAtEnd, int id)

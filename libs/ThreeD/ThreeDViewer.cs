@@ -123,9 +123,6 @@ namespace ThreeD
             set
             {
                 _mouseInteractionIsEnabled = value;
-                _viewport.IsRotationEnabled = value;
-                _viewport.IsPanEnabled = value;
-                _viewport.IsZoomEnabled = value;
             }
         }
 

@@ -8,6 +8,5 @@ namespace ClipperLib
         etClosedLine,
         etOpenButt,
         etOpenSquare,
-        etOpenRound,
     }
 }

@@ -1,8 +1,6 @@
 // Stands in for HelixToolkit.Wpf's HelixViewport3D (the package is not served). A plain stand-in
 // for the renderer's viewport: it shows WPF's own Viewport3D with its camera and children. The
-// renderer's mouse camera handling, view cube and overlays are not part of it, so the
-// Is*Enabled switches are kept but move no camera.
-using System.Windows;
+// renderer's mouse camera handling, view cube and overlays are not part of it.
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 
@@ -10,15 +8,6 @@ namespace HelixToolkit.Wpf
 {
     public class HelixViewport3D : ContentControl
     {
-        public static readonly DependencyProperty IsRotationEnabledProperty =
-            DependencyProperty.Register(nameof(IsRotationEnabled), typeof(bool), typeof(HelixViewport3D), new PropertyMetadata(true));
-
-        public static readonly DependencyProperty IsPanEnabledProperty =
-            DependencyProperty.Register(nameof(IsPanEnabled), typeof(bool), typeof(HelixViewport3D), new PropertyMetadata(true));
-
-        public static readonly DependencyProperty IsZoomEnabledProperty =
-            DependencyProperty.Register(nameof(IsZoomEnabled), typeof(bool), typeof(HelixViewport3D), new PropertyMetadata(true));
-
         public HelixViewport3D()
         {
             Viewport = new Viewport3D { ClipToBounds = true };
@@ -38,23 +27,5 @@ namespace HelixToolkit.Wpf
         }
 
         public Visual3DCollection Children => Viewport.Children;
-
-        public bool IsRotationEnabled
-        {
-            get => (bool)GetValue(IsRotationEnabledProperty);
-            set => SetValue(IsRotationEnabledProperty, value);
-        }
-
-        public bool IsPanEnabled
-        {
-            get => (bool)GetValue(IsPanEnabledProperty);
-            set => SetValue(IsPanEnabledProperty, value);
-        }
-
-        public bool IsZoomEnabled
-        {
-            get => (bool)GetValue(IsZoomEnabledProperty);
-            set => SetValue(IsZoomEnabledProperty, value);
-        }
     }
 }

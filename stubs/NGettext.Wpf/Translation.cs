@@ -8,7 +8,7 @@ namespace NGettext.Wpf
     public static class Translation
     {
         /// <summary>The catalogue texts are looked up in; with no translations loaded it gives the text back.</summary>
-        public static ICatalog Localizer { get; set; } = new Catalog(CultureInfo.CurrentUICulture);
+        public static ICatalog Localizer { get; } = new Catalog(CultureInfo.CurrentUICulture);
 
         public static string _(string msgId, params object[] args)
         {

@@ -55,11 +55,6 @@ namespace g3
         /// </summary>
         public int MaxVertexID => _vertices.Count;
 
-        /// <summary>
-        /// One more than the highest triangle id handed out.
-        /// </summary>
-        public int MaxTriangleID => _triangles.Count;
-
         public int AppendVertex(Vector3d v)
         {
             _vertices.Add(v);
@@ -86,8 +81,6 @@ namespace g3
             TriangleCount++;
             return _triangles.Count - 1;
         }
-
-        public int AppendTriangle(Index3i t) => AppendTriangle(t.a, t.b, t.c);
 
         public bool IsVertex(int vID) => vID >= 0 && vID < _vertices.Count && _vertexAlive[vID];
 

@@ -1,25 +1,16 @@
-using System;
-
 namespace CommonLib.HelperCode
 {
     /// <summary>
-    /// Watches the system clock for being turned back, which dated licences depend on. It remembers
-    /// the latest time it has accepted.
+    /// The clock watch that dated licences depend on. No part of the program checks the system
+    /// clock for being turned back, so there is no clock error to keep.
     /// </summary>
     public static class ClockWatch
     {
-        private static readonly object _lock = new object();
-        private static DateTime _latestSeenUtc = DateTime.UtcNow;
-
         /// <summary>
-        /// Accepts the clock as it reads now: the latest time seen becomes the current time.
+        /// Clears the clock error; with no clock check there is none, so it does nothing.
         /// </summary>
         public static void ResetError()
         {
-            lock (_lock)
-            {
-                _latestSeenUtc = DateTime.UtcNow;
-            }
         }
     }
 }

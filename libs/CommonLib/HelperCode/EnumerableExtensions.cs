@@ -163,22 +163,6 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
-        /// Position of the first item equal to the given one, or -1.
-        /// </summary>
-        public static int IndexOf<T>(this IEnumerable<T> source, T item)
-        {
-            var comparer = EqualityComparer<T>.Default;
-            int index = 0;
-            foreach (var element in source)
-            {
-                if (comparer.Equals(element, item))
-                    return index;
-                index++;
-            }
-            return -1;
-        }
-
-        /// <summary>
         /// Position of the first item matching the predicate, or -1.
         /// </summary>
         public static int IndexOf<T>(this IEnumerable<T> source, Func<T, bool> predicate)

@@ -1,5 +1,3 @@
-using System.Windows.Media;
-
 namespace CommonLib.Models
 {
     /// <summary>
@@ -7,6 +5,5 @@ namespace CommonLib.Models
     /// </summary>
     public interface IDrawing
     {
-        Drawing GetDrawing();
     }
 }

@@ -6,11 +6,6 @@ namespace ImportExportLib
     public enum GuideMergeOption
     {
         /// <summary>
-        /// Each line stays as it was imported.
-        /// </summary>
-        KeepSeparate,
-
-        /// <summary>
         /// Lines whose ends nearly meet are joined into one.
         /// </summary>
         JoinShortEnds,

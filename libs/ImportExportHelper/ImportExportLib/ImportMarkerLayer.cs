@@ -9,12 +9,6 @@ namespace ImportExportLib
     /// </summary>
     public class ImportMarkerLayer : ImportLayer
     {
-        public ImportMarkerLayer(string name, XYZPoint position)
-        {
-            Name = name;
-            Position = position;
-        }
-
         public XYZPoint Position { get; }
 
         public override Rect Extent => new Rect(Position.X, Position.Y, 0, 0);

@@ -5,8 +5,6 @@ namespace MapLib.Design_Tools
     /// </summary>
     public enum CurveLink
     {
-        None,
-        Left,
         Right,
         Both,
     }

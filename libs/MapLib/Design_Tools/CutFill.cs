@@ -7,12 +7,6 @@ namespace MapLib.Design_Tools
     /// </summary>
     public struct CutFill
     {
-        public CutFill(double cut, double fill)
-        {
-            Cut = cut;
-            Fill = fill;
-        }
-
         public double Cut { get; set; }
 
         public double Fill { get; set; }

@@ -18,7 +18,7 @@ namespace ImportExportLib.Models
         /// </summary>
         public static bool IsUtmZone(int zone)
         {
-            return zone >= 1 && zone <= 60;
+            return CommonLib.HelperCode.CoordsConvert.IsUtmZone(zone);
         }
 
         /// <summary>
