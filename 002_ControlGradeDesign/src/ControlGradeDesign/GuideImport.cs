@@ -1,15 +1,13 @@
 using CommonLib.HelperCode;
-using ControlLayerManagement.Models;
-using ControlOverlays.Models;
+using CtrlGradeDesign.Windows.Import;
 using GradeDesignProjectVariables;
 using ImportExportLib;
 using Mapper;
 using Microsoft.Win32;
+using ScriptableActions;
 using Shapes2DHelper;
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows;
 using static NGettext.Wpf.Translation;
@@ -32,11 +30,12 @@ namespace ControlGradeDesign
 
         /// <summary>
         /// Asks for the files (shapefiles, or CSV files with fromCsv) and adds their guides to the
-        /// project's guides, in its UTM zone; a project without a zone yet takes the zone of the
-        /// first shapefile's .prj. For CSV files the user chooses polyline or point guides. A file
-        /// that cannot be read is reported and skipped. False when nothing was asked for.
+        /// project's guides, in its UTM zone, as the import wizard's actions given to run; a
+        /// project without a zone yet takes the zone of the first shapefile's .prj. For CSV files
+        /// the user chooses polyline or point guides. A file that cannot be read is reported and
+        /// skipped. False when nothing was asked for.
         /// </summary>
-        public static bool Import(Window owner, ProjectVariables projVars, MapControl mapper, bool fromCsv, bool simplify, BusyStatus busyStatus)
+        public static bool Import(Window owner, ProjectVariables projVars, MapControl mapper, bool fromCsv, bool simplify, BusyStatus busyStatus, Func<UndoableAction, bool> run)
         {
             var title = fromCsv ? _("Import CSV") : _("Import guides");
             var dialog = new OpenFileDialog
@@ -74,14 +73,14 @@ namespace ControlGradeDesign
 
             foreach (var file in dialog.FileNames)
             {
-                List<LayerVariables> guides;
+                ImportResults results;
                 try
                 {
                     using (busyStatus.Start(_("Importing guides")))
                     {
-                        guides = fromCsv
-                            ? FromCsv(file, projVars.UtmZone, projVars.UtmNs, asPolyline, simplify)
-                            : FromShapefile(file, projVars.UtmZone, projVars.UtmNs, simplify);
+                        results = fromCsv
+                            ? read(new CSV_Import { PointsType = asPolyline ? ImportPointsType.DrainLine : ImportPointsType.SafetyLocations }, file, projVars)
+                            : read(new Shapefile_Import_DotSpatial(), file, projVars);
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
@@ -89,113 +88,38 @@ namespace ControlGradeDesign
                     MessageBoxHelper.Show(owner, Path.GetFileName(file) + ": " + ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
                     continue;
                 }
-                if (guides.Count == 0)
+                foreach (var layer in results.PointLayers)
+                {
+                    // Points go as point guides; lines and polygon outlines as polyline guides.
+                    bool isPoints = layer.LineType == ImportPointsType.SafetyLocations || layer.LineType == ImportPointsType.ElevationPointsQualityTestOnly;
+                    layer.LineType = isPoints ? ImportPointsType.SafetyLocations : ImportPointsType.DrainLine;
+                    for (int i = 0; simplify && !isPoints && i < layer.Points.Count; i++)
+                        layer.Points[i] = LineSimplifier.DouglasPeuckerReduction2DMaybeRing(layer.Points[i], SIMPLIFY_TOLERANCE);
+                }
+                var actions = ImportToProject.CreateActions(projVars, results, results.PointLayers, GuideMergeOption.KeepSeparate, owner);
+                if (actions.Count == 0)
                 {
                     MessageBoxHelper.Show(owner, Path.GetFileName(file) + ": " + _("No lines or points were found."), title);
                 }
-                foreach (var guide in guides)
-                {
-                    guide.IsActive = true;
-                    projVars.OverlayLayers.Insert(0, guide);
-                }
+                actions.ForEach(action => run(action));
             }
             return true;
         }
 
         /// <summary>
-        /// The shapefile's guides; throws InvalidDataException when the file is not a shapefile.
+        /// The file read by the importer in the project's UTM zone; throws InvalidDataException
+        /// when the importer cannot read it.
         /// </summary>
-        public static List<LayerVariables> FromShapefile(string filename, int utmZone, string utmNs, bool simplify)
+        private static ImportResults read<T>(T import, string filename, ProjectVariables projVars) where T : IImport, ICanScan
         {
-            var import = new Shapefile_Import_DotSpatial();
-            import.UtmManager.SetUtmZone(utmZone, utmNs);
+            import.UtmManager.SetUtmZone(projVars.UtmZone, projVars.UtmNs);
             var problem = import.Scan(filename, CancellationToken.None);
             if (problem != null)
                 throw new InvalidDataException(problem);
             var results = import.Import(filename, null, CancellationToken.None);
             if (!string.IsNullOrEmpty(results.ErrorMessage))
                 throw new InvalidDataException(results.ErrorMessage);
-
-            var guides = new List<LayerVariables>();
-            foreach (var layer in results.PointLayers)
-            {
-                bool isPoints = layer.LineType == ImportPointsType.SafetyLocations
-                                || layer.LineType == ImportPointsType.ElevationPointsQualityTestOnly;
-                LayerVariables guide = isPoints
-                    ? pointGuide(layer.Points.SelectMany(p => p).ToList(), utmZone, utmNs)
-                    : polylineGuide(layer.Points, utmZone, utmNs, simplify);
-                if (guide != null)
-                {
-                    guide.DisplayName = layer.Name;
-                    guides.Add(guide);
-                }
-            }
-            return guides;
-        }
-
-        /// <summary>
-        /// The CSV file's points (columns found as the import of points finds them) as one guide:
-        /// a polyline through them in file order, or a point guide; none when the file holds no
-        /// points. Throws InvalidDataException when the file does not hold delimited points.
-        /// </summary>
-        public static List<LayerVariables> FromCsv(string filename, int utmZone, string utmNs, bool asPolyline, bool simplify)
-        {
-            var import = new CSV_Import();
-            import.UtmManager.SetUtmZone(utmZone, utmNs);
-            var problem = import.Scan(filename, CancellationToken.None);
-            if (problem != null)
-                throw new InvalidDataException(problem);
-            var results = import.Import(filename, null, CancellationToken.None);
-            if (!string.IsNullOrEmpty(results.ErrorMessage))
-                throw new InvalidDataException(results.ErrorMessage);
-
-            var points = results.PointLayers.SelectMany(l => l.Points).SelectMany(p => p).ToList();
-            LayerVariables guide = asPolyline
-                ? polylineGuide(new List<List<XYZPoint>> { points }, utmZone, utmNs, simplify)
-                : pointGuide(points, utmZone, utmNs);
-            if (guide == null)
-                return new List<LayerVariables>();
-            guide.DisplayName = Path.GetFileNameWithoutExtension(filename);
-            return new List<LayerVariables> { guide };
-        }
-
-        /// <summary>
-        /// A polyline guide of the lines of two points or more (after simplifying); it keeps the
-        /// elevations when every point has one. Null when no line is left.
-        /// </summary>
-        private static PolylineOverlay polylineGuide(List<List<XYZPoint>> lines, int utmZone, string utmNs, bool simplify)
-        {
-            var kept = lines
-                .Select(line => simplify ? LineSimplifier.DouglasPeuckerReduction2DMaybeRing(line, SIMPLIFY_TOLERANCE) : line)
-                .Where(line => line != null && line.Count >= 2)
-                .ToList();
-            if (kept.Count == 0)
-                return null;
-
-            var guide = kept.All(line => line.All(p => p.HasZ))
-                ? new PolylineOverlay(kept)
-                : new PolylineOverlay(kept.Select(line => line.Select(p => new Point(p.X, p.Y)).ToList()).ToList());
-            guide.UtmZone = utmZone;
-            guide.UtmNs = utmNs;
-            return guide;
-        }
-
-        /// <summary>
-        /// A point guide of the points, each labelled with its name and valued with its elevation
-        /// (0 without one). Null when there are no points.
-        /// </summary>
-        private static PointOverlay pointGuide(List<XYZPoint> points, int utmZone, string utmNs)
-        {
-            if (points.Count == 0)
-                return null;
-
-            var guide = new PointOverlay { UtmZone = utmZone, UtmNs = utmNs };
-            foreach (var point in points)
-            {
-                point.Exports.TryGetValue("Name", out var name);
-                guide.AddItem(new Point(point.X, point.Y), point.HasZ ? point.Z : 0, name?.ToString() ?? string.Empty);
-            }
-            return guide;
+            return results;
         }
     }
 }

@@ -2804,21 +2804,8 @@ namespace ControlGradeDesign
             var data = new ControlProfile.ProfileData { ElevationLayers = projVars.ElevationLayers, UtmZone = projVars.UtmZone, UtmNs = projVars.UtmNs };
             data.SetLines(mapper, projVars.OverlayLayers.Where(l => l.IsSelected).OfType<IExportToLineworkWithUtmInfo>().ToList());
             var editor = new ControlProfile.ProfileEditor(mapper, data);
-            // Edit mode routes the map's events to the editor and opens its window.
             editor.EditMode = OverlayEditMode.Edit;
-            var window = editor.ControlWindow;
-            if (window != null)
-            {
-                _toolWindows[button] = window;
-                window.Closed += (s, e) =>
-                {
-                    if (_toolWindows.TryGetValue(button, out var open) && ReferenceEquals(open, window))
-                    {
-                        _toolWindows.Remove(button);
-                        button.IsChecked = false;
-                    }
-                };
-            }
+            openToolWindow(button, editor);
             _toolClosers[button] = () =>
             {
                 editor.EditMode = OverlayEditMode.None;
@@ -2910,7 +2897,7 @@ namespace ControlGradeDesign
         /// </summary>
         private void importGuides(bool fromCsv)
         {
-            if (GuideImport.Import(Window.GetWindow(this), ProjVars, mapper, fromCsv, checkBoxSimplify.IsChecked == true, BusyIndicationStatus))
+            if (GuideImport.Import(Window.GetWindow(this), ProjVars, mapper, fromCsv, checkBoxSimplify.IsChecked == true, BusyIndicationStatus, runAction))
                 selectLayerTab("GUIDE");
         }
 
@@ -3121,6 +3108,8 @@ namespace ControlGradeDesign
         /// </summary>
         private bool startDam(ToggleButton button)
         {
+            if (_toolWindows.ContainsKey(button))
+                return true;
             var projVars = ProjVars;
             var dam = new DamOverlay { IsActive = true, IsTemporaryLayer = true, ElevationLayers = projVars.ElevationLayers, OverlayLayers = projVars.OverlayLayers };
             if (projVars.IsUtmZoneDefined)
@@ -3131,8 +3120,16 @@ namespace ControlGradeDesign
             var editor = new DamOverlayEditor(mapper, dam);
             editor.EditMode = OverlayEditMode.Create;
             _creatingGuideEditor = editor;
-            _toolClosers[button] = () =>
+            Action close = null;
+            _toolClosers[button] = close = () =>
             {
+                // The Dam Creator may refuse to close; then its window and the tool stay on.
+                if (_toolWindows.TryGetValue(button, out var open) && open is WindowDamTypeSelector selector && !selector.TryCloseControl())
+                {
+                    _toolWindows.Remove(button);
+                    Dispatcher.BeginInvoke(new Action(() => { _toolWindows[button] = selector; _toolClosers[button] = close; button.IsChecked = true; }));
+                    return;
+                }
                 if (ReferenceEquals(_creatingGuideEditor, editor))
                     _creatingGuideEditor = null;
                 editor.EditMode = OverlayEditMode.None;

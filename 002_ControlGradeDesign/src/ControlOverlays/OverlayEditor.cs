@@ -168,7 +168,8 @@ namespace ControlOverlays
         /// </summary>
         public int CreateState { get; set; }
 
-        public bool IsDraggingNode { get; protected set; }
+        private bool _isDraggingNode;
+        public bool IsDraggingNode { get => _isDraggingNode; protected set => setValue(ref _isDraggingNode, value); }
 
         /// <summary>
         /// True once the node pressed last has actually moved.

@@ -65,11 +65,12 @@ namespace CommonLib.HelperCode
 
         /// <summary>
         /// Set when the user asked the running work to stop; FinishAndResetCancelled clears it.
+        /// Clearing it gives CancellationToken a fresh token.
         /// </summary>
         public bool IsCancelled
         {
             get => _isCancelled;
-            set => setValue(ref _isCancelled, value);
+            set { if (!value) renewCancellationIfCancelled(); setValue(ref _isCancelled, value); }
         }
 
         /// <summary>
@@ -101,7 +102,7 @@ namespace CommonLib.HelperCode
 
         /// <summary>
         /// The token the running work watches; Cancel cancels it. Work started after a cancel,
-        /// once nothing is running, gets a fresh token.
+        /// once nothing is running, or after IsCancelled is cleared, gets a fresh token.
         /// </summary>
         public System.Threading.CancellationToken CancellationToken
         {
@@ -213,7 +214,6 @@ namespace CommonLib.HelperCode
                 _running = 0;
             }
 
-            renewCancellationIfCancelled();
             IsBusy = false;
             IsCancelled = false;
             BusyIndicatorText = string.Empty;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using ControlLayerManagement.Models;
-using Mapper;
 using MapLib;
 using MapLib.Design_Tools;
 using OxyPlot;
@@ -55,7 +53,6 @@ namespace ControlOverlays.Models
         private bool _isApplyingUpdates;
         private bool _hasBeenApplied;
         private bool _showCutFillSurface;
-        private DamOverlayEditor _thumbviewEditor;
 
         public DamOverlay()
         {
@@ -374,18 +371,5 @@ namespace ControlOverlays.Models
         }
 
         public override string TypeAndName => string.IsNullOrEmpty(DisplayName) ? "Dam" : $"Dam \"{DisplayName}\"";
-
-        protected override BitmapSource CreateThumbview(int width, int height)
-        {
-            var cached = GetCachedThumbview(width, height);
-            if (cached != null)
-                return cached;
-            if (width == 0 || height == 0 || !(Editor is DamOverlayEditor editor))
-                return null;
-            _thumbviewEditor ??= new DamOverlayEditor(new MapControl { UTMZone = UtmZone, UTMNS = UtmNs }, this, editor);
-            var thumb = OverlayEditor.RenderThumbview(_thumbviewEditor, width, height);
-            SetCacheThumbview(thumb);
-            return thumb;
-        }
     }
 }

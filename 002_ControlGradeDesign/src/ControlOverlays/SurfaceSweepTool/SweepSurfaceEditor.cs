@@ -93,6 +93,8 @@ namespace ControlOverlays.SurfaceSweepTool
         if (e.PropertyName == nameof(IsDraggingNode))
           _data.BusyStatus.Cancel();
       };
+      if (_data.SelectedSweepLine != null)
+        _data.SelectedSweepLine.PropertyChanged += sweepLine_PropertyChanged;
     }
 
     protected override void OnLayerPropertyChanged(object sender, PropertyChangedEventArgs args)
