@@ -96,7 +96,7 @@ namespace ControlGradeDesign
                     for (int i = 0; simplify && !isPoints && i < layer.Points.Count; i++)
                         layer.Points[i] = LineSimplifier.DouglasPeuckerReduction2DMaybeRing(layer.Points[i], SIMPLIFY_TOLERANCE);
                 }
-                var actions = ImportToProject.CreateActions(projVars, results, results.PointLayers, GuideMergeOption.KeepSeparate, owner);
+                var actions = ImportToProject.CreateActions(projVars, results, results.PointLayers, GuideMergeOption.JoinShortEnds, owner);
                 if (actions.Count == 0)
                 {
                     MessageBoxHelper.Show(owner, Path.GetFileName(file) + ": " + _("No lines or points were found."), title);
