@@ -15,6 +15,8 @@ namespace ControlGradeDesign
         public WindowEditColors()
         {
             InitializeComponent();
+            comboBoxCutFillColor.ItemsSource = System.Enum.GetValues(typeof(LorvaLioCutFillColorSchemesV2));
+            comboBoxSurfaceColor.ItemsSource = System.Enum.GetValues(typeof(LorvaLioSurfaceColorSchemesV2));
             // Stays true unless OK is pressed, so closing the window any other way counts as a
             // cancel.
             Cancelled = true;

@@ -39,8 +39,6 @@ namespace ControlGradeDesign
     /// </summary>
     public partial class ctrlGradeDesign : CommonWindows.HelperCode.NotifyableUserControl, CommonLib.HelperCode.ICacheable
     {
-        private const string PROJECT_FILE_FILTER = "*.pctgdp";
-
         private ProjectVariables _projVars;
         private Settings _globalSettings;
         private string _latestVersion;
@@ -74,13 +72,14 @@ namespace ControlGradeDesign
             Instance = this;
 
             // The layer types a project file may hold, for the project's XML serialiser: surfaces,
-            // boundaries, regions and the guides of the guides slice.
+            // boundaries, regions, the guides of the guides slice and the drainage designs.
             ProjectVariables.ExtraTypes = new[]
             {
                 typeof(ControlLayerManagement.Models.ElevationLayerVariables), typeof(ControlLayerManagement.Models.BoundaryLayerVariables), typeof(ControlLayerManagement.Models.RegionLayerVariables),
                 typeof(PointOverlay), typeof(LineOverlay), typeof(CircleOverlay), typeof(StripOverlay), typeof(PolylineOverlay), typeof(PolygonOverlay),
                 typeof(ABLinesOverlay), typeof(ElevationsGridOverlay), typeof(SlopesGridOverlay), typeof(ContourLinesOverlay), typeof(SlopeIndicator),
                 typeof(ControlFlowPath.FlowPathOverlay),
+                typeof(DamOverlay), typeof(ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay), typeof(ControlOverlays.ContoursTool.ContourModels.ContourBankData),
             };
 
             GlobalSettings = loadGlobalSettings();
@@ -192,23 +191,8 @@ namespace ControlGradeDesign
         /// </summary>
         public Task<bool> Shutdown()
         {
-            var projVars = ProjVars;
-            if (projVars != null && projVars.IsModified)
-            {
-                var answer = MessageBoxHelper.Show(Window.GetWindow(this),
-                    _("The project has unsaved changes. Do you want to save them before closing?"),
-                    _("Unsaved changes"), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-
-                if (answer == MessageBoxResult.Yes)
-                {
-                    if (!saveProject(projVars))
-                        return Task.FromResult(false);
-                }
-                else if (answer != MessageBoxResult.No)
-                {
-                    return Task.FromResult(false);
-                }
-            }
+            if (!confirmReplaceProject())
+                return Task.FromResult(false);
 
             closeActiveTool();
             saveGlobalSettings();
@@ -262,6 +246,7 @@ namespace ControlGradeDesign
             {
                 // Load has already sent what it did not expect to telemetry, and words the failures
                 // users can act on (missing file, file in use, wrong format) for them.
+                IdHandler.ContinueAfter(ProjVars.AllLayers.Select(l => l.Id).DefaultIfEmpty(0).Max());
                 MessageBoxHelper.Show(Window.GetWindow(this), ex.Message, _("The project could not be opened"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -283,8 +268,8 @@ namespace ControlGradeDesign
             {
                 var dialog = new SaveFileDialog
                 {
-                    Filter = _("Project files") + " (" + PROJECT_FILE_FILTER + ")|" + PROJECT_FILE_FILTER,
-                    DefaultExt = ".pctgdp",
+                    Filter = _("Project files") + " (*" + PROJECT_FILE_EXTENSION + ")|*" + PROJECT_FILE_EXTENSION,
+                    DefaultExt = PROJECT_FILE_EXTENSION,
                     AddExtension = true,
                     OverwritePrompt = true,
                     FileName = string.IsNullOrEmpty(fileName) ? string.Empty : System.IO.Path.GetFileName(fileName),
@@ -301,7 +286,7 @@ namespace ControlGradeDesign
                 {
                     projVars.Save(fileName);
                 }
-                addRecentFile(fileName);
+                addRecentFile(projVars.Filename);
                 return true;
             }
             catch (Exception ex)
@@ -442,11 +427,6 @@ namespace ControlGradeDesign
         private Point? _cursorDragStart;
         private Thickness _cursorDragStartMargin;
 
-        private bool _haveElevationLayers;
-        private bool _haveBoundaryLayers;
-        private bool _haveRegionLayers;
-        private bool _haveGuideLayers;
-
         /// <summary>
         /// The cursor read-out below the map: UTM, latitude/longitude and, with all values, the
         /// value of each shown surface at the cursor.
@@ -461,30 +441,6 @@ namespace ControlGradeDesign
         /// The main screen's region-selection buttons; the surface selection actions use them.
         /// </summary>
         public ctrlRegionSelectButtons CtrlRegionSelectButtons => RegionSelectButtons;
-
-        public bool HaveElevationLayers
-        {
-            get => _haveElevationLayers;
-            private set => setValue(ref _haveElevationLayers, value);
-        }
-
-        public bool HaveBoundaryLayers
-        {
-            get => _haveBoundaryLayers;
-            private set => setValue(ref _haveBoundaryLayers, value);
-        }
-
-        public bool HaveRegionLayers
-        {
-            get => _haveRegionLayers;
-            private set => setValue(ref _haveRegionLayers, value);
-        }
-
-        public bool HaveGuideLayers
-        {
-            get => _haveGuideLayers;
-            private set => setValue(ref _haveGuideLayers, value);
-        }
 
         /// <summary>
         /// The recently opened or saved project files, newest first.
@@ -736,6 +692,7 @@ namespace ControlGradeDesign
 
         private void layers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            ProjVars.SetModifiedFlag();
             var collection = (LayerVariablesCollection)sender;
             // A reset or a replacement is taken as a new list: what is gone is hidden, what is new
             // is shown.
@@ -924,8 +881,8 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
-        /// Refreshes the flags telling which kinds of layers the project holds, and the message of
-        /// the empty map.
+        /// Shows the empty map's message while the project holds no layers, whichever collection
+        /// changed.
         /// </summary>
         private void refreshHaveLayerFlags(LayerVariablesCollection layers)
         {
@@ -933,16 +890,7 @@ namespace ControlGradeDesign
             if (projVars == null)
                 return;
 
-            if (layers == null || ReferenceEquals(layers, projVars.ElevationLayers))
-                HaveElevationLayers = projVars.ElevationLayers.Count > 0;
-            if (layers == null || ReferenceEquals(layers, projVars.BoundaryLayers))
-                HaveBoundaryLayers = projVars.BoundaryLayers.Count > 0;
-            if (layers == null || ReferenceEquals(layers, projVars.RegionLayers))
-                HaveRegionLayers = projVars.RegionLayers.Count > 0;
-            if (layers == null || ReferenceEquals(layers, projVars.OverlayLayers))
-                HaveGuideLayers = projVars.OverlayLayers.Count > 0;
-
-            var empty = !(HaveElevationLayers || HaveBoundaryLayers || HaveRegionLayers || HaveGuideLayers);
+            var empty = projVars.AllLayers.Count == 0;
             if (empty && stackPanelEmptyMapMessage.Visibility != Visibility.Visible)
                 textBlockQuip.Text = Quips.GetRandomQuip();
             stackPanelEmptyMapMessage.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
@@ -977,8 +925,8 @@ namespace ControlGradeDesign
         #region File menu
 
         /// <summary>
-        /// Offers to save unsaved changes before the project is replaced; false when the user
-        /// cancels or the save fails.
+        /// Offers to save unsaved changes before the project is replaced or closed; false when the
+        /// user cancels or the save fails.
         /// </summary>
         private bool confirmReplaceProject()
         {
@@ -1008,7 +956,7 @@ namespace ControlGradeDesign
 
             var dialog = new OpenFileDialog
             {
-                Filter = _("Project files") + " (" + PROJECT_FILE_FILTER + ")|" + PROJECT_FILE_FILTER,
+                Filter = _("Project files") + " (*" + PROJECT_FILE_EXTENSION + ")|*" + PROJECT_FILE_EXTENSION,
                 DefaultExt = PROJECT_FILE_EXTENSION,
                 CheckFileExists = true,
             };
@@ -1131,7 +1079,7 @@ namespace ControlGradeDesign
         {
             var dialog = new OpenFileDialog
             {
-                Filter = _("Project files") + " (" + PROJECT_FILE_FILTER + ")|" + PROJECT_FILE_FILTER,
+                Filter = _("Project files") + " (*" + PROJECT_FILE_EXTENSION + ")|*" + PROJECT_FILE_EXTENSION,
                 DefaultExt = PROJECT_FILE_EXTENSION,
                 CheckFileExists = true,
             };
@@ -1150,6 +1098,7 @@ namespace ControlGradeDesign
             }
             catch (Exception ex)
             {
+                IdHandler.ContinueAfter(lastId);
                 MessageBoxHelper.Show(Window.GetWindow(this), ex.Message, _("The project could not be opened"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -1234,10 +1183,20 @@ namespace ControlGradeDesign
 
         /// <summary>
         /// Files dropped on the layers panel: surfaces (.pcti) and georeferenced images open as new
-        /// surfaces; any other file goes to the import wizard's importer for it.
+        /// surfaces; any other file goes to the import wizard's importer for it. A layer row dropped
+        /// on another row of its list moves to that row's place.
         /// </summary>
         private void layersTabControl_Drop(object sender, DragEventArgs e)
         {
+            var dragged = e.Data.GetAll<LayerVariables>().FirstOrDefault();
+            var target = UIHelper.FindAncestor<ControlLayerManagement.LayerItem>(e.OriginalSource as DependencyObject)?.DataContext as LayerVariables;
+            var layers = collectionsOf(ProjVars).FirstOrDefault(c => c.Contains(dragged) && c.Contains(target));
+            if (layers != null && !ReferenceEquals(dragged, target))
+            {
+                e.Handled = true;
+                runAction(new Actions.Layers.MoveLayer(layers, dragged, layers.IndexOf(target)));
+                return;
+            }
             if (!(e.Data.GetData(DataFormats.FileDrop) is string[] files) || files.Length == 0 || !importAllowed())
                 return;
             e.Handled = true;
@@ -1303,11 +1262,7 @@ namespace ControlGradeDesign
             window.ShowDialog();
             if (window.Cancelled)
                 return;
-            Units.AreaType = UnitsSettings.AreaType;
-            Units.LengthType = UnitsSettings.LengthType;
-            Units.VolumeType = UnitsSettings.VolumeType;
-            Units.WaterDepthType = UnitsSettings.WaterDepthType;
-            Units.IrrigationVolumeType = UnitsSettings.IrrigationVolumeType;
+            applyCachedSettings();
             CacheUtil.SaveCachableValues(this);
         }
 
@@ -1544,9 +1499,6 @@ namespace ControlGradeDesign
                     // A quarter turn each click; the north arrow turns the other way.
                     mapper.UpHeading = (mapper.UpHeading + 90) % 360;
                     mapper.MapRotation = (360 - mapper.UpHeading) % 360;
-                    break;
-                case ToolTypes.CSVExport:
-                    // The export windows come in with the export jobs.
                     break;
             }
         }
