@@ -2929,15 +2929,15 @@ namespace ControlGradeDesign
             if (ReferenceEquals(button, buttonOverlayStripNew))
                 return startNewGuide(button, new StripOverlay());
             if (ReferenceEquals(button, buttonOverlayPolylineNew))
-                return startNewGuide(button, new PolylineOverlay { ElevationLayers = projVars.ElevationLayers });
+                return startNewGuide(button, new PolylineOverlay());
             if (ReferenceEquals(button, buttonOverlayPolygonNew))
                 return startNewGuide(button, new PolygonOverlay());
             if (ReferenceEquals(button, buttonOverlayABLinesNew))
                 return startNewGuide(button, new ABLinesOverlay());
             if (ReferenceEquals(button, buttonOverlayElevationsGridNew))
-                return startNewGuide(button, new ElevationsGridOverlay { ElevationLayers = projVars.ElevationLayers });
+                return startNewGuide(button, new ElevationsGridOverlay());
             if (ReferenceEquals(button, buttonOverlaySlopesGridNew))
-                return startNewGuide(button, new SlopesGridOverlay { ElevationLayers = projVars.ElevationLayers });
+                return startNewGuide(button, new SlopesGridOverlay());
             if (ReferenceEquals(button, buttonOverlayContoursNew))
                 return startNewGuide(button, new ContourLinesOverlay());
             if (ReferenceEquals(button, buttonSlopeIndicatorNew))

@@ -32,7 +32,7 @@ namespace ControlOverlays.Models
     /// Provides a mechanism to create a Grid of Elevation Points.
     /// </summary>
     [System.Runtime.Serialization.DataContractAttribute]
-    public class ElevationsGridOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IExportToKml, IExportAsMarkers, IExportToShapefile, IExportToCsv, IDrawing
+    public class ElevationsGridOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IHasElevationLayers, IExportToKml, IExportAsMarkers, IExportToShapefile, IExportToCsv, IDrawing
     {
         public const string MAPPER_ID_PREFIX = "ElevationsGridOverlay";
         public static double MIN_CELL_SIZE = 5;

@@ -35,7 +35,7 @@ namespace ControlOverlays.Models {
     /// per vertex and is either empty or kept the same length as Vertices.
     /// </summary>
     [DataContract]
-    public class PolylineOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IExportToKml, IExportToShapefile, IExportToCsv, IExportToLineworkWithUtmInfo, IDrawing {
+    public class PolylineOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IHasElevationLayers, IExportToKml, IExportToShapefile, IExportToCsv, IExportToLineworkWithUtmInfo, IDrawing {
         public const string MAPPER_ID_PREFIX = "PolylineOverlay";
         /// <summary>
         /// Flat storage for every polyline; the property setters copy into these lists rather than

@@ -53,7 +53,7 @@ namespace ControlOverlays.Models
          */
 
    [DataContract]
-   public class SlopesGridOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IExportToKml,
+   public class SlopesGridOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IHasElevationLayers, IExportToKml,
       IExportToShapefile, IExportToCsv, IDrawing
    {
       public const string MAPPER_ID_PREFIX = "SlopesGridOverlay";
