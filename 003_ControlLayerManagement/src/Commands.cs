@@ -34,8 +34,8 @@ namespace ControlLayerManagement
             new RoutedUICommand("Delete layers", "LayersDelete", typeof(Commands));
 
         /// <summary>
-        /// Adds a design elevation layer: Tuple&lt;ElevationLayerVariables newLayer, ElevationLayerVariables replaced,
-        /// int index, bool select, SerializableGridLayer&gt;.
+        /// Adds a design elevation layer: Tuple&lt;ElevationLayerVariables newLayer, ElevationLayerVariables target,
+        /// int operation (SurfaceOperation: 0 replace, 1 merge, 2 clear), bool select, SerializableGridLayer undoGrid&gt;.
         /// </summary>
         public static RoutedUICommand LayerAddDesignElevation { get; private set; } =
             new RoutedUICommand("Add design elevation layer", "LayerAddDesignElevation", typeof(Commands));

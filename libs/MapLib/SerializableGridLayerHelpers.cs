@@ -29,14 +29,14 @@ namespace MapLib
         }
 
         /// <summary>
-        /// The saved form of a raster: it takes the raster's grid itself and its cell width as the
-        /// cell size.
+        /// The saved form of a raster: a copy of the raster's grid, and its cell width as the cell
+        /// size (so ElevationLayerVariables.GetGridState is a snapshot).
         /// </summary>
         public static SerializableGridLayer ToSerializableGridLayer(this RasterStore raster)
         {
             return new SerializableGridLayer
             {
-                Grid = raster.GetGrid(),
+                Grid = (double[,])raster.GetGrid()?.Clone(),
                 Origin = new Point(raster.Envelope.X, raster.Envelope.Y),
                 PixelSize = raster.CellWidth,
                 NullValue = raster.NullValue,

@@ -752,6 +752,7 @@ namespace ControlGradeDesign
             {
                 orderElevationRasters();
                 layersTabControl.PixelSizeMeters = ProjVars.PixelSizeMeters;
+                surfacesChanged();
             }
             refreshHaveLayerFlags(collection);
             CommandManager.InvalidateRequerySuggested();
@@ -864,6 +865,8 @@ namespace ControlGradeDesign
         private void surface_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var surface = (ElevationLayerVariables)sender;
+            if (e.PropertyName == nameof(LayerVariables.IsActive))
+                surfacesChanged();
             switch (e.PropertyName)
             {
                 case nameof(LayerVariables.IsActive):
@@ -876,6 +879,19 @@ namespace ControlGradeDesign
                         Dispatcher.BeginInvoke(new Action(() => drawSurface(surface)));
                     break;
             }
+        }
+
+        /// <summary>
+        /// A surface was shown, hidden, added or removed: a tool still open once the change is done
+        /// drops the surfaces it worked from and works again (its Update(true)).
+        /// </summary>
+        private void surfacesChanged()
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (var editor in _toolWindows.Values.Select(w => (w.DataContext as LayerVariables)?.Editor).ToList())
+                    editor?.GetType().GetMethod("Update", new[] { typeof(bool) })?.Invoke(editor, new object[] { true });
+            }));
         }
 
         /// <summary>
@@ -1772,8 +1788,10 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
-        /// Adds a surface a tool made: (new surface, surface it replaces or null, index, select, _).
-        /// A surface replacing itself is already in the list (changed in place) or is added.
+        /// Adds a surface a tool made: (new surface, surface it acts on or null, SurfaceOperation,
+        /// select, the grid before the change or null). The surface acted on takes the new grid, has
+        /// it merged in or its area cleared (and goes when nothing is left); a surface already in
+        /// the list was changed in place.
         /// </summary>
         private void layerAddDesignElevation_Executed(object sender, ExecutedRoutedEventArgs e)
         {
@@ -1782,23 +1800,41 @@ namespace ControlGradeDesign
 
             var surfaces = ProjVars.ElevationLayers;
             var newSurface = args.Item1;
-            var replaced = args.Item2;
-            var index = Math.Max(0, Math.Min(args.Item3, surfaces.Count));
+            var target = args.Item2;
 
-            if (surfaces.Contains(newSurface))
+            if (target != null && target != newSurface && surfaces.Contains(target))
+            {
+                // A replaced grid is kept whole, so that change is undoable without a grid given.
+                var before = args.Item5 ?? (args.Item3 == (int)ControlOverlays.SurfaceDesign.SurfaceOperation.Replace ? target.GridLayer : null);
+                switch ((ControlOverlays.SurfaceDesign.SurfaceOperation)args.Item3)
+                {
+                    case ControlOverlays.SurfaceDesign.SurfaceOperation.Merge:
+                        ElevationLayerVariables.MergeGrids(newSurface, target);
+                        break;
+                    case ControlOverlays.SurfaceDesign.SurfaceOperation.Clear:
+                        if (target.Clear(newSurface))
+                        {
+                            runAction(new Actions.Layers.DeleteLayer(surfaces, target));
+                            return;
+                        }
+                        break;
+                    default:
+                        target.GridLayer = newSurface.GridLayer;
+                        break;
+                }
+                target.ElevationBitmap = null;
+                if (before != null)
+                    runAction(new Actions.Surfaces.ChangeGrid(target, before));
+                newSurface = target;
+            }
+            else if (surfaces.Contains(newSurface))
             {
                 // Changed in place: drawn again.
                 newSurface.ElevationBitmap = null;
             }
-            else if (replaced != null && surfaces.Contains(replaced))
-            {
-                var at = surfaces.IndexOf(replaced);
-                runAction(new Actions.Layers.DeleteLayer(surfaces, replaced));
-                runAction(new Actions.Layers.AddLayer(surfaces, newSurface, Math.Min(at, surfaces.Count)));
-            }
             else
             {
-                runAction(new Actions.Layers.AddLayer(surfaces, newSurface, index));
+                runAction(new Actions.Layers.AddLayer(surfaces, newSurface, 0));
             }
 
             if (args.Item4 && surfaces.Contains(newSurface))

@@ -9,8 +9,8 @@ using System.Xml.Serialization;
 namespace ControlLandscapeChange
 {
     /// <summary>
-    /// Settings and result of the landscape change tool: how far the top active surface lies
-    /// above (positive) or below (negative) the active surface under it, as a raster.
+    /// Settings and result of the landscape change tool: how far the shown surfaces lie off their
+    /// plane of best fit, as a raster. The window sets the smoothing and the sign.
     /// </summary>
     public class LandscapeChangeData : LayerVariables
     {
@@ -37,6 +37,10 @@ namespace ControlLandscapeChange
             get => _outputSurfaceLayer;
             set => setValue(ref _outputSurfaceLayer, value);
         }
+
+        public int SmoothingSteps { get; set; }
+
+        public bool CalculateAbovePlaneAsPositive { get; set; }
 
         [XmlIgnore]
         public RasterStore ResultRasterStore

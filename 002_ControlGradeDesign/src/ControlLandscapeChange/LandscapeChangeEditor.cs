@@ -5,15 +5,17 @@ using ControlOverlays;
 using MapLib;
 using Mapper;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using TopoLib;
 
 namespace ControlLandscapeChange
 {
     /// <summary>
-    /// Works out the landscape change, the top active surface minus the active surface under it,
+    /// Works out the landscape change, how far the shown surfaces lie off their plane of best fit,
     /// and shows it on the map as a temporary raster layer.
     /// </summary>
     public class LandscapeChangeEditor : OverlayEditor
@@ -46,20 +48,20 @@ namespace ControlLandscapeChange
             data.ResultBitmap = null;
 
             var surfaces = data.GetActiveRealSurfaces();
-            if (surfaces.Count < 2)
+            if (surfaces.Count == 0)
             {
-                MessageBoxHelper.ShowNonblocking("Please show the two surfaces to compare: the later one on top of the earlier one.", "Landscape change");
+                MessageBoxHelper.ShowNonblocking("Please show the surface to measure.", "Landscape change");
                 return;
             }
-            var later = surfaces[0];
-            var earlier = surfaces[1];
+            var smoothingSteps = data.SmoothingSteps;
+            var calculateAbovePlaneAsPositive = data.CalculateAbovePlaneAsPositive;
 
             RasterStore change = null;
             using (data.BusyStatus.Start("Calculating landscape change"))
             {
                 try
                 {
-                    change = await Task.Run(() => CalculateChange(later, earlier));
+                    change = await Task.Run(() => CalculateChange(surfaces, smoothingSteps, calculateAbovePlaneAsPositive));
                 }
                 catch (Exception e)
                 {
@@ -71,7 +73,7 @@ namespace ControlLandscapeChange
                 return;
             if (change == null)
             {
-                MessageBoxHelper.ShowNonblocking("The two top surfaces do not overlap.", "Landscape change");
+                MessageBoxHelper.ShowNonblocking("The shown surfaces hold too few cells for a plane.", "Landscape change");
                 return;
             }
 
@@ -83,16 +85,17 @@ namespace ControlLandscapeChange
         }
 
         /// <summary>
-        /// The later surface minus the earlier one where both have data, coloured from magenta
-        /// (lowered) through white to green (raised); null where they do not overlap.
+        /// How far the shown surfaces (combined, topmost first) lie off their plane of best fit,
+        /// fitted after the smoothing passes, as Directional depressions measures against its
+        /// strips; coloured from magenta (one side) through white to green (the other).
         /// </summary>
-        public static RasterStore CalculateChange(ElevationLayerVariables later, ElevationLayerVariables earlier)
+        public static RasterStore CalculateChange(List<ElevationLayerVariables> surfaces, int smoothingSteps, bool calculateAbovePlaneAsPositive)
         {
-            var difference = ElevationLayerVariables.CreateDifferenceLayer(new[] { later }, new[] { earlier }, out _);
-            if (difference == null)
-                return null;
-
-            var store = difference.GridLayer.ToRasterStore("Landscape change");
+            var source = surfaces.Count > 1 ? ElevationLayerVariables.CombineSurfaces(surfaces) : surfaces[0];
+            var nullValue = source.GridLayer.NullValue;
+            var plane = source.GridLayer.ToRasterStore("Plane of best fit");
+            plane.SetGrid(FitPlaneToGrid.GetPlaneOfBestFit(ElevationLayerVariables.Smooth(source.GridLayer.Grid, nullValue, smoothingSteps), out _, nullValue));
+            var store = ElevationLayerVariables.CreateErrorFromPlaneMap(plane, source.GridLayer.ToRasterStore(), calculateAbovePlaneAsPositive, "Landscape change");
             var stats = store.ZStatistics;
             var range = Math.Max(Math.Abs(stats.Minimum), Math.Abs(stats.Maximum));
             store.ColorTableList = ColorTablesLib.CreateZeroBalancedColorTableListMagentaToGreen(range);

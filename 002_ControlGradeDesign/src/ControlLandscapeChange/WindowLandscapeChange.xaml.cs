@@ -18,6 +18,9 @@ namespace ControlLandscapeChange
             Loaded += onLoaded;
             Closing += onClosing;
             Closed += onClosed;
+            smoothSlider.IsSnapToTickEnabled = true;
+            smoothSlider.ValueChanged += onApply;
+            checkBoxCalculateAbovePlaneAsPositive.Click += onApply;
         }
 
         /// <summary>
@@ -67,10 +70,15 @@ namespace ControlLandscapeChange
         }
 
         /// <summary>
-        /// The overlay is refreshed once on load, not on every change of the controls.
+        /// The overlay is worked out on load and again on each change of the smoothing or the sign.
         /// </summary>
-        private void onLoaded(object sender, System.EventArgs args) => _editor.Update();
+        private void onLoaded(object sender, System.EventArgs args) => onApply(sender, null);
         private void onClosed(object sender, System.EventArgs args) => _editor.Clear();
-        private void onApply(object sender, RoutedEventArgs args) {}
+        private void onApply(object sender, RoutedEventArgs args)
+        {
+            _data.SmoothingSteps = (int)smoothSlider.Value;
+            _data.CalculateAbovePlaneAsPositive = checkBoxCalculateAbovePlaneAsPositive.IsChecked == true;
+            _editor.Update();
+        }
     }
 }

@@ -1,4 +1,3 @@
-using CommonLib.Models;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using GradeDesignProjectVariables;
@@ -14,15 +13,13 @@ namespace ControlSlope
     /// Settings and results for the slope overlay, on the pattern of the aspect tool. The clip
     /// modes remove slopes inside or outside MinimumSlope..MaximumSlope (m/m).
     /// </summary>
-    public class SlopeData : LayerVariables, IHasUtmZoneUtmNs, IHasUtmZone, IHasUtmNs
+    public class SlopeData : LayerVariables
     {
         public const string MAPPER_ID_PREFIX = "SlopeOverlay";
 
         private ProjectVariables _projVars;
         private RasterStore _resultRasterStore = null;
         private WriteableBitmap _resultBitmap = null;
-        private int _utmZone;
-        private string _utmZoneNs = "S";
         private int _preprocessingSmoothingSteps = 5;
         private bool _outputSurfaceLayer = true;
         private RangeClipMode _currentRangeClipMode = RangeClipMode.None;
@@ -123,18 +120,6 @@ namespace ControlSlope
         {
             get { return _resultBitmap; }
             set { _resultBitmap = value; OnPropertyChanged(nameof(ResultBitmap)); }
-        }
-
-        public int UtmZone
-        {
-            get { return _utmZone; }
-            set { _utmZone = value; OnPropertyChanged(nameof(UtmZone)); }
-        }
-
-        public string UtmNs
-        {
-            get { return _utmZoneNs; }
-            set { _utmZoneNs = value; OnPropertyChanged(nameof(UtmNs)); }
         }
 
         [XmlIgnore]

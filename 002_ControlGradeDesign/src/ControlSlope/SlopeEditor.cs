@@ -25,8 +25,6 @@ namespace ControlSlope
             : base(mapper, layer)
         { }
 
-        public RasterStore ResultRasterStore => (Layer as SlopeData).ResultRasterStore;
-
         public override MappingCursorType CreateCursor => MappingCursorType.Default;
 
         public override MappingCursorType EditCursor => MappingCursorType.Default;

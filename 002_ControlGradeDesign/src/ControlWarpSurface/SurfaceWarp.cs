@@ -11,8 +11,9 @@ namespace ControlWarpSurface
 {
     /// <summary>
     /// Warp of a design surface: a frame of 3 x 3 control points laid over the selected area, each
-    /// with a vertical offset; the offset of a cell is interpolated between the control points
-    /// around it. The frame is moved and sized by dragging its points and turned by Rotation.
+    /// with a vertical offset; the warped surface is the thin-plate spline through the offsets,
+    /// balanced for cut and fill at the compaction ratio. The frame is moved and sized by dragging
+    /// its points and turned by Rotation.
     /// </summary>
     public class SurfaceWarp : LayerVariables, IGeometryLayer, IHasUtmZone, IHasUtmZoneUtmNs, IHasUtmNs
     {
@@ -484,26 +485,11 @@ namespace ControlWarpSurface
         }
 
         /// <summary>
-        /// The vertical offset at a location: bilinear between the four control points of the
-        /// frame quarter it lies in. Beyond the frame the offset of its edge holds.
+        /// The control points' offsets, in vertex order.
         /// </summary>
-        public double GetOffsetAt(Point location)
+        public double[] Offsets
         {
-            ToFrame(location, out double u, out double v);
-            u = Math.Max(-1, Math.Min(1, u));
-            v = Math.Max(-1, Math.Min(1, v));
-
-            // Column 0..2 from A to B, row 0..2 from C to D.
-            int col = u < 0 ? 0 : 1;
-            int row = v > 0 ? 0 : 1;
-            double s = u < 0 ? u + 1 : u;
-            double t = v > 0 ? 1 - v : -v;
-
-            double o00 = _offsets[row * 3 + col];
-            double o01 = _offsets[row * 3 + col + 1];
-            double o10 = _offsets[(row + 1) * 3 + col];
-            double o11 = _offsets[(row + 1) * 3 + col + 1];
-            return (1 - t) * ((1 - s) * o00 + s * o01) + t * ((1 - s) * o10 + s * o11);
+            get { return (double[])_offsets.Clone(); }
         }
 
         private void setOffset(int vertex, double value)

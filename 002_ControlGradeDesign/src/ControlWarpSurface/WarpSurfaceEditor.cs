@@ -17,6 +17,7 @@ using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
 using static ControlLayerManagement.Commands;
 using TopoLib;
+using SurfaceLib.HelperCode;
 
 namespace ControlWarpSurface
 {
@@ -223,7 +224,7 @@ namespace ControlWarpSurface
                     _clippedDesignSurface = null;
 
                     GeometryLayerVariables area = (GeometryLayerVariables)boundaryLayer ?? regionLayer;
-                    layer.SetFrame(getExtent(area, regionPart));
+                    layer.SetFrame(GeometryLayerVariables.GetExtent(regionPart != null ? regionPart.GetPointsList(area.Vertices) : area.Vertices.ToList()));
                 }
             }
             else
@@ -354,13 +355,11 @@ namespace ControlWarpSurface
                 case nameof(SurfaceWarp.PointADOffset):
                 case nameof(SurfaceWarp.PointDOffset):
                 case nameof(SurfaceWarp.PointBDOffset):
+                case nameof(SurfaceWarp.CompactionRatio):
                     warpSurface();
                     break;
                 case nameof(SurfaceWarp.ShowCutFillSurface):
                     showCutFillSurface();
-                    break;
-                case nameof(SurfaceWarp.CompactionRatio):
-                    updateStatistics();
                     break;
             }
 
@@ -390,19 +389,6 @@ namespace ControlWarpSurface
         #endregion
 
         #region Drawing
-
-        private static Rect getExtent(GeometryLayerVariables area, RegionPolygon part)
-        {
-            IEnumerable<Point> points = part != null
-                ? part.GetPoints(area.Vertices)
-                : area.Polygons.SelectMany(p => p.GetPoints(area.Vertices));
-            Rect extent = Rect.Empty;
-            foreach (var point in points)
-            {
-                extent.Union(point);
-            }
-            return extent;
-        }
 
         private void updateSelection()
         {
@@ -568,43 +554,14 @@ namespace ControlWarpSurface
                 _clippedDesignSurface.CopyFromGrid(_clippedSurfaceOriginalGrid.Grid);
             }
 
-            warpGrid(_clippedDesignSurface, layer);
+            _clippedDesignSurface.WarpSurface(Enumerable.Range(0, layer.VertexCount).Select(layer.GetVertex).ToArray(),
+                layer.Offsets, RadialBasisFunctions.r2logr, layer.CompactionRatio, false);
             var data = Tuple.Create(_clippedDesignSurface, surfaceLayer, 1, false, (SerializableGridLayer)null);
             LayerAddDesignElevation.Execute(data, MapControl);
 
             layer.HaveWarp = true;
             updateStatistics();
             showCutFillSurface();
-        }
-
-        /// <summary>
-        /// Adds the warp's offset to every selected, non-null cell of the surface.
-        /// </summary>
-        private static void warpGrid(ElevationLayerVariables surface, SurfaceWarp warp)
-        {
-            var gridLayer = surface.GridLayer;
-            var grid = gridLayer.Grid;
-            int columnCount = grid.GetLength(0);
-            int rowCount = grid.GetLength(1);
-            var extent = gridLayer.Envelope;
-            double cellSize = gridLayer.PixelSize;
-            double nullValue = gridLayer.NullValue;
-
-            Parallel.For(0, rowCount, row =>
-            {
-                double y = extent.Y + extent.Height - row * cellSize - cellSize / 2;
-                for (int col = 0; col < columnCount; col++)
-                {
-                    if (grid[col, row] == nullValue || !surface.IsPointSelected(col, row))
-                    {
-                        continue;
-                    }
-                    double x = extent.X + col * cellSize + cellSize / 2;
-                    grid[col, row] += warp.GetOffsetAt(new Point(x, y));
-                }
-            });
-            // Reassigning the grid makes the layer recompute the values derived from it.
-            gridLayer.Grid = grid;
         }
 
         private void clearState()

@@ -1,4 +1,3 @@
-using CommonLib.Models;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using GradeDesignProjectVariables;
@@ -13,7 +12,7 @@ namespace ControlWatersheds
     /// <summary>
     /// Settings and results for the watersheds overlay, on the pattern of the sibling raster tools.
     /// </summary>
-    public class WatershedsData : LayerVariables, IHasUtmZoneUtmNs
+    public class WatershedsData : LayerVariables
     {
         public const string MAPPER_ID_PREFIX = "WatershedsOverlay";
 
@@ -23,8 +22,6 @@ namespace ControlWatersheds
         private bool _outputSurfaceLayer = true;
         private RasterStore _resultRasterStore;
         private WriteableBitmap _resultBitmap;
-        private int _utmZone;
-        private string _utmZoneNs = "S";
         private string _mapperId;
 
         public WatershedsData() : base()
@@ -91,18 +88,6 @@ namespace ControlWatersheds
         {
             get { return _resultBitmap; }
             set { _resultBitmap = value; OnPropertyChanged(nameof(ResultBitmap)); }
-        }
-
-        public int UtmZone
-        {
-            get { return _utmZone; }
-            set { _utmZone = value; OnPropertyChanged(nameof(UtmZone)); }
-        }
-
-        public string UtmNs
-        {
-            get { return _utmZoneNs; }
-            set { _utmZoneNs = value; OnPropertyChanged(nameof(UtmNs)); }
         }
 
         [XmlIgnore]

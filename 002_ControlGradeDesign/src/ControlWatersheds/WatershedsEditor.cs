@@ -26,8 +26,6 @@ namespace ControlWatersheds
             : base(mapper, layer)
         { }
 
-        public RasterStore ResultRasterStore => (Layer as WatershedsData).ResultRasterStore;
-
         public static IWatershedSegmentation CreateSegmentation(WatershedsMethod method)
         {
             switch (method)

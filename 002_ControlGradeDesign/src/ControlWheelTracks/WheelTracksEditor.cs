@@ -121,7 +121,7 @@ namespace ControlWheelTracks
                             for (var row = firstRow; row <= lastRow; row++)
                             {
                                 var centre = new Point(envelope.X + (col + 0.5) * cellWidth, envelope.Bottom - (row + 0.5) * cellHeight);
-                                if (distanceToSegment(centre, a, b) <= halfWidth)
+                                if (PolyLineUtils.DistanceOfPointToLine(a, b, centre, true) <= halfWidth)
                                     result[col, row] = grid[col, row];
                             }
                         }
@@ -129,13 +129,6 @@ namespace ControlWheelTracks
                 }
             }
             return result;
-        }
-
-        private static double distanceToSegment(Point p, Point a, Point b)
-        {
-            var ab = b - a;
-            var t = Math.Max(0, Math.Min(1, Vector.Multiply(p - a, ab) / ab.LengthSquared));
-            return (p - (a + t * ab)).Length;
         }
 
         public override void Clear()

@@ -15,6 +15,7 @@ namespace ControlLayerManagement.Models
         DesignSurface,
         Design = DesignSurface,
         DesignLayer = DesignSurface,
+        Elevation = DesignSurface,
 
         DifferenceSurface,
         Difference = DifferenceSurface,
@@ -49,6 +50,5 @@ namespace ControlLayerManagement.Models
         Error,
         Fill,
         FinalDesign,
-        Elevation,
     }
 }

@@ -126,38 +126,6 @@ namespace SurfaceLib.HelperCode
         }
 
         /// <summary>
-        /// The plane of best fit through the cells within kernelWidth / 2 cells of the UTM point:
-        /// Item1 its aspect, the compass bearing it falls towards (0 north, clockwise), Item2 its
-        /// slope in percent, Item3 its height at the point. NaN in all three where fewer than three
-        /// cells hold values.
-        /// </summary>
-        public static Tuple<double, double, double> CalculateAspectSlopeAndElevation(double[,] grid, Rect envelope, double nullValue, Point utm, int kernelWidth)
-        {
-            int columns = grid.GetLength(0), rows = grid.GetLength(1);
-            double cellWidth = envelope.Width / columns, cellHeight = envelope.Height / rows;
-            double north = envelope.Y + envelope.Height;
-            int cx = (int)Math.Floor((utm.X - envelope.X) / cellWidth);
-            int cy = (int)Math.Floor((north - utm.Y) / cellHeight);
-            int half = Math.Max(1, kernelWidth / 2);
-            var points = new List<(double dx, double dy, double z)>();
-            for (int x = cx - half; x <= cx + half; x++)
-            {
-                for (int y = cy - half; y <= cy + half; y++)
-                {
-                    if (x < 0 || y < 0 || x >= columns || y >= rows || grid[x, y] == nullValue)
-                        continue;
-                    points.Add((envelope.X + (x + 0.5) * cellWidth - utm.X, north - (y + 0.5) * cellHeight - utm.Y, grid[x, y]));
-                }
-            }
-            if (!fitPlane(points, out double height, out double gx, out double gy))
-                return Tuple.Create(double.NaN, double.NaN, double.NaN);
-            double aspect = Math.Atan2(-gx, -gy) * 180 / Math.PI;
-            if (aspect < 0)
-                aspect += 360;
-            return Tuple.Create(aspect, 100 * Math.Sqrt(gx * gx + gy * gy), height);
-        }
-
-        /// <summary>
         /// Least-squares plane z = height + gx·dx + gy·dy; false when the points fix no plane.
         /// </summary>
         private static bool fitPlane(IList<(double dx, double dy, double z)> points, out double height, out double gx, out double gy)

@@ -24,7 +24,6 @@ namespace ControlOverlays.HaulsTool
         private bool _canApply = true;
         private string _statistics;
         private List<DistanceBin> _distanceBins = new List<DistanceBin>();
-        private List<HaulTrip> _trips;
         private RasterStore _resultRasterStore;
         private WriteableBitmap _resultBitmap;
         private string _mapperId;
@@ -87,13 +86,6 @@ namespace ControlOverlays.HaulsTool
         {
             get => _distanceBins;
             set => setValue(ref _distanceBins, value);
-        }
-
-        [XmlIgnore]
-        public List<HaulTrip> Trips
-        {
-            get => _trips;
-            set => setValue(ref _trips, value);
         }
 
         [XmlIgnore]

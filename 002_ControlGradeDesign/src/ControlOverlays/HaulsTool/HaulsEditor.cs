@@ -47,7 +47,6 @@ namespace ControlOverlays.HaulsTool
             Clear();
             data.ResultRasterStore = null;
             data.ResultBitmap = null;
-            data.Trips = null;
             data.DistanceBins = new List<DistanceBin>();
             data.Statistics = null;
 
@@ -83,7 +82,8 @@ namespace ControlOverlays.HaulsTool
                         };
                         haulMap.SetGrid(CreateHaulMap(trips, differences.Envelope, differences.ColumnCount, differences.RowCount, differences.NullValue, aggregation));
                         haulMap.ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable();
-                        return (trips, haulMap, totalCut);
+                        // The total is of cut depths; times the cell area it is the cut volume.
+                        return (trips, haulMap, totalCut * differences.CellWidth * differences.CellHeight);
                     });
                 }
                 catch (Exception e)
@@ -101,7 +101,6 @@ namespace ControlOverlays.HaulsTool
                 return;
             }
 
-            data.Trips = result.trips;
             data.DistanceBins = Haul.AggregateTrips(result.trips);
             data.Statistics = FormatStatistics(result.trips, data.DistanceBins, result.totalCut);
             data.ResultRasterStore = result.haulMap;

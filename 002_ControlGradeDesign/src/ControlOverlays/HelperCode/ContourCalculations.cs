@@ -370,7 +370,7 @@ namespace ControlOverlays.HelperCode
             double where = double.NaN;
 
 
-            var slopeAndDirection = PlanarSmoothing.CalculateAspectSlopeAndElevation(grid, envelope, nullValue, enpointUTM, kernelWidth); // aspect is relative to north instead of x axis so 0() is straight up to the top of the screen
+            var slopeAndDirection = TopoLib.GridCalcs.CalculateAspectSlopeAndElevation(grid, envelope, nullValue, enpointUTM, kernelWidth); // aspect is relative to north instead of x axis so 0() is straight up to the top of the screen
             var aspect = slopeAndDirection.Item1;
             var terrainSlope = slopeAndDirection.Item2;
 
