@@ -2560,7 +2560,9 @@ namespace ControlOverlays.SurfaceDesign
 			if (_warningLayerParameters != null)
 			{
 				LayerAddDesignElevation.Execute(_warningLayerParameters, MapControl);
-				_existingWarningLayer = _warningLayerParameters.Item1;
+				// The warning layer already shown takes the new warning's grid; otherwise the new one is added.
+				if (_existingWarningLayer == null || !_data.Elevations.Contains(_existingWarningLayer))
+					_existingWarningLayer = _warningLayerParameters.Item1;
 				_warningLayerParameters = null;
 
 				_warningPrompt?.Invoke();
