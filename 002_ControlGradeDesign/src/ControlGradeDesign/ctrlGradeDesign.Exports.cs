@@ -190,18 +190,6 @@ namespace ControlGradeDesign
                 return;
             }
 
-            var dialog = new SaveFileDialog
-            {
-                FileName = FileHelpers.MakeValidFileName(guides[0].DisplayName),
-                Filter = _("CSV files") + " (*.csv)|*.csv|" + _("All files") + " (*.*)|*.*",
-                AddExtension = true,
-                OverwritePrompt = true,
-            };
-            if (dialog.ShowDialog(owner) != true)
-            {
-                return;
-            }
-
             char delimiter;
             switch (options.FileDelimiter)
             {
@@ -218,17 +206,8 @@ namespace ControlGradeDesign
                     delimiter = '\t';
                     break;
             }
-            try
-            {
-                LayerVariables.ExportToCsv(dialog.FileName, guides, CsvExportMode.NamedCoordinateSystem, projection, delimiter,
-                    options.IncludeColumnHeaders, options.ForceCultureInvariantNumberFormat, options.UseDateColumn ? options.DateColumnText : string.Empty);
-                DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
-            }
-            catch (Exception e)
-            {
-                Telemetry.TrackException(e);
-                MessageBoxHelper.Show(owner, _("Export to CSV has failed: ") + e.Message, _("Export to CSV"));
-            }
+            saveExport(guides[0].DisplayName, csvFilter, _("Export to CSV"), file => LayerVariables.ExportToCsv(file, guides, CsvExportMode.NamedCoordinateSystem, projection, delimiter,
+                options.IncludeColumnHeaders, options.ForceCultureInvariantNumberFormat, options.UseDateColumn ? options.DateColumnText : string.Empty));
         }
 
         /// <summary>
@@ -271,30 +250,9 @@ namespace ControlGradeDesign
         /// </summary>
         private void exportSelectedLayersToKml()
         {
-            var owner = Window.GetWindow(this);
             var layers = ProjVars.AllLayers.Where(l => l.IsSelected).ToList();
-            var dialog = new SaveFileDialog
-            {
-                FileName = FileHelpers.MakeValidFileName(layers[0].DisplayName),
-                Filter = _("KMZ files") + " (*.kmz)|*.kmz|" + _("KML files") + " (*.kml)|*.kml",
-                AddExtension = true,
-                OverwritePrompt = true,
-            };
-            if (dialog.ShowDialog(owner) != true)
-            {
-                return;
-            }
-            try
-            {
-                LayerVariables.ExportToKml(dialog.FileName, layers, string.Equals(Path.GetExtension(dialog.FileName), ".kmz", StringComparison.OrdinalIgnoreCase),
-                    Path.GetFileNameWithoutExtension(dialog.FileName));
-                DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
-            }
-            catch (Exception e)
-            {
-                Telemetry.TrackException(e);
-                MessageBoxHelper.Show(owner, _("Export to KML has failed: ") + e.Message, _("Export to KML"));
-            }
+            saveExport(layers[0].DisplayName, _("KMZ files") + " (*.kmz)|*.kmz|" + _("KML files") + " (*.kml)|*.kml", _("Export to KML"), file => LayerVariables.ExportToKml(file, layers,
+                string.Equals(Path.GetExtension(file), ".kmz", StringComparison.OrdinalIgnoreCase), Path.GetFileNameWithoutExtension(file)));
         }
 
         /// <summary>
@@ -302,12 +260,23 @@ namespace ControlGradeDesign
         /// </summary>
         private void exportSelectedSurfaceToCsvGrid()
         {
-            var owner = Window.GetWindow(this);
             var surface = selectedSurface();
+            saveExport(surface.DisplayName, csvFilter, _("Export to CSV"), file => LayerVariables.ExportToCsvGrid(file, new List<LayerVariables> { surface }, CsvExportMode.Grid, ','));
+        }
+
+        private string csvFilter => _("CSV files") + " (*.csv)|*.csv|" + _("All files") + " (*.*)|*.*";
+
+        /// <summary>
+        /// Asks where to save, runs the export there and opens the result; a failure is reported
+        /// as "(title) has failed".
+        /// </summary>
+        private void saveExport(string name, string filter, string title, Action<string> export)
+        {
+            var owner = Window.GetWindow(this);
             var dialog = new SaveFileDialog
             {
-                FileName = FileHelpers.MakeValidFileName(surface.DisplayName),
-                Filter = _("CSV files") + " (*.csv)|*.csv|" + _("All files") + " (*.*)|*.*",
+                FileName = FileHelpers.MakeValidFileName(name),
+                Filter = filter,
                 AddExtension = true,
                 OverwritePrompt = true,
             };
@@ -317,13 +286,13 @@ namespace ControlGradeDesign
             }
             try
             {
-                LayerVariables.ExportToCsvGrid(dialog.FileName, new List<LayerVariables> { surface }, CsvExportMode.Grid, ',');
+                export(dialog.FileName);
                 DialogBoxHelper.OpenExportedFileOrFolder(dialog.FileName, owner);
             }
             catch (Exception e)
             {
                 Telemetry.TrackException(e);
-                MessageBoxHelper.Show(owner, _("Export to CSV has failed: ") + e.Message, _("Export to CSV"));
+                MessageBoxHelper.Show(owner, string.Format(_("{0} has failed: "), title) + e.Message, title);
             }
         }
 

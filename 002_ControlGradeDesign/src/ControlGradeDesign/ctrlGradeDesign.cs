@@ -1123,32 +1123,15 @@ namespace ControlGradeDesign
             try
             {
                 IdHandler.ContinueAfter(Math.Max(lastId, other.AllLayers.Select(l => l.Id).DefaultIfEmpty(0).Max()));
-                var candidates = new List<(LayerVariables layer, LayerVariablesCollection from, LayerVariablesCollection to)>();
-                candidates.AddRange(other.ElevationLayers.Select(l => (l, other.ElevationLayers, ProjVars.ElevationLayers)));
-                candidates.AddRange(other.BoundaryLayers.Select(l => (l, other.BoundaryLayers, ProjVars.BoundaryLayers)));
-                candidates.AddRange(other.RegionLayers.Select(l => (l, other.RegionLayers, ProjVars.RegionLayers)));
-                candidates.AddRange(other.OverlayLayers.Select(l => (l, other.OverlayLayers, ProjVars.OverlayLayers)));
+                var candidates = collectionsOf(other).Zip(collectionsOf(ProjVars), (from, to) => from.Select(l => (layer: l, from, to))).SelectMany(c => c).ToList();
                 if (candidates.Count == 0)
                 {
                     MessageBoxHelper.Show(Window.GetWindow(this), _("The project holds no layers."), _("Import layers"));
                     return;
                 }
 
-                var names = candidates.Select((c, i) => $"{i + 1}. {c.layer.TypeAndName}").ToList();
-                var window = new WindowSelectSingleItemFromList(names)
+                foreach (var (layer, from, to) in pickLayers(candidates, c => c.layer, _("Import layers"), _("Select the layers to copy into this project.")))
                 {
-                    Owner = Window.GetWindow(this),
-                    SelectionWindowTitle = _("Import layers"),
-                    PromptText = _("Select the layers to copy into this project."),
-                    ListBoxSelectionMode = SelectionMode.Multiple,
-                    MustSelectAtLeastOne = true,
-                };
-                if (window.ShowDialog() != true)
-                    return;
-
-                foreach (var name in window.ListSelections ?? new List<string>())
-                {
-                    var (layer, from, to) = candidates[names.IndexOf(name)];
                     from.Remove(layer);
                     layer.RenewId();
                     layer.MapperId = null;
@@ -1945,26 +1928,32 @@ namespace ControlGradeDesign
             var candidates = collectionsOf(ProjVars).SelectMany(c => c.Select(l => (layer: l, collection: c))).ToList();
             if (candidates.Count == 0)
                 return;
-            var names = candidates.Select((c, i) => $"{i + 1}. {c.layer.TypeAndName}").ToList();
-            var window = new WindowSelectSingleItemFromList(names)
-            {
-                Owner = Window.GetWindow(this),
-                SelectionWindowTitle = _("Layer deleter"),
-                PromptText = _("Select the layers to delete."),
-                ListBoxSelectionMode = SelectionMode.Multiple,
-                MustSelectAtLeastOne = true,
-            };
-            if (window.ShowDialog() != true)
-                return;
-
-            var chosen = (window.ListSelections ?? new List<string>()).Select(n => candidates[names.IndexOf(n)]).ToList();
-            foreach (var group in chosen.GroupBy(c => c.collection))
+            foreach (var group in pickLayers(candidates, c => c.layer, _("Layer deleter"), _("Select the layers to delete.")).GroupBy(c => c.collection))
             {
                 var layers = group.Select(c => c.layer).ToArray();
                 foreach (var layer in layers)
                     closeToolsOf(layer);
                 runAction(new Actions.Layers.DeleteLayers(group.Key, layers));
             }
+        }
+
+        /// <summary>
+        /// The candidates the user picks from a numbered list of their layers; none when cancelled.
+        /// </summary>
+        private List<T> pickLayers<T>(List<T> candidates, Func<T, LayerVariables> layerOf, string title, string prompt)
+        {
+            var names = candidates.Select((c, i) => $"{i + 1}. {layerOf(c).TypeAndName}").ToList();
+            var window = new WindowSelectSingleItemFromList(names)
+            {
+                Owner = Window.GetWindow(this),
+                SelectionWindowTitle = title,
+                PromptText = prompt,
+                ListBoxSelectionMode = SelectionMode.Multiple,
+                MustSelectAtLeastOne = true,
+            };
+            if (window.ShowDialog() != true)
+                return new List<T>();
+            return (window.ListSelections ?? new List<string>()).Select(n => candidates[names.IndexOf(n)]).ToList();
         }
 
         #endregion
