@@ -35,7 +35,7 @@ namespace ControlFlowPath
     /// Represents an overlay/layer holding flow paths traced over elevation surfaces.
     /// </summary>
     [DataContract]
-    public class FlowPathOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IExportToKml, IExportToLineworkWithUtmInfo, IExportToShapefile, IExportToCsv, IDrawing, ICacheable
+    public class FlowPathOverlay : LayerVariables, IGeometryLayer, IHasUtmZoneUtmNs, IExportToKml, IExportToLineworkWithUtmInfo, IExportToShapefile, IExportToCsv, IDrawing, ICacheable, IHasElevationLayers
     {
         #region Fields
 

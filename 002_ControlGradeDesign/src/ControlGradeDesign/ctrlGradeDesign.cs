@@ -787,8 +787,10 @@ namespace ControlGradeDesign
             switch (layer)
             {
                 case DamOverlay dam:
+                    dam.OverlayLayers = ProjVars.OverlayLayers;
                     return new DamOverlayEditor(mapper, dam);
                 case ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay sweep:
+                    sweep.OverlayLayers = ProjVars.OverlayLayers;
                     return new ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor(mapper, sweep);
                 case PointOverlay point:
                     return new PointOverlayEditor(mapper, point);
@@ -1645,7 +1647,6 @@ namespace ControlGradeDesign
             var layer = layerAt(args.Item1, args.Item2);
             if (layer != null)
                 layer.IsActive = args.Item3;
-            refreshHaveLayerFlags(args.Item1);
         }
 
         /// <summary>
@@ -1693,7 +1694,6 @@ namespace ControlGradeDesign
             if (!(e.Parameter is Tuple<LayerVariablesCollection, int, bool, bool> args) || layerAt(args.Item1, args.Item2) == null)
                 return;
             runAction(new Actions.Layers.SelectIndividualAt(args.Item1, args.Item2, args.Item3, !args.Item4));
-            refreshHaveLayerFlags(args.Item1);
         }
 
         /// <summary>
@@ -3014,7 +3014,7 @@ namespace ControlGradeDesign
             if (ReferenceEquals(button, buttonDirectionalDepressions))
                 return startToolWindow(button, new ControlDirectionalDepressions.DirectionalDepressionsEditor(mapper, new ControlDirectionalDepressions.DirectionalDepressionsData { ProjVars = projVars }));
             if (ReferenceEquals(button, buttonFlowPathsNew))
-                return startNewGuide(button, new ControlFlowPath.FlowPathOverlay { ElevationLayers = projVars.ElevationLayers });
+                return startNewGuide(button, new ControlFlowPath.FlowPathOverlay());
             if (ReferenceEquals(button, buttonCreatePlaneOfBestFit))
                 return startToolWindow(button, new ControlOverlays.SurfaceDesign.PlaneOfBestFitEditor(mapper, new ControlOverlays.SurfaceDesign.PlaneOfBestFitData
                 {

@@ -47,6 +47,7 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Named values carried with the point, e.g. "Name" from an imported file.
         /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
         public System.Collections.Generic.Dictionary<string, object> Exports => _exports ??= new System.Collections.Generic.Dictionary<string, object>();
 
         public bool Equals(XYZPoint other)

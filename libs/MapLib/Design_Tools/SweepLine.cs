@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using CommonLib.HelperCode;
+using System.Xml.Serialization;
 using Newtonsoft.Json;
 
 namespace MapLib.Design_Tools
@@ -53,10 +54,21 @@ namespace MapLib.Design_Tools
             _isPolygon = isPolygon;
         }
 
+        [XmlIgnore]
         public IEnumerable<Point3D> Points
         {
             get { return _points; }
             set { setValue(ref _points, value?.ToList() ?? new List<Point3D>(), nameof(Points), nameof(Points2D)); }
+        }
+
+        /// <summary>
+        /// The points as a project file holds them: the list Points keeps.
+        /// </summary>
+        [JsonIgnore, XmlArray(nameof(Points))]
+        public List<Point3D> PointList
+        {
+            get { return (List<Point3D>)_points; }
+            set { Points = value; }
         }
 
         [JsonIgnore]

@@ -1,5 +1,6 @@
 using System.Windows;
 using CommonLib.HelperCode;
+using System.Xml.Serialization;
 using Newtonsoft.Json;
 
 namespace MapLib.Design_Tools
@@ -68,7 +69,7 @@ namespace MapLib.Design_Tools
         /// <summary>
         /// The curve to the node on the left.
         /// </summary>
-        [JsonIgnore]
+        [JsonIgnore, XmlIgnore]
         public ISweepCurve CurveLeft
         {
             get { return _curveLeft; }
@@ -78,7 +79,7 @@ namespace MapLib.Design_Tools
         /// <summary>
         /// The curve to the node on the right.
         /// </summary>
-        [JsonIgnore]
+        [JsonIgnore, XmlIgnore]
         public ISweepCurve CurveRight
         {
             get { return _curveRight; }

@@ -84,10 +84,19 @@ namespace ControlOverlays.SurfaceSweepTool
 
         #region Lines
 
+        /// <summary>
+        /// The lines; a design read from a project file gets its lines from the points read (see
+        /// Vertices) when they are first asked for.
+        /// </summary>
         [XmlIgnore]
         public ObservableCollection<SweepLineExtended> SweepLines
         {
-            get => _sweepLines;
+            get
+            {
+                if (_sweepLines.Count == 0 && base.Vertices.Count > 0)
+                    linesFromSavedPoints();
+                return _sweepLines;
+            }
             set
             {
                 _sweepLines = value ?? new ObservableCollection<SweepLineExtended>();
@@ -131,6 +140,18 @@ namespace ControlOverlays.SurfaceSweepTool
         {
             line.GetSelectedSurfaceRaster = () => SelectedSurfaceRaster;
             line.GetWorkingRaster = () => SelectedSurfaceRaster;
+        }
+
+        /// <summary>
+        /// One line per polyline of the points read, with their heights.
+        /// </summary>
+        private void linesFromSavedPoints()
+        {
+            var saved = new GeometryState { Vertices = base.Vertices.ToList(), FeatureIndices = base.PolylineIndices.ToList(), Values = base.Values.ToList() };
+            base.Vertices = null;
+            base.PolylineIndices = null;
+            base.Values = null;
+            ApplyGeometryState(saved);
         }
 
         private void watchLines()
@@ -212,10 +233,14 @@ namespace ControlOverlays.SurfaceSweepTool
 
         #region Polyline view of the lines
 
+        /// <summary>
+        /// The points of every line. A project file is read into the polyline's own lists while
+        /// the overlay has no lines yet, and SweepLines builds the lines from them.
+        /// </summary>
         [XmlIgnore]
         public override List<Point> Vertices
         {
-            get => SweepLines.SelectMany(l => l.Points2D).ToList();
+            get => _sweepLines.Count == 0 ? base.Vertices : SweepLines.SelectMany(l => l.Points2D).ToList();
             set => ApplyGeometryState(new GeometryState { Vertices = value?.ToList() ?? new List<Point>(), FeatureIndices = PolylineIndices });
         }
 
@@ -224,6 +249,8 @@ namespace ControlOverlays.SurfaceSweepTool
         {
             get
             {
+                if (_sweepLines.Count == 0)
+                    return base.PolylineIndices;
                 var indices = new List<int>();
                 int total = 0;
                 foreach (var line in SweepLines)
@@ -239,7 +266,7 @@ namespace ControlOverlays.SurfaceSweepTool
         [XmlIgnore]
         public override List<double?> Values
         {
-            get => SweepLines.SelectMany(l => l.Points.Select(p => (double?)p.Z)).ToList();
+            get => _sweepLines.Count == 0 ? base.Values : SweepLines.SelectMany(l => l.Points.Select(p => (double?)p.Z)).ToList();
             set { }
         }
 

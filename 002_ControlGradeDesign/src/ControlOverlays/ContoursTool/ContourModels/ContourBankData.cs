@@ -85,6 +85,10 @@ namespace ControlOverlays.ContoursTool.ContourModels
             OnPropertyChanged(nameof(ContourSets));
         }
 
+        /// <summary>
+        /// The set being edited, one of ContourSets (the first when the sets are read back).
+        /// </summary>
+        [XmlIgnore]
         public ContourSet SelectedContourSet
         {
             get => _selectedContourSet;

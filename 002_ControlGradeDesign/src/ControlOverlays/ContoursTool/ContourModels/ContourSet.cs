@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using System.Xml.Serialization;
 using CommonLib.HelperCode;
 using ControlOverlays.HelperCode;
 using MapLib;
@@ -56,6 +57,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
             set => setValue(ref _contours, value ?? new ObservableCollection<Contour>());
         }
 
+        [XmlIgnore]
         public Contour SelectedContour
         {
             get => _selectedContour;
