@@ -72,6 +72,11 @@ namespace ControlDepressionsBreach
                 SurfaceType = sourceData.SurfaceType,
             };
 
+            // Before a replace puts the breached grid into the source layer.
+            if (_data.OutputBreachPaths)
+            {
+                createBreachPaths(resultLayerData, sourceData);
+            }
             if (_data.OutputNewSurface)
             {
                 var newSurfaceLayerTuple = Tuple.Create(resultLayerData, null as ElevationLayerVariables, 0, true, null as SerializableGridLayer);
@@ -83,10 +88,6 @@ namespace ControlDepressionsBreach
                 // adding a new surface.
                 var replaceSurfaceLayerTuple = Tuple.Create(resultLayerData, sourceData, 0, true, null as SerializableGridLayer);
                 LayerAddDesignElevation.Execute(replaceSurfaceLayerTuple, _editor.MapControl);
-            }
-            if (_data.OutputBreachPaths)
-            {
-                createBreachPaths(resultLayerData, sourceData);
             }
         }
         private void createBreachPaths(ElevationLayerVariables newLayer, ElevationLayerVariables sourceLayer)

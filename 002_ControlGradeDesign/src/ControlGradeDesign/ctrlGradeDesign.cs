@@ -403,6 +403,11 @@ namespace ControlGradeDesign
         private readonly Dictionary<ToggleButton, Window> _toolWindows = new Dictionary<ToggleButton, Window>();
 
         /// <summary>
+        /// The editor each open tool window was made by (see openToolWindow).
+        /// </summary>
+        private readonly Dictionary<Window, OverlayEditor> _toolEditors = new Dictionary<Window, OverlayEditor>();
+
+        /// <summary>
         /// The collection a new, sliced or multi-sliced geometry goes to while such a tool is on.
         /// </summary>
         private LayerVariablesCollection _geometryTarget;
@@ -697,9 +702,11 @@ namespace ControlGradeDesign
             // A reset or a replacement is taken as a new list: what is gone is hidden, what is new
             // is shown.
             var current = collection.ToList();
-            foreach (var gone in _shownLayers.Where(p => ReferenceEquals(p.Value, collection) && !current.Contains(p.Key)).Select(p => p.Key).ToList())
+            var gone = _shownLayers.Where(p => ReferenceEquals(p.Value, collection) && !current.Contains(p.Key)).Select(p => p.Key).ToList();
+            var changed = gone.Concat(current.Where(l => !_shownLayers.ContainsKey(l))).ToList();
+            foreach (var layer in gone)
             {
-                hideLayer(gone);
+                hideLayer(layer);
             }
             foreach (var layer in current)
             {
@@ -709,7 +716,10 @@ namespace ControlGradeDesign
             {
                 orderElevationRasters();
                 layersTabControl.PixelSizeMeters = ProjVars.PixelSizeMeters;
-                surfacesChanged();
+                // The tools work from the real surfaces; their own result layers coming and going
+                // must not start them again.
+                if (changed.Any(l => l.IsRealSurface))
+                    surfacesChanged();
             }
             refreshHaveLayerFlags(collection);
             CommandManager.InvalidateRequerySuggested();
@@ -824,7 +834,7 @@ namespace ControlGradeDesign
         private void surface_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             var surface = (ElevationLayerVariables)sender;
-            if (e.PropertyName == nameof(LayerVariables.IsActive))
+            if (e.PropertyName == nameof(LayerVariables.IsActive) && surface.IsRealSurface)
                 surfacesChanged();
             switch (e.PropertyName)
             {
@@ -848,7 +858,7 @@ namespace ControlGradeDesign
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                foreach (var editor in _toolWindows.Values.Select(w => (w.DataContext as LayerVariables)?.Editor).ToList())
+                foreach (var editor in _toolWindows.Values.Select(w => _toolEditors.TryGetValue(w, out var opened) ? (object)opened : (w.DataContext as LayerVariables)?.Editor).ToList())
                     editor?.GetType().GetMethod("Update", new[] { typeof(bool) })?.Invoke(editor, new object[] { true });
             }));
         }
@@ -1739,8 +1749,8 @@ namespace ControlGradeDesign
 
             if (target != null && target != newSurface && surfaces.Contains(target))
             {
-                // A replaced grid is kept whole, so that change is undoable without a grid given.
-                var before = args.Item5 ?? (args.Item3 == (int)ControlOverlays.SurfaceDesign.SurfaceOperation.Replace ? target.GridLayer : null);
+                // The grid before the change, for its undo, unless the tool gives it.
+                var before = args.Item5 ?? target.GetGridState();
                 switch ((ControlOverlays.SurfaceDesign.SurfaceOperation)args.Item3)
                 {
                     case ControlOverlays.SurfaceDesign.SurfaceOperation.Merge:
@@ -1749,6 +1759,7 @@ namespace ControlGradeDesign
                     case ControlOverlays.SurfaceDesign.SurfaceOperation.Clear:
                         if (target.Clear(newSurface))
                         {
+                            runAction(new Actions.Surfaces.ChangeGrid(target, before));
                             runAction(new Actions.Layers.DeleteLayer(surfaces, target));
                             return;
                         }
@@ -1758,8 +1769,7 @@ namespace ControlGradeDesign
                         break;
                 }
                 target.ElevationBitmap = null;
-                if (before != null)
-                    runAction(new Actions.Surfaces.ChangeGrid(target, before));
+                runAction(new Actions.Surfaces.ChangeGrid(target, before));
                 newSurface = target;
             }
             else if (surfaces.Contains(newSurface))
@@ -1767,8 +1777,9 @@ namespace ControlGradeDesign
                 // Changed in place: drawn again.
                 newSurface.ElevationBitmap = null;
             }
-            else
+            else if (args.Item3 != (int)ControlOverlays.SurfaceDesign.SurfaceOperation.Clear)
             {
+                // A clear with nothing to clear changes nothing.
                 runAction(new Actions.Layers.AddLayer(surfaces, newSurface, 0));
             }
 
@@ -2512,7 +2523,11 @@ namespace ControlGradeDesign
             var window = editor.CreateControlWindow();
             editor.ControlWindow = window;
             if (window != null)
+            {
+                _toolEditors[window] = editor;
+                window.Closed += (s, e) => _toolEditors.Remove(window);
                 openToolWindow(button, window);
+            }
         }
 
         private void openToolWindow(ToggleButton button, Window window)

@@ -27,6 +27,11 @@ namespace ControlLandscapeChange
         /// </summary>
         private volatile bool _isClosing;
 
+        /// <summary>
+        /// The number of the latest run; a run that finishes after a later one started is dropped.
+        /// </summary>
+        private int _latestRun;
+
         public LandscapeChangeEditor(MapControl mapper, LandscapeChangeData layer)
             : base(mapper, layer)
         {
@@ -42,6 +47,7 @@ namespace ControlLandscapeChange
         public async Task UpdateAsync()
         {
             _isClosing = false;
+            var run = ++_latestRun;
             var data = _data;
             Clear();
             data.ResultRasterStore = null;
@@ -69,7 +75,7 @@ namespace ControlLandscapeChange
                 }
             }
 
-            if (_isClosing)
+            if (_isClosing || run != _latestRun)
                 return;
             if (change == null)
             {

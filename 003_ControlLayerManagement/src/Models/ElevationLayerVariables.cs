@@ -2531,7 +2531,7 @@ namespace ControlLayerManagement.Models
                         {
                             var x = extent.X + col * pixelSize + cellSizeHalf;
                             var y = extent.Y + extent.Height - row * pixelSize - cellSizeHalf;
-                            warpedGrid[col, row] = tps.GetValue(new System.Windows.Point(x, y));
+                            warpedGrid[col, row] += tps.GetValue(new System.Windows.Point(x, y));
                         }
                     }
                 }
