@@ -3120,11 +3120,25 @@ namespace ControlGradeDesign
             Action close = null;
             _toolClosers[button] = close = () =>
             {
-                // The Dam Creator may refuse to close; then its window and the tool stay on.
+                // The Dam Creator may refuse to close; then its window and the tool stay on, while
+                // the project is still the tool's. A project opened or started meanwhile (the
+                // closer runs before it replaces this one) asks the window to close once more and
+                // stops the tool.
                 if (_toolWindows.TryGetValue(button, out var open) && open is WindowDamTypeSelector selector && !selector.TryCloseControl())
                 {
                     _toolWindows.Remove(button);
-                    Dispatcher.BeginInvoke(new Action(() => { _toolWindows[button] = selector; _toolClosers[button] = close; button.IsChecked = true; }));
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (!ReferenceEquals(ProjVars, projVars))
+                        {
+                            selector.TryCloseControl();
+                            close();
+                            return;
+                        }
+                        _toolWindows[button] = selector;
+                        _toolClosers[button] = close;
+                        button.IsChecked = true;
+                    }));
                     return;
                 }
                 if (ReferenceEquals(_creatingGuideEditor, editor))

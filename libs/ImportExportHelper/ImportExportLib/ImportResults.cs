@@ -11,16 +11,13 @@ namespace ImportExportLib
     {
         public List<ImportRasterLayer> RasterLayers { get; set; } = new List<ImportRasterLayer>();
 
-        public List<ImportMarkerLayer> MarkerLayers { get; set; } = new List<ImportMarkerLayer>();
-
         public List<ImportPointsLayer> PointLayers { get; set; } = new List<ImportPointsLayer>();
 
         /// <summary>
-        /// Surfaces first, then markers, then points.
+        /// Surfaces first, then points.
         /// </summary>
         public IEnumerable<ImportLayer> AllLayers =>
             (RasterLayers ?? Enumerable.Empty<ImportRasterLayer>()).Cast<ImportLayer>()
-            .Concat(MarkerLayers ?? Enumerable.Empty<ImportMarkerLayer>())
             .Concat(PointLayers ?? Enumerable.Empty<ImportPointsLayer>())
             .ToList();
 

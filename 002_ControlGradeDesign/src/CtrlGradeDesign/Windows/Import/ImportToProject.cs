@@ -21,8 +21,8 @@ namespace CtrlGradeDesign.Windows.Import
     /// Turns the layers confirmed in the import wizard into the project's new layers, as the
     /// actions that add them (run one by one through the main screen's undo manager): surfaces
     /// as surfaces (of the kind chosen), boundaries as boundaries, drain and irrigation lines as
-    /// polyline guides (joined where their ends nearly meet, when so chosen), safety locations and
-    /// markers as point guides, and the elevation points as one surface gridded from them, after
+    /// polyline guides (joined where their ends nearly meet, when so chosen), safety locations as
+    /// point guides, and the elevation points as one surface gridded from them, after
     /// the user has filtered them by elevation.
     /// </summary>
     public static class ImportToProject
@@ -99,6 +99,7 @@ namespace CtrlGradeDesign.Windows.Import
                         var guide = lines.All(line => line.All(p => p.HasZ))
                             ? new PolylineOverlay(lines)
                             : new PolylineOverlay(lines.Select(line => line.Select(p => new Point(p.X, p.Y)).ToList()).ToList());
+                        guide.ElevationLayers = projVars.ElevationLayers;
                         guide.UtmZone = zone;
                         guide.UtmNs = ns;
                         guide.DisplayName = pointLayer.Name;
@@ -107,7 +108,7 @@ namespace CtrlGradeDesign.Windows.Import
                         break;
 
                     case ImportPointsType.SafetyLocations:
-                        var points = new PointOverlay { UtmZone = zone, UtmNs = ns, DisplayName = pointLayer.Name };
+                        var points = new PointOverlay { ElevationLayers = projVars.ElevationLayers, UtmZone = zone, UtmNs = ns, DisplayName = pointLayer.Name };
                         foreach (var p in pointLayer.Points.SelectMany(s => s))
                         {
                             points.AddItem(new Point(p.X, p.Y), p.HasZ ? p.Z : 0, p.Exports.FindOrDefault("Name")?.ToString() ?? pointLayer.Name);
@@ -116,17 +117,6 @@ namespace CtrlGradeDesign.Windows.Import
                             actions.Add(new AddLayer(projVars.OverlayLayers, points, 0));
                         break;
                 }
-            }
-
-            var markers = selected.OfType<ImportMarkerLayer>().ToList();
-            if (markers.Count > 0)
-            {
-                var markerGuide = new PointOverlay { UtmZone = zone, UtmNs = ns, DisplayName = sourceName };
-                foreach (var marker in markers)
-                {
-                    markerGuide.AddItem(new Point(marker.Position.X, marker.Position.Y), marker.Position.HasZ ? marker.Position.Z : 0, marker.Name);
-                }
-                actions.Add(new AddLayer(projVars.OverlayLayers, markerGuide, 0));
             }
 
             return actions;
