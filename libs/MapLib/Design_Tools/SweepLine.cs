@@ -65,11 +65,7 @@ namespace MapLib.Design_Tools
         /// The points as a project file holds them: the list Points keeps.
         /// </summary>
         [JsonIgnore, XmlArray(nameof(Points))]
-        public List<Point3D> PointList
-        {
-            get { return (List<Point3D>)_points; }
-            set { Points = value; }
-        }
+        public List<Point3D> PointList => (List<Point3D>)_points;
 
         [JsonIgnore]
         public IEnumerable<Point> Points2D => _points.Select(p => new Point(p.X, p.Y));

@@ -99,8 +99,7 @@ namespace ImportExportLib.DotSpatial
                 {
                     // 1 m in the target system: how far the point 1 m north of the marker lands.
                     var north = new XYZPoint(marker.Position.X, marker.Position.Y + 1, marker.Position.Z).Reproject(from, to);
-                    var height = Math.Sqrt((north.X - position.X) * (north.X - position.X) + (north.Y - position.Y) * (north.Y - position.Y));
-                    yield return new Text(marker.Label, new Vector3(position.X, position.Y, position.Z), height);
+                    yield return new Text(marker.Label, new Vector3(position.X, position.Y, position.Z), (north.ToPoint() - position.ToPoint()).Length);
                 }
             }
         }
