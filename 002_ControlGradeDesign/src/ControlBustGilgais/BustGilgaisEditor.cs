@@ -64,7 +64,7 @@ namespace ControlBustGilgais
             using var t = Telemetry.TrackFunction("Bust Gilgais", cancellationToken, ("CutFillRatio", data.CutFillRatio), ("MinimumGilgaiWidthMeters", data.MinimumGilgaiWidthMeters), ("MinimumGilgaiAreaSqMeters", data.MinimumGilgaiAreaSqMeters), ("MinimumGilgaiVolumeCuMeters", data.MinimumGilgaiVolumeCuMeters), ("SymmetricCrossSection", data.SymmetricCrossSection), ("BottomWidth", data.BottomWidth), ("BottomWidthLeft", data.BottomWidthLeft), ("BottomWidthRight", data.BottomWidthRight), ("BottomGrade", data.BottomGrade), ("BottomGradeLeft", data.BottomGradeLeft), ("BottomGradeRight", data.BottomGradeRight), ("BatterGrade", data.BatterGrade), ("BatterGradeLeft", data.BatterGradeLeft), ("BatterGradeRight", data.BatterGradeRight), ("MinDrainSlopePercent", data.MinDrainSlopePercent), ("SlopeRateUpperChangePerCent", data.SlopeRateUpperChangePerCent), ("SlopeRateUpperDistanceMeters", data.SlopeRateUpperDistanceMeters), ("SlopeRateUpperDeflection", data.SlopeRateUpperDeflection));
             #region initial setup
             var initialElevation = data.SurfaceLayer.GridLayer.ToRasterStore("Serialized Grid").ToFastRaster();
-            RasterStoreFast elevation = initialElevation;
+            RasterStoreFast elevation = initialElevation.Clone();
             // A drain bottom narrower than one cell cannot be rasterised, so the width is raised
             // to at least the cell width. This writes back into the user's data.
             data.BottomWidth = Math.Max(data.BottomWidth, elevation.CellWidth);
@@ -175,8 +175,8 @@ namespace ControlBustGilgais
                 }
 
                 var newGrid = partInfo.ResultLayer.GridLayer.Grid;
-                // Overwrites the grid of the raster that also holds the initial elevation on the
-                // first pass. Cut and fill are later compared against initialElevation.Grid.
+                // elevation is a copy, so initialElevation.Grid, which cut and fill are later
+                // compared against, stays as the user's surface.
                 elevation.Grid = newGrid;
                 #endregion Fit plane to current preview surface and swive adjust
 

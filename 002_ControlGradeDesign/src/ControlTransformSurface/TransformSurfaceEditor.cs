@@ -889,8 +889,8 @@ namespace ControlTransformSurface
                 return;
             }
 
-            surfaceLayer.CopyFromGrid(_surfaceUndoGrid.Grid);
-            var data = Tuple.Create(surfaceLayer, surfaceLayer, 0, false, (SerializableGridLayer)null);
+            // The grid before the first change replaces the surface, recorded as the previews are.
+            var data = Tuple.Create(new ElevationLayerVariables(false, 100, _surfaceUndoGrid.Clone()) { DataUnits = "METERS" }, surfaceLayer, 0, false, (SerializableGridLayer)null);
             LayerAddDesignElevation.Execute(data, MapControl);
 
             // When the tool is closing, the surface is restored but the cached state is left

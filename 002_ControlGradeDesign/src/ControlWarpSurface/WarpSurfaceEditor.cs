@@ -597,8 +597,8 @@ namespace ControlWarpSurface
                 return;
             }
 
-            surfaceLayer.CopyFromGrid(_surfaceUndoGrid.Grid);
-            var data = Tuple.Create(surfaceLayer, surfaceLayer, 0, false, (SerializableGridLayer)null);
+            // The grid before the first change replaces the surface, recorded as the previews are.
+            var data = Tuple.Create(new ElevationLayerVariables(false, 100, _surfaceUndoGrid.Clone()) { DataUnits = "METERS" }, surfaceLayer, 0, false, (SerializableGridLayer)null);
             LayerAddDesignElevation.Execute(data, MapControl);
 
             if (!closing)

@@ -184,9 +184,9 @@ namespace ControlWetnessIndex
 
             if (slopeDirection >= 0.0 && slopeDirection < 45.0)
             {
-                // Example: a direction of 30 gives v1 = 15/45 ≈ 0.33 to (+1,+1) and v2 ≈ 0.67 to
-                // (+1,0). At exactly 0, v1 = 1 and everything goes diagonally.
-                v1 = (45.0 - slopeDirection) / 45.0;
+                // Example: a direction of 30 gives v1 = 30/45 ≈ 0.67 to (+1,+1) and v2 ≈ 0.33 to
+                // (+1,0). At exactly 0, v1 = 0 and everything goes to (+1,0).
+                v1 = (slopeDirection - 0.0) / 45.0;
                 odx1 = 1;
                 ody1 = 1;
                 odx2 = 1;
@@ -194,7 +194,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 45.0 && slopeDirection < 90.0)
             {
-                v1 = (90.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 45.0) / 45.0;
                 odx1 = 0;
                 ody1 = 1;
                 odx2 = 1;
@@ -202,7 +202,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 90.0 && slopeDirection < 135.0)
             {
-                v1 = (135.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 90.0) / 45.0;
                 odx1 = -1;
                 ody1 = 1;
                 odx2 = 0;
@@ -210,7 +210,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 135.0 && slopeDirection < 180.0)
             {
-                v1 = (180.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 135.0) / 45.0;
                 odx1 = -1;
                 ody1 = 0;
                 odx2 = -1;
@@ -218,7 +218,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 180.0 && slopeDirection < 225.0)
             {
-                v1 = (225.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 180.0) / 45.0;
                 odx1 = -1;
                 ody1 = -1;
                 odx2 = -1;
@@ -226,7 +226,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 225.0 && slopeDirection < 270.0)
             {
-                v1 = (270.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 225.0) / 45.0;
                 odx1 = 0;
                 ody1 = -1;
                 odx2 = -1;
@@ -234,7 +234,7 @@ namespace ControlWetnessIndex
             }
             else if (slopeDirection >= 270.0 && slopeDirection < 315.0)
             {
-                v1 = (315.0 - slopeDirection) / 45.0;
+                v1 = (slopeDirection - 270.0) / 45.0;
                 odx1 = 1;
                 ody1 = -1;
                 odx2 = 0;

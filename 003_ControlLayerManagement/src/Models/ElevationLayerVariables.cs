@@ -2345,7 +2345,7 @@ namespace ControlLayerManagement.Models
         }
 
         /// <summary>
-        /// The grid is changed in place. Null cells are not skipped, so they are shifted as well.
+        /// The grid is changed in place. Null cells are skipped, so they stay null.
         /// </summary>
         public void OffsetSurface(double verticalOffset, bool ignoreSelection = true)
         {
@@ -2358,7 +2358,7 @@ namespace ControlLayerManagement.Models
                 {
                     if (ignoreSelection || IsPointSelected(col, row))
                     {
-                        grid[col, row] += verticalOffset;
+                        grid[col, row] += grid[col, row] == GridLayer.NullValue ? 0 : verticalOffset;
                     }
                 }
             });
@@ -2408,7 +2408,7 @@ namespace ControlLayerManagement.Models
             var extent = GridLayer.Envelope;
             double cellSize = GridLayer.PixelSize;
             double cellSizeHalf = cellSize / 2;
-            double nullValue = GridLayer.NullValue; //We won't worry about checking null values because we will be adding a full grid
+            double nullValue = GridLayer.NullValue; //Null cells are skipped, so they stay null
 
             double dx = tipPoint.X - axisPoint.X;
             double dy = tipPoint.Y - axisPoint.Y;
@@ -2428,7 +2428,7 @@ namespace ControlLayerManagement.Models
 
                         if (ignoreSelection || IsPointSelected(col, row))
                         {
-                            grid[col, row] += gradeOffset + fixedVerticalOffset;
+                            grid[col, row] += grid[col, row] == nullValue ? 0 : gradeOffset + fixedVerticalOffset;
                         }
                     }
                 });
@@ -2443,7 +2443,7 @@ namespace ControlLayerManagement.Models
 
                         if (ignoreSelection || IsPointSelected(col, row))
                         {
-                            grid[col, row] += gradeOffset + fixedVerticalOffset;
+                            grid[col, row] += grid[col, row] == nullValue ? 0 : gradeOffset + fixedVerticalOffset;
                         }
                     }
                 });
@@ -2492,7 +2492,7 @@ namespace ControlLayerManagement.Models
 
                         if (ignoreSelection || IsPointSelected(col, row))
                         {
-                            grid[col, row] += gradeOffset + fixedVerticalOffset;
+                            grid[col, row] += grid[col, row] == nullValue ? 0 : gradeOffset + fixedVerticalOffset;
                         }
                     }
                 }
@@ -3361,7 +3361,7 @@ namespace ControlLayerManagement.Models
                             if (left != null && right != null)
                             {
                                 var weight = j == 1 ? 2 : 1;
-                                dzdx += weight * (right.Value - left.Value);
+                                dzdx += weight * (right.Value - left.Value) / Math.Max(1, (z[0, j] == null ? 0 : 1) + (z[2, j] == null ? 0 : 1));
                                 count += weight;
                             }
                         }
@@ -3377,7 +3377,7 @@ namespace ControlLayerManagement.Models
                             if (top != null && bottom != null)
                             {
                                 var weight = i == 1 ? 2 : 1;
-                                dzdy += weight * (bottom.Value - top.Value);
+                                dzdy += weight * (bottom.Value - top.Value) / Math.Max(1, (z[i, 0] == null ? 0 : 1) + (z[i, 2] == null ? 0 : 1));
                                 count += weight;
                             }
                         }

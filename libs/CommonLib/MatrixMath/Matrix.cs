@@ -49,11 +49,6 @@ namespace CommonLib.MatrixMath
             for (int i = 0; i < n; i++)
                 inverse[i, i] = 1;
 
-            double scale = 0;
-            foreach (var value in work)
-                scale = Math.Max(scale, Math.Abs(value));
-            double tolerance = scale * n * 1e-14;
-
             for (int column = 0; column < n; column++)
             {
                 int pivot = column;
@@ -62,7 +57,7 @@ namespace CommonLib.MatrixMath
                     if (Math.Abs(work[row, column]) > Math.Abs(work[pivot, column]))
                         pivot = row;
                 }
-                if (Math.Abs(work[pivot, column]) <= tolerance)
+                if (work[pivot, column] == 0)
                     throw new SingularMatrixException();
 
                 if (pivot != column)
