@@ -271,10 +271,10 @@ namespace MapLib
         }
 
         /// <summary>
-        /// The outline, in UTM and anticlockwise, of the largest patch of non-null cells (cells
-        /// touching at a corner belong together), traced along the cell edges and then simplified
-        /// with a tolerance of concavity tenths of a cell: the larger the concavity, the fewer the
-        /// dents kept. Null when the raster holds no value.
+        /// The outline, in UTM and clockwise as every boundary and region, of the largest patch of
+        /// non-null cells (cells touching at a corner belong together), traced along the cell edges
+        /// and then simplified with a tolerance of concavity tenths of a cell: the larger the
+        /// concavity, the fewer the dents kept. Null when the raster holds no value.
         /// </summary>
         public static List<Point> GetGridHull(RasterStore raster, double concavity)
         {
@@ -359,6 +359,8 @@ namespace MapLib
             double cellWidth = raster.CellWidth;
             double cellHeight = raster.CellHeight;
             double north = raster.Envelope.Y + raster.Envelope.Height;
+            // Traced anticlockwise, so turned round.
+            best.Reverse();
             var outline = best.Select(c => new Point(raster.Envelope.X + c.Item1 * cellWidth, north - c.Item2 * cellHeight)).ToList();
             return simplifyRing(outline, Math.Max(0, concavity) / 10 * cellWidth);
         }

@@ -1063,9 +1063,15 @@ namespace ControlProfile
             {
                 var a = pts[i];
                 var b = pts[i + 1];
-                // Unlike the elevation pass, there is no minimum of one sample here. A segment
-                // shorter than the spacing contributes only through the trailing end-point sample.
-                var numSamples = (int)Math.Floor(CommonLib.HelperCode.GeoCalcs.Distance(a, b) / sampleDist);
+                // As in the elevation pass, a segment shorter than the spacing gets one sample, the
+                // last one two (at both its ends), so the slopes match the heights point for point.
+                var segmentDistance = CommonLib.HelperCode.GeoCalcs.Distance(a, b);
+                var numSamples = Math.Max(1, (int)Math.Floor(segmentDistance / sampleDist));
+                if (segmentDistance < sampleDist && i == pts.Count - 2)
+                {
+                    numSamples = 2;
+                    sampleDist = segmentDistance;
+                }
                 slopedegs = CommonLib.HelperCode.GeoCalcs.Points2Bearing(a, b);
                 for (var j = 0; j < numSamples; j++)
                 {

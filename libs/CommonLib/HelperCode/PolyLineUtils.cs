@@ -555,7 +555,8 @@ namespace CommonLib.HelperCode
 
         /// <summary>
         /// Whether the segment from start to end crosses or touches the path; where gets the
-        /// fraction along start-end of the first such point.
+        /// fraction along start-end of the first such point. A touch at start alone (where the
+        /// path's last segment ends) is not a crossing.
         /// </summary>
         public static bool LineSegmentIntersectsPath(this Point start, Point end, IReadOnlyList<Point> path, ref double where)
         {
@@ -564,7 +565,8 @@ namespace CommonLib.HelperCode
             double best = double.PositiveInfinity;
             for (int i = 0; i < path.Count - 1; i++)
             {
-                if (segmentIntersection(start, end, path[i], path[i + 1], out double t) && t < best)
+                if (segmentIntersection(start, end, path[i], path[i + 1], out double t) && t < best
+                    && !(t == 0 && segmentIntersection(end, start, path[i], path[i + 1], out double back) && back == 1))
                     best = t;
             }
             if (double.IsPositiveInfinity(best))

@@ -6,15 +6,14 @@ namespace MapLib.Design_Tools
 {
     /// <summary>
     /// The numbers a dam cross-section was made from, kept with its profile: a wall of the crest
-    /// width at the wall height on the outline (offset 0), the inside batter down to the depth,
-    /// and the batters as horizontal run per unit of rise. ManuallyUpdatedProfile is set while
-    /// the profile's nodes are edited by hand instead.
+    /// width at the wall height on the outline (offset 0), the inside batter down to the floor's
+    /// default height (0), and the batters as horizontal run per unit of rise.
+    /// ManuallyUpdatedProfile is set while the profile's nodes are edited by hand instead.
     /// </summary>
     public class DamCrossSectionByNumbers : NotifyPropertyChanged
     {
         private double _crestWidth = 4;
         private double _wallHeight = 1;
-        private double _depth = 2;
         private double _insideBatter = 3;
         private double _outsideBatter = 3;
         private bool _manuallyUpdatedProfile;
@@ -30,12 +29,6 @@ namespace MapLib.Design_Tools
         {
             get { return _wallHeight; }
             set { setValue(ref _wallHeight, value); }
-        }
-
-        public double Depth
-        {
-            get { return _depth; }
-            set { setValue(ref _depth, value); }
         }
 
         public double InsideBatter
@@ -68,11 +61,11 @@ namespace MapLib.Design_Tools
         public void ApplyTo(SweepProfile profile)
         {
             double half = Math.Max(0, CrestWidth) / 2;
-            double inside = half + Math.Max(0, InsideBatter) * (WallHeight + Depth);
+            double inside = half + Math.Max(0, InsideBatter) * WallHeight;
             profile.Nodes.Clear();
             profile.Nodes.Add(new SweepNode(-half, WallHeight));
             profile.Nodes.Add(new SweepNode(half, WallHeight));
-            profile.Nodes.Add(new SweepNode(inside, -Depth));
+            profile.Nodes.Add(new SweepNode(inside, 0));
             double outsideAngle = batterAngle(OutsideBatter);
             double insideAngle = batterAngle(InsideBatter);
             profile.BatterLeft = new SweepBatter { Cut = outsideAngle, Fill = outsideAngle, MinLength = profile.BatterLeft.MinLength };
@@ -90,7 +83,6 @@ namespace MapLib.Design_Tools
             {
                 _crestWidth = _crestWidth,
                 _wallHeight = _wallHeight,
-                _depth = _depth,
                 _insideBatter = _insideBatter,
                 _outsideBatter = _outsideBatter,
                 _manuallyUpdatedProfile = _manuallyUpdatedProfile,
