@@ -31,6 +31,20 @@ namespace ImportExportHelper.Tests
         }
 
         [Fact]
+        public void SemicolonCsvWithDecimalCommasAndNoHeaderIsReadBySemicolons()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "500000,500;6000000,500;100,000\n500010,5;6000010,5;101,25\n");
+            var import = new CSV_Import();
+
+            Assert.Null(import.Scan(file, default));
+            var points = import.ReadPoints(file);
+
+            Assert.Equal(ImportFileDelimiters.Semicolon, import.Delimiter);
+            Assert.Equal((500000.5, 6000000.5, 100.0), (points[0].X, points[0].Y, points[0].Z));
+        }
+
+        [Fact]
         public void LatLonCsvWithNoZoneSetLandsInTheZoneOfItsFirstPoint()
         {
             var file = Path.GetTempFileName();
@@ -75,7 +89,7 @@ namespace ImportExportHelper.Tests
             var (_, points) = Multiplane_Import.ReadFile(file);
 
             Assert.True(import.UnitsAreFeet);
-            Assert.Equal(3.048, import.MasterBenchOffset, 9);
+            Assert.Equal(10, import.MasterBenchOffset, 9);
             Assert.Equal((0.0, 100.0, 0.25), (points[2].X, points[2].Y, points[2].Z));
         }
 

@@ -206,7 +206,13 @@ namespace ControlGradeDesign
                     delimiter = '\t';
                     break;
             }
-            saveExport(guides[0].DisplayName, csvFilter, _("Export to CSV"), file => LayerVariables.ExportToCsv(file, guides, CsvExportMode.NamedCoordinateSystem, projection, delimiter,
+            // The guides' own UTM zone and geographic WGS 84 are written by the guides themselves,
+            // any other system through its projection.
+            var wgs84 = projection.GeographicInfo.Datum.Spheroid.KnownEllipsoid == DotSpatial.Projections.Proj4Ellipsoid.WGS_1984;
+            var mode = wgs84 && projection.Transform == null ? CsvExportMode.LatLon
+                : wgs84 && projection.Zone == zone && projection.IsSouth == (hemisphere == "S") && projection.Transform.Name == "Transverse_Mercator" ? CsvExportMode.UTM
+                : CsvExportMode.NamedCoordinateSystem;
+            saveExport(guides[0].DisplayName, csvFilter, _("Export to CSV"), file => LayerVariables.ExportToCsv(file, guides, mode, projection, delimiter,
                 options.IncludeColumnHeaders, options.ForceCultureInvariantNumberFormat, options.UseDateColumn ? options.DateColumnText : string.Empty));
         }
 

@@ -274,7 +274,8 @@ namespace ImportExportLib
         /// </summary>
         private static ImportFileDelimiters detectDelimiter(List<string> lines)
         {
-            var candidates = new[] { ImportFileDelimiters.Comma, ImportFileDelimiters.Tab, ImportFileDelimiters.Semicolon };
+            // Semicolon first: a semicolon file with decimal commas splits evenly on commas too.
+            var candidates = new[] { ImportFileDelimiters.Semicolon, ImportFileDelimiters.Comma, ImportFileDelimiters.Tab };
             foreach (var candidate in candidates)
             {
                 var counts = lines.Select(l => split(l, candidate).Length).Distinct().ToList();

@@ -801,12 +801,12 @@ namespace ControlOverlays.Models
             var styleUrlNeg = new Uri($"#{negStyle.Id}", UriKind.Relative);
 
             var offsetFrom = 0.0;
-            // Offset mode measures from the mean of the layer grid means; Absolute mode measures
-            // from the elevation at the centre, or 0 if there is none there; any other mode uses
-            // raw values.
+            // Offset mode measures from the mean of the layer grid means; RelativeToCenter mode
+            // measures from the elevation at the centre, or 0 if there is none there; Absolute
+            // mode uses raw values.
             if (ElevationsValueMode == ElevationsGridValueMode.Offset)
                 offsetFrom = GetElevationsMean();
-            else if (ElevationsValueMode == ElevationsGridValueMode.Absolute)
+            else if (ElevationsValueMode == ElevationsGridValueMode.RelativeToCenter)
                 offsetFrom = GetElevation(Center) ?? 0;
 
             double lat = 0, lon = 0;
@@ -881,7 +881,7 @@ namespace ControlOverlays.Models
             var offsetFrom = 0.0;
             if (ElevationsValueMode == ElevationsGridValueMode.Offset)
                 offsetFrom = GetElevationsMean();
-            else if (ElevationsValueMode == ElevationsGridValueMode.Absolute)
+            else if (ElevationsValueMode == ElevationsGridValueMode.RelativeToCenter)
                 offsetFrom = GetElevation(Center) ?? 0;
             var z = $"{UtmZone}{UtmNs}";
             double lat = 0, lon = 0;
@@ -934,7 +934,7 @@ namespace ControlOverlays.Models
             var offsetOnLabel = 0.0;
             if (ElevationsValueMode == ElevationsGridValueMode.Offset)
                 offsetOnLabel = GetElevationsMean();
-            else if (ElevationsValueMode == ElevationsGridValueMode.Absolute)
+            else if (ElevationsValueMode == ElevationsGridValueMode.RelativeToCenter)
                 offsetOnLabel = GetElevation(Center) ?? 0;
 
             foreach (var p0 in GridPoints)
@@ -1022,7 +1022,7 @@ namespace ControlOverlays.Models
             double offsetFromValue = 0;
             if (ElevationsValueMode == ElevationsGridValueMode.Offset)
                 offsetFromValue = GetElevationsMean();
-            else if (ElevationsValueMode == ElevationsGridValueMode.Absolute)
+            else if (ElevationsValueMode == ElevationsGridValueMode.RelativeToCenter)
                 offsetFromValue = GetElevation(Center) ?? 0;
 
             var angle = 90 - Angle;

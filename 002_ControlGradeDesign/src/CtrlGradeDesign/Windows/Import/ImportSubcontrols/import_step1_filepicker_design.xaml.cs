@@ -264,6 +264,8 @@ namespace CtrlGradeDesign.Windows.Import.ImportSubcontrols
                 {
                     shapefileImport.JDApi = w.JdApi;
                     shapefileImport.JdFieldOperations = layers;
+                    // No scan comes first, so the project's zone is given here as the scan step does.
+                    shapefileImport.UtmManager.SetUtmZone(AppModel.ProjVars.UtmZone, AppModel.ProjVars.UtmNs);
                     Filename = JD_Shapefile_Import.NAME_FOR_JDOC_IMPORT;
                     w.Close();
                     await importFileAsync();
