@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Xml.Serialization;
 using CommonLib.HelperCode;
 using MapLib.Design_Tools;
 
@@ -21,6 +22,7 @@ namespace MapLib
         private IList<XYZPoint> _points = new List<XYZPoint>();
         private List<XYZPoint> _autoDrainRawPoints;
 
+        [XmlIgnore]
         public IList<XYZPoint> Points
         {
             get { return _points; }
@@ -87,6 +89,7 @@ namespace MapLib
         /// <summary>
         /// Outline of the bank bottom, worked out for display; not kept when saved.
         /// </summary>
+        [XmlIgnore]
         public List<Point> BankBottomPolygon
         {
             get { return _bankBottomPolygon; }

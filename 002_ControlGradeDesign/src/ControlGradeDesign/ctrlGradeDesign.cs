@@ -72,7 +72,8 @@ namespace ControlGradeDesign
             Instance = this;
 
             // The layer types a project file may hold, for the project's XML serialiser: surfaces,
-            // boundaries, regions, the guides of the guides slice and the drainage designs.
+            // boundaries, regions, the guides of the guides slice and the drainage designs, with the
+            // kinds of cross-section their lines hold.
             ProjectVariables.ExtraTypes = new[]
             {
                 typeof(ControlLayerManagement.Models.ElevationLayerVariables), typeof(ControlLayerManagement.Models.BoundaryLayerVariables), typeof(ControlLayerManagement.Models.RegionLayerVariables),
@@ -80,6 +81,7 @@ namespace ControlGradeDesign
                 typeof(ABLinesOverlay), typeof(ElevationsGridOverlay), typeof(SlopesGridOverlay), typeof(ContourLinesOverlay), typeof(SlopeIndicator),
                 typeof(ControlFlowPath.FlowPathOverlay),
                 typeof(DamOverlay), typeof(ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay), typeof(ControlOverlays.ContoursTool.ContourModels.ContourBankData),
+                typeof(MapLib.Design_Tools.DamCrossSectionByNumbers), typeof(MapLib.Design_Tools.SweepProfileWithDrainByNumbers),
             };
 
             GlobalSettings = loadGlobalSettings();

@@ -122,13 +122,23 @@ namespace ControlOverlays.Models
         #region Design
 
         /// <summary>
-        /// The line the wall cross-sections are swept along: the outline, closed.
+        /// The line the wall cross-sections are swept along: the outline, closed. A cross-section
+        /// made from numbers follows them, also on a line read from a project file.
         /// </summary>
-        [XmlIgnore]
         public SweepLine SweepLine
         {
             get => _sweepLine;
-            set => setValue(ref _sweepLine, value ?? new SweepLine(null, true));
+            set
+            {
+                if (setValue(ref _sweepLine, value ?? new SweepLine(null, true)))
+                {
+                    foreach (var profile in _sweepLine.Profiles)
+                    {
+                        if (profile.Tag is DamCrossSectionByNumbers numbers)
+                            followNumbers(profile, numbers);
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -165,15 +175,20 @@ namespace ControlOverlays.Models
             numbers.EditSweepProfileNodesDirectly = false;
             var profile = new SweepProfile { Name = "Profile " + (SweepLine.Profiles.Count + 1), Tag = numbers };
             numbers.ApplyTo(profile);
+            followNumbers(profile, numbers);
+            profile.Distance = distanceForNewProfile();
+            SweepLine.Profiles.Add(profile);
+            return profile;
+        }
+
+        private static void followNumbers(SweepProfile profile, DamCrossSectionByNumbers numbers)
+        {
             numbers.PropertyChanged += (s, e) =>
             {
                 // Numbers changed, or a hand-edited profile reset: the profile follows the numbers.
                 if (e.PropertyName != nameof(DamCrossSectionByNumbers.EditSweepProfileNodesDirectly) && !numbers.ManuallyUpdatedProfile)
                     numbers.ApplyTo(profile);
             };
-            profile.Distance = distanceForNewProfile();
-            SweepLine.Profiles.Add(profile);
-            return profile;
         }
 
         private double distanceForNewProfile()

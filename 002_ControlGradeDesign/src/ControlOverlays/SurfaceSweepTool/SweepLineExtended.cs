@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Media3D;
+using System.Xml.Serialization;
 using CommonLib;
 using CommonLib.HelperCode;
 using MapLib;
@@ -101,7 +102,7 @@ public class SweepLineExtended : SweepLine
 
 
     private SweepProfileWithDrainByNumbers _selectedSweepProfile;
-    [JsonIgnore]
+    [JsonIgnore, XmlIgnore]
     public SweepProfileWithDrainByNumbers SelectedSweepProfile
     {
   // A selection that was removed from Profiles falls back to the first profile. The getter assigns
@@ -155,7 +156,7 @@ public class SweepLineExtended : SweepLine
         set => setValue(ref _statsSansPoints, value, "StatsSansPoints", nameof(Stats));
     }
 
-    [JsonIgnore]
+    [JsonIgnore, XmlIgnore]
     public IEnumerable<DrainsPointStatsLine> StatsForPoints
     {
         get => _statsForPoints;
@@ -188,7 +189,7 @@ public class SweepLineExtended : SweepLine
         set => setValue(ref _statsFormat, value, nameof(StatsFormat), nameof(Stats));
     }
 
-    [JsonIgnore]
+    [JsonIgnore, XmlIgnore]
     public ReadOnlyCollection<Point3D> ComputedPoints
     {
         get

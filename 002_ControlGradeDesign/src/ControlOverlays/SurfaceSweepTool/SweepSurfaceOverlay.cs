@@ -84,19 +84,10 @@ namespace ControlOverlays.SurfaceSweepTool
 
         #region Lines
 
-        /// <summary>
-        /// The lines; a design read from a project file gets its lines from the points read (see
-        /// Vertices) when they are first asked for.
-        /// </summary>
         [XmlIgnore]
         public ObservableCollection<SweepLineExtended> SweepLines
         {
-            get
-            {
-                if (_sweepLines.Count == 0 && base.Vertices.Count > 0)
-                    linesFromSavedPoints();
-                return _sweepLines;
-            }
+            get => _sweepLines;
             set
             {
                 _sweepLines = value ?? new ObservableCollection<SweepLineExtended>();
@@ -104,6 +95,23 @@ namespace ControlOverlays.SurfaceSweepTool
                     connect(line);
                 watchLines();
                 OnPropertyChanged(nameof(SweepLines));
+            }
+        }
+
+        /// <summary>
+        /// The lines as a project file holds them; lines read from one are set up as after any
+        /// loading, so their drain lines follow their points.
+        /// </summary>
+        [XmlArray(nameof(SweepLines))]
+        public SweepLineExtended[] SavedSweepLines
+        {
+            get => _sweepLines.ToArray();
+            set
+            {
+                foreach (var line in value ?? Array.Empty<SweepLineExtended>())
+                    line.OnDeserializedMethod(default);
+                SweepLines = new ObservableCollection<SweepLineExtended>(value ?? Array.Empty<SweepLineExtended>());
+                SelectedSweepLine = _sweepLines.FirstOrDefault();
             }
         }
 
@@ -140,18 +148,6 @@ namespace ControlOverlays.SurfaceSweepTool
         {
             line.GetSelectedSurfaceRaster = () => SelectedSurfaceRaster;
             line.GetWorkingRaster = () => SelectedSurfaceRaster;
-        }
-
-        /// <summary>
-        /// One line per polyline of the points read, with their heights.
-        /// </summary>
-        private void linesFromSavedPoints()
-        {
-            var saved = new GeometryState { Vertices = base.Vertices.ToList(), FeatureIndices = base.PolylineIndices.ToList(), Values = base.Values.ToList() };
-            base.Vertices = null;
-            base.PolylineIndices = null;
-            base.Values = null;
-            ApplyGeometryState(saved);
         }
 
         private void watchLines()
@@ -234,13 +230,12 @@ namespace ControlOverlays.SurfaceSweepTool
         #region Polyline view of the lines
 
         /// <summary>
-        /// The points of every line. A project file is read into the polyline's own lists while
-        /// the overlay has no lines yet, and SweepLines builds the lines from them.
+        /// The points of every line.
         /// </summary>
         [XmlIgnore]
         public override List<Point> Vertices
         {
-            get => _sweepLines.Count == 0 ? base.Vertices : SweepLines.SelectMany(l => l.Points2D).ToList();
+            get => SweepLines.SelectMany(l => l.Points2D).ToList();
             set => ApplyGeometryState(new GeometryState { Vertices = value?.ToList() ?? new List<Point>(), FeatureIndices = PolylineIndices });
         }
 
@@ -249,8 +244,6 @@ namespace ControlOverlays.SurfaceSweepTool
         {
             get
             {
-                if (_sweepLines.Count == 0)
-                    return base.PolylineIndices;
                 var indices = new List<int>();
                 int total = 0;
                 foreach (var line in SweepLines)
@@ -266,7 +259,7 @@ namespace ControlOverlays.SurfaceSweepTool
         [XmlIgnore]
         public override List<double?> Values
         {
-            get => _sweepLines.Count == 0 ? base.Values : SweepLines.SelectMany(l => l.Points.Select(p => (double?)p.Z)).ToList();
+            get => SweepLines.SelectMany(l => l.Points.Select(p => (double?)p.Z)).ToList();
             set { }
         }
 

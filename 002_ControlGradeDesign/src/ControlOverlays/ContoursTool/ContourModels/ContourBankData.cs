@@ -603,17 +603,20 @@ namespace ControlOverlays.ContoursTool.ContourModels
         /// <summary>
         /// Rainfall intensities (metres an hour) offered as presets: 25, 50, 75 and 100 mm.
         /// </summary>
+        [XmlIgnore]
         public List<double> ExampleRainfall { get; } = new List<double> { 0.025, 0.05, 0.075, 0.1 };
 
         /// <summary>
         /// Velocities (metres a second) that erode, from fine sand to shale and hardpan.
         /// </summary>
+        [XmlIgnore]
         public List<double> ExampleMaximumFlowVelocity { get; } = new List<double> { 0.45, 0.5, 0.55, 0.6, 0.65, 0.75, 0.8, 0.9, 1.0, 1.1, 1.2, 1.5, 1.8, 2.0 };
 
         /// <summary>
         /// Manning's roughness of channels: smooth earth, clean earth, short grass, long grass,
         /// weedy, and brush.
         /// </summary>
+        [XmlIgnore]
         public List<double> ExampleRoughness { get; } = new List<double> { 0.018, 0.022, 0.027, 0.035, 0.05, 0.075 };
 
         /// <summary>
