@@ -89,8 +89,11 @@ namespace ImportExportHelper.Tests
             var (_, points) = Multiplane_Import.ReadFile(file);
 
             Assert.True(import.UnitsAreFeet);
-            Assert.Equal(10, import.MasterBenchOffset, 9);
+            Assert.Equal(3.048, import.MasterBenchOffset, 9);
             Assert.Equal((0.0, 100.0, 0.25), (points[2].X, points[2].Y, points[2].Z));
+            // Metres chosen after the scan: the bench is 10 m.
+            import.UnitsAreFeet = false;
+            Assert.Equal(10, import.MasterBenchOffset, 9);
         }
 
         [Fact]

@@ -40,12 +40,13 @@ namespace ImportExportLib
         public static string NotAMultiplaneMessage => _("This file holds no multiplane design points.");
 
         /// <summary>
-        /// The master bench's height offset, in the file's units, added to the design heights.
+        /// The master bench's height offset, in metres, added to the design heights. It is kept
+        /// in the file's units, so units chosen after the scan scale it as they scale the points.
         /// </summary>
         public double MasterBenchOffset
         {
-            get => _masterBenchOffset;
-            set => setValue(ref _masterBenchOffset, value);
+            get => _masterBenchOffset * metresPerUnit;
+            set => setValue(ref _masterBenchOffset, value / metresPerUnit);
         }
 
         /// <summary>
@@ -88,7 +89,7 @@ namespace ImportExportLib
             if (units != null)
                 UnitsAreFeet = units.Trim().StartsWith("f", StringComparison.OrdinalIgnoreCase);
             var bench = header.FirstOrDefault(h => h.Key.Contains("bench") || h.Key == "mb").Value;
-            MasterBenchOffset = bench != null && tryParse(bench, out double offset) ? offset : 0;
+            MasterBenchOffset = bench != null && tryParse(bench, out double offset) ? offset * metresPerUnit : 0;
             return null;
         }
 
@@ -102,7 +103,7 @@ namespace ImportExportLib
             if (PixelSize <= 0)
                 return ImportResults.Error(_("Please choose a pixel size."));
 
-            var placed = points.Select(p => new XYZPoint(BenchEasting + p.X * metresPerUnit, BenchNorthing + p.Y * metresPerUnit, (p.Z + MasterBenchOffset) * metresPerUnit)).ToList();
+            var placed = points.Select(p => new XYZPoint(BenchEasting + p.X * metresPerUnit, BenchNorthing + p.Y * metresPerUnit, p.Z * metresPerUnit + MasterBenchOffset)).ToList();
             progressChanged.Report(50, _("Creating the surface"));
             var raster = SurfaceFromPoints.CreateSurface(placed, PixelSize, UtmManager.UTMZone, UtmManager.UTMNS, Path.GetFileNameWithoutExtension(filename), cancellationToken);
             raster.LayerType = SurfaceLayerTypesV2.FG;
