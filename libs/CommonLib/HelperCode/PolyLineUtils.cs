@@ -555,8 +555,9 @@ namespace CommonLib.HelperCode
 
         /// <summary>
         /// Whether the segment from start to end crosses or touches the path; where gets the
-        /// fraction along start-end of the first such point. A touch at start alone (where the
-        /// path's last segment ends) is not a crossing.
+        /// fraction along start-end of the first such point. A path segment that ends at start
+        /// (the path's last point) meets the segment only there, which is not a crossing, unless
+        /// the segment goes back along it.
         /// </summary>
         public static bool LineSegmentIntersectsPath(this Point start, Point end, IReadOnlyList<Point> path, ref double where)
         {
@@ -565,8 +566,10 @@ namespace CommonLib.HelperCode
             double best = double.PositiveInfinity;
             for (int i = 0; i < path.Count - 1; i++)
             {
-                if (segmentIntersection(start, end, path[i], path[i + 1], out double t) && t < best
-                    && !(t == 0 && segmentIntersection(end, start, path[i], path[i + 1], out double back) && back == 1))
+                if (path[i + 1] == start && !(Vector.CrossProduct(end - start, path[i] - start) == 0
+                    && Vector.Multiply(end - start, path[i] - start) > 0))
+                    continue;
+                if (segmentIntersection(start, end, path[i], path[i + 1], out double t) && t < best)
                     best = t;
             }
             if (double.IsPositiveInfinity(best))
