@@ -32,7 +32,7 @@ namespace SurfaceLib.Tests
             repeated[0, 0] = 1; repeated[0, 1] = 2; repeated[1, 0] = 1; repeated[1, 1] = 2;
             Assert.Throws<SingularMatrixException>(() => repeated.Invert());
         }
-    
+
         /// <summary>
         /// Flow paths and autodrains step to the neighbour with the steepest drop per metre (a
         /// diagonal is sqrt 2 away), not to the lowest one; a level neighbour when none is lower,
