@@ -44,9 +44,9 @@ namespace CommonWindows
 
         public WindowListBoxWithButton()
         {
-            // ColumnData still holds the shared default collection here, so rows added by an
-            // earlier window are cleared before this one binds to it.
-            ColumnData.Clear();
+            // Each window gets its own ColumnData collection before it binds, so rows of other
+            // windows are not shared or cleared.
+            ColumnData = new ObservableCollection<ColumnCurrentAndNewData>();
             InitializeComponent();
         }
 
