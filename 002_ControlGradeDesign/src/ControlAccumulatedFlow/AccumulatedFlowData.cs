@@ -92,7 +92,7 @@ namespace ControlAccumulatedFlow
                     // Inverse of the getter, clamped to at most 100. Values at or below the
                     // minimum give 0, and a range of 1 or less also gives 0 because both log
                     // arguments are held at 1 or more.
-                    MinAccumulatedFlowPercentArea = System.Math.Min(100, 100 * System.Math.Log(System.Math.Max(1, value - stats.Minimum), System.Math.Max(1, stats.Range)));
+                    MinAccumulatedFlowPercentArea = System.Math.Min(100, 100 * System.Math.Log(System.Math.Max(1, value - stats.Minimum + 1), System.Math.Max(1, stats.Range)));
                 }
                 else
                 {
