@@ -54,6 +54,9 @@ namespace ControlAspect
             data.ResultBitmap = null;
 
             double[,] aspect = null;
+            var sourceLayer = _sourceLayer;
+            var sourceGrid = _sourceGrid;
+            var smoothedSourceGrid = _smoothedSourceGrid;
 
             BackgroundWorker worker = new BackgroundWorker()
             {
@@ -69,42 +72,47 @@ namespace ControlAspect
             {
                 // Several active surfaces are merged into one; with none, the work ends and leaves
                 // aspect null, so nothing is shown.
-                if (_sourceLayer == null)
+                if (sourceLayer == null)
                 {
                     busy.BusyIndicatorText = "Preprocessing elevations...";
                     var list = data.GetActiveRealSurfaces();
                     if (list.Count > 1)
-                        _sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
+                        sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
                     else if (list.Count == 1)
-                        _sourceLayer = list[0];
-                    if (_sourceLayer == null)
+                        sourceLayer = list[0];
+                    if (sourceLayer == null)
                         return;
-                    _sourceGrid = _sourceLayer.GridLayer.Grid;
-                    _smoothedSourceGrid = null;
+                    sourceGrid = sourceLayer.GridLayer.Grid;
+                    smoothedSourceGrid = null;
                 }
                 // Smoothing is redone only when the steps setting or the surfaces change; a plain
                 // Update reuses the cached smoothed grid.
-                if (_smoothedSourceGrid == null)
+                if (smoothedSourceGrid == null)
                 {
-                    var gridTemp = _sourceGrid;
+                    var gridTemp = sourceGrid;
                     if (data.PreprocessingSmoothingSteps > 0)
                     {
                         busy.BusyIndicatorText = "Smoothing elevations...";
                         for (int p = 0; p < data.PreprocessingSmoothingSteps; p++)
-                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, _sourceLayer.GridLayer.NullValue);
+                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, sourceLayer.GridLayer.NullValue);
                     }
-                    _smoothedSourceGrid = gridTemp;
+                    smoothedSourceGrid = gridTemp;
                 }
 
                 busy.BusyIndicatorText = "Calculating aspect...";
                 aspect = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(
-                     _smoothedSourceGrid, _sourceLayer.GridLayer.NullValue, true, true);
+                     smoothedSourceGrid, sourceLayer.GridLayer.NullValue, true, true);
             };
 
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                if (_worker != worker)
+                    return;
                 busy.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceLayer = sourceLayer;
+                _sourceGrid = sourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 // Cancellation is only requested in OnClosing and DoWork never checks for it, so a
                 // run that is still going finishes and its result is dropped here.
                 if (_isClosing)
@@ -115,10 +123,10 @@ namespace ControlAspect
 
                 var rasterStore = new RasterStore(RasterDataTypes.IntNC, "Aspect (temp)")
                 {
-                    UTMNS = _sourceLayer.GridLayer.UtmNS,
-                    UTMZone = _sourceLayer.GridLayer.UtmZone,
-                    Envelope = _sourceLayer.GridLayer.Envelope,
-                    NullValue = _sourceLayer.GridLayer.NullValue,
+                    UTMNS = sourceLayer.GridLayer.UtmNS,
+                    UTMZone = sourceLayer.GridLayer.UtmZone,
+                    Envelope = sourceLayer.GridLayer.Envelope,
+                    NullValue = sourceLayer.GridLayer.NullValue,
                 };
                 rasterStore.SetGrid(aspect);
                 rasterStore.ColorTableList = null;
