@@ -184,7 +184,7 @@ namespace ControlDepressions
                 depths.Sort((a, b) => b.CompareTo(a));
 
                 chosenDepression.MaxDepthM = depths.FirstOrDefault();
-                chosenDepression.IsShallowerThanFreeboard = depths.FirstOrDefault() + _data.FreeboardM >= chosenDepression.MaxDepthM;
+                chosenDepression.IsShallowerThanFreeboard = _data.FreeboardM >= chosenDepression.MaxDepthM;
 
                 var calcResult = CalculateVolumeAndAreaData(depths, depressions.CellArea, cancellationToken);
                 chosenDepression.AreaM2AtDepthsM = calcResult.areaList;
@@ -240,7 +240,7 @@ namespace ControlDepressions
             // axis is vertical and the value axis is horizontal.
             areaPlotModel.Axes.Add(new LinearAxis
             {
-                Position = AxisPosition.Right,
+                Position = AxisPosition.Top,
                 LabelFormatter = x => (x / maxArea).ToString("P0"),
                 Title = "% Area",
                 MajorStep = 0.1 * maxArea,
@@ -312,7 +312,7 @@ namespace ControlDepressions
 
             volumePlotModel.Axes.Add(new LinearAxis
             {
-                Position = AxisPosition.Right,
+                Position = AxisPosition.Top,
                 LabelFormatter = x => (x / maxVolume).ToString("P0"),
                 Title = "% Full",
                 MajorStep = 0.1 * maxVolume,
