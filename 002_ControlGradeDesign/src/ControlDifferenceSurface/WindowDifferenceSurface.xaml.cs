@@ -242,7 +242,7 @@ namespace ControlDifferenceSurface
         // A result that finishes after the window started closing is dropped, so no layer is added
         // to a map that OnClosed has already cleaned up.
         if (IsClosing)
-          differenceLayer = null;
+          return;
 
         if (differenceLayer == null)
         {
