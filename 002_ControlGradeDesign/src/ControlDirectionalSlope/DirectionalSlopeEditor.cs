@@ -27,6 +27,9 @@ namespace ControlDirectionalSlope
         /// </summary>
         volatile bool _isClosing = false;
         BackgroundWorker _worker = null;
+        bool _updatePending = false;
+        bool _sourceStale = false;
+        bool _smoothedStale = false;
         SurfaceLib.HelperCode.ElevationGridToDirectionalSlope _e2d = null;
 
         //****************************************************************
@@ -52,6 +55,19 @@ namespace ControlDirectionalSlope
             // A new run starts after an earlier close, so the flag is reset or the completion
             // handlers would discard every result.
             _isClosing = false;
+            // A run requested while preprocessing is still busy starts once that worker completes.
+            if (_worker != null)
+            {
+                _updatePending = true;
+                return;
+            }
+            // Caches dropped while a worker ran are cleared only now, so that worker cannot write
+            // a stale grid back over them or find them gone.
+            if (_sourceStale)
+                _sourceLayer = null;
+            if (_sourceStale || _smoothedStale)
+                _smoothedSourceGrid = null;
+            _sourceStale = _smoothedStale = false;
 
             var layer = Layer as DirectionalSlopeData;
             // The old raster layer and result are dropped first, so a failed or cancelled run
@@ -119,6 +135,13 @@ namespace ControlDirectionalSlope
                 // Cleared before calculate so OnClosing does not cancel a worker that has already
                 // finished.
                 _worker = null;
+                var rerun = _updatePending;
+                _updatePending = false;
+                if (rerun && !_isClosing)
+                {
+                    Update();
+                    return;
+                }
                 // Skips the slope calculation when the window closed during preprocessing or no
                 // surface was found.
                 if (_isClosing || _sourceLayer == null)
@@ -185,9 +208,8 @@ namespace ControlDirectionalSlope
             if (surfacesChanged)
             {
                 // Clearing the source alone would be enough, because the work step clears the
-                // smoothed grid as well, but both are reset here.
-                _sourceLayer = null;
-                _smoothedSourceGrid = null;
+                // smoothed grid as well, but both are reset by the next Update.
+                _sourceStale = true;
             }
             Update();
         }
@@ -208,9 +230,9 @@ namespace ControlDirectionalSlope
             switch (args.PropertyName)
             {
                 case "PreprocessingSmoothingSteps":
-                    // Only the smoothing cache is dropped. The change shows up on the next Update,
-                    // so Apply has to be pressed.
-                    _smoothedSourceGrid = null;
+                    // Only the smoothing cache is dropped, by the next Update. The change shows up
+                    // then, so Apply has to be pressed.
+                    _smoothedStale = true;
                     break;
                 case "Opacity":
                     MapControl.SetLayerOpacity(SLOPE_LAYER_NAME, layer.Opacity / 100d);
