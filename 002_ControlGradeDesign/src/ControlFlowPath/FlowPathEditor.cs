@@ -76,7 +76,7 @@ namespace ControlFlowPath
             // Spacing scales with the square root of the cell count, so the seed total stays
             // roughly constant. Example: 10,000,000 cells at 1 m gives sqrt(4000) × 1 ≈ 63, which
             // rounds to 75 when rounding to multiples of 25.
-            data.SeedPointGridSize = (Math.Sqrt(count / 2500.0) * data.SurfaceRasterStore.CellWidth).RoundToNearest(25);
+            data.SeedPointGridSize = Math.Max(25, (Math.Sqrt(count / 2500.0) * data.SurfaceRasterStore.CellWidth).RoundToNearest(25));
 
 
             ControlOverlays.Commands.CreateFlowPaths.Execute(data, MapControl);
