@@ -15,6 +15,7 @@ using SharpKml.Dom;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
@@ -397,6 +398,7 @@ namespace ControlFlowPath
 
         public IEnumerable<LineworkPath> ExportAsLinework()
         {
+            if (FlowPaths == null) yield break;
             foreach (var path in FlowPaths)
             {
                 if (path.Count < 2)
@@ -436,6 +438,7 @@ namespace ControlFlowPath
             var dbl = new CoordsConvert();
             var utmZoneUtmNs = $"{UtmZone}{UtmNs}";
             var shps = new List<IFeature>();
+            if (FlowPaths == null) return shps;
             foreach (var path in FlowPaths)
             {
                 if (path.Count >= 2)
@@ -482,7 +485,9 @@ namespace ControlFlowPath
                     {
                         throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                     }
-                    yield return $"{p.X}{delimiter}{p.Y}";
+                    yield return useCultureInvariantNumbers
+                        ? $"{p.X.ToString(CultureInfo.InvariantCulture)}{delimiter}{p.Y.ToString(CultureInfo.InvariantCulture)}"
+                        : $"{p.X}{delimiter}{p.Y}";
                 }
             }
         }
