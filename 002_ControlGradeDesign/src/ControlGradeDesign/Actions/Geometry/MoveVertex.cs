@@ -58,13 +58,13 @@ namespace ControlGradeDesign.Actions.Geometry
     /// <returns>True if the action executed work, False if it performed no work</returns>
     public override bool Execute()
     {
-      // An index out of range is only logged here, and the next call to GetVertex still runs with
-      // it.
+      // An index out of range is logged here, and no work is performed.
       if (_geometryLayer.VertexCount <= _vertexIndex || _vertexIndex < 0)
       {
         // The null-conditional on _geometryLayer adds nothing, because the constructor never lets
         // it be null.
         Telemetry.Info($"_layer={_layer.Editor}/{_layer.DisplayName},_geometryLayer.VertexCount={_geometryLayer?.VertexCount}, _vertexIndex={_vertexIndex}");
+        return false;
       }
       // get the old coordinates
       Point oldCoords = _geometryLayer.GetVertex(_vertexIndex);
