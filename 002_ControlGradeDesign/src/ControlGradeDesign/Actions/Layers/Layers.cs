@@ -87,7 +87,7 @@ namespace ControlGradeDesign.Actions.Layers
         public OpenLayer(LayerVariablesCollection layersCollection, string filename, int index, int openAs, bool overlay, int utmZone, string utmZoneNs)
             : base(layersCollection, new[] { filename }, new[] { index }, openAs, overlay, utmZone, utmZoneNs)
         {
-            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, filename, index, openAs, overlay, utmZone, utmZoneNs);
+            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, utmZone, utmZoneNs, filename, index, openAs, overlay);
         }
         #endregion
     }
@@ -138,9 +138,8 @@ namespace ControlGradeDesign.Actions.Layers
                 _overlay = true;
             }
 
-            // utmZone and utmZoneNs are passed to FormatScript after overlay, even though the
-            // argument name list places them second and third.
-            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, filenames, indexes, openAs, overlay);
+            // The values follow the order of the argument names.
+            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, utmZone, utmZoneNs, filenames, indexes, openAs, overlay);
 
             TargetCollection = _layersCollection;
         }
