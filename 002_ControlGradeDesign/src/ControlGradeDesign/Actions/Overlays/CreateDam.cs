@@ -31,9 +31,8 @@ namespace ControlGradeDesign.Actions.Overlays
             _utmZone = utmZone;
             _utmNs = utmNs;
 
-            // The zone and hemisphere are left out of the script, so a replay uses the defaults -1
-            // and "N".
-            _Script = this.FormatScript(ARGUMENT_NAMES, layersCollection, coordinates);
+            // The zone and hemisphere are recorded in the script so a replay keeps the georeferencing.
+            _Script = this.FormatScript(ARGUMENT_NAMES, layersCollection, coordinates, utmZone, utmNs);
             base.TargetCollection = _layersCollection;
         }
 
@@ -80,6 +79,6 @@ namespace ControlGradeDesign.Actions.Overlays
             set { _newLayer = value; }
         }
 
-        private static readonly string[] ARGUMENT_NAMES = { "layers", "coordinates" };
+        private static readonly string[] ARGUMENT_NAMES = { "layers", "coordinates", "utmZone", "utmNs" };
     }
 }
