@@ -60,6 +60,7 @@ namespace ControlGradeDesign.Actions.Overlays
                 // Undo adds a new line with the same endpoints, label and arrows; it is appended
                 // rather than placed back at the original index.
                 _layer.AddItem(_item.StartPoint, _item.EndPoint, _item.Label, _item.ArrowAtStart, _item.ArrowAtEnd);
+                _index = _layer.Items.Count - 1;
             }
 
             return true;
