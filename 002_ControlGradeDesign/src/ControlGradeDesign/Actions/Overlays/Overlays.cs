@@ -594,7 +594,7 @@ namespace ControlGradeDesign.Actions.Overlays
 	/// </summary>
 	public class CreatePoint : UndoableAction
 	{
-		private static readonly string[] ARGUMENT_NAMES = new[] { "layers", "x", "y", "value", "label" };
+		private static readonly string[] ARGUMENT_NAMES = new[] { "layers", "x", "y", "value", "label", "utmZone", "utmNs" };
 
 		protected LayerVariablesCollection _layersCollection;
 		
@@ -619,8 +619,8 @@ namespace ControlGradeDesign.Actions.Overlays
 			_utmZone = utmZone;
 			_utmNs = utmNs;
 
-			// The script is built only from x, y and label.
-			_Script = FormatScript(ARGUMENT_NAMES, layersCollection, x, y, label);
+			// The script is built from every constructor value.
+			_Script = FormatScript(ARGUMENT_NAMES, layersCollection, x, y, value, label, utmZone, utmNs);
 
 			TargetCollection = _layersCollection;
 		}
