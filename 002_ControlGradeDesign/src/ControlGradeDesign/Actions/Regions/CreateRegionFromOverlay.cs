@@ -19,6 +19,7 @@ namespace ControlGradeDesign.Actions.Regions
         private int _utmZone;
         private string _utmNs;
         private LayerVariables _layerAdded;
+        private readonly List<LayerVariables> _layersAdded = new List<LayerVariables>();
 
         public CreateRegionFromOverlay(LayerVariablesCollection regionCollection, LayerVariables overlay,
             int utmZone, string utmNs)
@@ -84,9 +85,10 @@ namespace ControlGradeDesign.Actions.Regions
                         region.UtmZone = _utmZone;
                         region.UtmNs = _utmNs;
                         region.IsActive = true;
-                        // Only the last region inserted is kept, so Undo removes that one alone
+                        // Every region inserted is recorded, so Undo removes all of them
                         // when a polygon overlay yielded several.
                         _layerAdded = region;
+                        _layersAdded.Add(region);
                         _regionCollection.Insert(0, region);
                         addedRegions++;
                     }
@@ -104,6 +106,13 @@ namespace ControlGradeDesign.Actions.Regions
             {
                 _regionCollection.Remove(_layerAdded);
             }
+
+            foreach (var added in _layersAdded)
+            {
+                _regionCollection.Remove(added);
+            }
+
+            _layersAdded.Clear();
 
             return true;
         }
