@@ -29,8 +29,8 @@ namespace ControlGradeDesign.Actions.Regions
             _layersCollection = layersCollection;
             _layers = layers;
             _ignoreGeometryValidity = ignoreGeometryValidity;
-            // The validity flag is not recorded in the script, so a replay will not carry it.
-            _Script = this.FormatScript(ARGUMENT_NAMES, layersCollection, layers);
+            // The validity flag is recorded in the script, so a replay carries it.
+            _Script = this.FormatScript(ARGUMENT_NAMES, layersCollection, layers, ignoreGeometryValidity);
             base.TargetCollection = _layersCollection;
             base.TargetItem = _layers[0];
         }
@@ -76,6 +76,6 @@ namespace ControlGradeDesign.Actions.Regions
             return true;
         }
 
-        private static string[] ARGUMENT_NAMES = { "layersCollection", "mergeLayers" };
+        private static string[] ARGUMENT_NAMES = { "layersCollection", "mergeLayers", "ignoreGeometryValidity" };
     }
 }
