@@ -78,8 +78,9 @@ namespace ControlGradeDesign.Actions.Regions
                         break;
                     }
 
-                    // The copy was valid, so the same cut is applied to the real layer.
+                    // The copy was valid, so the same cut and the same geometry fix are applied to the real layer.
                     layer.CutPolygons(_point1, _point2, _simplify);
+                    layer.IsGeometryValidAndTryFix();
                 }
 
                 // A cut that was valid but whose copy failed the check never reaches this line
