@@ -134,8 +134,8 @@ namespace ControlGradeDesign.HelperCode.ProgressiveMesh
                     Vec3 originalNormal = Triangle.ComputeNormal(original1, original2, original3);
                     Vec3 collapsedNormal = Triangle.ComputeNormal(collapsed1, collapsed2, collapsed3);
 
-                    // Only a face that flips over entirely blocks the collapse
-                    if (Vec3.Dot(originalNormal, collapsedNormal) != -1)
+                    // Only a face whose normal turns to point away from its original facing blocks the collapse
+                    if (Vec3.Dot(originalNormal, collapsedNormal) >= 0)
                         continue;
 
                     // Marks the collapse as blocked; a cost this high is picked last.
