@@ -9,10 +9,11 @@ namespace ControlGradeDesign
     public partial class SelectProjectTypeWindow : WindowBase
     {
         /// <summary>
-        /// The constructor never calls InitializeComponent, so the XAML content is not loaded.
+        /// The constructor calls InitializeComponent to load the XAML content.
         /// </summary>
         public SelectProjectTypeWindow()
         {
+            InitializeComponent();
         }
     }
 }
