@@ -300,16 +300,29 @@ namespace ControlGradeDesign
                 interpolateMeters = null;
             }
             var success = false;
-            await Task.Run(() =>
+            try
             {
-                success = exportFieldLevelXMLInner(lineworkLayers, exportedPoints, filename, interpolateMeters);
-            });
+                await Task.Run(() =>
+                {
+                    success = exportFieldLevelXMLInner(lineworkLayers, exportedPoints, filename, interpolateMeters);
+                });
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBox.Show(Owner, "Export to FieldLevel XML has failed: " + e.Message, "FieldLevel XML Export", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             if (success)
             {
                 CacheUtil.SaveCachableValues(_data);
                 DialogBoxHelper.OpenExportedFileOrFolder(filename, this.GetLogicalParent<Window>());
                 Close();
+            }
+            else
+            {
+                MessageBox.Show(Owner, "Export to FieldLevel XML has failed.", "FieldLevel XML Export", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -720,7 +733,6 @@ namespace ControlGradeDesign
             if (originalSurface != null || differenceSurface != null)
             {
                 MessageBox.Show(this, "Warning: Exporting a DXF control file will only contain the design surface.", "Export Control File", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
             }
 
             if (designSurface == null)
@@ -805,6 +817,12 @@ namespace ControlGradeDesign
             catch (ExportControlFileException tciError)
             {
                 MessageBoxHelper.Show(tciError.Message, tciError.MessageSummary);
+            }
+            catch (Exception e)
+            {
+                Telemetry.TrackException(e);
+                MessageBox.Show("Export to TCI has failed: " + e.Message, "TCI Export", MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
             }
         }
 
