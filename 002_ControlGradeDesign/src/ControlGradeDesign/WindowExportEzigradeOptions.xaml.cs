@@ -190,7 +190,7 @@ namespace ControlGradeDesign
 
         #region Event handlers
 
-        public bool IsCancelled;
+        public bool IsCancelled = true;
         async void buttonOk_Click(object sender, RoutedEventArgs e)
         {
             IsCancelled = false;
