@@ -44,7 +44,12 @@ namespace ControlGradeDesign.Windows
             // initial start off with fast updates
             _updateStatusTimer = new System.Threading.Timer((s) =>
             {
-                _updateStatusTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                lock (_updateStatusTimer)
+                {
+                    if (_isDisposed)
+                        return;
+                    _updateStatusTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                }
                 try
                 {
                     updateStatusOnUI();
@@ -59,17 +64,24 @@ namespace ControlGradeDesign.Windows
                 finally
                 {
                     // then stop quick updates and only update per time period.
-                    if (_isDisposed == false)
-                        _updateStatusTimer.Change(_updateStatusTimerPeriod, _updateStatusTimerPeriod);
+                    lock (_updateStatusTimer)
+                    {
+                        if (_isDisposed == false)
+                            _updateStatusTimer.Change(_updateStatusTimerPeriod, _updateStatusTimerPeriod);
+                    }
                 }
-            }, null, TimeSpan.Zero, _updateStatusTimerPeriod);
+            }, null, Timeout.InfiniteTimeSpan, _updateStatusTimerPeriod);
+            _updateStatusTimer.Change(TimeSpan.Zero, _updateStatusTimerPeriod);
 
-            // Dispose the timer before setting the flag. A callback already running may still read
-            // _isDisposed, so the flag is what keeps it from re-arming a disposed timer.
+            // Set the flag and dispose the timer under the same lock. A callback already running
+            // reads _isDisposed under that lock, so the flag keeps it from re-arming a disposed timer.
             Closed += (s, e) =>
             {
-                _updateStatusTimer.Dispose();
-                _isDisposed = true;
+                lock (_updateStatusTimer)
+                {
+                    _isDisposed = true;
+                    _updateStatusTimer.Dispose();
+                }
             };
         }
 
