@@ -151,6 +151,9 @@ namespace ControlOverlays
         private async void debouncedApplyDesign_Elapsed(object sender, EventArgs e)
         {
             _debouncedApplyDesign.Stop();
+            var autoApplyToken = _autoApplyCanceller?.Token;
+            if (autoApplyToken == null)
+                return;
             try
             {
                 if (_data.StatsWindowOpen)
@@ -158,7 +161,7 @@ namespace ControlOverlays
                 _data.BusyStatus.IsCancelled = false;
                 // Runs with the canceller made when the change was queued; a later change cancels
                 // and replaces it, abandoning this run.
-                await Task.Run(() => applyContourDesign(_autoApplyCanceller.Token)).ConfigureAwait(false);
+                await Task.Run(() => applyContourDesign(autoApplyToken.Value)).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             { } // swallow
