@@ -1527,8 +1527,25 @@ namespace ControlOverlays
                                         // keep the user's section width and contour distance
                                         var oldSectionDistance = SelectedSweepProfile.Distance;
                                         var oldCenterCrown = SelectedSweepProfile.UserEnteredContourDistance;
+                                        var oldNodes = SelectedSweepProfile.Nodes.ToList();
                                         SelectedSweepProfile.Nodes.Clear();
-                                        JsonConvert.PopulateObject(jsonInput, SelectedSweepProfile);
+                                        try
+                                        {
+                                            JsonConvert.PopulateObject(jsonInput, SelectedSweepProfile);
+                                        }
+                                        catch
+                                        {
+                                            // put the previous nodes back so the section is not left empty
+                                            SelectedSweepProfile.Nodes.Clear();
+                                            foreach (var oldNode in oldNodes)
+                                            {
+                                                SelectedSweepProfile.Nodes.Add(oldNode);
+                                            }
+                                            SelectedSweepProfile.Distance = oldSectionDistance;
+                                            SelectedSweepProfile.UserEnteredContourDistance = oldCenterCrown;
+                                            DeselectAllNodes();
+                                            throw;
+                                        }
                                         SelectedSweepProfile.Distance = oldSectionDistance;
                                         SelectedSweepProfile.UserEnteredContourDistance = oldCenterCrown;
                                         //Must be placed last as something is calculating
@@ -2576,7 +2593,7 @@ namespace ControlOverlays
                         }
                         else
                         {
-                            currentNode.CurveLeft.ReplaceWith(curveType == CurveType.Bezier ? (ISweepCurve)new BezierCurveConstrained(currentNode.CurveRight) : new StraightCurve());
+                            currentNode.CurveLeft.ReplaceWith(curveType == CurveType.Bezier ? (ISweepCurve)new BezierCurveConstrained(currentNode.CurveLeft) : new StraightCurve());
                         }
                     }
                 }
