@@ -113,6 +113,7 @@ namespace ControlOverlays {
 						// inputs.
 						if (_data.Balance.IsVolumetric) goto case nameof(DamOverlay.AutoUpdateChanges);
 						_data.EarthWorks = _dirtStatsInputs.ProduceDirtStats(_data.Balance.CompactionRatio);
+						if (_cutsAndFills.Item1 == null) break;
 						_data.AnalysisInfo = _data.EarthWorks + "\n\n"+_data.CenterlineStats+"\n\n" + calculateWaterDepthStats();
                         break;
 					case nameof(DamOverlay.FreeBoard):
@@ -767,8 +768,8 @@ namespace ControlOverlays {
 				_data.BusyStatus.CancellationToken.ThrowIfCancellationRequested();
 				DispatcherHelper.RunOnUI(
 					async () => {
-						await refreshWaterModelAsync(_cutsAndFills);
 						showPreviewLayer(_data.ElevationLayers, availableData.SourceLayer, availableData.DesignRaster);
+						await refreshWaterModelAsync(_cutsAndFills);
 					}, DispatcherPriority.Background);
 				_data.RequiresUpdate = false;
 			} catch (NullReferenceException) {
