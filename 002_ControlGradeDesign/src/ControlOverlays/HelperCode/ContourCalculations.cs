@@ -127,7 +127,11 @@ namespace ControlOverlays.HelperCode
                     var startPoint = getFirstElevationPointFromSegment(raster, line[0], line[1]);
                     pointElev = raster.GetRasterValueClosestQuad(startPoint);
                 }
-                if (line.GetLineSegmentIndexFromDistance(horizontalDistance) < line.Count - 1)
+                if (pointElev == raster.NullValue)
+                {
+                    verticalDistance = horizontalDistance;
+                }
+                else if (line.GetLineSegmentIndexFromDistance(horizontalDistance) < line.Count - 1)
                 {
                     var endPoint = line.PointAtDistanceAlongLine(horizontalDistance);
 
@@ -158,6 +162,7 @@ namespace ControlOverlays.HelperCode
             // The kernel covers at least 2 cells. Example: width 5 over 2-unit cells gives
             // ceil(2.5) = 3.
             int kernelWidthSample = Math.Max(2, (int)Math.Ceiling(kernelWidth / rasterCellWidth));
+            var previousStartDistance = double.MinValue;
 
             foreach (var contour in contours)
             {
@@ -186,9 +191,6 @@ namespace ControlOverlays.HelperCode
                     else
                     {
                         var startElev = rasterStore.GetRasterValueClosestQuad(startLine[0]);
-                        // Reset for every contour, so pickNearbyContours always gets
-                        // double.MinValue here.
-                        var previousStartDistance = double.MinValue;
                         // Other contours that already have a left path, passed on as obstacles to
                         // avoid.
                         var contoursWithPaths = contours.Where(c => c.StartDistance != contour.StartDistance && (c.PathLeft?.Any() ?? false)).ToList();
