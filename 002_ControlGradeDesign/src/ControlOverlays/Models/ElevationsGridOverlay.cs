@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -656,9 +657,8 @@ namespace ControlOverlays.Models
                 eMean += elv.GridLayer.Stats.Mean;
                 eCt++;
             }
-            // If no layer passes the filters, eCt is 0 and the result is NaN (0.0 / 0) rather than
-            // 0.
-            return eMean / eCt;
+            // If no layer passes the filters, eCt is 0 and the result is 0.
+            return eCt == 0 ? 0 : eMean / eCt;
         }
 
         /// <summary>
@@ -990,9 +990,10 @@ namespace ControlOverlays.Models
                         throw new NotSupportedException($"Sorry! We don't support this here: {csvExportMode}");
                 }
 
-                // Numbers are formatted with the current culture; useCultureInvariantNumbers and
-                // includeHeaders are not read here, and no header row is written.
-                yield return string.Join(delimiter.ToString(), new[] { x, y }.Concat(els));
+                // Numbers use the current culture unless invariant numbers are requested;
+                // includeHeaders is not read here, and no header row is written.
+                var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+                yield return string.Join(delimiter.ToString(), new[] { x, y }.Concat(els).Select(v => v.ToString(culture)));
             }
         }
         #endregion
