@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
@@ -524,6 +525,10 @@ namespace ControlOverlays.Models {
             if (polyline == -1) {
                 return false;
             }
+            if (PolylineIndices.Count == 0) {
+                // Add polyline zero manually
+                PolylineIndices.Add(0);
+            }
             // Check if there are at least 2 vertices in the polyline after deleting one
             var firstIndex = PolylineIndices[polyline];
             var lastIndex = polyline < PolylineIndices.Count - 1 ? PolylineIndices[polyline + 1] - 1 : Vertices.Count - 1;
@@ -617,6 +622,10 @@ namespace ControlOverlays.Models {
             // segment.
             if (path.CountIsLesserThan(2)) {
                 return false;
+            }
+            // Earlier vertices without elevations get null values so the new values line up.
+            while (Values.Count < Vertices.Count) {
+                Values.Add(null);
             }
             PolylineIndices.Add(Vertices.Count);
             foreach (var point in path) {
@@ -977,7 +986,10 @@ namespace ControlOverlays.Models {
 
             // The header names longitude and latitude even in UTM mode, where the columns hold X
             // and Y.
-            yield return "Longitude,Latitude,Elevation (" + Units.CurrentLengthUnitAbbreviation() + ")";
+            if (includeHeaders) {
+                yield return "Longitude" + delimiter + "Latitude" + delimiter + "Elevation (" + Units.CurrentLengthUnitAbbreviation() + ")";
+            }
+            var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
             var polylinesCount = PolylineIndices.Count;
             for (var polyline = 0; polyline < polylinesCount; polyline++) {
                 var firstIndex = PolylineIndices[polyline];
@@ -997,11 +1009,11 @@ namespace ControlOverlays.Models {
                     } else if (csvExportMode != CsvExportMode.UTM) {
                         throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
                     }
-                    // Numbers are formatted with the current culture.
-                    var res = vertex.X.ToString() + delimiter + vertex.Y.ToString();
+                    // Numbers use the current culture unless invariant numbers are requested.
+                    var res = vertex.X.ToString(culture) + delimiter + vertex.Y.ToString(culture);
                     if (value is not null) {
                         res += delimiter;
-                        res += Units.Meters2ChosenLengthUnits((double)value);
+                        res += Convert.ToString(Units.Meters2ChosenLengthUnits((double)value), culture);
                     }
                     yield return res;
                 }
