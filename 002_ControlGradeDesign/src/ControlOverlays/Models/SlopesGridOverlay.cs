@@ -15,6 +15,7 @@ using SharpKml.Dom;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Data;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -857,6 +858,14 @@ namespace ControlOverlays.Models
          bool includeHeaders = true, bool useCultureInvariantNumbers = false)
       {
          var zone = $"{UtmZone}{UtmNs}";
+         var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+         if (includeHeaders)
+         {
+            var headers = csvExportMode == CsvExportMode.GeographicWGS1984
+               ? new[] { "Longitude", "Latitude", "Angle", "Slope" }
+               : new[] { "Easting", "Northing", "Angle", "Slope" };
+            yield return string.Join(delimiter.ToString(), headers);
+         }
          double startLat = 0, startLon = 0;
          foreach (var location in GridPoints)
          {
@@ -887,8 +896,8 @@ namespace ControlOverlays.Models
             }
 
             // Column order is longitude or easting, then latitude or northing, then heading, then
-            // slope. No header row is written, and the numbers are formatted in the current
-            // culture.
+            // slope. A header row is written when asked for, and the numbers use the invariant
+            // culture when asked for.
             var values = new[]
             {
                startLon,
@@ -897,7 +906,7 @@ namespace ControlOverlays.Models
                slope
             };
 
-            yield return string.Join(delimiter.ToString(), values);
+            yield return string.Join(delimiter.ToString(), values.Select(v => v.ToString(culture)));
          }
       }
 
