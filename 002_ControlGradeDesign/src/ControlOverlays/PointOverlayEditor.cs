@@ -349,7 +349,7 @@ namespace ControlOverlays
         text.Size = OverlayEditor.PointsToUnits(pointLabel.TextSize);
         // The label sits half its own height plus half the symbol size plus 4 away from the point,
         // so text never overlaps the symbol; e.g. text 10 and symbol 6 give 5 + 3 + 4 = 12.
-        text.Offset = text.Size / 2 + pointLabel.SymbolSize / 2 + 4;
+        text.Offset = text.Size / 2 + OverlayEditor.PointsToUnits(pointLabel.SymbolSize) / 2 + 4;
         // update shape
         var shape = _symbolShapes[collectionIdx] as ShapePoint;
         shape.Center = pointLabel.Location;
