@@ -1432,7 +1432,7 @@ namespace ControlOverlays.SurfaceDesign
 			{
 				_designParameters.LPSolveSelected = true;
 				var attempt = CreateOmniFitDesign(formatOutputName(_currentFirstDonor), _designParameters, part, _data.BusyStatus.ProgressChangedEventHandler, _data.BusyStatus.CancellationToken);
-				part.ResultLayer.DisplayName = formatOutputName(_currentFirstDonor);
+				if (attempt) { part.ResultLayer.DisplayName = formatOutputName(_currentFirstDonor); }
 				var result = MessageBoxResult.OK;
 				// A solution that is not the best can still be kept if the user confirms.
 				if (attempt && !part.Best) { result = MessageBoxHelper.Show("A partially optimized solution was found, would you like to keep it?", "Incomplete OmniFit", MessageBoxButton.OKCancel, MessageBoxImage.Information); }
@@ -2267,6 +2267,10 @@ namespace ControlOverlays.SurfaceDesign
 			// The preliminary pass fits across the slope, 90° from the main direction, using a
 			// band of ±|SlopeMinimum|. Its result then feeds the main pass.
 			var dir = preliminary ? AngleCalcs.AngleAdd(stripParameters.SlopeDirection, 90) : stripParameters.SlopeDirection;
+			// Each sequential step turns the direction by one interval. CountCurrent is reset
+			// per part by processDesignQueueWith.
+			if (!preliminary && dps.SequentialAdjustment != null && dps.SequentialAdjustment.IsEnabled)
+				dir = AngleCalcs.AngleAdd(dps.SequentialAdjustment.StartDirection, dps.SequentialAdjustment.Interval * dps.SequentialAdjustment.CountCurrent);
 			var minSlope = preliminary ? -1 * Math.Abs(stripParameters.SlopeMinimum) : stripParameters.SlopeMinimum;
 			var maxSlope = preliminary ? Math.Abs(stripParameters.SlopeMinimum) : stripParameters.SlopeMaximum;
 			var multiplier = 1;
@@ -2341,9 +2345,6 @@ namespace ControlOverlays.SurfaceDesign
 
 			if (dps.SequentialAdjustment != null && dps.SequentialAdjustment.IsEnabled)
 			{
-				// Each sequential step turns the direction by one interval. CountCurrent is reset
-				// per part by processDesignQueueWith.
-				dir = AngleCalcs.AngleAdd(dps.SequentialAdjustment.StartDirection, dps.SequentialAdjustment.Interval * dps.SequentialAdjustment.CountCurrent);
 				// Repeats on its own output until Count runs are done, each run replacing the
 				// part's grid.
 				if (dps.SequentialAdjustment.CountCurrent < dps.SequentialAdjustment.Count - 1 && result.DirectionalStripsOfBestFitGrid != null)
