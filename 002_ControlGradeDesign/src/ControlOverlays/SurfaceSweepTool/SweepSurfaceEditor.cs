@@ -570,7 +570,10 @@ namespace ControlOverlays.SurfaceSweepTool
       // The layer is removed only while its name still matches the one it was given here, which
       // means renaming it in the layer list keeps it out of this cleanup.
       if (_guidesLayer != null && _guidesLayer.DisplayName == _guidesLayerDisplayName)
+      {
         _data.OverlayLayers.Remove(_guidesLayer);
+        _data.createdDesignSurfaces.Remove(_guidesLayer);
+      }
 
       _guidesLayer = null;
       _guidesLayerDisplayName = null;
@@ -776,6 +779,7 @@ namespace ControlOverlays.SurfaceSweepTool
         // This flag stops SelectedSurface changes and Update from starting another apply while
         // this one runs.
         _data.IsApplyingUpdates = true;
+        var appliedState = _data.GetGeometryStateTyped();
         (_data.DesignRaster,_applyLinesClone, _applyResultsSummaries) = await Task.Run(
           () => ApplyDesign(lines, _data.SelectedSurfaceRaster, _data.CutOnly, _data.Balance.CompactionRatio, _data.Balance.CompactionRatioEffective, _data.Balance.ImportExportCubicMetersEffective, progressChanged, cancellationToken)
         );
@@ -787,7 +791,7 @@ namespace ControlOverlays.SurfaceSweepTool
           showPreviewLayer(_data.ElevationLayers, _data.SelectedSurface, _data.DesignRaster);
         });
 
-        _data.previewedState = _data.GetGeometryStateTyped();
+        _data.previewedState = appliedState;
         _data.RefreshRequiresUpdate();
       }
       catch (OperationCanceledException) { }
