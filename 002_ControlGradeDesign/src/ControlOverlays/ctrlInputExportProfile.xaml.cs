@@ -296,13 +296,13 @@ namespace ControlOverlays
             {
                 double distance = sweepProfile.Distance;
                 // The profile distance goes to the converter unchanged. With no converter it is
-                // plotted as stored.
-                double convertedDistance = DistanceConverter == null ? distance : DistanceConverter(distance, InputContour);
+                // converted to the chosen length unit.
+                double convertedDistance = DistanceConverter == null ? Units.Meters2ChosenLengthUnits(distance) : DistanceConverter(distance, InputContour);
 
                 ProfileModel.Annotations.Add(new LineAnnotation()
                 {
                     X = convertedDistance,
-                    Type = LineAnnotationType.Horizontal,
+                    Type = LineAnnotationType.Vertical,
                     Text = sweepProfile.Name,
                     Color = OxyColors.Gold,
                     Tag = "PROFILEANNOTATION"
