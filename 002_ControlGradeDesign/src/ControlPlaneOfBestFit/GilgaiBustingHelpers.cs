@@ -66,9 +66,9 @@ namespace ControlPlaneOfBestFit
 					if (DepressionFiller.EliminateFlatRunClumps(raster))
 					{
 						reportProgress?.Invoke(null, new ProgressChangedEventArgs(0, @"Finding depressions"));
-						// The grid filled here is not stored; the clumps below are found against
-						// the filledGrid from before flat elimination.
-						DepressionFiller.FillDepressions(raster, reportProgress);
+						// The grid filled here replaces filledGrid; the clumps below are found against
+						// the fill from after flat elimination.
+						filledGrid = DepressionFiller.FillDepressions(raster, reportProgress);
 						(errorMessage, depressions) = DepressionFiller.GetDepressionsClumps(raster, filledGrid, reportProgress);
 					}
 				}
