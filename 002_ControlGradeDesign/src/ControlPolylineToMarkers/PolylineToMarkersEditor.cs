@@ -46,6 +46,7 @@ namespace ControlPolylineToMarkers
 			// Written on the worker thread and read in the completion handler, which runs after
 			// DoWork has finished.
 			List<List<XYZPoint>>? result = null!;
+			_worker?.CancelAsync();
 			var                   worker = new BackgroundWorker {WorkerReportsProgress = true, WorkerSupportsCancellation = true};
 			data.BusyStatus.ShowBusyIndicator         = true;
 			data.BusyStatus.BusyIndicatorProgressValue = 0;
@@ -70,6 +71,8 @@ namespace ControlPolylineToMarkers
 			};
 			worker.RunWorkerCompleted += (sender, e) =>
 			{
+				// A run that has been replaced by a newer one leaves the overlay to that run.
+				if (!ReferenceEquals(_worker, worker)) return;
 				data.BusyStatus.ShowBusyIndicator = false;
 				_worker                          = null;
 
