@@ -38,6 +38,7 @@ namespace ControlPolylineToPolygon
 			var data = Layer as PolylineToPolygonData;
 
 			// polygons update during editing
+			_worker?.CancelAsync();
 			Clear();
 			data!.ResultPolygonOverlay = null;
 
@@ -57,6 +58,7 @@ namespace ControlPolylineToPolygon
 			};
 			worker.RunWorkerCompleted += (sender, e) =>
 			{
+				if (!ReferenceEquals(_worker, worker)) return;
 				data.BusyStatus.ShowBusyIndicator = false;
 				_worker = null;
 
