@@ -1179,8 +1179,7 @@ namespace ControlProfile
             double v1val;
             // If one end falls outside the valid range, it is replaced by the centre point. This
             // halves the baseline instead of dropping the sample. If both ends are replaced, p1
-            // and p2 are the same point, the distance is 0, and the result is a non-finite value
-            // instead of null.
+            // and p2 are the same point, the distance is 0, and the result is null.
             if (v1 >= min && v1 <= max)
             {
                 p1 = front;
@@ -1207,7 +1206,8 @@ namespace ControlProfile
 
             // The slope is a percentage of rise over horizontal distance. Example: a 0.5
             // difference over 10 units gives 5.
-            return 100.0 * (v1val - v2val) / CommonLib.HelperCode.GeoCalcs.Distance(p1, p2);
+            var baseline = CommonLib.HelperCode.GeoCalcs.Distance(p1, p2);
+            return baseline > 0 ? 100.0 * (v1val - v2val) / baseline : (double?)null;
         }
 
         // ApplySavitzky-Golay filter
