@@ -11,6 +11,7 @@ using OxyPlot.Wpf;
 using Shapes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -617,15 +618,15 @@ namespace ControlProfile
                 // count stays fixed either way.
                 if (pointValues1.Value != null)
                 {
-                    value1 = Units.Meters2ChosenLengthUnits(pointValues1.Value.Value).ToString();
-                    slope1 = pointSlope1.Value.ToString();
+                    value1 = Units.Meters2ChosenLengthUnits(pointValues1.Value.Value).ToString(CultureInfo.InvariantCulture);
+                    slope1 = pointSlope1.Value?.ToString(CultureInfo.InvariantCulture) ?? "";
                 }
 
-                csv.Append(coords.X);
+                csv.Append(coords.X.ToString(CultureInfo.InvariantCulture));
                 csv.Append(",");
-                csv.Append(coords.Y);
+                csv.Append(coords.Y.ToString(CultureInfo.InvariantCulture));
                 csv.Append(",");
-                csv.Append(distance);
+                csv.Append(distance.ToString(CultureInfo.InvariantCulture));
                 csv.Append(",");
                 csv.Append(value1);
                 csv.Append(",");
@@ -637,8 +638,8 @@ namespace ControlProfile
                     var pointSlope2 = _distancesAndSlopes2[i];
                     if (pointValues2.Value != null)
                     {
-                        value2 = Units.Meters2ChosenLengthUnits(pointValues2.Value.Value).ToString();
-                        slope2 = pointSlope2.Value.ToString();
+                        value2 = Units.Meters2ChosenLengthUnits(pointValues2.Value.Value).ToString(CultureInfo.InvariantCulture);
+                        slope2 = pointSlope2.Value?.ToString(CultureInfo.InvariantCulture) ?? "";
                     }
 
                     csv.Append(",");
