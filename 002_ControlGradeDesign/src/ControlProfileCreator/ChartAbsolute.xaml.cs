@@ -89,13 +89,14 @@ namespace ControlProfileCreator
                 {
                     valueAxis2.Location = AxisLocation.Right;
                     valueAxis2.Visibility = Visibility.Visible;
+                    valueAxis2.Width = double.NaN;
                 }
                 else
                 {
                     valueAxis2.Location = AxisLocation.Left;
                     valueAxis2.Visibility = Visibility.Hidden;
                     // The Hidden axis still takes layout space, so its width is forced to 0. It is
-                    // never restored when separate axes are turned back on.
+                    // set back to automatic when separate axes are turned back on.
                     valueAxis2.Width = 0;
                 }
 
