@@ -785,7 +785,7 @@ namespace ControlProfileCreator
                         sb.Append("," + ProfileAB.Layer2Name + "," + ProfileAB.Layer2Name + " Slope");
                     sb.AppendLine();
 
-                    // Rows follow layer 1's kept samples. Other lists are read at the same index.
+                    // Rows follow layer 1's kept samples. Other lists are matched by distance.
                     for (int i = 0; i < ProfileAB.DistancesAndValues1.Count; i++)
                         {
                         var location = GeoCalcs.MovePoint(ProfileAB.PointA, ProfileAB.AngleAB, ProfileAB.DistancesAndValues1[i].X);
@@ -796,10 +796,13 @@ namespace ControlProfileCreator
                         // The UTM zone and hemisphere come from the first raster in the list,
                         // whichever layers are selected.
                         Point locationLl = CoordsConvert.ConvertUtmToLl(location, RasterStores[0].Item2.UTMZone.ToString() + RasterStores[0].Item2.UTMNS);
-                        sb.Append(locationLl.X + "," + locationLl.Y + "," + distance + "," + ProfileAB.DistancesAndValues1[i].Y + "," + ProfileAB.DistancesAndSlopes1[i].Y);
+                        sb.Append(locationLl.X + "," + locationLl.Y + "," + distance + "," + Units.Meters2ChosenLengthUnits(ProfileAB.DistancesAndValues1[i].Y) + "," + valueAtDistance(ProfileAB.DistancesAndSlopes1, ProfileAB.DistancesAndValues1[i].X));
 
                         if (ProfileAB.DistancesAndValues2 != null && ProfileAB.DistancesAndValues2.Count > 0)
-                            sb.Append("," + Units.Meters2ChosenLengthUnits(ProfileAB.DistancesAndValues2[i].Y) + "," + (ProfileAB.DistancesAndSlopes2[i].Y));
+                            {
+                            double? value2 = valueAtDistance(ProfileAB.DistancesAndValues2, ProfileAB.DistancesAndValues1[i].X);
+                            sb.Append("," + (value2.HasValue ? Units.Meters2ChosenLengthUnits(value2.Value).ToString() : string.Empty) + "," + valueAtDistance(ProfileAB.DistancesAndSlopes2, ProfileAB.DistancesAndValues1[i].X));
+                            }
                         sb.AppendLine();
                         }
 
@@ -817,6 +820,16 @@ namespace ControlProfileCreator
                         }
                     }
                 }
+            }
+
+        private static double? valueAtDistance(ObservableCollection<Point> points, double distance)
+            {
+            foreach (var p in points)
+                {
+                if (p.X == distance)
+                    return p.Y;
+                }
+            return null;
             }
         #endregion
 
