@@ -59,7 +59,7 @@ namespace ControlProfileCreator
         public double MinimumY
             {
             get { return _minimumY; }
-            set { setValue<double>(ref _minimumY, value); }
+            set { setValue<double>(ref _minimumY, value); this.onPropertyChanged("MinimumY2"); }
             }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace ControlProfileCreator
         public double MaximumY
             {
             get { return _maximumY; }
-            set { setValue<double>(ref _maximumY, value); }
+            set { setValue<double>(ref _maximumY, value); this.onPropertyChanged("MaximumY2"); }
             }
 
         /// <summary>
@@ -147,6 +147,7 @@ namespace ControlProfileCreator
                     {
                     slopeAxis2.Location = AxisLocation.Right;
                     slopeAxis2.Visibility = Visibility.Visible;
+                    slopeAxis2.Width = double.NaN;
                     }
                 else
                     {
