@@ -159,6 +159,9 @@ namespace ControlRegionBlending
 								$"We achieved {biggestSlope:N2}%." + Environment.NewLine + "You can resume by clicking apply again.");
 							break;
 					}
+					// A cancelled run has no grid: the earlier preview and its Apply state stay.
+					if (updatedGrid == null)
+						return;
 					_data.CanApply = showUnlockDialog;
 					if (showUnlockDialog)
 					{
