@@ -70,7 +70,7 @@ namespace ControlWettingFront
         }
         private void createWettingFrontCommandCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = true;
+            e.CanExecute = SurfaceExists || (RasterStores != null && RasterStores.Count > 0);
         }
         #endregion
 
