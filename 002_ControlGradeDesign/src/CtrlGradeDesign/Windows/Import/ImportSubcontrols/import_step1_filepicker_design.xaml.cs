@@ -440,6 +440,12 @@ namespace CtrlGradeDesign.Windows.Import.ImportSubcontrols
                 MessageBoxHelper.ShowNonblocking(_("Unable to open the file, as ran out of memory during operation."));
                 Warning = _("Error reading file");
             }
+            catch (Exception ex)
+            {
+                Telemetry.TrackException(ex);
+                MessageBoxHelper.ShowNonblocking(ex.Message);
+                Warning = _("Error reading file");
+            }
 
         }
 
