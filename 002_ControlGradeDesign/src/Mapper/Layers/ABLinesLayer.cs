@@ -64,6 +64,8 @@ namespace Mapper.Layers
 
         private void aBLinesLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new Mapper.HelperCode.CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), ViewCoordinatesReal, UpHeading);
             updateABLines();
         }
 
@@ -101,12 +103,10 @@ namespace Mapper.Layers
                 if (_viewCoordinatesReal != value)
                 {
                     _viewCoordinatesReal = value;
-                    // The converter captures the current size and UpHeading. Callers must set
-                    // UpHeading before the view, as Update does.
-                    _coordConverter = new Mapper.HelperCode.CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), ViewCoordinatesReal, UpHeading);
-
-
                 }
+                // The converter captures the current size and UpHeading. Callers must set
+                // UpHeading before the view, as Update does.
+                _coordConverter = new Mapper.HelperCode.CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), ViewCoordinatesReal, UpHeading);
 
             }
         }
@@ -132,8 +132,8 @@ namespace Mapper.Layers
         {
             get
             {
-                // An empty list means no boundary is set. It falls back to the AOI rectangle, or
-                // to the view when there is no AOI, and caches the result.
+                // An empty list means no boundary is set. It falls back to the AOI rectangle, which
+                // is cached, or to the current view when there is no AOI.
                 if (_boundaryCoordinatesReal.Count == 0)
                 {
                     if (AOICoordinatesReal != Rect.Empty)
@@ -148,7 +148,7 @@ namespace Mapper.Layers
                     }
                     else
                     {
-                        _boundaryCoordinatesReal = new()
+                        return new List<Point>()
                         {
                             new Point(ViewCoordinatesReal.X, ViewCoordinatesReal.Y),
                             new Point(ViewCoordinatesReal.X, ViewCoordinatesReal.Y + ViewCoordinatesReal.Height),
