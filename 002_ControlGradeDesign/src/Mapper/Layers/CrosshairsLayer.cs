@@ -34,6 +34,8 @@ namespace Mapper.Layers
 
         private void crosshairsLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), ViewCoordinatesReal, UpHeading);
             updateCrosshairLocation();
         }
 
@@ -80,10 +82,13 @@ namespace Mapper.Layers
         public void Update(System.Windows.Rect viewCoordinatesReal, Point crosshairCoordinatesReal, double upHeading)
         {
             this.UpHeading = upHeading;
-            // The view is set before the crosshair point so the redraw uses the new converter. If
-            // the point is unchanged, nothing redraws here until the next size change.
+            // The view is set before the crosshair point so the redraw uses the new converter. The
+            // converter is rebuilt for the heading and the crosshair is always redrawn here.
             this.ViewCoordinatesReal = viewCoordinatesReal;
-            this.CrosshairCoordinatesReal = crosshairCoordinatesReal;
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), ViewCoordinatesReal, UpHeading);
+            _crosshairCoordinatesReal = crosshairCoordinatesReal;
+            updateCrosshairLocation();
         }
 
 
