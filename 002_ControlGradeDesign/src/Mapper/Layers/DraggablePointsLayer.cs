@@ -112,7 +112,12 @@ namespace Mapper.Layers
         }
 
         /// <summary>Updates the map when the size of the window changes, such as when the window is maximized.</summary>
-        private void layer_SizeChanged(object sender, SizeChangedEventArgs e) { updatePointsByFullRedraw(); }
+        private void layer_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            updatePointsByFullRedraw();
+        }
 
         /// <summary>
         /// Which direction is up when displaying the map. This is to enable map rotations.
@@ -133,12 +138,11 @@ namespace Mapper.Layers
                 if (_viewCoordinatesReal != value)
                 {
                     _viewCoordinatesReal = value;
-                    // The converter captures ActualWidth, ActualHeight and UpHeading at this
-                    // moment. If the view rectangle is unchanged, it is not rebuilt, so a new
-                    // UpHeading or layer size alone does not reach it. That is why Update sets
-                    // UpHeading before this property.
-                    _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
+                // The converter captures ActualWidth, ActualHeight and UpHeading at this
+                // moment and is rebuilt on every assignment. That is why Update sets
+                // UpHeading before this property.
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             }
         }
 
@@ -534,6 +538,10 @@ namespace Mapper.Layers
                         if (PointsAreDraggable)
                         {
                             customPoly.Cursor = dp.DragCursor;
+                            customPoly.MouseDown -= dragPoint_MouseDown;
+                            customPoly.MouseUp -= dragPoint_MouseUp;
+                            customPoly.MouseMove -= dragPoint_MouseMove;
+                            customPoly.LostMouseCapture -= dragPoint_LostMouseCapture;
                             customPoly.MouseDown += dragPoint_MouseDown;
                             customPoly.MouseUp += dragPoint_MouseUp;
                             customPoly.MouseMove += dragPoint_MouseMove;
