@@ -75,8 +75,8 @@ namespace Mapper.Layers
                 if (_viewCoordinatesReal != value)
                 {
                     _viewCoordinatesReal = value;
-                    // Like the point layer, the converter is built only when the rectangle
-                    // changes. UpHeading and the size are captured at that moment.
+                    // The converter is built here when the rectangle changes, and rebuilt before
+                    // each redraw so later heading and size changes are picked up.
                     _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
             }
@@ -105,6 +105,7 @@ namespace Mapper.Layers
             // Resizes before the first view rectangle is set do nothing.
             if (_coordConverter == null)
                 return;
+            _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), _viewCoordinatesReal, UpHeading);
 
             List<Point> inspectionAreaCoordinatesPixel = new List<Point>();
 
