@@ -27,6 +27,7 @@ namespace Mapper.Layers
 		private readonly StreamGeometry _geometry = new StreamGeometry();
 
 		private Rect _viewCoordinatesReal = Rect.Empty;
+		private double _converterUpHeading;
 
 		public MeasurementLayer(string name)
 		{
@@ -69,6 +70,10 @@ namespace Mapper.Layers
 
 		void measurementLayer_SizeChanged(object sender, SizeChangedEventArgs e)
 		{
+			if (!_viewCoordinatesReal.IsEmpty)
+			{
+				rebuildCoordConverter();
+			}
 			updateMeasurementLocation();
 		}
 
@@ -177,7 +182,7 @@ namespace Mapper.Layers
 
 		/// <summary>
 		/// Set this before ViewCoordinatesReal, because the converter captures the heading only
-		/// when the view rectangle changes.
+		/// when the view rectangle is set.
 		/// </summary>
 		public double UpHeading { get; set; }
 
@@ -187,14 +192,20 @@ namespace Mapper.Layers
 			get { return _viewCoordinatesReal; }
 			set
 			{
-				if (_viewCoordinatesReal != value)
+				if (_viewCoordinatesReal != value || _converterUpHeading != UpHeading)
 				{
 					_viewCoordinatesReal = value;
-					// The converter captures ActualWidth, ActualHeight and UpHeading only here. A
-					// heading change alone, with the same rectangle, keeps the old converter.
-					_coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+					// The converter captures ActualWidth, ActualHeight and UpHeading here and
+					// when the layer is resized.
+					rebuildCoordConverter();
 				}
 			}
+		}
+
+		private void rebuildCoordConverter()
+		{
+			_converterUpHeading = UpHeading;
+			_coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
 		}
 
 		/// <summary> Measured distances in fieldCoordinates (real world coordinates). </summary>
