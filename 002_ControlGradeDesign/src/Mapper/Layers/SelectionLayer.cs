@@ -24,6 +24,7 @@ namespace Mapper.Layers
         private readonly StreamGeometry _geometry = new StreamGeometry();
 
         private Rect _viewCoordinatesReal = Rect.Empty;
+        private double _converterUpHeading;
 
 
         public SelectionLayer(string name)
@@ -57,6 +58,10 @@ namespace Mapper.Layers
 
         void selectionLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+            {
+                _coordConverter = new CoordConverter(new Rect(0, 0, e.NewSize.Width, e.NewSize.Height), ViewCoordinatesReal, _converterUpHeading);
+            }
             updateSelectionLocation();
         }
 
@@ -68,7 +73,7 @@ namespace Mapper.Layers
 
         /// <summary>
         /// Must be set before ViewCoordinatesReal. The converter is rebuilt only when the view
-        /// rectangle changes.
+        /// rectangle or the heading changes.
         /// </summary>
         public double UpHeading { get; set; }
 
@@ -78,9 +83,10 @@ namespace Mapper.Layers
             get { return _viewCoordinatesReal; }
             set
             {
-                if (_viewCoordinatesReal != value)
+                if (_viewCoordinatesReal != value || _converterUpHeading != UpHeading)
                 {
                     _viewCoordinatesReal = value;
+                    _converterUpHeading = UpHeading;
                     // Pixel size is taken from ActualWidth and ActualHeight at this moment, so a
                     // zero-size layer gives a converter built on a 0x0 rectangle.
                     _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
