@@ -23,6 +23,7 @@ namespace Mapper.Layers
         private List<List<Point>> _drawPathCoordinatesReal;
 
         private Rect _viewCoordinatesReal = Rect.Empty;
+        private double _converterUpHeading;
 
 
         public VectorLayer(string name)
@@ -40,6 +41,10 @@ namespace Mapper.Layers
 
         void vectorLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+            {
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            }
             updateDrawPathLocation();
         }
 
@@ -87,11 +92,12 @@ namespace Mapper.Layers
             get { return _viewCoordinatesReal; }
             set
             {
-                if (_viewCoordinatesReal != value)
+                if (_viewCoordinatesReal != value || _converterUpHeading != UpHeading)
                 {
                     _viewCoordinatesReal = value;
                     // The converter, built from the current size and heading, is replaced only
-                    // when the view rectangle changes.
+                    // when the view rectangle or heading changes.
+                    _converterUpHeading = UpHeading;
                     _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
             }
