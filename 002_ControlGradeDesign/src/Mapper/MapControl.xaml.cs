@@ -1275,8 +1275,9 @@ namespace Mapper
               location_Pixel = e.GetPosition(gridView),
               location_Real = currPointD,
               InspectionType = "InspectBox",
-              Rectangle_Real = new Rect(_inspectBoxPinPoint,
-                new Size(currPointD.X - _inspectBoxPinPoint.X, _inspectBoxPinPoint.Y - currPointD.Y))
+              Rectangle_Real = new Rect(
+                new Point(Math.Min(currPointD.X, _inspectBoxPinPoint.X), Math.Max(currPointD.Y, _inspectBoxPinPoint.Y)),
+                new Size(Math.Abs(currPointD.X - _inspectBoxPinPoint.X), Math.Abs(_inspectBoxPinPoint.Y - currPointD.Y)))
             };
             if (Keyboard.GetKeyStates(Key.LeftCtrl) == KeyStates.Down ||
                 Keyboard.GetKeyStates(Key.RightCtrl) == KeyStates.Down)
@@ -2347,7 +2348,7 @@ namespace Mapper
             double latitudeValueOfCurrentRow=latD1-(pixelWidthInDegrees*x) -(pixelWidthInDegrees/2);
             for(int y=0;y<newImageHeightInPixels;y++)
             {
-              Point utmPoint = CoordsConvert.ConvertLlToUtm(new Point(lonD2+(pixelHeightInDegrees*y)+(pixelHeightInDegrees/2), latitudeValueOfCurrentRow), UTMZone,"");
+              Point utmPoint = CoordsConvert.ConvertLlToUtm(new Point(lonD1+(pixelHeightInDegrees*y)+(pixelHeightInDegrees/2), latitudeValueOfCurrentRow), UTMZone,"");
               //transform latitude and longitude to pixel xy values
               int imageX = (int)Math.Round((pixelData.PixelWidth * (utmPoint.X - tlX) / imageDeltaY), 0,  MidpointRounding.AwayFromZero);
               int imageY = (int)Math.Round((pixelData.PixelHeight * (tlY - utmPoint.Y) / imageDeltaX), 0, MidpointRounding.AwayFromZero);
