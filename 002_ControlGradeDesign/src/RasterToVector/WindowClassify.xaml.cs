@@ -204,8 +204,9 @@ namespace RasterToVector
                 histogramClassLine.UpdateLayout();
                 // This replaces the whole collection instead of adding to it, so bindings and
                 // PropertyChanged see one change. ClassBreaks is not in the classify switch, so
-                // zones are not rebuilt here.
+                // zones are rebuilt here directly.
                 this.ClassBreaks = new ObservableCollection<double>(breaks);
+                this.PrescriptionInfo = ImportExportLib.Shapefile_Prescription_Export.CreateZones(this.CurrentRasterStore, ClassBreaks);
             }
         }
 
@@ -525,6 +526,7 @@ namespace RasterToVector
             }
 
             this.ClassBreaks = new ObservableCollection<double>(newManualBreaks);
+            this.PrescriptionInfo = ImportExportLib.Shapefile_Prescription_Export.CreateZones(this.CurrentRasterStore, ClassBreaks);
         }
 
         private void setClasslines()
@@ -561,8 +563,8 @@ namespace RasterToVector
         private static void prescriptionInfoList_PropertyChanged(DependencyObject dobj, DependencyPropertyChangedEventArgs e)
         {
             // Lines are built only on the first assignment of PrescriptionInfo, once the chart
-            // exists. Later redraws come from chartHistogram_SizeChanged or from direct edits of
-            // the Classline grid.
+            // exists. Later redraws come from chartHistogram_SizeChanged, from classify when it
+            // recomputes breaks, or from direct edits of the Classline grid.
             if (e.OldValue == null)//if this is the first time through.
             {
                 ((WindowClassify)dobj).setClasslines();
@@ -602,6 +604,7 @@ namespace RasterToVector
             {
                 var breaks = ImportExportLib.Shapefile_Prescription_Export.FindClassBreaks(CurrentRasterStore, ClassificationMethod, IntervalForStdDev, NumClassesForEqualInterval, NumClassesForEqualArea);
                 ClassBreaks = breaks.ToObservable();
+                setClasslines();
             }
             // Zones are rebuilt from ClassBreaks on every call, even when the breaks themselves
             // were kept.
