@@ -942,6 +942,11 @@ namespace ControlLayerManagement.Models
                 }
             });
 
+            if (!newGrid)
+            {
+                mergedSerializableLayer.Grid = g;
+            }
+
             // A layer is returned only when a new, larger grid was built. The in-place path
             // returns null, which the Merge wrappers report as false.
             if (newGrid)
@@ -2497,6 +2502,7 @@ namespace ControlLayerManagement.Models
                     }
                 }
             }
+            GridLayer.Grid = grid;
         }
 
         public void WarpSurface(System.Windows.Point[] warpControlPoints, double[] warpOffsets, RadialBasisFunctions rbf, double compactionRatio, bool ignoreSelection = true)
@@ -2632,7 +2638,7 @@ namespace ControlLayerManagement.Models
             var utmExtent = GridLayer.Envelope;
             var utmZone = GridLayer.UtmZone;
             var utmZoneStr = $"{GridLayer.UtmZone}{GridLayer.UtmNS}";
-            BitmapSource srcBitmap = ElevationBitmap;
+            BitmapSource srcBitmap = ElevationBitmap ?? createAndSetElevationBitmap();
             // srcStride is bytes per pixel, and srcSize is the byte length of one row.
             var srcStride = (srcBitmap.Format.BitsPerPixel + 7) / 8;
             var srcSize = srcStride * srcBitmap.PixelWidth;
