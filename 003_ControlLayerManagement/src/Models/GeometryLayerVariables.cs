@@ -652,7 +652,7 @@ namespace ControlLayerManagement.Models
 					if (areEqual(point1, point2))
 					{
 						int oldIndex = j;
-						int newIndex = i;
+						int newIndex = oldNewVertices.TryGetValue(i, out int target) ? target : i;
 						// If j was already redirected, it keeps its first target, so a chain of
 						// near-equal points ends at one surviving index.
 						if (oldNewVertices.ContainsKey(j))
@@ -680,6 +680,7 @@ namespace ControlLayerManagement.Models
 			// Clone those that changed for restoring (because Optimize returns true if polygon was optimized,
 			// but the original polygon data has been modified)
 			List<(RegionPolygon Original, RegionPolygon Backup)> optimizedPolyBackup = new();
+			List<RegionPolygon> polygonOrder = new(Polygons);
 			foreach (RegionPolygon polygon in Polygons)
 			{
 				RegionPolygon clone = polygon.Clone();
@@ -707,7 +708,7 @@ namespace ControlLayerManagement.Models
 				// Restore optimized
 				foreach ((RegionPolygon optimized, RegionPolygon backup) in optimizedPolyBackup)
 				{
-					Polygons.Add(backup);
+					Polygons.Insert(polygonOrder.IndexOf(optimized), optimized);
 				}
 				// Restore old vertex indices
 				vertexSwaps.Reverse();
