@@ -1124,9 +1124,9 @@ namespace TrackMap3D
 
                 if (e.Action == NotifyCollectionChangedAction.Reset)
                 {
-                    // A Reset on a list that was empty before does nothing here. New items then
-                    // appear on the canvas only through later Add events.
-                    if (clickableElementsClone?.Any() == true)
+                    // On a Reset the shapes of the previous items are replaced by those of the
+                    // current items, also when the list was empty before.
+                    if (clickableElementsClone != null)
                     {
                         // Remove the shapes of the previous items
                         foreach (var element in clickableElementsClone)
@@ -1225,7 +1225,7 @@ namespace TrackMap3D
         /// <summary>
         /// Builds a new Grid3d for the given grid. Coordinates inside the scene are relative to the
         /// extent's lower left corner, which becomes SceneOrigin. The texture is made before the
-        /// Grid3d, so ZMin and ZMax still read from the previous grid at that point.
+        /// Grid3d, so its colour range is taken from the given grid itself.
         /// </summary>
         public void SetGrid(double[,] grid, Rect extent, double nullValue,
             CreateTextureOptions autoCreateTexture = CreateTextureOptions.Automatically,
@@ -1233,8 +1233,9 @@ namespace TrackMap3D
         {
             GridExtent = extent;
 
+            getGridZRange(grid, nullValue, out var gridZMin, out var gridZMax);
             ElevationTexture = autoCreateTexture == CreateTextureOptions.Automatically
-                ? CreateElevationBitmap(grid, nullValue, zMin: ZMin, zMax: ZMax)
+                ? CreateElevationBitmap(grid, nullValue, zMin: gridZMin, zMax: gridZMax)
                 : null;
 
             var arrayToShow = // side effect: the array is copied to a new array
@@ -1523,6 +1524,18 @@ namespace TrackMap3D
                 ColorTablesLib.SelectedContinuousColorTable(),
                 RasterDataTypes.Float,
                 true);
+        }
+
+        private static void getGridZRange(double[,] grid, double nullValue, out double zMin, out double zMax)
+        {
+            zMin = double.MaxValue;
+            zMax = double.MinValue;
+            foreach (var value in grid)
+            {
+                if (value == nullValue || double.IsNaN(value)) continue;
+                if (value < zMin) zMin = value;
+                if (value > zMax) zMax = value;
+            }
         }
 
         /// <summary>
@@ -1944,7 +1957,10 @@ namespace TrackMap3D
 
                 // The target is kept in UTM, with the user offset, so checkOverlayCoverage and
                 // later zooms use the point actually looked at.
-                _cameraTarget = new Point(utmPosition1.X + _3dViewOffsetX, utmPosition1.Y + _3dViewOffsetY);
+                if (AutoPan3d)
+                {
+                    _cameraTarget = new Point(utmPosition1.X + _3dViewOffsetX, utmPosition1.Y + _3dViewOffsetY);
+                }
 
                 control3dViewer.CameraPosition = cameraPosition3d;
                 control3dViewer.CameraLookDirection = cameraLookDirection;
@@ -3392,8 +3408,8 @@ namespace TrackMap3D
 
             double offsetX = selectionCenter.X - screenRectCenter.X;
             double offsetY = selectionCenter.Y - screenRectCenter.Y;
-            double newCameraPositionX = offsetX * _pixelSize2d;
-            double newCameraPositionY = -offsetY * _pixelSize2d;
+            double newCameraPositionX = control3dViewer.CameraPosition.X + offsetX * _pixelSize2d * _actualSizeToPixelsScale;
+            double newCameraPositionY = control3dViewer.CameraPosition.Y - offsetY * _pixelSize2d * _actualSizeToPixelsScale;
 
             if (width2 == 0 || height2 == 0)
             {
@@ -4255,8 +4271,8 @@ namespace TrackMap3D
 
                     control3dViewer.CameraPosition = new Point3D(
                         x: control3dViewer.CameraPosition.X -
-                            rotatedVector.X * _pixelSize2d,
-                        y: control3dViewer.CameraPosition.Y + rotatedVector.Y * _pixelSize2d,
+                            rotatedVector.X * _pixelSize2d * _actualSizeToPixelsScale,
+                        y: control3dViewer.CameraPosition.Y + rotatedVector.Y * _pixelSize2d * _actualSizeToPixelsScale,
                         z: control3dViewer.CameraPosition.Z);
 
                     _cameraTarget = new Point(
