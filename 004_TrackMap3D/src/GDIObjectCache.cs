@@ -190,6 +190,7 @@ public static class GDIObjectCache
     foreach (Brush b in _brushes.Values)
       b.Dispose();
 
+    _count -= _brushes.Count;
     _brushes.Clear();
     _lastUsedBrush = null;
   }
@@ -199,6 +200,7 @@ public static class GDIObjectCache
     foreach (Pen p in _pens.Values)
       p.Dispose();
 
+    _count -= _pens.Count;
     _pens.Clear();
     _lastUsedPen = null;
   }
@@ -208,12 +210,13 @@ public static class GDIObjectCache
     foreach (Font f in _fonts.Values)
       f.Dispose();
 
+    _count -= _fonts.Count;
     _fonts.Clear();
     _lastUsedFont = null;
   }
 
   /// <summary>
-  /// Disposes everything and empties all three dictionaries; _count is not reset.
+  /// Disposes everything and empties all three dictionaries; _count drops to zero with them.
   /// </summary>
   public static void Dispose()
   {
