@@ -81,7 +81,16 @@ namespace TrackMap3D.HelperCode
         public bool AllowSplitting
         {
             get => _allowSplitting;
-            set => setValue(ref _allowSplitting, value, nameof(AllowSplitting));
+            set
+            {
+                var changed = _allowSplitting != value;
+                setValue(ref _allowSplitting, value, nameof(AllowSplitting));
+                if (changed && UTMPoints != null)
+                {
+                    Elements.Clear();
+                    Elements.AddAll(GenerateLine(UTMPoints));
+                }
+            }
         }
 
         public object Tag
