@@ -56,8 +56,8 @@ namespace TrackMap3D.HelperCode
         public RedrawableElement()
         {
             // This handler runs on PropertyChanging, before the field is stored, so it must read
-            // the incoming value from newVal. The Visibility case does this. The Tag, Opacity and
-            // Name cases read the property itself, which still holds the old value at this point.
+            // the incoming value from newVal. The Tag, Opacity, Name and Visibility cases do this,
+            // since the property itself still holds the old value at this point.
             this.PropertyChanging += (propertyName, oldVal, newVal) =>
             {
                 switch (propertyName)
@@ -90,19 +90,19 @@ namespace TrackMap3D.HelperCode
                     case nameof(Tag):
                         if (Shape != null)
                         {
-                            Shape.Tag = Tag;
+                            Shape.Tag = newVal;
                         }
                         break;
                     case nameof(Opacity):
                         if (Shape != null)
                         {
-                            Shape.Opacity = Opacity;
+                            Shape.Opacity = (double)newVal;
                         }
                         break;
                     case nameof(Name):
                         if (Shape != null)
                         {
-                            Shape.Name = Name;
+                            Shape.Name = (string)newVal;
                         }
                         break;
                     case nameof(Visibility):
