@@ -94,7 +94,7 @@ namespace TrackMap3D
                 // The offset is measured in text heights and applied perpendicular to the text
                 // direction, after rotation.
                 double dist = textSize.Height * _offset;
-                double angle = _angle - 90;
+                double angle = -90;
                 if (angle < 0)
                     angle += 360;
                 angle = angle * Math.PI / 180;//perpendicular
