@@ -68,6 +68,8 @@ namespace TrackMap3D
             get => _shapes;
             set
             {
+                if (_shapes != null && _shapesCollectionChangedHandler != null)
+                    ((ObservableCollection<MyShape>)_shapes).CollectionChanged -= _shapesCollectionChangedHandler;
                 _shapes = value;
                 if (_shapes == null)
                     _shapes = new ExtendedObservableCollection<MyShape>();
@@ -192,6 +194,11 @@ namespace TrackMap3D
                 _gdiBitmap2 = null;
             }
             _writeableBitmap = null;
+            if (_redrawTimer != null)
+            {
+                _redrawTimer.Stop();
+                _redrawTimer = null;
+            }
             ((ObservableCollection<MyShape>)_shapes).CollectionChanged -= _shapesCollectionChangedHandler;
         }
 
@@ -200,7 +207,8 @@ namespace TrackMap3D
             // The first pass clears and redraws everything. The second copies the back buffer to
             // the front and adds the excluded area.
             Draw(_shapes, true, false, token);
-            Draw(_shapes, false, true, token);
+            if (_doubleBuffer)
+                Draw(_shapes, false, true, token);
         }
 
         protected void Draw(IEnumerable<MyShape> shapes, bool clear, bool copyFromBackBuffer = false, CancellationToken cancellationToken = default)
@@ -240,35 +248,42 @@ namespace TrackMap3D
             double _offsetY = _extent.Y + _extent.Height;
             double xScale = this._width / _extent.Width;
             double yScale = this._height / _extent.Height;
-            // With double buffering, shapes go to the back buffer including the excluded area. The
-            // front buffer then either draws with the exclusion or copies the back buffer and
-            // covers the excluded rectangle.
-            if (_doubleBuffer && _gdiBitmap2 != null)
+            try
             {
-                using (var gr = Graphics.FromImage(_gdiBitmap2))
-                    Draw(shapes, gr, clear, true, cancellationToken);
-                using (var gr = Graphics.FromImage(_gdiBitmap))
+                // With double buffering, shapes go to the back buffer including the excluded area. The
+                // front buffer then either draws with the exclusion or copies the back buffer and
+                // covers the excluded rectangle.
+                if (_doubleBuffer && _gdiBitmap2 != null)
                 {
                     if (!copyFromBackBuffer)
-                        Draw(shapes, gr, clear, false, cancellationToken);
-                    else
+                        using (var gr = Graphics.FromImage(_gdiBitmap2))
+                            Draw(shapes, gr, clear, true, cancellationToken);
+                    using (var gr = Graphics.FromImage(_gdiBitmap))
                     {
-                        gr.Clear(COLOR_TRANSPARENT_GDI);
-                        gr.DrawImageUnscaled(_gdiBitmap2, 0, 0);
-                        if (_excludedAreaShape != null)
-                            _excludedAreaShape.Draw(gr, _offsetX, _offsetY, xScale, yScale);
+                        if (!copyFromBackBuffer)
+                            Draw(shapes, gr, clear, false, cancellationToken);
+                        else
+                        {
+                            gr.Clear(COLOR_TRANSPARENT_GDI);
+                            gr.DrawImageUnscaled(_gdiBitmap2, 0, 0);
+                            if (_excludedAreaShape != null)
+                                _excludedAreaShape.Draw(gr, _offsetX, _offsetY, xScale, yScale);
+                        }
                     }
                 }
+                else
+                {
+                    using (var gr = Graphics.FromImage(_gdiBitmap))
+                        Draw(shapes, gr, clear || copyFromBackBuffer, false, cancellationToken);
+                }
+                // The whole bitmap is marked dirty, since GDI+ gives no record of which pixels
+                // changed.
+                OverlayBitmap.AddDirtyRect(new System.Windows.Int32Rect(0, 0, _width, _height));
             }
-            else
+            finally
             {
-                using (var gr = Graphics.FromImage(_gdiBitmap))
-                    Draw(shapes, gr, clear, true, cancellationToken);
+                OverlayBitmap.Unlock();
             }
-            // The whole bitmap is marked dirty, since GDI+ gives no record of which pixels
-            // changed.
-            OverlayBitmap.AddDirtyRect(new System.Windows.Int32Rect(0, 0, _width, _height));
-            OverlayBitmap.Unlock();
         }
 
         protected void Draw(IEnumerable<MyShape> shapes, Graphics gr, bool clear, bool ignoreExcludeArea, CancellationToken cancellationToken)
