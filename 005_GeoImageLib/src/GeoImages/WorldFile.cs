@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 using System.Collections.Generic;
 
@@ -37,13 +38,22 @@ namespace GeoImageLib.GeoImages
         {
             return new WorldFile()
             {
-                XScale = Convert.ToDouble(worldFileLines[0]),
-                YRotation = Convert.ToDouble(worldFileLines[1]),
-                XRotation = Convert.ToDouble(worldFileLines[2]),
-                YScale = Convert.ToDouble(worldFileLines[3]),
-                XOrigin = Convert.ToDouble(worldFileLines[4]),
-                YOrigin = Convert.ToDouble(worldFileLines[5])
+                XScale = parseValue(worldFileLines[0]),
+                YRotation = parseValue(worldFileLines[1]),
+                XRotation = parseValue(worldFileLines[2]),
+                YScale = parseValue(worldFileLines[3]),
+                XOrigin = parseValue(worldFileLines[4]),
+                YOrigin = parseValue(worldFileLines[5])
             };
+        }
+
+        // World files hold invariant numbers; older snapshot exports wrote the user's culture, so
+        // a value the invariant culture rejects (e.g. "0,5") is read in the current one.
+        private static double parseValue(string line)
+        {
+            if (double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                return value;
+            return Convert.ToDouble(line, CultureInfo.CurrentCulture);
         }
 
         /// <summary>
