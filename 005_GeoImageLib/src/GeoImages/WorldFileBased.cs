@@ -193,12 +193,14 @@ namespace GeoImageLib.GeoImages
                 Path.GetExtension(filename).ToUpperInvariant() == ".TIF")
             {
                 // Only the first frame is used, and the source pixel format is preserved.
-                bitmap = new WriteableBitmap(new TiffBitmapDecoder(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default).Frames[0]);
+                using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    bitmap = new WriteableBitmap(new TiffBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0]);
             }
             else
             {
                 var bmi = new BitmapImage();
                 bmi.BeginInit();
+                bmi.CacheOption = BitmapCacheOption.OnLoad;
                 bmi.UriSource = new Uri(filename, UriKind.RelativeOrAbsolute);
                 bmi.EndInit();
 
