@@ -285,6 +285,7 @@ namespace GradeDesignProjectVariables
                             catch { }
                             _backgroundSaver?.Dispose();
                             _backgroundSaver = null;
+                            _backgroundSaverMutex.ReleaseMutex();
                         }
                     }
                 }
@@ -1524,7 +1525,7 @@ namespace GradeDesignProjectVariables
                    _filename == other._filename &&
                    IsReadOnly == other.IsReadOnly &&
                    _backupFilename == other._backupFilename &&
-                   EqualityComparer<List<LayerVariables>>.Default.Equals( AllLayers, other.AllLayers );
+                   AllLayers.SequenceEqual( other.AllLayers );
         }
 
         public override int GetHashCode()
