@@ -50,6 +50,11 @@ namespace JdEicHelpers {
                     out double _,
                     out double _);
 
+                // A block without both coordinates or without elevation gives no elevation points.
+                if (vgnr?.Longitude == null || vgnr.Latitude == null || shapeLayer?.Elevation == null) {
+                    continue;
+                }
+
                 ILogTaskRegion taskRegion = cl.ConfigBlock.TaskRegion;
                 // Columns line up index for index with metadata.AvailableData, so column i holds
                 // values for AvailableData[i]. Only the columns written inside the shape loop get
@@ -100,17 +105,21 @@ namespace JdEicHelpers {
                             .Representation
                             .DomainID]]
                         .Add(vgnr.Latitude.Value.SourceValue.ToString());
+                    if (shapeLayer.Elevation != null)
                     shapeData[dataColumnIds[shapeLayer.Elevation
                             .Representation
                             .DomainID]]
                         .Add(shapeLayer.Elevation.Value.SourceValue.ToString());
+                    if (shapeLayer.Heading != null)
                     shapeData[dataColumnIds[shapeLayer.Heading.Representation
                             .DomainID]]
                         .Add(shapeLayer.Heading.Value.SourceValue.ToString());
+                    if (shapeLayer.GPSAccuracy != null)
                     shapeData[dataColumnIds[shapeLayer.GPSAccuracy
                             .Representation
                             .DomainID]]
                         .Add(shapeLayer.GPSAccuracy.Value.SourceValue.ToString());
+                    if (shapeLayer.GPSVerticalAccuracy != null)
                     shapeData[dataColumnIds[shapeLayer.GPSVerticalAccuracy
                             .Representation
                             .DomainID]]
@@ -120,8 +129,10 @@ namespace JdEicHelpers {
                     // adds it.
                     shapeData[dataColumnIds["vrTime"]]
                         .Add(shapeLayer.Time.ToString("o"));
+                    if (shapeLayer.DeltaTime != null)
                     shapeData[dataColumnIds["vrDuration"]]
                         .Add(shapeLayer.DeltaTime.Value.SourceValue.ToString());
+                    if (shapeLayer.DeltaDistance != null)
                     shapeData[dataColumnIds[shapeLayer.DeltaDistance
                             .Representation
                             .DomainID]]
@@ -254,7 +265,7 @@ namespace JdEicHelpers {
             vehicleGPSNavigationReference =
                 getNavigationReference(logBlock, 5140);
 
-            if (vehicleGPSNavigationReference.Longitude != null) {
+            if (vehicleGPSNavigationReference?.Longitude != null) {
                 metadata.AvailableData.Add(new DataType {
                     Id = vehicleGPSNavigationReference.Longitude?.Representation
                         .DomainID,
@@ -267,7 +278,7 @@ namespace JdEicHelpers {
                 });
             }
 
-            if (vehicleGPSNavigationReference.Latitude != null) {
+            if (vehicleGPSNavigationReference?.Latitude != null) {
                 metadata.AvailableData.Add(new DataType {
                     Id = vehicleGPSNavigationReference.Latitude.Representation
                         .DomainID,
