@@ -301,8 +301,7 @@ namespace JdEicHelpers
         {
             //"Merged Field Boundaries.shp" => "Merged Field Boundaries-Deere-Metadata.json"
             string fileNameWithExtension = Path.GetFileNameWithoutExtension(fileName) + "-Deere-Metadata.json";
-            // Client and farm names are inserted as raw text, and the last property keeps a
-            // trailing comma before the closing brace.
+            // Client and farm names are inserted as raw text.
             File.WriteAllLines(Path.Combine(Path.GetDirectoryName(fileName), fileNameWithExtension),
                 new string[]
                 {
@@ -310,7 +309,7 @@ namespace JdEicHelpers
                     "\"Version\": \"1.0\",",
                     "\"ClientName\": \"" + clientName + "\", ",
                     "\"FarmName\": \"" + farmName + "\", ",
-                    "\"ShapeDataType\": \"Boundary\", ",
+                    "\"ShapeDataType\": \"Boundary\"",
                     "}"
                 }
             );
