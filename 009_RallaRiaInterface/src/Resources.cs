@@ -301,8 +301,8 @@ namespace RallaRiaInterface
         /// </summary>
         public static string CleanJdFilename(string unsafeName, int maxLength = 45)
         {
-            string illegalInFileName = @"^[\p{N}\p{L}.,_ \-]+$";
-            Regex r = new Regex(string.Format("[{0}]", Regex.Escape(illegalInFileName)));
+            string illegalInFileName = @"[^\p{N}\p{L}.,_ \-]";
+            Regex r = new Regex(illegalInFileName);
             unsafeName = r.Replace(unsafeName, "");
 
             var extension = System.IO.Path.GetExtension(unsafeName);
