@@ -279,7 +279,7 @@ public class Field : INotifyPropertyChanged
         designColors ??= (lo, h, up) => ((h - lo) / hDelta, 0, (up - h) / hDelta, 1.0);
         rodColors ??= (lo, h, up) => (1.0, 1.0, 0.0, 0.2);
 
-        var body = new StringBuilder("$f" + $"n = 12; pX = {pixSizeX}; pY = {pixSizeY};\n");
+        var body = new StringBuilder("$f" + FormattableString.Invariant($"n = 12; pX = {pixSizeX}; pY = {pixSizeY};\n"));
         body.Append( "module h(x, y, h1, h2, cOld, cNew, cBar) {\n    hLo = min(h1, h2);\n    hHi = max(h1, h2);\n    color(cNew)translate([x,y,h2])scale([pX,pY,0.3])sphere(0.5);\n    color(cBar)translate([x,y,hLo])scale([pX,pY,1])cylinder(d=0.5,h=hHi-hLo);\n    color(cOld)translate([x,y,h1])scale([pX,pY,0.3])sphere(0.5);}\n\n");
 
         for (int r = 0; r < orig.Rows; r++)
@@ -297,9 +297,9 @@ public class Field : INotifyPropertyChanged
                 double z2 = zScale * (desElev.GetValueOrDefault() + offset.Value.z);
                 double x = c * pixSizeX + offset.Value.x;
                 double y = r * pixSizeY + offset.Value.y;
-                body.AppendLine(
+                body.AppendLine(FormattableString.Invariant(
                     $"h({x},{y},{z1},{z2},[{origR},{origG},{origB},{origA}],[{desR},{desG},{desB},{desA}],[{rodR},{rodG},{rodB},{rodA}]);"
-                );
+                ));
             }
             body.AppendLine();
         }
