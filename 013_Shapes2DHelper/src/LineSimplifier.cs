@@ -535,9 +535,13 @@ namespace Shapes2DHelper
 
 				if (colinearPoints.Count > 0)
 				{
-					// This path returns without re-adding the closing point, unlike the no-change
-					// path below.
-					return points.Except(colinearPoints).ToList();
+					// This path re-adds the closing point, as the no-change path below does.
+					List<Point> reduced = points.Except(colinearPoints).ToList();
+					if (isClosed && reduced.Count > 0)
+					{
+						reduced.Add(reduced[0]);
+					}
+					return reduced;
 				}
 
 				if (isClosed)
