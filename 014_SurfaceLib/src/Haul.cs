@@ -24,11 +24,11 @@ namespace SurfaceLib {
 				var pixSize = differences.CellWidth;
 				// The search starts at one cell diagonal, so the first pass reaches the eight
 				// neighbours of a fill cell.
-				var stepSize = Math.Sqrt(pixSize * pixSize * 2);
+				var stepSize = Math.Sqrt(2);
 				// The envelope includes the excess location so the search radius can grow far
 				// enough to reach it.
 				var envelope = differences.Envelope.Union(utmExcessLocation);
-				var diagonalDistance = Math.Sqrt(envelope.Height * envelope.Height + envelope.Width * envelope.Width);
+				var diagonalDistance = Math.Sqrt(envelope.Height * envelope.Height + envelope.Width * envelope.Width) / pixSize;
 				var totalFillVol = 0d;
 				var totalCutVol = 0d;
 
@@ -54,7 +54,7 @@ namespace SurfaceLib {
 
 				// extraVolume is zero when the ratios match; the sign picks whether the excess
 				// point acts as a cut source or a fill target.
-				var extraVolume = currSwell == compactionRatio ? 0 : (currSwell < compactionRatio ? ((-1 * compactionRatio) * totalFillVol) - totalCutVol : (compactionRatio * totalFillVol) - totalFillVol);
+				var extraVolume = currSwell == compactionRatio ? 0 : (currSwell < compactionRatio ? ((-1 * compactionRatio) * totalFillVol) - totalCutVol : ((-1 * totalCutVol) - (compactionRatio * totalFillVol)) / compactionRatio);
 				if (extraVolume < 0) {
 					var gridExcessLocationPixel = RasterMorphs.UTM2GridPoint_Obsolete(differences, utmExcessLocation.Value);
 					CutLocations.Add(new XYZPoint(gridExcessLocationPixel.X, gridExcessLocationPixel.Y, extraVolume / pixArea));
@@ -125,9 +125,9 @@ namespace SurfaceLib {
 						}
 					}
 					CutFillLocations = new List<XYZPoint>(CutFillLocations.Where(p => p.Z != 0));
-					// The tree is rebuilt only after enough cut cells are used up, because
-					// rebuilding it costs more than skipping zeroed cells.
-					if (CurveCount > 250 || CurveCount > CutLocations.Count / (double)100) {
+					// The tree is rebuilt only after enough cut cells are used up, or once the
+					// radius spans the grid, because rebuilding it costs more than skipping zeroed cells.
+					if (CurveCount > 250 || CurveCount > CutLocations.Count / (double)100 || stepSize >= diagonalDistance) {
 						var newCutLocations = new HashSet<XYZPoint>();
 						foreach (var cutLocation in CutLocations) {
 							if (cutLocation.Z != 0) {
@@ -188,13 +188,12 @@ namespace SurfaceLib {
 					val = 0.0;
 				}
 				else if (val > 0) {
-					totalFillVol += val;
+					totalFillVol += val * pixArea;
 				}
 				else if (val < 0) {
-					totalCutVol += -val; // make the cut volume positive
+					totalCutVol += -val * pixArea; // make the cut volume positive
 				}
-				// The sums above are kept in grid units, while working volumes are multiplied by
-				// the cell area.
+				// The sums above and the working volumes are both multiplied by the cell area.
 				working[x, y] = (new Point(x0 + px * x, y0 - py * y), val * pixArea);
 			}
 			forCells(nx, ny, copyCell);

@@ -82,8 +82,7 @@ namespace ControlOverlays.HaulsTool
                         };
                         haulMap.SetGrid(CreateHaulMap(trips, differences.Envelope, differences.ColumnCount, differences.RowCount, differences.NullValue, aggregation));
                         haulMap.ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable();
-                        // The total is of cut depths; times the cell area it is the cut volume.
-                        return (trips, haulMap, totalCut * differences.CellWidth * differences.CellHeight);
+                        return (trips, haulMap, totalCut);
                     });
                 }
                 catch (Exception e)
