@@ -220,7 +220,7 @@ namespace SurfaceLib.HelperCode
             //Sample the grid lines of the envelope. Start sampling half a unit away from edge of envelop and every whole unit from there. 
 
             double offset = 0.5 * pixelSize;
-            Dictionary<double, List<double>> xIntercepts = new Dictionary<double, List<double>>();
+            Dictionary<int, List<double>> xIntercepts = new Dictionary<int, List<double>>();
 
             //Determing X intercepts of all grid lines
             for (int i = 0; i < boundary.Count - 1; i++)
@@ -238,19 +238,21 @@ namespace SurfaceLib.HelperCode
 
                 for (int t=0; t<=num; t++)
                 {
-                    double cy = start_y + t * pixelSize;
+                    int row = Convert.ToInt32(Math.Floor((minYpt.Y - envelope.Y) / pixelSize)) + t;
+                    // Computed from the row index, so every edge tests the identical row centre.
+                    double cy = envelope.Y + row * pixelSize + offset;
                     // The half-open test (min excluded, max included) counts a vertex shared by
                     // two edges once, keeping the crossing count even.
                     if (minYpt.Y < cy && cy <= maxYpt.Y)
                     {
-                        // Keys are doubles; lookups below only match when the row centre is
-                        // computed to the identical value here.
-                        if (!xIntercepts.ContainsKey(cy)) { xIntercepts.Add(cy, new List<double>()); }
+                        // Keys are whole row indices counted up from the envelope bottom, so
+                        // lookups below do not depend on floating-point row centres.
+                        if (!xIntercepts.ContainsKey(row)) { xIntercepts.Add(row, new List<double>()); }
                         double cx = minYpt.X + (maxYpt.X - minYpt.X) * (cy - minYpt.Y) / (maxYpt.Y - minYpt.Y);
                         // The crossing is snapped to a cell boundary, then shifted half a cell, so
                         // crossings sit on the centre line of the column grid.
                         cx = envelope.X + Math.Round((cx-envelope.X)/pixelSize, MidpointRounding.AwayFromZero) * pixelSize +  offset;
-                        xIntercepts[cy].Add(cx);
+                        xIntercepts[row].Add(cx);
                     }
                 }
             }
@@ -260,12 +262,12 @@ namespace SurfaceLib.HelperCode
             {
                 //Get y value
                 double cy = envelope.Y + envelope.Height - y * pixelSize - (0.5 * pixelSize);
+                int row = height - 1 - y;
                 // Rows with no recorded crossings stay empty.
-                if(!xIntercepts.ContainsKey(cy)) { continue; }
-                List<double> xIntercepts_t = xIntercepts[cy];
+                if(!xIntercepts.ContainsKey(row)) { continue; }
+                List<double> xIntercepts_t = xIntercepts[row];
                 xIntercepts_t.Sort();
-                // An odd count means an open or self-touching outline, or a key mismatch between
-                // the two computations of a row centre.
+                // An odd count means an open or self-touching outline.
                 if (xIntercepts_t.Count % 2 != 0) { throw new Exception("Something is wrong with this set of x intercepts!"); }
 
                 for (int i = 0; i < xIntercepts_t.Count / 2; i++)
