@@ -417,7 +417,10 @@ namespace VectorStructures.Helpers
             //Rermove any rings that go below the minimum node threshold
             MultiBoundary outMultiBoundary = new MultiBoundary()
             {
-                BoundaryName = multiBoundary.BoundaryName
+                BoundaryName = multiBoundary.BoundaryName,
+                UtmZone = multiBoundary.UtmZone,
+                UtmNs = multiBoundary.UtmNs,
+                Tag = multiBoundary.Tag
             };
             if (multiBoundary != null && multiBoundary.Boundaries != null)
             {
