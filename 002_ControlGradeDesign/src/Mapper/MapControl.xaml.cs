@@ -2375,28 +2375,28 @@ namespace Mapper
           outputBitmap.Freeze();
           // World file lines are written in this order: the pixel X size, two rotation terms set
           // to zero, a negative pixel Y size, and the centre of the top-left pixel.
-          worldFileContents.AppendLine(pixelHeightInDegrees.ToString());
+          worldFileContents.AppendLine(pixelHeightInDegrees.ToString(System.Globalization.CultureInfo.InvariantCulture));
           worldFileContents.AppendLine("0");
           worldFileContents.AppendLine("0");
-          worldFileContents.AppendLine((-1 * pixelWidthInDegrees).ToString());
-          worldFileContents.AppendLine((lonD1 + (pixelHeightInDegrees / 2)).ToString());
-          worldFileContents.AppendLine((latD1 - (pixelWidthInDegrees / 2)).ToString());
+          worldFileContents.AppendLine((-1 * pixelWidthInDegrees).ToString(System.Globalization.CultureInfo.InvariantCulture));
+          worldFileContents.AppendLine((lonD1 + (pixelHeightInDegrees / 2)).ToString(System.Globalization.CultureInfo.InvariantCulture));
+          worldFileContents.AppendLine((latD1 - (pixelWidthInDegrees / 2)).ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         else if (window.GeographicCoordinateType==CoordinateType.LatLon)
         {
           // In this branch the snapshot is saved unchanged, with a world file built from the
           // view's own coordinates and pixel size.
           outputBitmap=snapshot;
-          worldFileContents.AppendLine(pixelSize.Width.ToString());
+          worldFileContents.AppendLine(pixelSize.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
           worldFileContents.AppendLine("0");
           worldFileContents.AppendLine("0");
-          worldFileContents.AppendLine((-1 * pixelSize.Height).ToString());
+          worldFileContents.AppendLine((-1 * pixelSize.Height).ToString(System.Globalization.CultureInfo.InvariantCulture));
           // The origin is the centre of the top-left pixel. X is the view's left edge plus half a
           // pixel, and Y is the view's top edge less half a pixel.
           worldFileContents.AppendLine(
-            (currentViewableArea.X + pixelSize.Width / 2).ToString());
+            (currentViewableArea.X + pixelSize.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
           worldFileContents.AppendLine(
-            (currentViewableArea.Y + currentViewableArea.Height - (pixelSize.Width / 2)).ToString());
+            (currentViewableArea.Y + currentViewableArea.Height - (pixelSize.Width / 2)).ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         else
         {
