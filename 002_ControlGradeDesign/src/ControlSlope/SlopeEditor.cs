@@ -44,6 +44,10 @@ namespace ControlSlope
             var minimum = data.MinimumSlope;
             var maximum = data.MaximumSlope;
 
+            var sourceLayer = _sourceLayer;
+            var sourceGrid = _sourceGrid;
+            var smoothedSourceGrid = _smoothedSourceGrid;
+
             BackgroundWorker worker = new BackgroundWorker()
             {
                 WorkerReportsProgress = true,
@@ -56,40 +60,45 @@ namespace ControlSlope
 
             worker.DoWork += (sender, e) =>
             {
-                if (_sourceLayer == null)
+                if (sourceLayer == null)
                 {
                     busy.BusyIndicatorText = "Preprocessing elevations...";
                     var list = data.GetActiveRealSurfaces();
                     if (list.Count > 1)
-                        _sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
+                        sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
                     else if (list.Count == 1)
-                        _sourceLayer = list[0];
-                    if (_sourceLayer == null)
+                        sourceLayer = list[0];
+                    if (sourceLayer == null)
                         return;
-                    _sourceGrid = _sourceLayer.GridLayer.Grid;
-                    _smoothedSourceGrid = null;
+                    sourceGrid = sourceLayer.GridLayer.Grid;
+                    smoothedSourceGrid = null;
                 }
-                if (_smoothedSourceGrid == null)
+                if (smoothedSourceGrid == null)
                 {
-                    var gridTemp = _sourceGrid;
+                    var gridTemp = sourceGrid;
                     if (data.PreprocessingSmoothingSteps > 0)
                     {
                         busy.BusyIndicatorText = "Smoothing elevations...";
                         for (int p = 0; p < data.PreprocessingSmoothingSteps; p++)
-                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, _sourceLayer.GridLayer.NullValue);
+                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, sourceLayer.GridLayer.NullValue);
                     }
-                    _smoothedSourceGrid = gridTemp;
+                    smoothedSourceGrid = gridTemp;
                 }
 
                 busy.BusyIndicatorText = "Calculating slope...";
-                slope = ElevationLayerVariables.GetSlopeGrid(_smoothedSourceGrid, _sourceLayer.GridLayer.NullValue, null,
-                    _sourceLayer.GridLayer.PixelSize, minimum, maximum, clipMode);
+                slope = ElevationLayerVariables.GetSlopeGrid(smoothedSourceGrid, sourceLayer.GridLayer.NullValue, null,
+                    sourceLayer.GridLayer.PixelSize, minimum, maximum, clipMode);
             };
 
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                if (_worker != worker)
+                    return;
                 busy.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceLayer = sourceLayer;
+                _sourceGrid = sourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 if (_isClosing)
                     return;
 
@@ -98,10 +107,10 @@ namespace ControlSlope
 
                 var rasterStore = new RasterStore(RasterDataTypes.Float, "Slope (temp)")
                 {
-                    UTMNS = _sourceLayer.GridLayer.UtmNS,
-                    UTMZone = _sourceLayer.GridLayer.UtmZone,
-                    Envelope = _sourceLayer.GridLayer.Envelope,
-                    NullValue = _sourceLayer.GridLayer.NullValue,
+                    UTMNS = sourceLayer.GridLayer.UtmNS,
+                    UTMZone = sourceLayer.GridLayer.UtmZone,
+                    Envelope = sourceLayer.GridLayer.Envelope,
+                    NullValue = sourceLayer.GridLayer.NullValue,
                     ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable(),
                 };
                 rasterStore.SetGrid(slope);

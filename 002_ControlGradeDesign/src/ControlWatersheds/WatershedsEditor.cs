@@ -52,6 +52,10 @@ namespace ControlWatersheds
             double[,] zones = null;
             var method = data.Method;
 
+            var sourceLayer = _sourceLayer;
+            var sourceGrid = _sourceGrid;
+            var smoothedSourceGrid = _smoothedSourceGrid;
+
             var worker = new BackgroundWorker()
             {
                 WorkerReportsProgress = true,
@@ -64,51 +68,56 @@ namespace ControlWatersheds
 
             worker.DoWork += (sender, e) =>
             {
-                if (_sourceLayer == null)
+                if (sourceLayer == null)
                 {
                     busy.BusyIndicatorText = "Preprocessing elevations...";
                     var list = data.GetActiveRealSurfaces();
                     if (list.Count > 1)
-                        _sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
+                        sourceLayer = ElevationLayerVariables.CombineSurfaces(list);
                     else if (list.Count == 1)
-                        _sourceLayer = list[0];
-                    if (_sourceLayer == null)
+                        sourceLayer = list[0];
+                    if (sourceLayer == null)
                         return;
-                    _sourceGrid = _sourceLayer.GridLayer.Grid;
-                    _smoothedSourceGrid = null;
+                    sourceGrid = sourceLayer.GridLayer.Grid;
+                    smoothedSourceGrid = null;
                 }
-                if (_smoothedSourceGrid == null)
+                if (smoothedSourceGrid == null)
                 {
-                    var gridTemp = _sourceGrid;
+                    var gridTemp = sourceGrid;
                     if (data.PreprocessingSmoothingSteps > 0)
                     {
                         busy.BusyIndicatorText = "Smoothing elevations...";
                         for (int p = 0; p < data.PreprocessingSmoothingSteps; p++)
-                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, _sourceLayer.GridLayer.NullValue);
+                            gridTemp = ElevationLayerVariables.Smooth(gridTemp, sourceLayer.GridLayer.NullValue);
                     }
-                    _smoothedSourceGrid = gridTemp;
+                    smoothedSourceGrid = gridTemp;
                 }
 
                 busy.BusyIndicatorText = "Finding watersheds...";
-                var nullValue = _sourceLayer.GridLayer.NullValue;
-                var (result, maxZone) = CreateSegmentation(method).GetWatersheds(_smoothedSourceGrid, nullValue);
+                var nullValue = sourceLayer.GridLayer.NullValue;
+                var (result, maxZone) = CreateSegmentation(method).GetWatersheds(smoothedSourceGrid, nullValue);
                 // Zones run from 0 to maxZone; shuffling keeps neighbouring zones apart in colour.
                 zones = WatershedsHelpers.ShuffleWatersheds(result, nullValue, maxZone + 1);
             };
 
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                if (_worker != worker)
+                    return;
                 busy.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceLayer = sourceLayer;
+                _sourceGrid = sourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 if (_isClosing || e.Error != null || zones == null)
                     return;
 
                 var rasterStore = new RasterStore(RasterDataTypes.IntNC, "Watersheds (temp)")
                 {
-                    UTMNS = _sourceLayer.GridLayer.UtmNS,
-                    UTMZone = _sourceLayer.GridLayer.UtmZone,
-                    Envelope = _sourceLayer.GridLayer.Envelope,
-                    NullValue = _sourceLayer.GridLayer.NullValue,
+                    UTMNS = sourceLayer.GridLayer.UtmNS,
+                    UTMZone = sourceLayer.GridLayer.UtmZone,
+                    Envelope = sourceLayer.GridLayer.Envelope,
+                    NullValue = sourceLayer.GridLayer.NullValue,
                     ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable(),
                     ColorTableList = null,
                 };
