@@ -58,6 +58,10 @@ namespace ControlWetnessIndex
 
             double[,] wetness = null;
 
+            var sourceRasterStore = _sourceRasterStore;
+            var unsmoothedGrid = _sourceGrid;
+            var smoothedSourceGrid = _smoothedSourceGrid;
+
             ComponentBackgroundWorker worker = new ComponentBackgroundWorker();
             worker.WorkerReportsProgress = true;
             worker.WorkerSupportsCancellation = true;
@@ -69,7 +73,7 @@ namespace ControlWetnessIndex
             {
                 // The surfaces are merged only when the cache is empty. Several active surfaces
                 // are combined into one, and a single surface is used directly.
-                if (_sourceRasterStore == null)
+                if (sourceRasterStore == null)
                 {
                     data.BusyStatus.BusyIndicatorText = "Preprocessing elevations...";
                     List<ElevationLayerVariables> elevationLayerVariables = data.GetActiveRealSurfaces();
@@ -78,62 +82,62 @@ namespace ControlWetnessIndex
                     if (elevationLayerVariables.Count > 1)
                     {
                         ElevationLayerVariables combinedSurface = ElevationLayerVariables.CombineSurfaces(elevationLayerVariables);
-                        _sourceRasterStore = combinedSurface.GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = combinedSurface.GridLayer.ToRasterStore("Serialized Grid");
                     }
                     else if (elevationLayerVariables.Count == 1)
                     {
-                        _sourceRasterStore = elevationLayerVariables[0].GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = elevationLayerVariables[0].GridLayer.ToRasterStore("Serialized Grid");
                     }
 
-                    _sourceGrid = _sourceRasterStore != null ? _sourceRasterStore.GetGrid() : null;
-                    _smoothedSourceGrid = null;
+                    unsmoothedGrid = sourceRasterStore != null ? sourceRasterStore.GetGrid() : null;
+                    smoothedSourceGrid = null;
                 }
 
                 // With no active surfaces, wetness stays null and the completion handler draws
                 // nothing.
-                if (_sourceRasterStore == null)
+                if (sourceRasterStore == null)
                 {
                     return;
                 }
 
                 // multiple smoothing operations are more effective than one larger smoothing operation
-                if (_smoothedSourceGrid == null)
+                if (smoothedSourceGrid == null)
                 {
                     // Smoothing always starts from the unsmoothed cached grid, so each pass count
                     // gives the same result however often it is recomputed.
-                    double[,] sourceGrid = _sourceGrid;
+                    double[,] sourceGrid = unsmoothedGrid;
                     if (data.PreprocessingSmoothingSteps > 0)
                     {
                         data.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
                         for(int i = 0; i < data.PreprocessingSmoothingSteps; i++)
                         {
-                            sourceGrid = ElevationLayerVariables.Smooth(sourceGrid, _sourceRasterStore.NullValue, new CancellationToken());
+                            sourceGrid = ElevationLayerVariables.Smooth(sourceGrid, sourceRasterStore.NullValue, new CancellationToken());
                         }
                     }
 
-                    _smoothedSourceGrid = sourceGrid;
+                    smoothedSourceGrid = sourceGrid;
                 }
 
                 // The output switch can reuse the smoothed grid without recomputing it.
-                _filteredSourceGrid = _smoothedSourceGrid;
+                _filteredSourceGrid = smoothedSourceGrid;
 
                 data.BusyStatus.BusyIndicatorText = "Creating hillslope wetness index...";
 
                 switch (data.WetnessOutput)
                 {
                     case WetnessOutputs.Slope:
-                        wetness = ElevationLayerVariables.GetSlopeGrid(_filteredSourceGrid, _sourceRasterStore.NullValue, null, _sourceRasterStore.CellWidth, double.MinValue, double.MaxValue,
+                        wetness = ElevationLayerVariables.GetSlopeGrid(_filteredSourceGrid, sourceRasterStore.NullValue, null, sourceRasterStore.CellWidth, double.MinValue, double.MaxValue,
                             RangeClipMode.ClipToBothMinAndMaximum, false, false, false);
                         break;
                     case WetnessOutputs.MaxSlopeDirection:
-                        wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(_filteredSourceGrid, _sourceRasterStore.NullValue, false);
+                        wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(_filteredSourceGrid, sourceRasterStore.NullValue, false);
                         break;
                     case WetnessOutputs.CatchmentArea:
-                        wetness = ControlWetnessIndex.WetnessIndex.GetWetnessIndex(_filteredSourceGrid, _sourceRasterStore.NullValue, true);
+                        wetness = ControlWetnessIndex.WetnessIndex.GetWetnessIndex(_filteredSourceGrid, sourceRasterStore.NullValue, true);
                         break;
                     case WetnessOutputs.WetnessIndex:
                     default:
-                        wetness = ControlWetnessIndex.WetnessIndex.GetWetnessIndex(_filteredSourceGrid, _sourceRasterStore.NullValue, false);
+                        wetness = ControlWetnessIndex.WetnessIndex.GetWetnessIndex(_filteredSourceGrid, sourceRasterStore.NullValue, false);
                         break;
                 }
             };
@@ -142,8 +146,13 @@ namespace ControlWetnessIndex
             // began closing while the work was running.
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                if (_worker != worker)
+                    return;
                 data.BusyStatus.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceRasterStore = sourceRasterStore;
+                _sourceGrid = unsmoothedGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 if (_isClosing)
                 {
                     return;
@@ -158,12 +167,12 @@ namespace ControlWetnessIndex
                 // surfaces it came from.
                 RasterStore rasterStore = new RasterStore(RasterDataTypes.Double, "Wetness index (temp)")
                 {
-                    UTMNS = _sourceRasterStore.UTMNS,
-                    UTMZone = _sourceRasterStore.UTMZone,
+                    UTMNS = sourceRasterStore.UTMNS,
+                    UTMZone = sourceRasterStore.UTMZone,
                     ContinuousColorTable = ColorTablesLib.DefaultGreyScaleContinuousColorTable(),
                     ColorTableList = null,
-                    Envelope = _sourceRasterStore.Envelope,
-                    NullValue = _sourceRasterStore.NullValue
+                    Envelope = sourceRasterStore.Envelope,
+                    NullValue = sourceRasterStore.NullValue
                 };
 
                 rasterStore.SetGrid(wetness);
