@@ -478,8 +478,7 @@ namespace SurfaceLib.Models
                 raster.Grid = currentGrid;
 
                 // No depressions may only mean flats hide them. After flats are eliminated, the
-                // fill and clump search are tried once more. The clump search reuses this pass's
-                // fill raster.
+                // fill and clump search are tried once more, against the new fill.
                 if(depressionsClumpsReturn.Item1 == noDepressionsMessage)
                 {
                     //try eliminating flat run clumps
@@ -488,7 +487,7 @@ namespace SurfaceLib.Models
                     if(DepressionFiller.EliminateFlatRunClumps(raster))
                     {
                         if (reportProgress != null) { reportProgress(null, new ProgressChangedEventArgs(0, findDepressionsClumpMessage)); }
-                        DepressionFiller.FillDepressions(raster, reportProgress);
+                        fillRaster = DepressionFiller.FillDepressions(raster, reportProgress);
                         currentGrid = raster.Grid;
                         raster.Grid = weightField == null ? currentGrid : weightField(raster);
                         depressionsClumpsReturn = DepressionFiller.GetDepressionsClumps(raster, fillRaster, reportProgress);
