@@ -109,6 +109,8 @@ namespace ControlPolylineOffset
             // Process the result.
             worker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
             {
+                // A run that has been replaced by a newer one leaves the overlay to that run.
+                if (!ReferenceEquals(this._worker, worker)) return;
                 this._data.BusyStatus.ShowBusyIndicator = false;
                 this._worker = null;
                 // Closing already cleared the busy indicator; the result is dropped so no
@@ -155,7 +157,7 @@ namespace ControlPolylineOffset
             };
 
             // Only the latest worker is tracked; an earlier worker still running is not cancelled
-            // here.
+            // here, and its result is dropped.
             this._worker = worker;
             worker.RunWorkerAsync();
         }
