@@ -74,6 +74,7 @@ namespace ControlGradeDesign.Actions.Overlays
 			{
 				// The point is re-added from its stored fields rather than reinserted at _index.
 				_layer.AddItem(_item.Location, _item.Value, _item.Label);
+				_index = _layer.Items.Count - 1;
 			}
 
 			// Undo reports success even when no point was restored.
