@@ -796,12 +796,12 @@ namespace ControlProfileCreator
                         // The UTM zone and hemisphere come from the first raster in the list,
                         // whichever layers are selected.
                         Point locationLl = CoordsConvert.ConvertUtmToLl(location, RasterStores[0].Item2.UTMZone.ToString() + RasterStores[0].Item2.UTMNS);
-                        sb.Append(locationLl.X + "," + locationLl.Y + "," + distance + "," + Units.Meters2ChosenLengthUnits(ProfileAB.DistancesAndValues1[i].Y) + "," + valueAtDistance(ProfileAB.DistancesAndSlopes1, ProfileAB.DistancesAndValues1[i].X));
+                        sb.Append(FormattableString.Invariant($"{locationLl.X},{locationLl.Y},{distance},{Units.Meters2ChosenLengthUnits(ProfileAB.DistancesAndValues1[i].Y)},{valueAtDistance(ProfileAB.DistancesAndSlopes1, ProfileAB.DistancesAndValues1[i].X)}"));
 
                         if (ProfileAB.DistancesAndValues2 != null && ProfileAB.DistancesAndValues2.Count > 0)
                             {
                             double? value2 = valueAtDistance(ProfileAB.DistancesAndValues2, ProfileAB.DistancesAndValues1[i].X);
-                            sb.Append("," + (value2.HasValue ? Units.Meters2ChosenLengthUnits(value2.Value).ToString() : string.Empty) + "," + valueAtDistance(ProfileAB.DistancesAndSlopes2, ProfileAB.DistancesAndValues1[i].X));
+                            sb.Append(FormattableString.Invariant($",{(value2.HasValue ? Units.Meters2ChosenLengthUnits(value2.Value) : (double?)null)},{valueAtDistance(ProfileAB.DistancesAndSlopes2, ProfileAB.DistancesAndValues1[i].X)}"));
                             }
                         sb.AppendLine();
                         }
