@@ -463,8 +463,8 @@ namespace ControlOverlays.Models
         {
             double lat = 0, lon = 0;
             // The CSV uses 1-degree steps and, unlike the other exports, does not repeat the first
-            // point at the end. The pi, includeHeaders and useCultureInvariantNumbers arguments
-            // are not used.
+            // point at the end. The pi and includeHeaders arguments are not used.
+            var culture = useCultureInvariantNumbers ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
             foreach (var point in Shapes.ShapeCircle.GetCirclePoints(360.0 / 360, Center, Radius))
             {
                 if (csvExportMode == CsvExportMode.LatLon)
@@ -472,13 +472,11 @@ namespace ControlOverlays.Models
                     // The converter takes northing first and then easting, and fills lat and lon
                     // by reference. Each row is written as longitude then latitude.
                     CoordsConvert.IUTM2LatLon(point.Y, point.X, UtmZone, UtmNs, ref lat, ref lon);
-                    // Numbers are formatted with the current culture, so a comma decimal separator
-                    // can clash with the default comma delimiter.
-                    yield return lon + delimiter.ToString() + lat;
+                    yield return lon.ToString(culture) + delimiter.ToString() + lat.ToString(culture);
                 }
                 else if (csvExportMode == CsvExportMode.Utm)
                 {
-                    yield return point.X + delimiter.ToString() + point.Y;
+                    yield return point.X.ToString(culture) + delimiter.ToString() + point.Y.ToString(culture);
                 }
                 else
                 {
