@@ -137,13 +137,13 @@ namespace ControlOverlays.HelperCode
 
                     var endElev = raster.GetRasterValueClosestQuad(endPoint);
 
-                    verticalDistance = Math.Abs(pointElev - endElev);
+                    verticalDistance = endElev == raster.NullValue ? horizontalDistance : Math.Abs(pointElev - endElev);
                 }
                 else
                 {
                     var endElev = raster.GetRasterValueClosestQuad(line.Last());
 
-                    verticalDistance = Math.Abs(pointElev - endElev);
+                    verticalDistance = endElev == raster.NullValue ? horizontalDistance : Math.Abs(pointElev - endElev);
                 }
             }
 
