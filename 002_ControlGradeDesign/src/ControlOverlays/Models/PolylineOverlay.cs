@@ -469,6 +469,10 @@ namespace ControlOverlays.Models {
             InsertVertex(index, coordinates);
             // This goes after both inserts; InsertVertex has already shifted the starts that were
             // at or after index by two.
+            if (PolylineIndices.Count == 0) {
+                // Add polyline zero manually
+                PolylineIndices.Add(0);
+            }
             PolylineIndices.Insert(polyline + 1, index + 1);
             OnPropertyChanged("Geometry");
             OnPropertyChanged(nameof(Vertices));
