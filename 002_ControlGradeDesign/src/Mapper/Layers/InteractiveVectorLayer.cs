@@ -29,6 +29,7 @@ namespace Mapper.Layers
         readonly System.Windows.Media.SolidColorBrush _labelBackGroundBrush;
 
         System.Windows.Rect _viewCoordinatesReal=System.Windows.Rect.Empty;
+        double _converterUpHeading;
         readonly MapControl _mapControl;
         Dictionary<int, KeyValuePair<bool, IShape>> _shapes;
         #endregion
@@ -50,6 +51,8 @@ namespace Mapper.Layers
 
         private void selectionLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new Mapper.HelperCode.CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             updateShapesLayout(true);
         }
 
@@ -174,11 +177,12 @@ namespace Mapper.Layers
             }
             set
             {
-                // The converter is rebuilt only when the rectangle changes, so a new UpHeading or
-                // canvas size with an unchanged rectangle keeps the old converter.
-                if (_viewCoordinatesReal!=value)
+                // The converter is rebuilt when the rectangle or UpHeading changes; a new canvas
+                // size rebuilds it on SizeChanged.
+                if (_viewCoordinatesReal!=value || _converterUpHeading != UpHeading)
                 {
                     _viewCoordinatesReal = value;
+                    _converterUpHeading = UpHeading;
                     // The converter captures the current pixel size and UpHeading, so UpHeading
                     // must be set before this rectangle; both Update overloads keep that order.
                     _coordConverter = new Mapper.HelperCode.CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
