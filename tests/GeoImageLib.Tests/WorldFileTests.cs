@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GeoImageLib.GeoImages;
@@ -27,6 +28,28 @@ namespace GeoImageLib.Tests
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ParseWorldFile_ReadsDecimalPointsUnderACommaCulture_AndCommaFilesWrittenThere()
+        {
+            var saved = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                var wf = WorldFile.ParseWorldFile(new[] { "0.5", "0", "0", "-0.5", "500000.25", "6000000.75" });
+
+                Assert.Equal(0.5, wf.XScale);
+                Assert.Equal(500000.25, wf.XOrigin);
+                Assert.Equal(-0.5, WorldFile.ParseWorldFile(new[] { "0,5", "0", "0", "-0,5", "1", "2" }).YScale);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
             }
         }
 

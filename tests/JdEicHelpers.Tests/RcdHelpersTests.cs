@@ -34,6 +34,24 @@ namespace JdEicHelpers.Tests
         }
 
         [Fact]
+        public void UploadMetadataIsValidJson()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "JdEicHelpersTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                RcdHelpers.CreateMetadataForJdocUpload(Path.Combine(folder, "Fields.shp"), "Client A", "Farm B");
+
+                using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "Fields-Deere-Metadata.json")));
+                Assert.Equal("Boundary", json.RootElement.GetProperty("ShapeDataType").GetString());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void AbLineIsOfCurveTypeAb()
         {
             var paths = new List<IGuidancePath> { new ABLine() };

@@ -76,5 +76,11 @@ namespace RallaRiaInterface.Tests
             var error = Assert.Throws<HttpRequestException>(() => jd.Resources.GetJSON(_baseUrl + "items"));
             Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
         }
+
+        [Fact]
+        public void UploadNameLosesCharactersThatBreakItsRequest()
+        {
+            Assert.Equal("Farm B 1.zip", Resources.CleanJdFilename("Farm \"B\" #1.zip"));
+        }
     }
 }
