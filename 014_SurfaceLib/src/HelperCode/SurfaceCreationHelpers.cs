@@ -260,8 +260,6 @@ namespace SurfaceLib.HelperCode
             //Colect my bitmask
             for(int y=0; y<height; y++)
             {
-                //Get y value
-                double cy = envelope.Y + envelope.Height - y * pixelSize - (0.5 * pixelSize);
                 int row = height - 1 - y;
                 // Rows with no recorded crossings stay empty.
                 if(!xIntercepts.ContainsKey(row)) { continue; }
