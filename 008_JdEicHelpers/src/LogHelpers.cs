@@ -105,7 +105,6 @@ namespace JdEicHelpers {
                             .Representation
                             .DomainID]]
                         .Add(vgnr.Latitude.Value.SourceValue.ToString());
-                    if (shapeLayer.Elevation != null)
                     shapeData[dataColumnIds[shapeLayer.Elevation
                             .Representation
                             .DomainID]]
