@@ -132,8 +132,10 @@ namespace ControlGradeDesign.Windows
             // A new list instance is assigned so the property change is raised; mutating the
             // existing list would not notify bindings.
             CoordinateSystemCategories = coordinateSystemCategories;
-            // Throws if the chosen type has no categories. Setting the category here fires
-            // onSelectedCoordinateSystemCategoryChanged synchronously.
+            // Throws if the chosen type has no categories. The category is cleared first, so
+            // setting it fires onSelectedCoordinateSystemCategoryChanged synchronously even when
+            // the new type's first category has the same name as the old one.
+            SelectedCoordinateSystemCategory = null;
             SelectedCoordinateSystemCategory = CoordinateSystemCategories[0];
         }
         /// <summary>
