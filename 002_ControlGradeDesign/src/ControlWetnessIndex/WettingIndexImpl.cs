@@ -124,9 +124,9 @@ namespace ControlWetnessIndex
                         continue;
                     }
 
-                    // The slope is treated as degrees here, e.g. 45 gives tan = 1, so the index
-                    // becomes ln(accumulation).
-                    double tanvalue = Math.Tan(slope / 180.0 * Math.PI);
+                    // The slope is in radians, e.g. π/4 gives tan = 1, so the index becomes
+                    // ln(accumulation).
+                    double tanvalue = Math.Tan(slope);
                     // A flat cell would divide by zero. It is marked -1 and later given the grid
                     // maximum, so flat ground reads as wettest.
                     double tiwResult = tanvalue != 0 ? Math.Log(twi / tanvalue) : -1;
