@@ -83,9 +83,6 @@ namespace ControlResampleLayers
             {
                 foreach (var layer in sourceSurfaces)
                 {
-                    // Counted before the try, so a surface whose resample throws still counts
-                    // toward the "re-sampled" total.
-                    count++;
                     try
                     {
                         var oldPixelSize = layer.GridLayer.PixelSize;
@@ -107,6 +104,9 @@ namespace ControlResampleLayers
                                     alongLineDistanceMeters:oldPixelSize*1.5
                                     ));
                         }
+                        // Counted only once its new grid is made, so a surface whose resample
+                        // throws does not count toward the "re-sampled" total.
+                        count++;
                         // Percent of the filtered list, e.g. 3 of 4 surfaces gives 75.
                         worker.ReportProgress((int)(100.0 * count / sourceSurfaces.Count), Tuple.Create(layer.Id, newGrid));
 
