@@ -332,6 +332,7 @@ namespace Mapper.Layers
                     if (!Shapes.ContainsKey(id))
                     {
                         Children.Remove(Paths[id]);
+                        removeTextBlock($"{id}");
                         removeKeys.Add(id);
                     }
                 }
@@ -720,12 +721,14 @@ namespace Mapper.Layers
 
                             var rect = (ShapeRectangle)s;
 
-                            // The centre is converted to pixels, but width and height stay in real
-                            // units when the rectangle is built.
+                            // The centre and the size are both converted to pixels before the
+                            // rectangle is built.
                             var center = _coordConverter.RealToPixel_Point(new Point((rect.MaxX + rect.MinX) / 2, (rect.MaxY + rect.MinY) / 2));
                             var height = rect.MaxY - rect.MinY;
                             var width = rect.MaxX - rect.MinX;
-                            _coordConverter.RealToPixel_Size(new Size(width, height));
+                            var pixelSize = _coordConverter.RealToPixel_Size(new Size(width, height));
+                            width = pixelSize.Width;
+                            height = pixelSize.Height;
 
                             var rectGeom = new RectangleGeometry(new Rect(new Point(center.X - (width / 2), center.Y - (height / 2)), new Point(center.X + (width / 2), center.Y + (height / 2))));
 
