@@ -642,12 +642,19 @@ namespace ControlLayerManagement.Models
             if (MultiBoundary == null)
                 return;
 
-            // The state's boundary objects are used directly rather than copied, so applying the
-            // same state twice would share lists between edits.
+            // The state's rings are copied, so later vertex edits, which write into the live
+            // lists, cannot change the state kept for undo and redo.
             MultiBoundary.Boundaries = new List<SingleBoundary>();
 
             foreach (var item in state.Boundaries)
-                MultiBoundary.Boundaries.Add(item);
+                MultiBoundary.Boundaries.Add(new SingleBoundary(new List<Point>(item.Boundary))
+                {
+                    BoundaryName = item.BoundaryName,
+                    Tag = item.Tag,
+                    UtmZone = item.UtmZone,
+                    UtmNs = item.UtmNs,
+                    InnerRings = item.InnerRings?.Select(ring => new List<Point>(ring)).ToList()
+                });
 
             generateVerticesPolygons();
 

@@ -256,10 +256,12 @@ namespace ControlLayerManagement.Models
 				Vertices.Add(p);
 			}
 
+			// The state's polygons are copied, so later edits, which write into the live
+			// polygons, cannot change the state kept for undo and redo.
 			Polygons.Clear();
 			foreach (RegionPolygon p in state.Polygons)
 			{
-				Polygons.Add(p);
+				Polygons.Add(p.Clone());
 			}
 
             if (signal)
