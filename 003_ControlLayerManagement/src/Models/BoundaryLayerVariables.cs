@@ -1003,9 +1003,10 @@ namespace ControlLayerManagement.Models
                     else if (csvExportMode != CsvExportMode.UTM)
                         throw new NotSupportedException(@"Whelp! We don't seem to support this here: " + csvExportMode);
 
-                    // Uses the current culture, so useCultureInvariantNumbers and includeHeaders
-                    // are not honoured here.
-                    yield return $"{point.X}{delimiter}{point.Y}";
+                    // Invariant numbers when asked, else the current culture. No header is
+                    // written, so includeHeaders is not honoured here.
+                    var culture = useCultureInvariantNumbers ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
+                    yield return string.Format(culture, "{0}{1}{2}", point.X, delimiter, point.Y);
                 }
             }
         }
