@@ -97,10 +97,10 @@ namespace SurfaceLib {
 					raster.Grid = GridHelpers.SetNullValuesToNearestEdgeValue(bigSurface.Grid, bigSurface.NullValue, expandBy / bigSurface.CellWidth, progressChanged, cancelToken);
 					break;
 			}
-			cancelToken.ThrowIfCancellationRequested();
-			// The envelope is only updated after the grid is replaced, so a cancellation before
-			// here leaves the old envelope with the old grid.
+			// The envelope follows the replaced grid before the cancellation check, so a
+			// cancellation still leaves grid and envelope matching.
 			raster.Envelope = bigRect;
+			cancelToken.ThrowIfCancellationRequested();
 		}
 	}
 }
