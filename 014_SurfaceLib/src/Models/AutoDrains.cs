@@ -519,12 +519,12 @@ namespace SurfaceLib.Models
 
                         var depressionOutletPoint = GridHelpers.GetGridLocation_Obsolete(raster.Envelope, raster.Grid, depressionClump.Value);
 
-                        // Volume is the sum over the clump of fill depth per cell, as taken from
-                        // the fill raster.
+                        // Volume in m³ is the sum over the clump of fill depth per cell, as taken
+                        // from the fill raster, times the cell area.
                         double clumpVolume = 0;
                         foreach (var member in depressionMembers)
                         {
-                            clumpVolume += (fillRaster[member] - raster[member]);
+                            clumpVolume += (fillRaster[member] - raster[member]) * raster.CellArea;
                         }
                         //Depth First
 
