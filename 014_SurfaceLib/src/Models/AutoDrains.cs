@@ -1266,7 +1266,7 @@ namespace SurfaceLib.Models
             }
             catch (Exception ex)
             {
-                tree = oldTree;
+                Tree = oldTree;
                 throw ex;
             }
         }
