@@ -647,14 +647,7 @@ namespace ControlLayerManagement.Models
             MultiBoundary.Boundaries = new List<SingleBoundary>();
 
             foreach (var item in state.Boundaries)
-                MultiBoundary.Boundaries.Add(new SingleBoundary(new List<Point>(item.Boundary))
-                {
-                    BoundaryName = item.BoundaryName,
-                    Tag = item.Tag,
-                    UtmZone = item.UtmZone,
-                    UtmNs = item.UtmNs,
-                    InnerRings = item.InnerRings?.Select(ring => new List<Point>(ring)).ToList()
-                });
+                MultiBoundary.Boundaries.Add(SingleBoundaryHelpers.CloneSingleBoundary(item));
 
             generateVerticesPolygons();
 
